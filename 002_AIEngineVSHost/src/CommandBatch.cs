@@ -1,0 +1,101 @@
+using Microsoft.VisualStudio.Shell;
+using System;
+using System.ComponentModel.Design;
+using System.Collections.Generic;
+using System.Runtime.InteropServices;
+using Dravidor.Core.Tools;
+
+internal class CommandBatch
+{
+	protected OleMenuCommand primaryCommand;
+
+	protected OleMenuCommand secondaryCommand;
+
+	private readonly CommandHost host;
+
+	private Dictionary<string, object> itemsByName = new Dictionary<string, object>();
+
+	public virtual MenuCommand[] Commands => new OleMenuCommand[2] { primaryCommand, secondaryCommand };
+
+	public CommandBatch(CommandHost c, ToolCommandSet b, ToolCommandSet a)
+	{
+		this.host = c;
+		primaryCommand = new OleMenuCommand(OnPrimaryCommand, new CommandID(typeof(ToolCommandSet).GUID, (int)b));
+		// "$" marks the command as taking an argument, as an IDE combo box expects.
+		primaryCommand.ParametersDescription = "$";
+		secondaryCommand = new OleMenuCommand(OnItemListRequested, new CommandID(typeof(ToolCommandSet).GUID, (int)a));
+		this.UpdateState();
+		this.host.p += OnStateChanged;
+	}
+
+	private void UpdateState()
+	{
+		CommandState q = this.host.q;
+		// Enabled only in state d and hidden only in state a; other states show a disabled
+		// command.
+		primaryCommand.Enabled = q == CommandState.d;
+		primaryCommand.Visible = q != CommandState.a;
+	}
+
+	private void OnPrimaryCommand(object sender, EventArgs e)
+	{
+		if (!(e is OleMenuCmdEventArgs oleMenuCmdEventArgs))
+		{
+			return;
+		}
+		if (oleMenuCmdEventArgs.InValue != null)
+		{
+			// Display names map back to their items; unknown text is stored as the raw input.
+			this.host.o = this.itemsByName.GetOrDefault(oleMenuCmdEventArgs.InValue.ToString()) ?? oleMenuCmdEventArgs.InValue;
+		}
+		else if (oleMenuCmdEventArgs.OutValue != IntPtr.Zero)
+		{
+			object current = this.host.o;
+			if (current != null)
+			{
+				Marshal.GetNativeVariantForObject(current.ToString(), oleMenuCmdEventArgs.OutValue);
+			}
+		}
+	}
+
+	private string[] GetItemNames()
+	{
+		// A null item list gives an empty drop-down and clears the name map.
+		object[] array = this.host.m ?? new object[0];
+		this.itemsByName.Clear();
+		string[] array2 = new string[array.Length];
+		for (int i = 0; i < array.Length; i++)
+		{
+			array2[i] = array[i].ToString();
+			// Duplicate names get a suffix: a second "Debug" becomes "Debug (#2)", a third "Debug
+			// (#3)". After 998 tries the plain name is kept and overwrites the earlier mapping.
+			if (this.itemsByName.ContainsKey(array2[i]))
+			{
+				for (int j = 2; j < 1000; j++)
+				{
+					string text = $"{array2[i]} (#{j})";
+					if (!this.itemsByName.ContainsKey(text))
+					{
+						array2[i] = text;
+						break;
+					}
+				}
+			}
+			this.itemsByName[array2[i]] = array[i];
+		}
+		return array2;
+	}
+
+	private void OnItemListRequested(object sender, EventArgs e)
+	{
+		if (e is OleMenuCmdEventArgs oleMenuCmdEventArgs && oleMenuCmdEventArgs.OutValue != IntPtr.Zero)
+		{
+			Marshal.GetNativeVariantForObject(this.GetItemNames(), oleMenuCmdEventArgs.OutValue);
+		}
+	}
+
+	private void OnStateChanged(object sender, EventArgs e)
+	{
+		this.UpdateState();
+	}
+}

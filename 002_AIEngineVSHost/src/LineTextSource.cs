@@ -1,0 +1,32 @@
+using Microsoft.VisualStudio.Package;
+using Microsoft.VisualStudio.TextManager.Interop;
+
+/// <summary>
+/// Reads the whole editor buffer on first request and keeps that text for later calls.
+/// </summary>
+internal class LineTextSource : TextSourceBase
+{
+	private IVsTextLines buffer;
+
+	private CompletionHost host;
+
+	private string cachedText;
+
+	private readonly int length;
+
+	public object Buffer => buffer;
+
+	public int Length => length;
+
+	public LineTextSource(CompletionHost host, IVsTextLines textLines)
+	{
+		this.host = host;
+		buffer = textLines;
+	}
+
+	public string GetText()
+	{
+		// The text is fetched once, so later buffer edits are not seen by this instance.
+		return cachedText ?? (cachedText = host.GetBufferText(buffer));
+	}
+}

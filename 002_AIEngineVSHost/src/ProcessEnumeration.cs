@@ -1,0 +1,75 @@
+using System.Linq;
+using Microsoft.VisualStudio.Debugger.Interop;
+using VisualGDB;
+
+class LocalProcessEnumHost : ProcessHostBase
+{
+	/// <summary>
+	/// Explicit interface members forward each IEnumDebugProcesses2 call to the shared base, which
+	/// returns the HRESULT.
+	/// </summary>
+	private class LocalProcessEnumerator : ComHelperBase.EnumeratorCOM<IDebugProcess2, DebugProcessCollection, IEnumDebugProcesses2>, IEnumDebugProcesses2
+	{
+		int IEnumDebugProcesses2.Next(uint a, IDebugProcess2[] b, ref uint c)
+		{
+			return Next(a, b, ref c);
+		}
+
+		int IEnumDebugProcesses2.Skip(uint a)
+		{
+			return Skip(a);
+		}
+
+		int IEnumDebugProcesses2.Reset()
+		{
+			return Reset();
+		}
+
+		int IEnumDebugProcesses2.Clone(out IEnumDebugProcesses2 a)
+		{
+			return Clone(out a);
+		}
+
+		/// <summary>
+		/// GetCount reports the total number of processes in the collection through the out value.
+		/// </summary>
+		int IEnumDebugProcesses2.GetCount(out uint a)
+		{
+			return GetCount(out a);
+		}
+	}
+}
+
+class AttachProcessEnumHost : ProcessHostBase
+{
+	/// <summary>
+	/// Same forwarding as the local enumerator, but over the attached-process collection.
+	/// </summary>
+	private class AttachProcessEnumerator : ComHelperBase.EnumeratorCOM<IDebugProcess2, AttachedProcessCollection, IEnumDebugProcesses2>, IEnumDebugProcesses2
+	{
+		int IEnumDebugProcesses2.Next(uint a, IDebugProcess2[] b, ref uint c)
+		{
+			return Next(a, b, ref c);
+		}
+
+		int IEnumDebugProcesses2.Skip(uint a)
+		{
+			return Skip(a);
+		}
+
+		int IEnumDebugProcesses2.Reset()
+		{
+			return Reset();
+		}
+
+		int IEnumDebugProcesses2.Clone(out IEnumDebugProcesses2 a)
+		{
+			return Clone(out a);
+		}
+
+		int IEnumDebugProcesses2.GetCount(out uint a)
+		{
+			return GetCount(out a);
+		}
+	}
+}

@@ -1,0 +1,196 @@
+using System;
+using System.Collections.Generic;
+using Dravidor.Core.Tools;
+using DravidorDevTools.Documents;
+using DravidorDevTools.Parsing.SemanticOutline;
+
+public class FileSymbolIndex
+{
+	public readonly SearchResult.SymbolMatch[] Symbols;
+	public readonly DocumentPath Document;
+	public readonly DateTime Timestamp;
+
+	public FileSymbolIndex(ProjectFile a_SourceMetadataProvider, DocumentPath a_FileName)
+	{
+		Document = a_FileName;
+		if (a_SourceMetadataProvider == null)
+			Symbols = new SearchResult.SymbolMatch[0];
+		else
+		{
+			Timestamp = a_SourceMetadataProvider.GetLastModifiedTime();
+			using (a_SourceMetadataProvider.AcquireEngineLock(true, true))
+			{
+				using (var info = a_SourceMetadataProvider.QuerySourceInformation(ProjectFile.SourceInformationType.GlobalSymbols, true))
+				{
+
+					// The blob holds a symbol count and the offset of a file-name table; symbol
+					// records follow directly, and the table is read by a second reader that
+					// starts at that offset.
+					var tmp = new BinaryDataReader(info.GetResult().GetRawData() ?? throw new Exception("Could not query the global symbol list from the current file"), 0, -1);
+
+					int n1 = tmp.ReadInt();
+
+					int n1_ = tmp.ReadInt();
+
+					var tmp2 = new BinaryDataReader(tmp.Data, n1_, -1);
+					int n = tmp2.ReadInt();
+					// The table holds n entries, each with its own slot index, so the array size
+					// is read separately and slots that are never listed stay null.
+					string[] files = new string[tmp2.ReadInt()];
+					for (int i2 = 0; i2 < n; i2++)
+					{
+						int fnOff = tmp2.ReadInt();
+						string path = tmp2.ReadString();
+						files[fnOff] = path;
+					}
+
+
+					var ret = new List<SearchResult.SymbolMatch>();
+					for (int i = 0; i < n1; i++)
+					{
+						int n3 = tmp.ReadInt();
+						SourceSymbolTypes k = (SourceSymbolTypes)tmp.ReadObject();
+						// TryGet is used so that a file index outside the table does not throw.
+						string fns = files.TryGet(tmp.ReadInt());
+						string path = tmp.ReadString();
+
+						string qn = null, ns = null;
+						bool isBest = false;
+						DriverSpecificSymbolID resolvedId;
+						// Both of the two top bits set marks a name that is already a symbol ID,
+						// so it is parsed as an ID and shown unchanged; otherwise it is a
+						// qualified name split into a short name and a parent.
+						if ((n3 & -1073741824) == -1073741824)
+						{
+							resolvedId = QualifiedSymbolName.ParseSymbolID(path);
+							qn = path;
+						}
+						else
+						{
+							var names = QualifiedSymbolName.Parse(path);
+							resolvedId = QualifiedSymbolName.MakeDriverSpecificID(path);
+							qn = names.GetShortName(SymbolNameParts.LocalShortName);
+							if (names.Namespaces?.Length > 1)
+								ns = $"in {names.GetParentName().GetShortName(SymbolNameParts.ParentShortName)}";
+						}
+						// Names starting with '<' are skipped and never appear in search results.
+						if (qn.StartsWith("<"))
+							continue;
+						// A symbol with no parent namespace text is flagged as a best match.
+						isBest = ns == null;
+						ret.Add(new SearchResult.SymbolMatch(new DocumentPath(fns), resolvedId, SymbolKindConverter.Convert(k), "cpp", qn, ns, isBest));
+
+
+					}
+
+					// Sorting by primary name keeps the symbol order stable across rebuilds of the
+					// index.
+					ret.Sort((a, b) => a.SymbolID.PrimaryName.CompareTo(b.SymbolID.PrimaryName));
+					Symbols = ret.ToArray();
+				}
+			}
+		}
+	}
+}
+
+
+public class SymbolSearchProvider : IChangesetSource, IDisposable
+{
+	ClangLanguageProvider provider;
+	DocumentPath fileName;
+	readonly string token;
+
+	private ProjectFile m_Metadata;
+	private HashSet<DocumentPath> m_KnownFiles = new HashSet<DocumentPath>();
+	private HashSet<DocumentPath> m_OpenDocuments = new HashSet<DocumentPath>();
+	private int HitLimitForFileCompletion = 100;
+
+	public SymbolSearchProvider(ClangLanguageProvider provider, ChangesetQuery source)
+	{
+		this.provider = provider;
+		this.fileName = source.FileName;
+		token = source.Token;
+		if (source.Includes(NameMatchTypes.AllCurrentFileReferences))
+		{
+			foreach (var manager in provider.CppService.ProjectManager.GetProjectWrappers())
+			{
+				manager.CollectSourceFiles(m_KnownFiles);
+				foreach (var doc in provider.VisualGDBPackage.DocumentManager.OpenDocuments)
+				{
+					m_OpenDocuments.Add(doc.FilePath);
+					m_KnownFiles.Add(doc.FilePath);
+				}
+			}
+		}
+		if (source.Includes(NameMatchTypes.CurrentFileSymbols))
+		{
+			var metadata = source.Metadata as ProjectFile;
+			if (metadata != null)
+				m_Metadata = metadata;
+		}
+	}
+
+	public event Action<SearchResult> ResultFound;
+
+	public void Dispose()
+	{
+	}
+
+	public SemanticCompletionResult Search(OperationContext a_Context)
+	{
+		// With an empty token the first character is NUL, which is passed on to the matcher.
+		var firstChar = string.IsNullOrEmpty(token) ? '\x0' : char.ToLower(token[0]);
+		var bestMatchType = CompletionResultSet.MatchType.NoMatch;
+		SearchResult bestMatch = null;
+
+		foreach (var doc in m_KnownFiles)
+		{
+			var res = CompletionResultSet.Match(doc.FileName, token, firstChar).GetValueOrDefault(CompletionResultSet.MatchType.NoMatch);
+			if (res != CompletionResultSet.MatchType.NoMatch)
+			{
+				var rc = new SearchResult.FileMatch(doc, m_OpenDocuments.Contains(doc));
+				ResultFound?.Invoke(rc);
+				// Lower MatchType values rank better, so a smaller result replaces the current
+				// best.
+				if (res < bestMatchType)
+				{
+					bestMatchType = res;
+					bestMatch = rc;
+				}
+			}
+		}
+		bool isComplete = false;
+
+		if (m_Metadata != null)
+		{
+			var sourceInfo = provider.ActiveState;
+			// The cached index is reused only for the same document with an unchanged timestamp;
+			// any difference rebuilds it and replaces the provider's shared state.
+			if (sourceInfo == null || sourceInfo.Document != fileName || sourceInfo.Timestamp != m_Metadata.GetLastModifiedTime())
+				//Should be rebuilt because of file time update
+				provider.ActiveState = sourceInfo = new FileSymbolIndex(m_Metadata, fileName);
+			int i = 0;
+			foreach (var m in sourceInfo.Symbols)
+			{
+				var res = CompletionResultSet.Match(m.DisplayName, token, firstChar).GetValueOrDefault(CompletionResultSet.MatchType.NoMatch);
+				if (res == CompletionResultSet.MatchType.NoMatch)
+					continue;
+				ResultFound?.Invoke(m);
+				if (res < bestMatchType)
+				{
+					bestMatchType = res;
+					bestMatch = m;
+				}
+				// The hit cap applies only to an empty token, where every symbol matches; the
+				// result is then flagged as incomplete instead of listing the whole file.
+				if (++i > HitLimitForFileCompletion &&
+				    string.IsNullOrEmpty(token))
+				{
+					isComplete = true;
+					break;
+				}
+			}
+		}
+		return new SemanticCompletionResult() { FileCompletionIsIncomplete = isComplete, BestMatch = bestMatch };
+	}
+}
