@@ -38,7 +38,7 @@ namespace TestTestDiscoverer
               {
                 // A null container skips the source without a message; a failure while opening or
                 // listing is logged as a full exception and the loop moves on to the next source.
-                using (TestContainer tce = TestContainer.Open(sc, null, null, null))
+                using (TestContainer tce = TestContainer.Open(sc, messageLogger, null, null))
                 {
                   if (tce == null)
                     continue;
