@@ -6,9 +6,10 @@ cd "$(dirname "$0")"
 dotnet build tests/Tests.csproj -nologo -v q || exit 1
 runner="$(dotnet nuget locals global-packages -l | sed 's/^global-packages: //')xunit.runner.console/2.9.3/tools/net48/xunit.console.exe"
 export MONO_IOMAP=all
-xvfb-run -a mono "$runner" tests/bin/Tests.dll -noshadow 2>&1 | tee /tmp/xunit-output.txt
+out=$(mktemp)
+xvfb-run -a mono "$runner" tests/bin/Tests.dll -noshadow 2>&1 | tee "$out"
 status=$?
-summary=$(grep -E "Total: [0-9]+" /tmp/xunit-output.txt | tail -1)
+summary=$(grep -E "Total: [0-9]+" "$out" | tail -1)
 total=$(sed -E 's/.*Total: ([0-9]+).*/\1/' <<<"$summary")
 failed=$(sed -E 's/.*Failed: ([0-9]+).*/\1/' <<<"$summary")
 errors=$(sed -E 's/.*Errors: ([0-9]+).*/\1/' <<<"$summary")
