@@ -4,6 +4,16 @@ using VisualGDB;
 
 class LocalProcessEnumHost : ProcessHostBase
 {
+	private readonly DebugProcessCollection m_Processes;
+
+	public LocalProcessEnumHost(DebugProcessCollection processes) => m_Processes = processes;
+
+	public override int EnumProcesses(out IEnumDebugProcesses2 ppEnum)
+	{
+		ppEnum = new LocalProcessEnumerator().Initialize(m_Processes);
+		return 0;
+	}
+
 	/// <summary>
 	/// Explicit interface members forward each IEnumDebugProcesses2 call to the shared base, which
 	/// returns the HRESULT.
@@ -42,6 +52,16 @@ class LocalProcessEnumHost : ProcessHostBase
 
 class AttachProcessEnumHost : ProcessHostBase
 {
+	private readonly AttachedProcessCollection m_Processes;
+
+	public AttachProcessEnumHost(AttachedProcessCollection processes) => m_Processes = processes;
+
+	public override int EnumProcesses(out IEnumDebugProcesses2 ppEnum)
+	{
+		ppEnum = new AttachProcessEnumerator().Initialize(m_Processes);
+		return 0;
+	}
+
 	/// <summary>
 	/// Same forwarding as the local enumerator, but over the attached-process collection.
 	/// </summary>
