@@ -25,16 +25,16 @@ internal class CommandBatch
 		primaryCommand.ParametersDescription = "$";
 		secondaryCommand = new OleMenuCommand(OnItemListRequested, new CommandID(typeof(ToolCommandSet).GUID, (int)a));
 		this.UpdateState();
-		this.host.p += OnStateChanged;
+		this.host.Changed += OnStateChanged;
 	}
 
 	private void UpdateState()
 	{
-		CommandState q = this.host.q;
-		// Enabled only in state d and hidden only in state a; other states show a disabled
-		// command.
-		primaryCommand.Enabled = q == CommandState.d;
-		primaryCommand.Visible = q != CommandState.a;
+		CommandState q = this.host.Editor;
+		// Enabled only in state State2 and hidden only in state State0; other states show a
+		// disabled command.
+		primaryCommand.Enabled = q == CommandState.State2;
+		primaryCommand.Visible = q != CommandState.State0;
 	}
 
 	private void OnPrimaryCommand(object sender, EventArgs e)
@@ -46,11 +46,11 @@ internal class CommandBatch
 		if (oleMenuCmdEventArgs.InValue != null)
 		{
 			// Display names map back to their items; unknown text is stored as the raw input.
-			this.host.o = this.itemsByName.GetOrDefault(oleMenuCmdEventArgs.InValue.ToString()) ?? oleMenuCmdEventArgs.InValue;
+			this.host.Current = this.itemsByName.GetOrDefault(oleMenuCmdEventArgs.InValue.ToString()) ?? oleMenuCmdEventArgs.InValue;
 		}
 		else if (oleMenuCmdEventArgs.OutValue != IntPtr.Zero)
 		{
-			object current = this.host.o;
+			object current = this.host.Current;
 			if (current != null)
 			{
 				Marshal.GetNativeVariantForObject(current.ToString(), oleMenuCmdEventArgs.OutValue);
@@ -61,7 +61,7 @@ internal class CommandBatch
 	private string[] GetItemNames()
 	{
 		// A null item list gives an empty drop-down and clears the name map.
-		object[] array = this.host.m ?? new object[0];
+		object[] array = this.host.Items ?? new object[0];
 		this.itemsByName.Clear();
 		string[] array2 = new string[array.Length];
 		for (int i = 0; i < array.Length; i++)

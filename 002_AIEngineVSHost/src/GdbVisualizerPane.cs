@@ -238,7 +238,7 @@ public enum ViewMode
 
 internal interface ICommandItem
 {
-    void Initialize();
+    void Execute();
 }
 
 /// <summary>
@@ -367,12 +367,12 @@ internal interface RegisteredItem
 
 public enum CommandAvailability
 {
-    Level0 = 0,
-    Level1 = 1,
-    Level2 = 2,
-    Level3 = 3,
-    Level4 = 4,
-    Level5 = 5,
+    Always = 0,
+    Never = 1,
+    ExpertOnly = 2,
+    AndroidMenusOnly = 3,
+    AndroidOnly = 4,
+    Disabled = 5,
 }
 
 public struct ParseOptions

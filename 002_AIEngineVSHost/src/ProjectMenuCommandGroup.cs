@@ -17,14 +17,14 @@ internal class ProjectMenuCommandGroup : CommandBatch
 		// The base constructor calls its own private UpdateState, so the run command needs its own
 		// update here.
 		this.UpdateState();
-		this.extraHost.b_2 += this.OnStateChanged;
+		this.extraHost.Saved += this.OnStateChanged;
 	}
 
 	private void UpdateState()
 	{
-		CommandState c = this.extraHost.c_2;
-		this.runCommand.Enabled = c == CommandState.d;
-		this.runCommand.Visible = c != CommandState.a;
+		CommandState c = this.extraHost.Document;
+		this.runCommand.Enabled = c == CommandState.State2;
+		this.runCommand.Visible = c != CommandState.State0;
 	}
 
 	private void OnRunCommand(object sender, EventArgs e)
@@ -32,7 +32,7 @@ internal class ProjectMenuCommandGroup : CommandBatch
 		try
 		{
 			// Exceptions are reported rather than passed on into the IDE command dispatch.
-			this.extraHost.d_2();
+			this.extraHost.OnDocumentChanged();
 		}
 		catch (Exception ex)
 		{

@@ -30,7 +30,7 @@ internal class SimpleCommand : OleMenuCommand
 	{
 		try
 		{
-			this.FindItem(this.CurrentCommandId)?.a_2();
+			this.FindItem(this.CurrentCommandId)?.Execute();
 			this.ResetMatch();
 		}
 		catch (Exception ex)
@@ -56,7 +56,7 @@ internal class SimpleCommand : OleMenuCommand
 		// together during one menu query share a snapshot.
 		if ((DateTime.Now - this.lastRefresh).TotalMilliseconds > 250.0)
 		{
-			this.items = this.itemSource.e;
+			this.items = this.itemSource.Helpers;
 		}
 		this.lastRefresh = DateTime.Now;
 		return this.items?.TryGet(commandId - this.baseCommandId);
