@@ -138,6 +138,7 @@ internal class DebuggerIntegration : PackageServiceBase, IDisposable
 	public DebuggerIntegration(VisualGDBPackageCommon package, IdePackageHost core, IGlobalServices services)
 	{
 		m_Core = core;
+		IdePackageHost.Instance = core;
 		m_Package = package;
 		m_Statusbar = package.GetService<SVsStatusbar, IVsStatusbar>();
 		m_SettingsHandle = services.GetSettingsHandle();
@@ -153,7 +154,7 @@ internal class DebuggerIntegration : PackageServiceBase, IDisposable
 
 		// Without the DebuggerEvents object the integration cannot track break or run mode, so
 		// construction is cancelled rather than continuing half-initialised.
-		try { debuggerEvents = core.VSIDE.Events.DebuggerEvents; }
+		try { debuggerEvents = core.Dte.Events.DebuggerEvents; }
 		catch (COMException x)
 		{
 			VisualGDBPackageCommon.ReportMissingVCPPTools("failed to query DebuggerEvents object from Visual Studio", x);
@@ -206,7 +207,7 @@ internal class DebuggerIntegration : PackageServiceBase, IDisposable
 
 			// The Test Explorer command is issued only when the host reports major version 11.
 			if (PopupServices.HostInfo.GetMajorVersion() == 11)
-				core.VSIDE.ExecuteCommand("TestExplorer.ShowTestExplorer", "");
+				core.Dte.ExecuteCommand("TestExplorer.ShowTestExplorer", "");
 
 			m_UnitTests = new global::UnitTests();
 
@@ -273,7 +274,7 @@ internal class DebuggerIntegration : PackageServiceBase, IDisposable
 		BreakModeEntered?.Invoke();
 	}
 
-	public string CurrentFunctionName => m_Core.VSIDE.Debugger.CurrentStackFrame.FunctionName;
+	public string CurrentFunctionName => m_Core.Dte.Debugger.CurrentStackFrame.FunctionName;
 
 	public event ThreadStart Disposing;
 	public event ThreadStart BreakModeEntered;
@@ -284,12 +285,12 @@ internal class DebuggerIntegration : PackageServiceBase, IDisposable
 	public void ToggleHexDisplay()
 	{
 		// This assigns the property its own current value.
-		m_Core.VSIDE.Debugger.HexDisplayMode = m_Core.VSIDE.Debugger.HexDisplayMode;
+		m_Core.Dte.Debugger.HexDisplayMode = m_Core.Dte.Debugger.HexDisplayMode;
 	}
 
 	public void ExecuteCommand(string name, string args)
 	{
-		m_Core.VSIDE.ExecuteCommand(name, args);
+		m_Core.Dte.ExecuteCommand(name, args);
 	}
 
 	/// <summary>
@@ -302,12 +303,12 @@ internal class DebuggerIntegration : PackageServiceBase, IDisposable
 			return;
 		// Does nothing unless the debugger is stopped at a break, because Go is valid only from
 		// break mode.
-		if (m_Core.VSIDE.Debugger.CurrentMode != dbgDebugMode.dbgBreakMode)
+		if (m_Core.Dte.Debugger.CurrentMode != dbgDebugMode.dbgBreakMode)
 			return;
 		try
 		{
 			sessionManager.ActiveSession.Controller.OverrideValue = value;
-			m_Core.VSIDE.Debugger.Go(waitForBreakOrEnd);
+			m_Core.Dte.Debugger.Go(waitForBreakOrEnd);
 		}
 		finally
 		{
@@ -317,17 +318,17 @@ internal class DebuggerIntegration : PackageServiceBase, IDisposable
 
 	public string EvaluatePreprocessed(string name)
 	{
-		return m_Core.VSIDE.Debugger.GetExpression("$PREPROCESS:" + name, false, -1)?.Value;
+		return m_Core.Dte.Debugger.GetExpression("$PREPROCESS:" + name, false, -1)?.Value;
 	}
 
 	public VisualGDBProjectSettings2 GetProjectSettings()
 	{
-		EnvDTE.Project p = m_Core.StartupProject;
+		EnvDTE.Project p = m_Core.Project;
 
 		if (p == null)
 			return null;
 
-		ProjectConfigHelper.TryLoadSettings(m_Core.VSIDE, p, out VisualGDBProjectSettings2 Settings);
+		ProjectConfigHelper.TryLoadSettings(m_Core.Dte, p, out VisualGDBProjectSettings2 Settings);
 		return Settings;
 	}
 
@@ -341,9 +342,9 @@ internal class DebuggerIntegration : PackageServiceBase, IDisposable
 		EnvDTE.Project project;
 
 		if (findInSolution)
-			project = VCProjectHelpers.FindProjectByUniqueName(m_Core.VSIDE, projectName);
+			project = VCProjectHelpers.FindProjectByUniqueName(m_Core.Dte, projectName);
 		else
-			project = VCProjectHelpers.GetActiveProjectByUniqueName(m_Core.VSIDE, projectName);
+			project = VCProjectHelpers.GetActiveProjectByUniqueName(m_Core.Dte, projectName);
 
 		IdePackageHost.GDBProjectProperties.ExecuteForProject(m_Core, project, pageType);
 	}
@@ -353,7 +354,7 @@ internal class DebuggerIntegration : PackageServiceBase, IDisposable
 		if (string.IsNullOrEmpty(fileName))
 			return DocumentCloseResult.ClosedImplicitly;
 
-		if (VsShellUtilities.IsDocumentOpen(new Microsoft.VisualStudio.Shell.ServiceProvider((Microsoft.VisualStudio.OLE.Interop.IServiceProvider)m_Core.VSIDE), fileName, Guid.Empty, out var hierarchy, out var itemID, out var windowFrame))
+		if (VsShellUtilities.IsDocumentOpen(new Microsoft.VisualStudio.Shell.ServiceProvider((Microsoft.VisualStudio.OLE.Interop.IServiceProvider)m_Core.Dte), fileName, Guid.Empty, out var hierarchy, out var itemID, out var windowFrame))
 		{
 			// A document that is open without a hierarchy is reported as ClosedImplicitly, the
 			// same result as a document that is not open.
@@ -376,7 +377,7 @@ internal class DebuggerIntegration : PackageServiceBase, IDisposable
 
 	public IVCProject GetProjectAdapter(string visualStudioUniqueName)
 	{
-		EnvDTE.Project prj = VCProjectHelpers.GetActiveProjectByUniqueName(m_Core.VSIDE, visualStudioUniqueName);
+		EnvDTE.Project prj = VCProjectHelpers.GetActiveProjectByUniqueName(m_Core.Dte, visualStudioUniqueName);
 		if (prj == null)
 			return null;
 
@@ -385,7 +386,7 @@ internal class DebuggerIntegration : PackageServiceBase, IDisposable
 
 	public IVCProject GetRequiredProjectAdapter(string visualStudioUniqueName)
 	{
-		EnvDTE.Project prj = VCProjectHelpers.FindProjectByUniqueName(m_Core.VSIDE, visualStudioUniqueName);
+		EnvDTE.Project prj = VCProjectHelpers.FindProjectByUniqueName(m_Core.Dte, visualStudioUniqueName);
 		if (prj == null)
 			throw new Exception("No project in the solution corresponds to " + visualStudioUniqueName);
 
@@ -394,7 +395,7 @@ internal class DebuggerIntegration : PackageServiceBase, IDisposable
 
 	public IEditableDocument OpenDocument(string fileName, int iLine = -1, int iColumn = -1, SourceOpenMode mode = SourceOpenMode.None)
 	{
-		Microsoft.VisualStudio.Shell.ServiceProvider sp = new Microsoft.VisualStudio.Shell.ServiceProvider((Microsoft.VisualStudio.OLE.Interop.IServiceProvider)m_Core.VSIDE);
+		Microsoft.VisualStudio.Shell.ServiceProvider sp = new Microsoft.VisualStudio.Shell.ServiceProvider((Microsoft.VisualStudio.OLE.Interop.IServiceProvider)m_Core.Dte);
 
 		Guid logicalView;
 
@@ -458,19 +459,19 @@ internal class DebuggerIntegration : PackageServiceBase, IDisposable
 
 	public void PresentSymbolResults(SymbolNavigationRequest symbolNavigationTask)
 	{
-		m_Core.SymbolResultsToolWindowFactory.GetOrCreateModel(SymbolSearchActivation.ActivationReason.Code, (ToolWindowHost<SymbolResultsModel> m) => m.InnerControl?.PresentOperation(symbolNavigationTask, true));
+		m_Core.findSymbolResultsWindow.GetOrCreateModel(SymbolSearchActivation.ActivationReason.Code, (ToolWindowHost<SymbolResultsModel> m) => m.InnerControl?.PresentOperation(symbolNavigationTask, true));
 	}
 
 	public void SetCurrentStackFrame(int index)
 	{
 		// StackFrames is a 1-based COM collection, so the zero-based index is shifted. For
 		// example, index 0 gives Item(1), the top frame.
-		m_Core.VSIDE.Debugger.CurrentStackFrame = m_Core.VSIDE.Debugger.CurrentThread.StackFrames.Item(index + 1);
+		m_Core.Dte.Debugger.CurrentStackFrame = m_Core.Dte.Debugger.CurrentThread.StackFrames.Item(index + 1);
 	}
 
 	public void AddLiveWatch(string projectName, string variableName, ulong address, ScalarVariableType scalarType)
 	{
-		m_Core.LiveWatchControlFactory?.GetOrCreateModel(LiveWatchActivationReason.Automatic, (LiveWatchToolControl c) => c.Controller.AddLiveVariable(projectName, variableName, address, scalarType));
+		m_Core.liveWatchWindow?.GetOrCreateModel(LiveWatchActivationReason.Automatic, (LiveWatchToolControl c) => c.Controller.AddLiveVariable(projectName, variableName, address, scalarType));
 	}
 
 	public void SetStatusText(string text)
@@ -526,7 +527,7 @@ internal class DebuggerIntegration : PackageServiceBase, IDisposable
 
 				// The expression is expected to return "thread:frame". For example, "3:0" gives
 				// ThreadID 3 and FrameID 0. Any missing part or parse failure gives -1 for both.
-				var strs = m_Core.VSIDE.Debugger.GetExpression("$FRAMEANDTHREAD", false, -1)?.Value?.Split(':');
+				var strs = m_Core.Dte.Debugger.GetExpression("$FRAMEANDTHREAD", false, -1)?.Value?.Split(':');
 				if (strs == null || strs.Length < 2)
 					return new FrameAndThreadIDs { ThreadID = -1, FrameID = -1 };
 
@@ -539,13 +540,13 @@ internal class DebuggerIntegration : PackageServiceBase, IDisposable
 		}
 	}
 
-	public string ProjectFullName => m_Core.StartupProject?.FullName;
+	public string ProjectFullName => m_Core.Project?.FullName;
 
-	public IProgressCallbackProvider ProgressReporter => m_Core.GDBDebuggerToolWindowFactory?.GetExistingModel()?.InnerControl?.Progress;
+	public IProgressCallbackProvider ProgressReporter => m_Core.gdbSessionWindow?.GetExistingModel()?.InnerControl?.Progress;
 
 	public void AddVisualWatch(string header, int lifeTimeMs = -1, ScalarVariableType itemType = default(ScalarVariableType))
 	{
-		m_Core.VisualWatchToolWindowFactory.GetOrCreateModel(VisualWatchActivationReason.Automatic, (VisualWatchToolControl m) => m.Controller.AddVisualWatch(header, lifeTimeMs, itemType));
+		m_Core.visualWatchWindow.GetOrCreateModel(VisualWatchActivationReason.Automatic, (VisualWatchToolControl m) => m.Controller.AddVisualWatch(header, lifeTimeMs, itemType));
 	}
 
 	public void AddRealtimeWatch(RealtimeWatchRequest request)
@@ -559,11 +560,11 @@ internal class DebuggerIntegration : PackageServiceBase, IDisposable
 		// Tool windows are created on the main thread. From other threads the call is marshalled,
 		// and errors are reported there because they cannot reach this caller.
 		if (IsMainThread)
-			m_Core.RealtimeWatchToolWindowFactory.GetOrCreateModel(RealTimeWatchActivationReason.Automatic, addWatch);
+			m_Core.realTimeWatchWindow.GetOrCreateModel(RealTimeWatchActivationReason.Automatic, addWatch);
 		else
 			PopupServices.Invoke(() =>
 			{
-				try { m_Core.RealtimeWatchToolWindowFactory.GetOrCreateModel(RealTimeWatchActivationReason.Automatic, addWatch); }
+				try { m_Core.realTimeWatchWindow.GetOrCreateModel(RealTimeWatchActivationReason.Automatic, addWatch); }
 				catch (Exception x) { ErrorReporter.ReportException(x); }
 				return 0;
 			});
@@ -576,7 +577,7 @@ internal class DebuggerIntegration : PackageServiceBase, IDisposable
 			// The breakpoint is added only while the target is halted. In run mode the target is
 			// suspended, the IDE breaks, the breakpoint is added, and execution resumes; the using
 			// block restores the suspension afterwards.
-			if (m_Core.VSIDE.Debugger.CurrentMode == dbgDebugMode.dbgRunMode)
+			if (m_Core.Dte.Debugger.CurrentMode == dbgDebugMode.dbgRunMode)
 			{
 				var ctx = sessionManager.ActiveSession?.Controller;
 				if (ctx == null)
@@ -584,16 +585,16 @@ internal class DebuggerIntegration : PackageServiceBase, IDisposable
 
 				using (((GdbBackend)ctx.GetBackend()).SuspendTarget())
 				{
-					m_Core.VSIDE.Debugger.Break(true);
+					m_Core.Dte.Debugger.Break(true);
 					// The address is formatted as at least 8 hex digits. For example, 0x1234
 					// becomes "0x00001234".
-					m_Core.VSIDE.Debugger.Breakpoints.Add("", "", 1, 1, "", dbgBreakpointConditionType.dbgBreakpointConditionTypeWhenTrue, "", $"0x{breakpointAddress:x8}",
+					m_Core.Dte.Debugger.Breakpoints.Add("", "", 1, 1, "", dbgBreakpointConditionType.dbgBreakpointConditionTypeWhenTrue, "", $"0x{breakpointAddress:x8}",
 						1, "", 0, dbgHitCountType.dbgHitCountTypeNone);
-					m_Core.VSIDE.Debugger.Go(false);
+					m_Core.Dte.Debugger.Go(false);
 				}
 			}
 			else
-				m_Core.VSIDE.Debugger.Breakpoints.Add("", "", 1, 1, "", dbgBreakpointConditionType.dbgBreakpointConditionTypeWhenTrue, "", $"0x{breakpointAddress:x8}",
+				m_Core.Dte.Debugger.Breakpoints.Add("", "", 1, 1, "", dbgBreakpointConditionType.dbgBreakpointConditionTypeWhenTrue, "", $"0x{breakpointAddress:x8}",
 					1, "", 0, dbgHitCountType.dbgHitCountTypeNone);
 
 			ErrorReporter.ShowStatusMessage("Breakpoint added. You can use the Breakpoints window to view it.");
@@ -608,7 +609,7 @@ internal class DebuggerIntegration : PackageServiceBase, IDisposable
 
 	public string[] GetOpenDocumentPaths()
 	{
-		return m_Core.VSIDE.Documents.OfType<EnvDTE.Document>().Select(doc => doc.FullName).ToArray();
+		return m_Core.Dte.Documents.OfType<EnvDTE.Document>().Select(doc => doc.FullName).ToArray();
 	}
 
 	public void OpenDocuments(string[] fileNames)
@@ -625,17 +626,17 @@ internal class DebuggerIntegration : PackageServiceBase, IDisposable
 	{
 		if (reason.HasValue)
 		{
-			m_Core.GDBDebuggerToolWindowFactory.GetOrCreateModel(reason.Value, null);
+			m_Core.gdbSessionWindow.GetOrCreateModel(reason.Value, null);
 			return;
 		}
-		m_Core.GDBDebuggerToolWindowFactory.ReconnectModelInCurrentContextIfMatches(null, true);
+		m_Core.gdbSessionWindow.ReconnectModelInCurrentContextIfMatches(null, true);
 	}
 
 	public IOutputPane GetOutputPane(OutputPaneType outputType, bool focus)
 	{
 		// Activates the Output tool window by its window GUID before the pane scope is opened.
 		if (focus)
-			m_Core.VSIDE.Windows.Item("{34E76E81-EE4A-11D0-AE2E-00A0C90FFFC3}")?.Activate();
+			m_Core.Dte.Windows.Item("{34E76E81-EE4A-11D0-AE2E-00A0C90FFFC3}")?.Activate();
 
 		// Only the AdvancedProjectOutput and CustomActionOutput types map to a pane. Custom-action
 		// output is null when that pane is disabled in settings, which makes this throw.
@@ -646,7 +647,7 @@ internal class DebuggerIntegration : PackageServiceBase, IDisposable
 
 	public void OpenTerminal(RemoteHostSettings remoteHost, TerminalCommand command, VisualGDBProjectSettings2 currentProject = null)
 	{
-		m_Core.SmartTerminalToolWindowFactory.Invoke((ToolWindowHost<SmartTerminalModel> model) =>
+		m_Core.smartTerminalWindow.Invoke((ToolWindowHost<SmartTerminalModel> model) =>
 		{
 			var tm = model.InnerControl;
 			if (tm == null)
@@ -672,26 +673,26 @@ internal class DebuggerIntegration : PackageServiceBase, IDisposable
 		switch (wnd)
 		{
 			case ToolWindowKind.MemoryExplorer:
-				m_Core.MemoryExplorerToolWindowFactory.Invoke((MemoryExplorerToolControl c) => ret = c.Controller, ToolWindowActivationMode.Activate);
+				m_Core.memoryExplorerWindow.Invoke((MemoryExplorerToolControl c) => ret = c.Controller, ToolWindowActivationMode.Activate);
 				break;
 			case ToolWindowKind.StopWatch:
-				m_Core.StopWatchFactory.Invoke((ChronometerToolControl c) => ret = c, ToolWindowActivationMode.Activate);
+				m_Core.chronometerWindow.Invoke((ChronometerToolControl c) => ret = c, ToolWindowActivationMode.Activate);
 				break;
 			case ToolWindowKind.CoverageReportViewer:
-				m_Core.CoverageFactory.Invoke((CoverageReportsToolControl c) => ret = c, ToolWindowActivationMode.Activate);
+				m_Core.codeCoverageWindow.Invoke((CoverageReportsToolControl c) => ret = c, ToolWindowActivationMode.Activate);
 				break;
 			case ToolWindowKind.LiveTracing:
-				m_Core.LiveTracingFactory.Invoke((LiveTracingToolControl c) => ret = c, ToolWindowActivationMode.Activate);
+				m_Core.liveTracingWindow.Invoke((LiveTracingToolControl c) => ret = c, ToolWindowActivationMode.Activate);
 				break;
 			case ToolWindowKind.LiveWatch:
-				m_Core.LiveWatchControlFactory.Invoke((LiveWatchToolControl c) => ret = c, ToolWindowActivationMode.Activate);
+				m_Core.liveWatchWindow.Invoke((LiveWatchToolControl c) => ret = c, ToolWindowActivationMode.Activate);
 				break;
 			case ToolWindowKind.Disassembly:
 				{
 					// The disassembly window is created through reflection on a service located by
 					// GUID. CreateDisassemblyWindow returns its window through the single out
 					// argument in args[0].
-					var obj = new Microsoft.VisualStudio.Shell.ServiceProvider((Microsoft.VisualStudio.OLE.Interop.IServiceProvider)m_Core.VSIDE).GetService(new Guid("C237820F-D3E3-41E5-836B-AD3E964E23AB")) ?? throw new Exception("Failed to locate the disassembly window provider");
+					var obj = new Microsoft.VisualStudio.Shell.ServiceProvider((Microsoft.VisualStudio.OLE.Interop.IServiceProvider)m_Core.Dte).GetService(new Guid("C237820F-D3E3-41E5-836B-AD3E964E23AB")) ?? throw new Exception("Failed to locate the disassembly window provider");
 					var method = obj.GetType().GetMethod("CreateDisassemblyWindow");
 					if (method == null)
 						throw new Exception("Failed to locate the CreateDisassemblyWindow() method");
@@ -703,10 +704,10 @@ internal class DebuggerIntegration : PackageServiceBase, IDisposable
 					return disassembly;
 				}
 			case ToolWindowKind.CodeExplorer:
-				m_Core.CodeExplorerFactory.Invoke((CodeExplorerToolControl c) => ret = c, ToolWindowActivationMode.Activate);
+				m_Core.codeExplorerWindow.Invoke((CodeExplorerToolControl c) => ret = c, ToolWindowActivationMode.Activate);
 				break;
 			case ToolWindowKind.SmartTerminal:
-				m_Core.SmartTerminalToolWindowFactory.Invoke((ToolWindowHost<SmartTerminalModel> c) => ret = c, ToolWindowActivationMode.Activate);
+				m_Core.smartTerminalWindow.Invoke((ToolWindowHost<SmartTerminalModel> c) => ret = c, ToolWindowActivationMode.Activate);
 				break;
 		}
 
@@ -723,7 +724,7 @@ internal class DebuggerIntegration : PackageServiceBase, IDisposable
 		if (string.IsNullOrEmpty(filePath))
 			throw new ArgumentException(nameof(filePath));
 
-		if (VsShellUtilities.IsDocumentOpen(new Microsoft.VisualStudio.Shell.ServiceProvider((Microsoft.VisualStudio.OLE.Interop.IServiceProvider)m_Core.VSIDE), filePath, Guid.Empty, out var uiHierarchy, out var itemID, out var windowFrame))
+		if (VsShellUtilities.IsDocumentOpen(new Microsoft.VisualStudio.Shell.ServiceProvider((Microsoft.VisualStudio.OLE.Interop.IServiceProvider)m_Core.Dte), filePath, Guid.Empty, out var uiHierarchy, out var itemID, out var windowFrame))
 		{
 			if (windowFrame != null)
 			{
@@ -739,7 +740,7 @@ internal class DebuggerIntegration : PackageServiceBase, IDisposable
 		Diagnostics2.Verbose.Log("Loading " + FullPath + "...");
 		try
 		{
-			if (m_Core.CoverageFactory.Invoke((CoverageReportsToolControl m) => m.ShowReport(FullPath, displayName), ToolWindowActivationMode.Activate) == null)
+			if (m_Core.codeCoverageWindow.Invoke((CoverageReportsToolControl m) => m.ShowReport(FullPath, displayName), ToolWindowActivationMode.Activate) == null)
 				Diagnostics2.Verbose.Log("Warning: no coverage report tool window");
 		}
 		catch (Exception x)
@@ -750,12 +751,12 @@ internal class DebuggerIntegration : PackageServiceBase, IDisposable
 
 	public void StepInto(GdbController controller)
 	{
-		if (m_Core.VSIDE.Debugger.CurrentMode != dbgDebugMode.dbgBreakMode)
+		if (m_Core.Dte.Debugger.CurrentMode != dbgDebugMode.dbgBreakMode)
 			return;
 
 		((GdbBackend)controller.GetBackend()).DisableAllExceptionsWhenLeaving();
 
-		m_Core.VSIDE.Debugger.StepInto(true);
+		m_Core.Dte.Debugger.StepInto(true);
 	}
 
 	public void AddBreakpoint(BreakpointRequest task)
@@ -765,10 +766,10 @@ internal class DebuggerIntegration : PackageServiceBase, IDisposable
 			case BreakpointKind.SourceLine:
 				// DTE breakpoint lines are 1-based and task.LineNumber is 0-based, so 1 is added.
 				// For example, line 9 becomes 10.
-				m_Core.VSIDE.Debugger.Breakpoints.Add("", task.FileName, (int)task.LineNumber + 1, 1, "", dbgBreakpointConditionType.dbgBreakpointConditionTypeWhenTrue, "", "", 1, "", 0, dbgHitCountType.dbgHitCountTypeNone);
+				m_Core.Dte.Debugger.Breakpoints.Add("", task.FileName, (int)task.LineNumber + 1, 1, "", dbgBreakpointConditionType.dbgBreakpointConditionTypeWhenTrue, "", "", 1, "", 0, dbgHitCountType.dbgHitCountTypeNone);
 				return;
 			case BreakpointKind.Function:
-				m_Core.VSIDE.Debugger.Breakpoints.Add(task.FunctionName, "", 1, 1, "", dbgBreakpointConditionType.dbgBreakpointConditionTypeWhenTrue, "", "", 1, "", 0, dbgHitCountType.dbgHitCountTypeNone);
+				m_Core.Dte.Debugger.Breakpoints.Add(task.FunctionName, "", 1, 1, "", dbgBreakpointConditionType.dbgBreakpointConditionTypeWhenTrue, "", "", 1, "", 0, dbgHitCountType.dbgHitCountTypeNone);
 				return;
 			default:
 				throw new Exception("Unsupported breakpoint type");
@@ -779,7 +780,7 @@ internal class DebuggerIntegration : PackageServiceBase, IDisposable
 	{
 		// Removes only the first breakpoint that matches the file and line. lineNumber is compared
 		// directly with FileLine, so it must already be 1-based.
-		foreach (EnvDTE.Breakpoint b in m_Core.VSIDE.Debugger.Breakpoints)
+		foreach (EnvDTE.Breakpoint b in m_Core.Dte.Debugger.Breakpoints)
 			if (NameHelper.FileNamesMatch(b.File, fileName) && b.FileLine == lineNumber)
 			{
 				b.Delete();
@@ -790,7 +791,7 @@ internal class DebuggerIntegration : PackageServiceBase, IDisposable
 	public void OpenLowLevelTerminal(DeviceTerminalSettings terminal, VisualGDBProjectSettings2 project, string compilerRootDirectory, GDBServerBreakMode gdbBreakMode)
 	{
 		var settings = new VsDiagnosticLaunchSink(terminal, project, compilerRootDirectory, gdbBreakMode);
-		m_Core.LowLevelTerminalToolWindowFactory.Invoke((ToolWindowHost<LowLevelTerminalModel> m) => m.InnerControl?.Initialize(settings), ToolWindowActivationMode.Activate);
+		m_Core.rawTerminalWindow.Invoke((ToolWindowHost<LowLevelTerminalModel> m) => m.InnerControl?.Initialize(settings), ToolWindowActivationMode.Activate);
 	}
 
 	public IDisposable TryDisconnectTerminal(string remoteAddress)
@@ -798,7 +799,7 @@ internal class DebuggerIntegration : PackageServiceBase, IDisposable
 		bool disconnected = false;
 		// Reports a disconnect only if a terminal window is open and its controller actually
 		// disconnected. Only then is a scope returned that reconnects on Dispose.
-		m_Core.LowLevelTerminalToolWindowFactory.InvokeIfOpen((ToolWindowHost<LowLevelTerminalModel> m) => disconnected = m.InnerControl.InnerController?.Disconnect(remoteAddress) ?? false);
+		m_Core.rawTerminalWindow.InvokeIfOpen((ToolWindowHost<LowLevelTerminalModel> m) => disconnected = m.InnerControl.InnerController?.Disconnect(remoteAddress) ?? false);
 
 		if (disconnected)
 			return new TerminalReconnectScope(m_Core);
@@ -808,7 +809,7 @@ internal class DebuggerIntegration : PackageServiceBase, IDisposable
 
 	public void ApplyDocumentFilter(Predicate<string> done)
 	{
-		DteHelpers.ApplyDocumentFilter(m_Core.VSIDE, done);
+		DteHelpers.ApplyDocumentFilter(m_Core.Dte, done);
 	}
 
 	public ICompletionCache CacheStore => m_CompletionCache;
@@ -868,8 +869,8 @@ internal class DebuggerIntegration : PackageServiceBase, IDisposable
 				return;
 			if (!File.Exists(localPath))
 				return;
-			if (m_Core.VSIDE.SourceControl.IsItemUnderSCC(localPath))
-				m_Core.VSIDE.SourceControl.CheckOutItem(localPath);
+			if (m_Core.Dte.SourceControl.IsItemUnderSCC(localPath))
+				m_Core.Dte.SourceControl.CheckOutItem(localPath);
 		}
 		catch (Exception x) { Diagnostics2.Default2.LogException(x, "failed to check out " + localPath); }
 	}
@@ -905,9 +906,9 @@ internal class DebuggerIntegration : PackageServiceBase, IDisposable
 
 	public void SaveAllDocuments(SaveAllFlags flags = SaveAllFlags.None)
 	{
-		m_Core.VSIDE.Documents.SaveAll();
+		m_Core.Dte.Documents.SaveAll();
 		if ((flags & SaveAllFlags.CloseMemoryFiles) != 0)
-			m_Core.VSIDE.Documents.CloseAll(vsSaveChanges.vsSaveChangesPrompt);
+			m_Core.Dte.Documents.CloseAll(vsSaveChanges.vsSaveChangesPrompt);
 	}
 
 	public bool RunWithWaitDialog(ThreadStart routine, string title, string message, bool allowCancel, ThreadStart cancel)
@@ -1018,12 +1019,12 @@ internal class DebuggerIntegration : PackageServiceBase, IDisposable
 
 	public void CloseActiveReport2()
 	{
-		m_Core.CoverageFactory.GetExistingControl()?.Controller?.CloseActiveReport();
+		m_Core.codeCoverageWindow.GetExistingControl()?.Controller?.CloseActiveReport();
 	}
 
 	public void AttachSessionAsync(XsctSession session, bool reconnect = false)
 	{
-		PopupServices.RunOnMainThread(() => m_Core.XsctSessionFactory.ReconnectModelInCurrentContextIfMatches((ToolWindowHost<XsctSessionController> m) => m.InnerControl.AttachSession(session), reconnect));
+		PopupServices.RunOnMainThread(() => m_Core.xsctSessionWindow.ReconnectModelInCurrentContextIfMatches((ToolWindowHost<XsctSessionController> m) => m.InnerControl.AttachSession(session), reconnect));
 	}
 
 	public void NoOpHandler(object argument)
@@ -1058,7 +1059,7 @@ internal class DebuggerIntegration : PackageServiceBase, IDisposable
 		return SettingsProviderFactory.Instance.Create();
 	}
 
-	public AiEngine ServiceLocator => m_Core.AiEngine;
+	public AiEngine ServiceLocator => m_Core.CodingEngine;
 
 	class OutputPaneWriter
 	{
@@ -1159,7 +1160,7 @@ internal class DebuggerIntegration : PackageServiceBase, IDisposable
 				{
 					string path = m_DocumentManager.ActiveDocument?.File.FullPath;
 					if (path == null)
-						path = m_Core.VSIDE.ActiveDocument?.FullName;
+						path = m_Core.Dte.ActiveDocument?.FullName;
 					return path;
 				}
 				catch
@@ -1621,7 +1622,7 @@ internal class DebuggerIntegration : PackageServiceBase, IDisposable
 
 				try
 				{
-					foreach (EnvDTE.Breakpoint b in c.VSIDE.Debugger.Breakpoints)
+					foreach (EnvDTE.Breakpoint b in c.Dte.Debugger.Breakpoints)
 						if (b.Enabled)
 						{
 							Disabled.Add(b);
@@ -1658,7 +1659,7 @@ internal class DebuggerIntegration : PackageServiceBase, IDisposable
 
 		private bool IsDisassemblyWindowVisible()
 		{
-			foreach (EnvDTE.Window w in m_Core.VSIDE.Windows)
+			foreach (EnvDTE.Window w in m_Core.Dte.Windows)
 			{
 				if (w.ObjectKind == "{CF577B8C-4134-11D2-83E5-00C04F9902C1}" && w.Visible)
 					return true;
@@ -1718,7 +1719,7 @@ internal class DebuggerIntegration : PackageServiceBase, IDisposable
 
 		private void Reconnect()
 		{
-			m_Core.LowLevelTerminalToolWindowFactory.GetOrCreateModel(RawTerminalActivationReason.Reconnect, (ToolWindowHost<LowLevelTerminalModel> model) => model.InnerControl.InnerController.Reconnect(true, 0));
+			m_Core.rawTerminalWindow.GetOrCreateModel(RawTerminalActivationReason.Reconnect, (ToolWindowHost<LowLevelTerminalModel> model) => model.InnerControl.InnerController.Reconnect(true, 0));
 		}
 	}
 
@@ -1862,7 +1863,7 @@ internal class DebuggerIntegration : PackageServiceBase, IDisposable
 				if (skipProjectsExcludedFromBuild)
 				{
 					excluded = new HashSet<string>();
-					foreach (SolutionContext ctx in m_Core.VSIDE.Solution.SolutionBuild.ActiveConfiguration.SolutionContexts)
+					foreach (SolutionContext ctx in m_Core.Dte.Solution.SolutionBuild.ActiveConfiguration.SolutionContexts)
 					{
 						try
 						{
@@ -1875,7 +1876,7 @@ internal class DebuggerIntegration : PackageServiceBase, IDisposable
 			}
 			catch { }
 
-			foreach (EnvDTE.Project p in new ProjectEnumerator(m_Core.VSIDE).Projects)
+			foreach (EnvDTE.Project p in new ProjectEnumerator(m_Core.Dte).Projects)
 			{
 				IVCProject result = null;
 				try
@@ -1894,11 +1895,11 @@ internal class DebuggerIntegration : PackageServiceBase, IDisposable
 			}
 		}
 
-		public string SolutionDirectory => Path.GetDirectoryName(m_Core.VSIDE.Solution.FullName);
+		public string SolutionDirectory => Path.GetDirectoryName(m_Core.Dte.Solution.FullName);
 
-		public string SolutionFilePath => m_Core.VSIDE.Solution.FullName;
+		public string SolutionFilePath => m_Core.Dte.Solution.FullName;
 
-		public ConfigurationKey[] ConfigurationList => m_Core.VSIDE.Solution.SolutionBuild.SolutionConfigurations.OfType<SolutionConfiguration2>().Select(c => new ConfigurationKey(c.Name, c.PlatformName)).ToArray();
+		public ConfigurationKey[] ConfigurationList => m_Core.Dte.Solution.SolutionBuild.SolutionConfigurations.OfType<SolutionConfiguration2>().Select(c => new ConfigurationKey(c.Name, c.PlatformName)).ToArray();
 
 		public ISolutionConfiguration FindConfiguration(ConfigurationKey key)
 		{
@@ -1907,9 +1908,9 @@ internal class DebuggerIntegration : PackageServiceBase, IDisposable
 				// A key with neither platform nor configuration means the active configuration. A
 				// null platform matches the first configuration with that name.
 				if (key.Platform == null && key.Configuration == null)
-					return new SolutionConfigurationWrapper(m_Core.VSIDE.Solution.SolutionBuild.ActiveConfiguration);
+					return new SolutionConfigurationWrapper(m_Core.Dte.Solution.SolutionBuild.ActiveConfiguration);
 
-				var cfg = m_Core.VSIDE.Solution.SolutionBuild.SolutionConfigurations.OfType<SolutionConfiguration2>()
+				var cfg = m_Core.Dte.Solution.SolutionBuild.SolutionConfigurations.OfType<SolutionConfiguration2>()
 					.FirstOrDefault(c => c.Name == key.Configuration && (key.Platform == null || c.PlatformName == key.Platform));
 				if (cfg == null)
 					return null;
@@ -1924,7 +1925,7 @@ internal class DebuggerIntegration : PackageServiceBase, IDisposable
 
 		public void ApplyConfigurationTo(ConfigurationKey entry, IVCProject firstProject, bool firstOnly, out bool allApplied)
 		{
-			DteHelpers.ApplyActiveSolutionContext(m_Core.VSIDE.Solution, firstProject, entry.Configuration, entry.Platform, firstOnly, out allApplied);
+			DteHelpers.ApplyActiveSolutionContext(m_Core.Dte.Solution, firstProject, entry.Configuration, entry.Platform, firstOnly, out allApplied);
 		}
 
 		public void ActivateConfiguration(string platformName, IEnumerable<string> outputGroups, bool activateConfiguration)
@@ -1932,7 +1933,7 @@ internal class DebuggerIntegration : PackageServiceBase, IDisposable
 			new SolutionConfigurationsEditor(m_Core, false).SetOutputGroups(platformName, outputGroups);
 			if (activateConfiguration)
 			{
-				var dte = m_Core.VSIDE;
+				var dte = m_Core.Dte;
 				var name = dte.Solution.SolutionBuild.ActiveConfiguration.Name;
 				// The configuration with the active name on the requested platform is activated.
 				// If none exists, the active configuration is left unchanged.
@@ -1953,27 +1954,27 @@ internal class DebuggerIntegration : PackageServiceBase, IDisposable
 			EnvDTE.Project prj = null;
 			try
 			{
-				prj = new ProjectEnumerator(m_Core.VSIDE).Projects.FirstOrDefault(p => Path.GetFullPath(p.FullName).ToLower() == normalizedPath);
+				prj = new ProjectEnumerator(m_Core.Dte).Projects.FirstOrDefault(p => Path.GetFullPath(p.FullName).ToLower() == normalizedPath);
 			}
 			catch { }
 
 			if (prj == null)
-				prj = m_Core.VSIDE.Solution.AddFromFile(projectPath, false);
+				prj = m_Core.Dte.Solution.AddFromFile(projectPath, false);
 
 			return (prj.Object as IVCProjectObject)?.ProjectAdapter;
 		}
 
 		public void BuildSolution(Action onFinish)
 		{
-			m_Core.VSIDE.Windows.Item("{34E76E81-EE4A-11D0-AE2E-00A0C90FFFC3}")?.Activate();
+			m_Core.Dte.Windows.Item("{34E76E81-EE4A-11D0-AE2E-00A0C90FFFC3}")?.Activate();
 
 			// The watcher is subscribed before the build starts so a fast build cannot finish
 			// unseen. If Build throws, the watcher is unsubscribed.
-			BuildCompletionWatcher watcher = new BuildCompletionWatcher(m_Core.VSIDE, onFinish);
+			BuildCompletionWatcher watcher = new BuildCompletionWatcher(m_Core.Dte, onFinish);
 			watcher.Subscribe();
 			try
 			{
-				m_Core.VSIDE.Solution.SolutionBuild.Build(false);
+				m_Core.Dte.Solution.SolutionBuild.Build(false);
 			}
 			catch
 			{
@@ -1984,7 +1985,7 @@ internal class DebuggerIntegration : PackageServiceBase, IDisposable
 
 		public bool ApplyFileFilters(string[] ClCppFiles, string[] ClNonCppFiles, string[] ResourceFiles, string[] ProjectReferences)
 		{
-			return DteHelpers.Compile(m_Core.VSIDE, ClCppFiles, ClNonCppFiles, ResourceFiles, ProjectReferences, false, null);
+			return DteHelpers.Compile(m_Core.Dte, ClCppFiles, ClNonCppFiles, ResourceFiles, ProjectReferences, false, null);
 		}
 	}
 }

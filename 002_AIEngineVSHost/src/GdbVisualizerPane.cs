@@ -451,7 +451,7 @@ public struct CommenterInfo
 
 public interface IToolWindowLifecycle
 {
-    object GetValue();
+    object GetInnerControlObject();
 }
 
 public interface Tokenizer

@@ -1,7 +1,7 @@
 // Plain stand-in for the C/C++ code engine's language service object and its inner engine, which no registry serves.
 namespace CppLanguageService
 {
-    public class CppLanguageServiceObject
+    public partial class CppLanguageServiceObject
     {
         public static CppLanguageServiceObject ActiveService { get; set; }
 
