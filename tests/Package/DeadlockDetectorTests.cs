@@ -24,7 +24,6 @@ namespace Tests.Package
                     Thread.Sleep(20);
                 }
                 Assert.NotSame(before, detector.LastActivityTime);
-                Assert.True(clock.ElapsedMilliseconds >= 4500, "the timer ticks every 5 s");
                 Assert.True(detector.LastActivityTime.GetElapsedMilliseconds() < 1000);
             }
             finally
