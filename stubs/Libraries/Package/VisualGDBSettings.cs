@@ -5,7 +5,6 @@ namespace VisualGDB
 {
     public partial class VisualGDBSettings
     {
-        public CommonSettings Common = new CommonSettings();
         public AndroidSettings Android = new AndroidSettings();
 
         /// <summary>The file the settings were loaded from, where Save writes them back.</summary>
@@ -35,7 +34,6 @@ namespace VisualGDB
             public OtherSettings Other = new OtherSettings();
             public DebugSettings Debug = new DebugSettings();
             public BuildSettings Build = new BuildSettings();
-            public OutputSettings Output = new OutputSettings();
             public FileSettings Files = new FileSettings();
 
             public partial class OtherSettings
