@@ -62,14 +62,14 @@ public class ClangLanguageProvider : LanguageProviderBase
 		_Plugin = aPlugin;
 		_BackgroundScanIssues = new BackgroundScanItem(this);
 		CppService = aPackage.GetCppLanguageServiceInstance();
-		ServiceProvider = new Microsoft.VisualStudio.Shell.ServiceProvider((Microsoft.VisualStudio.OLE.Interop.IServiceProvider)aPlugin.VisualStudioService);
+		ServiceProvider = new Microsoft.VisualStudio.Shell.ServiceProvider((Microsoft.VisualStudio.OLE.Interop.IServiceProvider)aPlugin.Dte);
 		// ServiceProvider is already set by this point, but the check has to come before anything
 		// that reads CppService.InnerHost or its services.
 		if (CppService?.InnerHost == null)
 			throw new Exception("Clang Language Service is not running");
 		_ThemeManager = new DefaultColorManager();
 		VisualGDBPackage = aPackage;
-		Dte = aPlugin.VisualStudioService;
+		Dte = aPlugin.Dte;
 
 		ComponentModel = CppService.GetService<SComponentModel, IComponentModel>();
 
@@ -83,7 +83,7 @@ public class ClangLanguageProvider : LanguageProviderBase
 		ChangesetAdornment = ComponentModel.GetService<ChangesetAdornmentTagger>() ?? throw new Exception("Missing changeset adorner");
 		// Runs only after ChangesetAdornment is resolved, so the listener always sees a fully set
 		// up provider.
-		tW.AttachProvider(this);
+		tW.SetHost(this);
 		ChangesetAdornment.ReviewPreferences = ((ServiceLocator)PopupServices.GetServiceLocator()).GetPreferences<ChangeReviewPreferences>();
 
 		// Insert in the C++ editor opens the chat window on the active document.
@@ -93,7 +93,7 @@ public class ClangLanguageProvider : LanguageProviderBase
 		aPackage.ProjectLoadMonitor.OnReloaded += ProjectLoadMonitor_OnOpenedAfterConfigChanged;
 	}
 
-	private void CppService_KeyPress(object aSender, CompletionHost.KeyPressEventArgs aArgs)
+	private void CppService_KeyPress(object aSender, KeyPressEventArgs aArgs)
 	{
 		if (aArgs.Key == PortableKeyCode.Insert)
 			_Plugin.ChatHost?.ChatToolWindow()?.OpenCheckedOutActiveDocument();
@@ -177,7 +177,7 @@ public class ClangLanguageProvider : LanguageProviderBase
 			var source = new PropertyStore(lines).GetValue2(typeof(CodeWindowSource)) as CodeWindowSource;
 			if (source != null)
 				file = source.Presenter?.Model?.SemanticObject as ProjectFile;
-			string content = lines != null ? SpanConverter.GetText(lines, SourceRange.EntireDocument, false) : null;
+			string content = lines != null ? SpanConverter.GetRangeContents(lines, SourceRange.EntireDocument, false) : null;
 			if (content != null)
 				text = new SourceText(content);
 		}

@@ -537,7 +537,7 @@ internal partial class IdePackageHost : PackageBase, IDisposable
 			languageProvider = new ClangLanguageProvider(a, this);
 			CodingEngine = new AiEngine((hg5)PopupServices.e.l(), Ide, (y61)null, PopupServices.f4("AIEngine"), (LanguageProviderBase)languageProvider, jr5.VisualStudio);
 			// The built-in client is added before the profiles loaded from disk.
-			CodingEngine.j.l(new dd3());
+			CodingEngine.j.l(new EvaluationModelProvider());
 			LoadServiceProfiles(CodingEngine.j, PopupServices.f4("AIEngine"));
 			// The engine is subscribed to the same project-load event as the build log, which was
 			// hooked earlier at line 396.

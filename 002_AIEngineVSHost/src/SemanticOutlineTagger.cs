@@ -24,7 +24,7 @@ internal class SemanticOutlineTagger : IOutlinePresenter, SourceFragmentsDiffGen
         {
             // An invalid location falls back to the caret; EnvDTE lines and columns are 1-based,
             // so both are shifted to 0-based, e.g. line 12, column 5 becomes (11, 4).
-            if (!location.Valid)
+            if (!location.IsValid)
             {
                 var selection = (TextSelection)doc.Selection;
                 location = new SourceCoordinates(selection.CurrentLine - 1, selection.CurrentColumn - 1);

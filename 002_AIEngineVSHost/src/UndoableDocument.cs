@@ -334,7 +334,7 @@ internal class UndoableDocument : ChangesetView, IDisposable
 				}
 				else
 				{
-					var top = el.Reverse().OfType<IOleParentUndoUnit>().FirstOrDefault(i => this.IsPresent(i));
+					var top = Enumerable.Reverse(el).OfType<IOleParentUndoUnit>().FirstOrDefault(i => this.IsPresent(i));
 					if (top == null)
 						throw new Exception("Cannot locate the saved undo checkpoint in the undo stack");
 					if (top == el.LastOrDefault())

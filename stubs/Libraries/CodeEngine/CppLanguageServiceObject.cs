@@ -11,7 +11,7 @@ namespace CppLanguageService
 
 namespace CppProjectEngine
 {
-    public class CppEngineService
+    public partial class CppEngineService
     {
     }
 }
