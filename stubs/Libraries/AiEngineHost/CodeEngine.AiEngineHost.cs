@@ -25,6 +25,11 @@ namespace CppLanguageService
 
         /// <summary>The package's project tracker (ProjectTracker), which this library can't name: called through its GetProjectWrappers.</summary>
         public dynamic ProjectManager { get; set; }
+
+        /// <summary>The projects whose configuration the engine was told to read again (null: all of them).</summary>
+        public readonly List<string> InvalidatedProjects = new List<string>();
+
+        public void InvalidateProjectConfiguration(string projectName) => InvalidatedProjects.Add(projectName);
     }
 
     /// <summary>Reports what the user types in the C/C++ editor.</summary>

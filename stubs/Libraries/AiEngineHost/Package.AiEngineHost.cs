@@ -12,8 +12,6 @@ namespace VisualGDB.VSPackage
         public CppLanguageServiceObject GetCppLanguageServiceInstance() => CppLanguageServiceObject.ActiveService;
 
         public ProjectLoadMonitor ProjectLoadMonitor { get; } = new ProjectLoadMonitor();
-
-        public DocumentManager DocumentManager { get; } = new DocumentManager();
     }
 }
 

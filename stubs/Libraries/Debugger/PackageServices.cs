@@ -26,20 +26,8 @@ namespace VisualGDB.VSPackage
 			Diagnostics2.Default2.LogException(exception, message + ". Please check that the C/C++ tools of the IDE are installed");
 		}
 
-		public CppLanguageServiceInstance GetCppLanguageServiceInstance() => CppLanguageService;
-
-		public CppLanguageServiceInstance CppLanguageService { get; set; }
-
 		/// <summary>Shows one of the advanced tool windows (a WPF window of the IDE); there is none here.</summary>
 		public TControl ShowAdvancedToolWindow<TControl, TWindow>(int resourceId) where TControl : class => null;
-	}
-
-	/// <summary>The IDE's C/C++ language service as the package holds it.</summary>
-	public partial class CppLanguageServiceInstance
-	{
-		public readonly List<string> InvalidatedProjects = new List<string>();
-
-		public void InvalidateProjectConfiguration(string projectName) => InvalidatedProjects.Add(projectName);
 	}
 }
 
