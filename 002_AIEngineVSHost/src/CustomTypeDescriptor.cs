@@ -6,7 +6,6 @@ using System.Linq;
 using System.Reflection;
 using System.Runtime.InteropServices;
 
-[ComVisible(true)]
 public partial class CustomTypeDescriptor : ICustomTypeDescriptor
 {
 	private partial class ReflectedPropertyDescriptor : PropertyDescriptorBase

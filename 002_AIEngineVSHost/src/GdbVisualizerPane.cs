@@ -422,9 +422,9 @@ public struct ReparseSettings
 
 internal interface IBrowseObjectHost
 {
-    Microsoft.VisualStudio.OLE.Interop.IServiceProvider Provider { get; }
+    Microsoft.VisualStudio.OLE.Interop.IServiceProvider ServiceProvider { get; }
 
-    object GetService(Type serviceType);
+    object GetCurrentOrStaticBrowseObject(Type declaringType);
 }
 
 internal interface CommandHost

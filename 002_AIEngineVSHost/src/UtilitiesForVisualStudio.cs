@@ -391,7 +391,7 @@ public partial class CustomTypeDescriptor : ICustomTypeDescriptor
                 _props = provider.GetProperties().EnsureNotNull().Select(m => BindingPropertyBase.Create(this, m, provider)).WhereNotNullArray();
             }
             else
-                _props = data.GetType().GetProperties().Select(p => ReflectedPropertyDescriptor.Create(this, p, data, _priv)).WhereNotNullArray();
+                _props = data.GetType().GetProperties().Select(p => ReflectedPropertyDescriptor.CreateDescriptor(this, p, data, _priv)).WhereNotNullArray();
         }
 
         PropertyDescriptor[] result = _props;
