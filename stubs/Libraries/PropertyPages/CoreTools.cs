@@ -1,4 +1,4 @@
-// Stand-in for the core library's helpers (Dravidor.Core.Tools: collection extensions, NameHelper, DisposableGroup, AttributeReflector, EnumTypeConverter) that the property pages use, which no registry serves.
+// Stand-in for the core library's helpers (Dravidor.Core.Tools: the collection extensions not in Commands/DataExtensions.Commands.cs, NameHelper, DisposableGroup, AttributeReflector, EnumTypeConverter) that the property pages use, which no registry serves.
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
@@ -11,16 +11,6 @@ namespace Dravidor.Core.Tools
 {
     public static partial class DataExtensions
     {
-        public static TValue GetOrDefault<TKey, TValue>(this IDictionary<TKey, TValue> dictionary, TKey key)
-        {
-            return dictionary.TryGetValue(key, out var value) ? value : default(TValue);
-        }
-
-        public static T[] WhereNotNullArray<T>(this IEnumerable<T> items) where T : class
-        {
-            return items.Where(i => i != null).ToArray();
-        }
-
         public static string[] SplitRemovingEmpty(this string text, char separator)
         {
             return text.Split(new[] { separator }, StringSplitOptions.RemoveEmptyEntries);
