@@ -113,13 +113,11 @@ public class SymbolSearchProvider : IChangesetSource, IDisposable
 		if (source.Includes(NameMatchTypes.AllCurrentFileReferences))
 		{
 			foreach (var manager in provider.CppService.ProjectManager.GetProjectWrappers())
-			{
 				manager.CollectSourceFiles(m_KnownFiles);
-				foreach (var doc in provider.VisualGDBPackage.DocumentManager.OpenDocuments)
-				{
-					m_OpenDocuments.Add(doc.FilePath);
-					m_KnownFiles.Add(doc.FilePath);
-				}
+			foreach (var doc in provider.VisualGDBPackage.DocumentManager.OpenDocuments)
+			{
+				m_OpenDocuments.Add(doc.FilePath);
+				m_KnownFiles.Add(doc.FilePath);
 			}
 		}
 		if (source.Includes(NameMatchTypes.CurrentFileSymbols))
