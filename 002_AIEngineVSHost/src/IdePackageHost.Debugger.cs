@@ -1,3 +1,4 @@
+using Dravidor.Core.Tools;
 using EnvDTE;
 using Microsoft.VisualStudio.VCProjectEngine;
 using System;
