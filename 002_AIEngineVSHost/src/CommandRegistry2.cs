@@ -27,7 +27,7 @@ internal abstract class ProjectSpecificCommand : CommandItem
     public readonly bool IsPreview;
 
     private ProjectSpecificCommand(IdePackageHost package, VisibilityMode visibilityMode, bool isPreview, CommandID id, string br)
-    : base(((PackageBase)package).o, id, br)
+    : base(((PackageBase)package).m_Package, id, br)
     {
         this.Project = package;
         this.Visibility = visibilityMode;
@@ -200,7 +200,7 @@ class ProjectCommandRouter : IVsSelectionEvents, IDisposable
             if (hierarchyToCmd.TryGetValue(dwCmdUICookie, out var plist) && plist != null)
             {
                 foreach (var cmd in plist)
-                    cmd.j_2 = fActive != 0;
+                    cmd.IsEnabled = fActive != 0;
             }
         }
         catch
@@ -310,7 +310,7 @@ class ProjectCommandRouter : IVsSelectionEvents, IDisposable
         // The current state is applied immediately, because OnCmdUIContextChanged fires only on
         // later changes.
         if (sel.IsCmdUIContextActive(cookie, out activeRaw) >= 0) 
-            cmd.j_2 = activeRaw != 0;
+            cmd.IsEnabled = activeRaw != 0;
     }
 
     public void RegisterCommand(CommandItem cmd)
@@ -353,7 +353,7 @@ class ProjectCommandRouter : IVsSelectionEvents, IDisposable
 
     public void RegisterCommandBatch(CommandBatch dg)
     {
-        foreach (MenuCommand mc in dg.b)
+        foreach (MenuCommand mc in dg.Commands)
             ReplaceCommand(mc);
     }
 
@@ -377,7 +377,7 @@ class ProjectCommandRouter : IVsSelectionEvents, IDisposable
             foreach (ProjectSpecificCommand cmd in projectCommands)
                 cmd.ApplyProjectSpecificVisibility(kind, ps, androidEnabled);
             foreach (var listener in startupListeners)
-                listener.a(ps);
+                listener.Write(ps);
         }
         catch (Exception _)
         {

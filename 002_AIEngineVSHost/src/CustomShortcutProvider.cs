@@ -8,6 +8,7 @@ using VisualGDB.Common_GUI.WPF;
 using VisualGDB.Common_GUI.WPF.Property_pages;
 using CppProjectEngine.Interfaces;
 using DravidorDevTools.Debugging;
+using ProjectItem2 = EditorEventHandler.ProjectItem2;
 
 class CustomShortcutProvider
 {
@@ -22,14 +23,14 @@ class CustomShortcutProvider
 	/// </summary>
 	public IEnumerable<IShortcutCommand> GetProjectCustomShortcuts(bool includeDisabled = false)
 	{
-		if (!SettingsFlags.IsEnabled(SettingsFlag.CustomShortcuts, false))
+		if (!SettingsFlags.IsEnabled(SettingsFlags.SettingsFlag.CustomShortcuts, false))
 			yield break;
 
 		VisualGDBSettings.CommonSettings.ProjectScopeFilter scopeFilter = PopupServices.Preferences.Get().Common.GUI.CustomShortcutScope;
 		if (includeDisabled)
 			scopeFilter = VisualGDBSettings.CommonSettings.ProjectScopeFilter.GlobalOnly;
 
-		var projects = m_WS.GetUnionOfAllSelectedProjects(scopeFilter);
+		var projects = m_WS.GetProjectsInScope(scopeFilter);
 		// With more than one project, each shortcut name gets a " (Project)" suffix so entries
 		// stay distinguishable.
 		bool multipleProjects = projects != null && projects.Length > 1;
@@ -41,14 +42,14 @@ class CustomShortcutProvider
 		{
 			ProjectContext context = null;
 			int shortcutCount = 0;
-			if (!p.IsLoaded)
+			if (p.IsDeactivated)
 				continue;
 
 			// A project whose context cannot be queried is reported and skipped; the others still
 			// contribute shortcuts.
 			try
 			{
-				context = p.GetProjectContext(false);
+				context = p.GetBuildContext(false);
 				shortcutCount = context?.Shortcuts?.GetCount() ?? 0;
 			}
 			catch (Exception ex)
@@ -86,12 +87,12 @@ class CustomShortcutProvider
 			yield return new ConfigureShortcutsCommand(m_PW, p);
 	}
 
-	public bool HasCustomShortcuts => !(m_WS.GetUnionOfAllSelectedProjects(PopupServices.Preferences.Get().Common.GUI.CustomShortcutScope).IsNullOrEmpty());
+	public bool HasCustomShortcuts => !(m_WS.GetProjectsInScope(PopupServices.Preferences.Get().Common.GUI.CustomShortcutScope).IsNullOrEmpty());
 
 	public CommandItem2[] GetDebuggerSetupCommands(VisualGDBSettings.CommonSettings.ProjectScopeFilter scopeFilter, out ICommandItem selectedCommand)
 	{
 		selectedCommand = null;
-		if (!SettingsFlags.IsEnabled(SettingsFlag.CustomShortcuts, false))
+		if (!SettingsFlags.IsEnabled(SettingsFlags.SettingsFlag.CustomShortcuts, false))
 			return new CommandItem2[0];
 
 		// Clang-compatible hosts get no debugger setup commands under the global-only filter.
@@ -99,13 +100,13 @@ class CustomShortcutProvider
 			return new CommandItem2[0];
 
 		var result = new List<CommandItem2>();
-		foreach (var p in m_WS.GetUnionOfAllSelectedProjects(scopeFilter).EnsureNotNull())
+		foreach (var p in m_WS.GetProjectsInScope(scopeFilter).EnsureNotNull())
 		{
-			var debuggerSetups = p.MultipleConfigurationSettings?.DebuggerSetups;
+			var debuggerSetups = p.Settings?.DebuggerSetups;
 			if (debuggerSetups == null)
 				continue;
 
-			string selectedName = p.MultipleConfigurationSettings.SelectedDebuggerSetupName;
+			string selectedName = p.Settings.SelectedDebuggerSetupName;
 
 			for (var tmp = 0; tmp < debuggerSetups.Length; tmp++)
 			{
@@ -183,7 +184,7 @@ class CustomShortcutProvider
 			Diagnostics2.Main.Log(string.Format("Running custom shortcut #{0}...", m_Index));
 			// Passing true here, unlike the enabled check, asks for the context even if it must be
 			// created.
-			var context = Item.GetProjectContext(true) ?? throw new Exception("Failed to obtain the project context for the action");
+			var context = Item.GetBuildContext(true) ?? throw new Exception("Failed to obtain the project context for the action");
 			if (!TryLocate(context, out var error))
 				throw new Exception(error);
 			context.Shortcuts.Run(m_Index);
@@ -195,11 +196,11 @@ class CustomShortcutProvider
 			{
 				try
 				{
-					if (Item.IsUnloaded)
+					if (Item.IsDeactivated)
 						return false;
-					if (!Item.MatchesScope(PopupServices.Preferences.Get().Common.GUI.CustomShortcutScope))
+					if (!Item.IsInScope(PopupServices.Preferences.Get().Common.GUI.CustomShortcutScope))
 						return false;
-					var context = Item.GetProjectContext(false);
+					var context = Item.GetBuildContext(false);
 					// A rebuilt context means this command was built from stale data, so it
 					// reports itself disabled.
 					if (!ReferenceEquals(context, m_Context))
@@ -229,7 +230,7 @@ class CustomShortcutProvider
 			m_Project = project;
 		}
 
-		public bool IsEnabled => m_Project.MatchesScope(PopupServices.Preferences.Get().Common.GUI.CustomShortcutScope);
+		public bool IsEnabled => m_Project.IsInScope(PopupServices.Preferences.Get().Common.GUI.CustomShortcutScope);
 
 		public void Execute()
 		{

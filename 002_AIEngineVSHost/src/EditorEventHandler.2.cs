@@ -229,9 +229,9 @@ internal partial class EditorEventHandler
 			switch (a)
 			{
 			case VisualGDBSettings.CommonSettings.ProjectScopeFilter.SingleStartupProject:
-				return this.owner.packageHost.o.CommandManager.w1.b == this.hierarchy;
+				return this.owner.packageHost.m_Package.CommandManager.CurrentStartupProject.Hierarchy == this.hierarchy;
 			case VisualGDBSettings.CommonSettings.ProjectScopeFilter.OnlySelectedProject:
-				return this.owner.packageHost.o.CommandManager.o1 == this.hierarchy;
+				return this.owner.packageHost.m_Package.CommandManager.SelectedHierarchy == this.hierarchy;
 			default:
 				// Outside the two single-project filters, every project that has not been disposed
 				// is in scope.

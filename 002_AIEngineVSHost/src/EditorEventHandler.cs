@@ -28,14 +28,14 @@ internal partial class EditorEventHandler : IDisposable
 	public EditorEventHandler(IdePackageHost a)
 	{
 		this.packageHost = a;
-		this.solution = a.o.GetService<SVsSolution, IVsSolution>() ?? throw new Exception("Missing SVsSolution");
-		a.o.ProjectLoadMonitor.b += this.OnProjectLoadEvent;
-		a.o.ProjectLoadMonitor.i += this.OnProjectAdded;
-		a.o.ProjectLoadMonitor.e_2 += this.OnHierarchyAdded;
-		a.o.ProjectLoadMonitor.i_2 += this.OnHierarchyRemoved;
-		a.o.ProjectLoadMonitor.c_2 += this.OnProjectsLoaded;
-		a.o.ProjectLoadMonitor.b_2 += this.OnProjectsUnloaded;
-		a.c += this.OnHierarchyClosed;
+		this.solution = a.m_Package.GetService<SVsSolution, IVsSolution>() ?? throw new Exception("Missing SVsSolution");
+		a.m_Package.ProjectLoadMonitor.b += this.OnProjectLoadEvent;
+		a.m_Package.ProjectLoadMonitor.i += this.OnProjectAdded;
+		a.m_Package.ProjectLoadMonitor.e_2 += this.OnHierarchyAdded;
+		a.m_Package.ProjectLoadMonitor.i_2 += this.OnHierarchyRemoved;
+		a.m_Package.ProjectLoadMonitor.c_2 += this.OnProjectsLoaded;
+		a.m_Package.ProjectLoadMonitor.b_2 += this.OnProjectsUnloaded;
+		a.OnHierarchyChanged += this.OnHierarchyClosed;
 	}
 
 	public void OnHierarchyClosed(IVsHierarchy a)
@@ -136,7 +136,7 @@ internal partial class EditorEventHandler : IDisposable
 	{
 		// The cached context is reused while the hierarchy is unchanged; otherwise it is looked up
 		// or created without a full rescan.
-		IVsHierarchy hierarchy = this.packageHost.o.CommandManager.w1.b;
+		IVsHierarchy hierarchy = this.packageHost.m_Package.CommandManager.CurrentStartupProject.Hierarchy;
 		if (hierarchy == this.activeProject?.hierarchy)
 		{
 			return this.activeProject;
@@ -154,7 +154,7 @@ internal partial class EditorEventHandler : IDisposable
 
 	public ProjectItem2 GetStartupProject()
 	{
-		IVsHierarchy hierarchy = this.packageHost.o.CommandManager.o1;
+		IVsHierarchy hierarchy = this.packageHost.m_Package.CommandManager.SelectedHierarchy;
 		if (hierarchy == this.startupProject?.hierarchy)
 		{
 			return this.startupProject;

@@ -3,10 +3,6 @@ public partial class GDBDebugEngine
 {
 }
 
-public partial class VisualGDBProjectSettings2
-{
-}
-
 /// <summary>The logger that the language service hands to its parts.</summary>
 public partial class ExtentProvider
 {
