@@ -4,25 +4,14 @@ using System.Diagnostics;
 
 public static partial class Diagnostics2
 {
-    public static readonly DiagnosticsChannel Default2 = new DiagnosticsChannel("Default");
     public static readonly DiagnosticsChannel Main = new DiagnosticsChannel("Main");
     public static readonly DiagnosticsChannel a = new DiagnosticsChannel("Projects");
     public static readonly DiagnosticsChannel g2 = new DiagnosticsChannel("Terminal");
     public static readonly DiagnosticsChannel u = new DiagnosticsChannel("Package");
 }
 
-/// <summary>A named log channel; messages go to the trace listeners.</summary>
 public partial class DiagnosticsChannel
 {
-    public string Name { get; }
-
-    public DiagnosticsChannel(string name)
-    {
-        Name = name;
-    }
-
-    public void Log(string text) => Trace.WriteLine(text, Name);
-
     /// <summary>Logs a message.</summary>
     public void m(string text) => Log(text);
 
