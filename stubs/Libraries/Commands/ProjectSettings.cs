@@ -77,6 +77,27 @@ namespace VisualGDB
         ProjectLoadEvent g2 { get; }
     }
 
+    public partial class ProjectLoadMonitor
+    {
+        /// <summary>A project node was loaded or reloaded.</summary>
+        public event Action<ProjectLoadEvent> b;
+
+        /// <summary>A project was added to the solution.</summary>
+        public event Action<EnvDTE.Project> i;
+
+        /// <summary>A project hierarchy was opened (the flag: added to an open solution).</summary>
+        public event Action<Microsoft.VisualStudio.Shell.Interop.IVsHierarchy, bool> e_2;
+
+        /// <summary>A project hierarchy is closing (the flag: removed from an open solution).</summary>
+        public event Action<Microsoft.VisualStudio.Shell.Interop.IVsHierarchy, bool> i_2;
+
+        /// <summary>The solution was opened.</summary>
+        public event Action c_2;
+
+        /// <summary>The solution was closed.</summary>
+        public event Action b_2;
+    }
+
     /// <summary>A project node that keeps its settings in memory and saves them itself.</summary>
     public abstract partial class ProjectSettingsHost : ProjectLoadEvent
     {
@@ -107,6 +128,8 @@ namespace VisualGDB
                 SingleStartupProject,
                 OnlySelectedProject,
             }
+
+            public GUISettings GUI = new GUISettings();
 
             public partial class GUISettings
             {
