@@ -1,19 +1,7 @@
-// Stand-in for the extension's common package object (VisualGDB.VSPackage.VisualGDBPackageCommon) and the back end's settings
-// (VisualGDB) where the AI engine host reads them: the C/C++ language service, project events, open documents, AI settings.
+// Stand-in for the back end's package-side objects and settings (VisualGDB) where the AI engine host reads them: project events, open documents, AI settings.
 using System;
 using System.Collections.Generic;
-using CppLanguageService;
 using DravidorDevTools.Documents;
-
-namespace VisualGDB.VSPackage
-{
-    public partial class VisualGDBPackageCommon
-    {
-        public CppLanguageServiceObject GetCppLanguageServiceInstance() => CppLanguageServiceObject.ActiveService;
-
-        public ProjectLoadMonitor ProjectLoadMonitor { get; } = new ProjectLoadMonitor();
-    }
-}
 
 namespace VisualGDB
 {

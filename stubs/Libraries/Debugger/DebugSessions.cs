@@ -3,7 +3,6 @@
 using System;
 using System.Collections.Generic;
 using Dravidor.Core.Tools;
-using VisualGDB.VSPackage;
 
 namespace VisualGDB
 {
@@ -28,7 +27,7 @@ namespace VisualGDB
 	/// <summary>Tracks the GDB sessions that the IDE's debugger runs; ActiveSession is the one being debugged.</summary>
 	public partial class SessionManager
 	{
-		public SessionManager(VisualGDBPackageCommon package, object core, object integration)
+		public SessionManager(object package, object core, object integration)
 		{
 		}
 
@@ -289,7 +288,7 @@ namespace VisualGDB.AutoTests
 	/// <summary>Plain stand-in for the server that lets the automated tests drive the IDE; it serves nothing here.</summary>
 	public static partial class RemoteControlServer
 	{
-		public static void Initialize(VisualGDBPackageCommon package)
+		public static void Initialize(object package)
 		{
 		}
 	}

@@ -1,0 +1,92 @@
+using System;
+using System.Collections.Generic;
+using System.Runtime.InteropServices;
+using EnvDTE;
+using Microsoft.VisualStudio;
+using Microsoft.VisualStudio.Shell;
+using Microsoft.VisualStudio.Shell.Interop;
+
+namespace VisualGDB.VSPackage
+{
+	/// <summary>
+	/// The package that the IDE loads. InitializeAsync (VisualGDBPackageCommon.Host.cs) creates IdePackageHost with the
+	/// DTE and the global services and calls its InitializeUi.
+	/// </summary>
+	[PackageRegistration(UseManagedResourcesOnly = true, AllowsBackgroundLoading = true)]
+	[ProvideAutoLoad(VSConstants.UICONTEXT.NoSolution_string, PackageAutoLoadFlags.BackgroundLoad)]
+	[ProvideAutoLoad(VSConstants.UICONTEXT.SolutionExists_string, PackageAutoLoadFlags.BackgroundLoad)]
+	[Guid(PackageGuidString)]
+	public partial class VisualGDBPackageCommon : AsyncPackage
+	{
+		public const string PackageGuidString = "5b7a7f1e-6c1d-4f38-9d1a-3c0e2b8f4a61";
+
+		static VisualGDBPackageCommon activeInstance;
+
+		/// <summary>The loaded package; the IDE loads it when asked to (load) and it is not loaded yet.</summary>
+		public static VisualGDBPackageCommon ProvideActiveInstance(bool load, IVsShell shell = null)
+		{
+			if (activeInstance == null && load && shell != null)
+			{
+				Guid guid = typeof(VisualGDBPackageCommon).GUID;
+				shell.LoadPackage(ref guid, out _);
+			}
+			return activeInstance;
+		}
+
+		public DTE DTE { get; private set; }
+
+		/// <summary>Set once the host and its tool windows are up.</summary>
+		public bool Initialized { get; private set; }
+
+		/// <summary>Services registered in place of the IDE's (by a test playing the IDE); the others come from the IDE.</summary>
+		public readonly Dictionary<Type, object> Services = new Dictionary<Type, object>();
+
+		public bool IsThisMainThread => ThreadHelper.CheckAccess();
+
+		public TI GetService<TS, TI>() where TI : class => Services.TryGetValue(typeof(TS), out var service) ? service as TI : GetService(typeof(TS)) as TI;
+
+		public IVsOutputWindow VSOutputWindow => GetService<SVsOutputWindow, IVsOutputWindow>();
+
+		public DocumentManager DocumentManager { get; } = new DocumentManager();
+
+		public IFontsAndColorsReader FontsAndColorsReader { get; set; }
+
+		public static void ReportMissingVCPPTools(string message, Exception exception)
+		{
+			Diagnostics2.Default2.LogException(exception, message + ". Please check that the C/C++ tools of the IDE are installed");
+		}
+
+		public CppLanguageService.CppLanguageServiceObject GetCppLanguageServiceInstance() => CppLanguageService.CppLanguageServiceObject.ActiveService;
+
+		public ProjectLoadMonitor ProjectLoadMonitor { get; } = new ProjectLoadMonitor();
+
+		/// <summary>Shows one of the advanced tool windows (a WPF window of the IDE) and returns its control.</summary>
+		public TControl ShowAdvancedToolWindow<TControl, TWindow>(int resourceId) where TControl : class
+		{
+			var pane = FindToolWindow(typeof(TWindow), resourceId, true);
+			(pane?.Frame as IVsWindowFrame)?.Show();
+			return pane?.Content as TControl;
+		}
+	}
+}
+
+namespace VisualGDB.VSPackage.OptionsPages
+{
+	[Guid("0C6A5A43-8D0C-4E0A-8E85-5D38A6B4C101")]
+	public partial class AdvancedBuildLogOptionsPage
+	{
+	}
+
+	[Guid("0C6A5A43-8D0C-4E0A-8E85-5D38A6B4C102")]
+	public partial class EmbeddedOptionsPage
+	{
+	}
+}
+
+namespace VisualGDB.VSPackage.OptionsPages.CppLanguageService
+{
+	[Guid("0C6A5A43-8D0C-4E0A-8E85-5D38A6B4C103")]
+	public partial class CodeJumpsOptionsPage
+	{
+	}
+}
