@@ -284,8 +284,7 @@ internal class DebuggerIntegration : PackageServiceBase, IDisposable
 
 	public void ToggleHexDisplay()
 	{
-		// This assigns the property its own current value.
-		m_Core.Dte.Debugger.HexDisplayMode = m_Core.Dte.Debugger.HexDisplayMode;
+		m_Core.Dte.Debugger.HexDisplayMode = !m_Core.Dte.Debugger.HexDisplayMode;
 	}
 
 	public void ExecuteCommand(string name, string args)
@@ -1688,7 +1687,7 @@ internal class DebuggerIntegration : PackageServiceBase, IDisposable
 		{
 			var ctx = new VsExpressionCodeContext(m_Session, address, null, null, default(AddressRange));
 			var findCodeContextMethod = m_WrappedObject.GetType().GetMethod("FindCodeContext")
-				?? throw new Exception("Failed to find the ShowCodeContext() method");
+				?? throw new Exception("Failed to find the FindCodeContext() method");
 			// The code-context array is built with the element type reflected from
 			// FindCodeContext's second parameter, since that type is known only at run time.
 			var pc = Array.CreateInstance(findCodeContextMethod.GetParameters()[1].ParameterType.GetElementType(), 1);
