@@ -4,6 +4,16 @@ using System.Collections.Generic;
 using CommonAIClients;
 using DravidorAICodingEngine.Interfaces;
 
+/// <summary>The engine's GUI services (what the package passes from PopupServices).</summary>
+public partial interface hg5
+{
+}
+
+/// <summary>The engine's optional start-up context.</summary>
+public partial interface y61
+{
+}
+
 /// <summary>The kind of IDE the engine runs in.</summary>
 public enum jr5
 {
@@ -62,4 +72,31 @@ public partial class AiEngine
 
     /// <summary>The solution was closed: the chat's checked-out documents go with it.</summary>
     public void o1() => _Chat.CheckedOutDocuments.Clear();
+}
+
+namespace DravidorAICodingEngine.GUI.ToolWindows
+{
+    /// <summary>The engine's chat session window (WPF, not rebuilt).</summary>
+    public partial class AdvancedLinearSessionWindow
+    {
+        public partial class ModelImpl
+        {
+        }
+    }
+
+    /// <summary>The engine's context fine-tuning window (WPF, not rebuilt).</summary>
+    public partial class ContextFineTuningWindow
+    {
+        public partial class ModelImpl
+        {
+        }
+    }
+
+    /// <summary>The engine's diagnostics window (WPF, not rebuilt).</summary>
+    public partial class AIDiagnosticsToolWindow
+    {
+        public partial class ViewModel
+        {
+        }
+    }
 }

@@ -81,6 +81,17 @@ namespace CommonAIClients
         public ModelListParameters ModelList;
         public PromptParameters PromptParameters;
         public ReplyParameters ReplyParameters;
+        /// <summary>The name of the profile this one builds on (a sibling file).</summary>
+        public string Inherit;
+
+        /// <summary>Takes from the base profile every part this profile leaves out.</summary>
+        public void ImportBaseProfile(AIServiceClientProfile baseProfile)
+        {
+            Summary = Summary ?? baseProfile.Summary;
+            ModelList = ModelList ?? baseProfile.ModelList;
+            PromptParameters = PromptParameters ?? baseProfile.PromptParameters;
+            ReplyParameters = ReplyParameters ?? baseProfile.ReplyParameters;
+        }
     }
 
     public partial class ChatModelInfo
