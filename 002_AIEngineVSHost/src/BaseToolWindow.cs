@@ -147,7 +147,7 @@ class ProfilerReportPane : ProfilerReportViewerBase<VisualGDB.WPF.Profiler.Profi
                 // The source line is zero-based here and the editor's is one-based, so 0 opens
                 // line 1. Failures to open the file are swallowed so that a double-click never
                 // raises.
-                PopupServices.VisualGDBPackageImpl.DTE_TryGetOrAttachIfNeeded()?.OpenFileAndGoToLine(action.SourceFile, action.LineNumber + 1, -1, SourceOpenMode.Default);
+                PopupServices.VisualGDBPackageImpl.DTE_TryGetOrAttachIfNeeded()?.OpenFileAndGoToLine(action.SourceFile, action.LineNumber + 1, -1, VisualGDB.SourceOpenMode.Default);
             }
             catch
             {

@@ -162,6 +162,11 @@ public enum ToolWindowOptions
     None = 0,
     Bit0 = 1,
     Bit1 = 2,
+    ShownDuringInitialization = 4,
+    HideInitially = 8,
+    Persistent = 16,
+    KeyboardInput = 32,
+    MultiInstance = 64,
 }
 
 /// <summary>

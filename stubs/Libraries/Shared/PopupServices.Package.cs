@@ -27,3 +27,24 @@ public static partial class PopupServices
         public VisualGDBSettings Get() => _Settings ?? (_Settings = VisualGDBSettings.Load(Path.Combine(f4("Settings"), "VisualGDBSettings.xml")));
     }
 }
+
+public static partial class PopupServices
+{
+    static readonly DravidorDevGUI.ThemingSupport themingSupport = new DravidorDevGUI.ThemingSupport();
+
+    public static DravidorDevGUI.ThemingSupport GetThemingSupport() => themingSupport;
+
+    /// <summary>The loaded package; the package sets it when the IDE loads it.</summary>
+    public static PackageImplementation VisualGDBPackageImpl { get; set; }
+
+    /// <summary>What the library asks of the loaded package.</summary>
+    public abstract partial class PackageImplementation
+    {
+        public abstract IDevelopmentEnvironment DTE_TryGetOrAttachIfNeeded();
+    }
+
+    public partial interface IDevelopmentEnvironment
+    {
+        void OpenFileAndGoToLine(string file, int line, int column, VisualGDB.SourceOpenMode mode);
+    }
+}
