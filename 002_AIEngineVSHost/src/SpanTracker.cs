@@ -17,7 +17,7 @@ internal class SpanTracker : x02
 
         public readonly ITrackingSpan TrackingSpan;
 
-        public readonly oz2 Key;
+        public readonly IRefactorAction Key;
 
         private bool isStale;
 
@@ -33,7 +33,7 @@ internal class SpanTracker : x02
             }
         }
 
-        public TrackedSpan(oz2 key, ITrackingSpan trackingSpan, bool isDisabled = false)
+        public TrackedSpan(IRefactorAction key, ITrackingSpan trackingSpan, bool isDisabled = false)
         {
             Key = key;
             TrackingSpan = trackingSpan;
@@ -45,9 +45,9 @@ internal class SpanTracker : x02
             Key.Dispose();
         }
 
-        public tk CreateSpanInfo(ITextSnapshot snapshot)
+        public EditorActionSet CreateSpanInfo(ITextSnapshot snapshot)
         {
-            return new tk(Key);
+            return new EditorActionSet(Key);
         }
 
         /// <summary>
@@ -88,7 +88,7 @@ internal class SpanTracker : x02
 
     private EventHandler<SnapshotSpanEventArgs> spansChanged;
 
-    private readonly Dictionary<oz2, TrackedSpan> trackedSpans = new Dictionary<oz2, TrackedSpan>();
+    private readonly Dictionary<IRefactorAction, TrackedSpan> trackedSpans = new Dictionary<IRefactorAction, TrackedSpan>();
 
     private List<TrackedSpan> initialSpans = new List<TrackedSpan>();
 
@@ -154,7 +154,7 @@ internal class SpanTracker : x02
         }, null);
     }
 
-    public void RemoveSpan(oz2 key)
+    public void RemoveSpan(IRefactorAction key)
     {
         if (key == null)
         {
@@ -183,7 +183,7 @@ internal class SpanTracker : x02
         }, null);
     }
 
-    public void UpdateSpan(oz2 key, o94 range)
+    public void UpdateSpan(IRefactorAction key, o94 range)
     {
         if (key == null)
         {
@@ -214,7 +214,7 @@ internal class SpanTracker : x02
         }, null);
     }
 
-    public void TrackSpan(oz2 key, o94 range, bool disabled)
+    public void TrackSpan(IRefactorAction key, o94 range, bool disabled)
     {
         if (key == null)
         {

@@ -11,9 +11,9 @@ using System.Threading.Tasks;
 
 internal class SuggestedAction : ISuggestedAction, IDisposable, ITelemetryIdProvider<Guid>
 {
-    private uy3 action;
+    private RefactoringItem action;
 
-    public SuggestedAction(uy3 action)
+    public SuggestedAction(RefactoringItem action)
     {
         this.action = action;
     }
@@ -40,12 +40,12 @@ internal class SuggestedAction : ISuggestedAction, IDisposable, ITelemetryIdProv
 
     public async Task<IEnumerable<SuggestedActionSet>> GetActionSetsAsync(CancellationToken cancellationToken)
     {
-        uy3[] nestedActions = this.action.h();
+        RefactoringItem[] nestedActions = this.action.h();
         // Nested actions become one submenu set titled with this action's text; with none, an
         // empty array is returned rather than null.
         var val = ((!nestedActions.IsNullOrEmpty()) ? new SuggestedActionSet[1]
         {
-            new SuggestedActionSet(nestedActions.Select((uy3 item) => new SuggestedAction(item)), this.action.b_2())
+            new SuggestedActionSet(nestedActions.Select((RefactoringItem item) => new SuggestedAction(item)), this.action.b_2())
         } : new SuggestedActionSet[0]);
         return val;
     }
