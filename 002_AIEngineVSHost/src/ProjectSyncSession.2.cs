@@ -13,12 +13,15 @@ partial class ProjectSyncSession : IProjectEditContext, IDisposable
 		{
 			public partial class VcProjectItemContainer : FilterNode
 			{
+				private readonly VCProject _Project;
+				private Dictionary<string, FilterNode> _Directories;
+
 				public VcProjectItemContainer(VCProject project)
 				{
 					_Project = project;
 				}
 
-				public override Dictionary<string, FilterNode> FilterFolders
+				public override Dictionary<string, FilterNode> ChildFilters
 				{
 					get
 					{

@@ -102,11 +102,11 @@ internal partial class ProjectSyncSession : IProjectEditContext, IDisposable {
             // caller then rewrites the file. This keeps verification from taking longer than a
             // rewrite would. The time is checked again after GetFiles, since that call alone can
             // be slow.
-            if (started.d() > 300d) {
+            if (started.GetElapsedMilliseconds() > 300d) {
                 return true;
             }
             Dictionary<string, VCFile> existingFiles = node.GetFiles();
-            if (started.d() > 300d) {
+            if (started.GetElapsedMilliseconds() > 300d) {
                 return true;
             }
             // A folder counts as synchronized only if the filter holds exactly the same file names
@@ -140,7 +140,7 @@ internal partial class ProjectSyncSession : IProjectEditContext, IDisposable {
         // A batch of more small changes than the configured fast-import threshold is written
         // straight to the project file. Below the threshold it goes through the IDE project model
         // one item at a time.
-        bool rewriteProjectFile = smallChanges > PopupServices.p2.q1().Common.GUI.FastFileImportThreshold;
+        bool rewriteProjectFile = smallChanges > PopupServices.Preferences.Get().Common.GUI.FastFileImportThreshold;
         if (packageInformation.HasValue) {
             try {
                 ProjectPackageInformation information = packageInformation.Value;
@@ -218,7 +218,7 @@ internal partial class ProjectSyncSession : IProjectEditContext, IDisposable {
                         window.Close();
                     }
                 };
-                PopupServices.n1(window);
+                PopupServices.ShowDialog(window);
                 // The window path returns here so that Apply runs once, from the ContentRendered
                 // handler, and not again on the line below.
                 return;
@@ -370,7 +370,7 @@ internal partial class ProjectSyncSession : IProjectEditContext, IDisposable {
                         node = FilterNode.Create(ProjectWriter.FindHeadersFilter(session.project.u, null));
                         break;
                     case FolderKind.Root:
-                        node = new FilterNode.ProjectNode(session.project.u);
+                        node = new FilterNode.VcProjectItemContainer(session.project.u);
                         break;
                     }
                 } catch {
@@ -813,10 +813,10 @@ internal partial class ProjectSyncSession : IProjectEditContext, IDisposable {
             // Header extensions are applied after source extensions, so an extension listed in
             // both counts as a header. Missing settings give an empty list and fall through to the
             // checks by suffix.
-            foreach (string extension in (PopupServices.p2.q1().Common.Files.SourceExtensionsToImport ?? "").Split(';')) {
+            foreach (string extension in (PopupServices.Preferences.Get().Common.Files.SourceExtensionsToImport ?? "").Split(';')) {
                 isSourceByExtension[extension] = true;
             }
-            foreach (string extension in (PopupServices.p2.q1().Common.Files.HeaderExtensionsToImport ?? "").Split(';')) {
+            foreach (string extension in (PopupServices.Preferences.Get().Common.Files.HeaderExtensionsToImport ?? "").Split(';')) {
                 isSourceByExtension[extension] = false;
             }
             if (folder.IsRemoved) {

@@ -36,7 +36,7 @@ public class VisualGdbTestContainerDiscoverer : ITestContainerDiscoverer
 
         private DateTime[] testSetTimestamps;
         private readonly string source;
-        private readonly IEnumerable<Guid> debugEngines = new Guid[1] { VisualGDB.GDBDebugEngine.x };
+        private readonly IEnumerable<Guid> debugEngines = new Guid[1] { VisualGDB.GDBDebugEngine.EngineId };
         public IEnumerable<Guid> DebugEngines => debugEngines;
         public ITestContainerDiscoverer Discoverer => discoverer;
 
