@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using EnvDTE;
+using Ide;
 using Microsoft.VisualStudio.TestPlatform.ObjectModel;
 using Microsoft.VisualStudio.TestPlatform.ObjectModel.Adapter;
 using Microsoft.VisualStudio.TestPlatform.ObjectModel.Logging;
@@ -36,17 +37,26 @@ namespace Tests.Projects
             return new ProjectFileModel(project);
         }
 
+        /// <summary>The IDE's services with a DTE whose build events hand their OnBuildDone handler to <paramref name="buildDone"/>.</summary>
+        private static IServiceProvider StandInIde(out _dispBuildEvents_OnBuildDoneEventHandler[] buildDone)
+        {
+            var handlers = buildDone = new _dispBuildEvents_OnBuildDoneEventHandler[1];
+            var log = new List<string>();
+            var buildEvents = new IdeObject(log, "BuildEvents").Answer("add_OnBuildDone", a => { handlers[0] = (_dispBuildEvents_OnBuildDoneEventHandler)a[0]; return null; }).Object;
+            var events = new IdeObject(log, "Events").Answer("get_BuildEvents", a => buildEvents).Object;
+            var dte = new IdeObject(log, "DTE").Answer("get_Events", a => events).Object;
+            var services = new IdeServices();
+            services.Services[typeof(DTE)] = dte;
+            return services;
+        }
+
         [Fact]
         public void ProjectsOfTheSolutionGiveContainersThatPart001Lists()
         {
             string root = ProjectFixture.NewFolder();
             var app = MakeProject(root, "App", "Math::Adds @ main.c:3\n");
             var lib = MakeProject(root, "Lib", "Io::Reads\n", "Smoke::Boots\n");
-            var buildEvents = IdeObject.Create<BuildEvents>();
-            var events = IdeObject.Create<Events>(new Dictionary<string, Func<object[], object>> { ["BuildEvents"] = a => buildEvents });
-            var dte = IdeObject.Create<DTE>(new Dictionary<string, Func<object[], object>> { ["Events"] = a => events });
-            var services = IdeObject.Create<IServiceProvider>(new Dictionary<string, Func<object[], object>> { ["GetService"] = a => (Type)a[0] == typeof(DTE) ? dte : null });
-            var discoverer = new VisualGdbTestContainerDiscoverer(services);
+            var discoverer = new VisualGdbTestContainerDiscoverer(StandInIde(out var buildDone));
             int updates = 0;
             discoverer.TestContainersUpdated += (s, e) => updates++;
             var solution = PopupServices.p2.i1().m3();
@@ -76,7 +86,7 @@ namespace Tests.Projects
                 // A rebuilt program makes the container compare as changed; a build refreshes the test window.
                 File.SetLastWriteTime(Path.Combine(root, "App", "bin", "App.tests"), DateTime.Now.AddMinutes(1));
                 Assert.NotEqual(0, discoverer.TestContainers.First().CompareTo(containers[0]));
-                IdeObject.Of(buildEvents).Raise("OnBuildDone", vsBuildScope.vsBuildScopeSolution, vsBuildAction.vsBuildActionBuild);
+                buildDone[0](vsBuildScope.vsBuildScopeSolution, vsBuildAction.vsBuildActionBuild);
                 Assert.Equal(3, updates);
             }
             finally
@@ -95,10 +105,7 @@ namespace Tests.Projects
             File.WriteAllText(Path.Combine(root, "Empty", "Empty-Debug.vgdbsettings"), "<VisualGDBProjectSettings2 />");
             var broken = MakeProject(root, "Broken", "");
             File.WriteAllText(Path.Combine(root, "Broken", "Broken-Debug.vgdbsettings"), "not xml");
-            var buildEvents = IdeObject.Create<BuildEvents>();
-            var events = IdeObject.Create<Events>(new Dictionary<string, Func<object[], object>> { ["BuildEvents"] = a => buildEvents });
-            var dte = IdeObject.Create<DTE>(new Dictionary<string, Func<object[], object>> { ["Events"] = a => events });
-            var discoverer = new VisualGdbTestContainerDiscoverer(IdeObject.Create<IServiceProvider>(new Dictionary<string, Func<object[], object>> { ["GetService"] = a => dte }));
+            var discoverer = new VisualGdbTestContainerDiscoverer(StandInIde(out _));
             var solution = PopupServices.p2.i1().m3();
             try
             {

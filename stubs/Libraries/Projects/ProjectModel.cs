@@ -9,6 +9,7 @@ using System.Xml;
 using BSPEngine;
 using Microsoft.VisualStudio.VCProjectEngine;
 using VisualGDB;
+using VisualGDB.Backend.Subsystems;
 using VisualGDB.Interfaces.Plugins;
 
 /// <summary>A project of the solution, as the back end sees it.</summary>
@@ -95,7 +96,10 @@ public partial class ProjectFileModel : q11
     }
 
     public override ProjectSettingsFileInfo i_2(string configuration)
-        => new ProjectSettingsFileInfo(Path.Combine(Path.GetDirectoryName(m_Path), g_2() + "-" + (configuration ?? ActiveConfiguration) + ".vgdbsettings"));
+        {
+        string file = Path.Combine(Path.GetDirectoryName(m_Path), g_2() + "-" + (configuration ?? ActiveConfiguration) + ".vgdbsettings");
+        return new ProjectSettingsFileInfo { SettingsFile = file, SettingsFileExists = File.Exists(file) };
+    }
 }
 
 namespace VisualGDB.Backend.Subsystems

@@ -5,8 +5,6 @@ namespace VisualGDB
     {
         public partial class CommonSettings
         {
-            public GUISettings GUI = new GUISettings();
-
             public partial class GUISettings
             {
                 /// <summary>Above this many added files a project file is rewritten instead of edited item by item.</summary>

@@ -7,9 +7,6 @@ using System.Threading;
 
 public static partial class PopupServices
 {
-    /// <summary>The back end's services: the projects.</summary>
-    public static CoreServices p2 { get; } = new CoreServices();
-
     /// <summary>Tells listeners that a project was loaded, changed or closed.</summary>
     public static ProjectChangeEvents x { get; } = new ProjectChangeEvents();
 
@@ -25,20 +22,16 @@ public static partial class PopupServices
     public static PackageHelperService PackageHelper { get; } = new PackageHelperService();
 }
 
-public partial class CoreServices
+public static partial class PopupServices
 {
-    private readonly ProjectManager m_Projects = new ProjectManager();
+    /// <summary>What p2.i1() gives: the project manager, which also opens the settings editor.</summary>
+    public partial class SettingsEditorLauncher
+    {
+        private readonly SolutionProjects m_Solution = new SolutionProjects();
 
-    /// <summary>The project manager.</summary>
-    public ProjectManager i1() => m_Projects;
-}
-
-public partial class ProjectManager
-{
-    private readonly SolutionProjects m_Solution = new SolutionProjects();
-
-    /// <summary>The projects of the open solution.</summary>
-    public SolutionProjects m3() => m_Solution;
+        /// <summary>The projects of the open solution.</summary>
+        public SolutionProjects m3() => m_Solution;
+    }
 }
 
 /// <summary>The projects that the IDE has loaded; the IDE (or a test playing it) adds and removes them.</summary>
