@@ -33,7 +33,8 @@ namespace Tests.Commands
             public int Runs;
             public event EventHandler Changed;
             public event EventHandler Saved;
-            public void OnDocumentChanged() { Runs++; }
+            public Exception Failure;
+            public void OnDocumentChanged() { Runs++; if (Failure != null) throw Failure; }
             public void Raise() { Changed?.Invoke(this, EventArgs.Empty); Saved?.Invoke(this, EventArgs.Empty); }
         }
 
@@ -97,6 +98,26 @@ namespace Tests.Commands
             Assert.True(combo.Visible);
             Assert.False(combo.Enabled);
             run.Invoke();
+            Assert.Equal(1, host.Runs);
+        }
+
+        [Fact]
+        public void TheComboShowsTheCurrentItemAndARunFailureIsReportedNotThrown()
+        {
+            var host = new Host { Items = new object[0], Current = new Item("Attach"), Document = CommandState.State2, Failure = new InvalidOperationException("no device") };
+            var group = new ProjectMenuCommandGroup(host, ToolCommandSet.DebuggerSetupCombo, ToolCommandSet.DebuggerSetupComboList, ToolCommandSet.DebuggerSetupRun);
+            IntPtr variant = Marshal.AllocHGlobal(64);
+            try
+            {
+                Find(group.Commands, ToolCommandSet.DebuggerSetupCombo).Invoke(null, variant);
+                Assert.Equal("Attach", Marshal.GetObjectForNativeVariant(variant));
+            }
+            finally
+            {
+                Marshal.FreeHGlobal(variant);
+            }
+
+            group.Commands.Single(c => c.CommandID.ID == (int)ToolCommandSet.DebuggerSetupRun).Invoke();
             Assert.Equal(1, host.Runs);
         }
     }
