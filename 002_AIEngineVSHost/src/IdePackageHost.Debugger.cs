@@ -20,7 +20,9 @@ internal partial class IdePackageHost
 
 	internal readonly MemoryPaneHost MemoryPane = new MemoryPaneHost();
 
-	internal readonly ToolWindowControl<TaskListModel, TaskListToolWindow, ToolWindowActivationMode> TaskWindowFactory = new ToolWindowControl<TaskListModel, TaskListToolWindow, ToolWindowActivationMode>();
+	private ToolWindowControl<TaskListModel, TaskListToolWindow, ToolWindowActivationReason> taskWindow;
+
+	internal ToolWindowControl<TaskListModel, TaskListToolWindow, ToolWindowActivationReason> TaskWindowFactory => taskWindow ?? (taskWindow = new ToolWindowControl<TaskListModel, TaskListToolWindow, ToolWindowActivationReason>(Services, m_Package));
 
 	/// <summary>
 	/// The launch options of a project for the GDB engine, with the engine and port supplier that take them.
@@ -66,6 +68,16 @@ internal partial class IdePackageHost
 		public VCProjectWrapper(IdePackageHost host, Project project)
 			: base(host.Dte.Solution, (VCProject)project.Object, project.FullName)
 		{
+		}
+	}
+
+	/// <summary>The window of the tasks that the debug back end runs.</summary>
+	[System.Runtime.InteropServices.Guid("5b0e7a52-0d3c-4f43-9a4e-2f6c1d7e8a31")]
+	internal class TaskListToolWindow : ToolWindowFrame<TaskListModel>
+	{
+		public TaskListToolWindow()
+		{
+			Caption = "VisualGDB Tasks";
 		}
 	}
 

@@ -50,11 +50,8 @@ namespace VisualGDB
 		public void Reset() => ResetCount++;
 	}
 
+	/// <summary>Plain stand-in for the GUI library's task list control (WPF).</summary>
 	public partial class TaskListModel
-	{
-	}
-
-	public partial class TaskListToolWindow
 	{
 	}
 }

@@ -94,22 +94,6 @@ namespace VisualGDB
 			(dte.ActiveSolutionProjects as Array)?.OfType<Project>().FirstOrDefault(p => p.UniqueName == uniqueName) ?? FindProjectByUniqueName(dte, uniqueName);
 	}
 
-	public static partial class ProjectConfigHelper
-	{
-		/// <summary>Loads the debug settings (.vgdbsettings beside the project) of the project's active configuration.</summary>
-		public static bool TryLoadSettings(DTE dte, Project project, out VisualGDBProjectSettings2 settings)
-		{
-			settings = null;
-			string dir = Path.GetDirectoryName(project.FullName);
-			string configuration = project.ConfigurationManager?.ActiveConfiguration?.ConfigurationName;
-			string file = Path.Combine(dir, Path.GetFileNameWithoutExtension(project.FullName) + "-" + configuration + ".vgdbsettings");
-			if (!File.Exists(file))
-				return false;
-			settings = BSPEngine.XmlTools.LoadObject<VisualGDBProjectSettings2>(file);
-			return settings != null;
-		}
-	}
-
 	/// <summary>Helpers of the back end over the IDE's automation model.</summary>
 	public static partial class DteHelpers
 	{
@@ -136,5 +120,21 @@ namespace VisualGDB
 
 		/// <summary>Plain stand-in: the C/C++ project engine that would apply the file filters to the projects is not here.</summary>
 		public static bool Compile(DTE dte, string[] clCppFiles, string[] clNonCppFiles, string[] resourceFiles, string[] projectReferences, bool rebuild, object log) => false;
+	}
+}
+
+public static partial class ProjectConfigHelper
+{
+	/// <summary>Loads the debug settings (.vgdbsettings beside the project) of the project's active configuration.</summary>
+	public static bool TryLoadSettings(DTE dte, Project project, out VisualGDB.VisualGDBProjectSettings2 settings)
+	{
+		settings = null;
+		string dir = Path.GetDirectoryName(project.FullName);
+		string configuration = project.ConfigurationManager?.ActiveConfiguration?.ConfigurationName;
+		string file = Path.Combine(dir, Path.GetFileNameWithoutExtension(project.FullName) + "-" + configuration + ".vgdbsettings");
+		if (!File.Exists(file))
+			return false;
+		settings = BSPEngine.XmlTools.LoadObject<VisualGDB.VisualGDBProjectSettings2>(file);
+		return settings != null;
 	}
 }
