@@ -1679,7 +1679,7 @@ internal class ChangesetAdornmentTagger2 : ITagger<InterLineAdornmentTag>, ITagg
 			// The height of each line is rounded up to a whole pixel, so the reserved space is
 			// never short of the text.
 			_singleLineHeightInPixels = Math.Ceiling(_defaultTextHeightInPixels * (_font?.FontFamily.LineSpacing ?? 1));
-			_tag = new InterLineAdornmentTag(Rend, isBeforeText, _singleLineHeightInPixels * linesToRender.Length, HorizontalPositioningMode.Fixed, 0, null);
+			_tag = new InterLineAdornmentTag(Rend, isBeforeText, _singleLineHeightInPixels * linesToRender.Length, HorizontalPositioningMode.ViewRelative, 0, null);
 		}
 
 		private UIElement Rend(InterLineAdornmentTag tag, IWpfTextView view, SnapshotPoint point)

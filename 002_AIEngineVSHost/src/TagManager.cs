@@ -458,7 +458,7 @@ class AdornmentTagSpan : ITagSpan<InterLineAdornmentTag>
     {
         // The adornment height is fixed when the tag is created; a later height change needs new
         // tags.
-        Tag = new InterLineAdornmentTag(CreateCaption, true, _Data.GetHeight(), HorizontalPositioningMode.Left, 0, _OnRemoved);
+        Tag = new InterLineAdornmentTag(CreateCaption, true, _Data.GetHeight(), HorizontalPositioningMode.ViewRelative, 0, _OnRemoved);
         Span = span;
         this._Data = _Data;
     }
