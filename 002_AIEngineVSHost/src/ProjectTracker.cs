@@ -19,7 +19,7 @@ class ProjectTracker : IDisposable, IVsUpdateSolutionEvents, IMultiProjectInform
 {
     readonly zb2 profileProvider;
     readonly EnvDTE.DTE dte;
-    readonly eo1 projectFactory;
+    readonly IProjectResolver projectFactory;
     readonly xg4 backEndFactory;
     readonly ExtentProvider logger;
     readonly CppLanguageServiceObject languageService;
@@ -75,7 +75,7 @@ class ProjectTracker : IDisposable, IVsUpdateSolutionEvents, IMultiProjectInform
         this.backEndFactory = backEndFactory;
         this.languageService = languageService;
         logger = languageService.LogManager.n(kh2.Component.dz);
-        projectFactory = new us4();
+        projectFactory = new VcxprojProjectWizard();
 
         // Only on these versions are existing projects enumerated by hand and configuration
         // changes taken from OnActiveProjectCfgChange.
@@ -220,7 +220,7 @@ class ProjectTracker : IDisposable, IVsUpdateSolutionEvents, IMultiProjectInform
         if (!(project is EnvDTE.Project ep))
             throw new Exception("Automation object for " + projectPath + " is of an unexpected type");
 
-        var ivcproj = projectFactory.a_2(dte.Solution, ep);
+        var ivcproj = projectFactory.ResolveProject(dte.Solution, ep);
         var ivcconfig = ivcproj.Configurations.FirstOrDefault(filter.MatchesConfigName);
         if (ivcconfig == null)
             return null;
@@ -946,7 +946,7 @@ class ProjectTracker : IDisposable, IVsUpdateSolutionEvents, IMultiProjectInform
                 {
                     try
                     {
-                        return this.owner.projectFactory.a_2(owner.languageService.DTE.Solution, pr).ReferencedProjectFullPaths;
+                        return this.owner.projectFactory.ResolveProject(owner.languageService.DTE.Solution, pr).ReferencedProjectFullPaths;
                     }
                     catch
                     {

@@ -12,7 +12,7 @@ using VisualGDB.VSPackage;
 /// <summary>
 /// Creates Visual C++ projects from the default.vcxproj templates.
 /// </summary>
-public class VcxprojProjectWizard : genericVCProject
+public class VcxprojProjectWizard : genericVCProject, IProjectResolver
 {
     public string Extension => "vcxproj";
 

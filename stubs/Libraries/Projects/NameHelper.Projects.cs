@@ -1,4 +1,4 @@
-// Stand-in for the core library's path helpers (Dravidor.Core.Tools.NameHelper): relative paths.
+// Stand-in for the core library's path helpers (Dravidor.Core.Tools.NameHelper, PathUtil, DravidorDevTools.Documents.DocumentPath): relative and absolute paths.
 using System;
 using System.IO;
 
@@ -15,6 +15,26 @@ namespace Dravidor.Core.Tools
                 return path;
             string relative = Uri.UnescapeDataString(baseUri.MakeRelativeUri(pathUri).ToString());
             return forceForwardSlashes ? relative : relative.Replace('/', Path.DirectorySeparatorChar);
+        }
+    }
+}
+
+namespace Dravidor.Core.Tools
+{
+    public static partial class PathUtil
+    {
+        /// <summary>Whether the path is absolute.</summary>
+        public static bool n5(string path) => Path.IsPathRooted(path);
+    }
+}
+
+namespace DravidorDevTools.Documents
+{
+    public partial struct DocumentPath
+    {
+        /// <summary>A path as the project names it (<paramref name="projectRelativePath"/>, or null) and as a full path.</summary>
+        public DocumentPath(string fullPath, string projectRelativePath) : this(fullPath)
+        {
         }
     }
 }

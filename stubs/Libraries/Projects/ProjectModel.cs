@@ -164,3 +164,17 @@ namespace VisualGDB.Backend.Subsystems
         }
     }
 }
+
+public abstract partial class q11
+{
+    /// <summary>An editor of the settings of the active configuration (made when missing and <paramref name="createIfMissing"/>), or null.</summary>
+    public virtual z93 e_2(bool createIfMissing)
+    {
+        string file = i_2(null).SettingsFile;
+        if (!File.Exists(file) && !createIfMissing)
+            return null;
+        var settings = File.Exists(file) ? XmlTools.LoadObject<VisualGDBProjectSettings2>(file) : new VisualGDBProjectSettings2();
+        settings.SavedFileName = file;
+        return new z93(settings);
+    }
+}

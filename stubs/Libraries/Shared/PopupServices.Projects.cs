@@ -31,6 +31,9 @@ public static partial class PopupServices
 
         /// <summary>The projects of the open solution.</summary>
         public SolutionProjects m3() => m_Solution;
+
+        /// <summary>The loaded project whose file is <paramref name="projectPath"/>, or null.</summary>
+        public q11 c2_2(string projectPath) => m_Solution.a_2(true).FirstOrDefault(p => string.Equals(p.z(), projectPath, StringComparison.OrdinalIgnoreCase));
     }
 }
 
