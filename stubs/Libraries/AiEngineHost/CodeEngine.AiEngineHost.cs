@@ -6,6 +6,7 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using System.Threading;
+using Dravidor.Core.Tools;
 using Dravidor.ObjectSystem.Keyboard;
 using DravidorDevTools.Documents;
 using DravidorDevTools.Parsing.SemanticOutline;
@@ -54,6 +55,30 @@ namespace CppLanguageService
     public partial class CppLanguageSessionWrapper
     {
     }
+
+    /// <summary>The engine's parse session of an open file: the project it parses the file in.</summary>
+    public partial class FileSession
+    {
+        public FileSessionProject Project;
+    }
+
+    public partial class FileSessionProject
+    {
+        /// <summary>The engine's object of the file (a ProjectFile).</summary>
+        public object File;
+    }
+
+    /// <summary>What the engine shows for an open file.</summary>
+    public partial class FilePresenter
+    {
+        public FilePresenterModel Model;
+    }
+
+    public partial class FilePresenterModel
+    {
+        /// <summary>The engine's object of the file (a ProjectFile).</summary>
+        public object SemanticObject;
+    }
 }
 
 namespace CppProjectEngine
@@ -72,6 +97,8 @@ namespace CppProjectEngine
         public Dravidor.GUI.Portable.AdvancedEditor.CodeAnnotations.ICodeAnnotationPresenterFactoryCollection GetCodeAnnotationFactories() => null;
 
         public IEnumerable<CodeProject> GetProjectSnapshots() => Projects.ToArray();
+
+        public ProjectFile FindFile(string path) => path == null ? null : Projects.SelectMany(p => p.Files).FirstOrDefault(f => PathUtil.IsSameFile(f.FilePath, path));
 
         public void LogInternalException(Exception exception, string message) => Console.Error.WriteLine(message + ": " + exception);
     }
