@@ -69,7 +69,7 @@ public class ChangesetAdornmentTagger : IViewTaggerProvider
 	{
 		// Throws when no tagger has been created for the view yet, because GetOrDefault then gives
 		// null.
-		return _Managers.GetOrDefault<ITextView, ChangesetAdornmentTagger2>(aView).CreateSession(aModel, aContext);
+		return _Managers.GetOrDefault<ITextView, ChangesetAdornmentTagger2>(aView).CreateChangesetAdornments(aModel, aContext);
 	}
 
 	internal readonly ChangesetCache ChangesetStore = new ChangesetCache();

@@ -76,8 +76,8 @@ internal class ChangesetAdornmentTagger2 : ITagger<InterLineAdornmentTag>, ITagg
 		// line states is resized.
 		foreach (ITextChange change in e.Changes.Reverse())
 		{
-			SourceRange originalSourceSpan = CoordinateConverter.t(new SnapshotSpan(e.Before, change.OldSpan));
-			SourceRange modifiedSourceSpan = CoordinateConverter.t(new SnapshotSpan(e.After, change.NewSpan));
+			SourceRange originalSourceSpan = CoordinateConverter.ToSourceRange(new SnapshotSpan(e.Before, change.OldSpan));
+			SourceRange modifiedSourceSpan = CoordinateConverter.ToSourceRange(new SnapshotSpan(e.After, change.NewSpan));
 			CurrentAdornments?.ApplyChange(new TextChangeInfo(originalSourceSpan.InclusiveStart, originalSourceSpan.ExclusiveEnd, modifiedSourceSpan.ExclusiveEnd));
 		}
 	}
@@ -130,7 +130,7 @@ internal class ChangesetAdornmentTagger2 : ITagger<InterLineAdornmentTag>, ITagg
 		List<ITagSpan<InterLineAdornmentTag>> renderers = new List<ITagSpan<InterLineAdornmentTag>>();
 		foreach (SnapshotSpan span in spans)
 		{
-			SourceRange sourceSpan = CoordinateConverter.t(span);
+			SourceRange sourceSpan = CoordinateConverter.ToSourceRange(span);
 			// The end line is visited too, because a span can end partway into it and that line
 			// may still own a phantom insertion.
 			for (int i = sourceSpan.InclusiveStart.Line; i <= sourceSpan.ExclusiveEnd.Line; i++)
@@ -148,7 +148,7 @@ internal class ChangesetAdornmentTagger2 : ITagger<InterLineAdornmentTag>, ITagg
 		List<ITagSpan<IntraTextAdornmentTag>> results = new List<ITagSpan<IntraTextAdornmentTag>>();
 		foreach (SnapshotSpan span in spans)
 		{
-			SourceRange sourceSpan = CoordinateConverter.t(span);
+			SourceRange sourceSpan = CoordinateConverter.ToSourceRange(span);
 			for (int i = sourceSpan.InclusiveStart.Line; i <= sourceSpan.ExclusiveEnd.Line; i++)
 				CurrentAdornments?.GetIntraLineTags(i, results);
 		}
@@ -157,13 +157,13 @@ internal class ChangesetAdornmentTagger2 : ITagger<InterLineAdornmentTag>, ITagg
 
 	public SourceCoordinates GetCaretPosition()
 	{
-		return CoordinateConverter.e(_view.Caret.Position.BufferPosition);
+		return CoordinateConverter.ToSourceCoordinates(_view.Caret.Position.BufferPosition);
 	}
 
 	public SourceRange GetSelectedRange()
 	{
-		SourceCoordinates start = CoordinateConverter.e(_view.Selection.Start.Position);
-		SourceCoordinates end = CoordinateConverter.e(_view.Selection.End.Position);
+		SourceCoordinates start = CoordinateConverter.ToSourceCoordinates(_view.Selection.Start.Position);
+		SourceCoordinates end = CoordinateConverter.ToSourceCoordinates(_view.Selection.End.Position);
 		// Ordering the ends keeps InclusiveStart at or before ExclusiveEnd, which the edit
 		// matching in RevertEdits depends on.
 		return new SourceRange(start, end).OrderAscending();
@@ -371,10 +371,10 @@ internal class ChangesetAdornmentTagger2 : ITagger<InterLineAdornmentTag>, ITagg
 					SnapshotPoint start = collapsed.Extent.GetStartPoint(snapshot);
 					SnapshotPoint end = collapsed.Extent.GetEndPoint(snapshot);
 
-					SourceCoordinates sourceStart = CoordinateConverter.e(start);
+					SourceCoordinates sourceStart = CoordinateConverter.ToSourceCoordinates(start);
 					// The first line of a collapsed region stays visible, so only the lines after
 					// it are counted; a region from line 10 to line 14 hides 4 lines.
-					int collapsedLineLength = CoordinateConverter.e(end).Line - sourceStart.Line;
+					int collapsedLineLength = CoordinateConverter.ToSourceCoordinates(end).Line - sourceStart.Line;
 
 					cachedCollapsedLineCount += collapsedLineLength;
 
