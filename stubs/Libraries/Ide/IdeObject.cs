@@ -56,7 +56,8 @@ namespace Ide
 
         string IRemotingTypeInfo.TypeName { get; set; }
 
-        bool IRemotingTypeInfo.CanCastTo(Type fromType, object o) => fromType.IsInterface;
+        // COM objects are not dynamic objects of the DLR: the C# binder binds them by their own members.
+        bool IRemotingTypeInfo.CanCastTo(Type fromType, object o) => fromType.IsInterface && fromType != typeof(System.Dynamic.IDynamicMetaObjectProvider);
     }
 
     /// <summary>The IDE's global service provider: services by the type they are asked for.</summary>
