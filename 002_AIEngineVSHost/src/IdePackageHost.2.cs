@@ -6,45 +6,45 @@ internal partial class IdePackageHost : PackageBase, System.IDisposable {
     private void InitializeToolWindows(VisualGDB.VSPackage.VisualGDBPackageCommon common) {
         IdePackageHost.ToolWindowWiringState wiring = new IdePackageHost.ToolWindowWiringState();
         wiring.Host = this;
-        ConsoleWindows.ProgramConsole = new IdePackageHost.ToolWindowRegistration<VisualGDB.VSPackage.ProgramConsoleToolWindow>(this.windowManager, this, PackageCommandSet.ShowProgramConsole, true);
-        ConsoleWindows.GdbServerConsole = new IdePackageHost.ToolWindowRegistration<VisualGDB.VSPackage.GDBServerConsoleToolWindow>(this.windowManager, this, PackageCommandSet.ShowGdbServerConsole, true);
-        ConsoleWindows.VirtualGdbOutput = new IdePackageHost.ToolWindowRegistration<VisualGDB.VSPackage.VirtualGDBOutputToolWindow>(this.windowManager, this, PackageCommandSet.ShowVirtualGdbOutput, true);
-        this.combinedConsoleWindow = new ToolWindowRegistration<VisualGDB.GUI.Portable.ToolWindows.CombinedOutputToolControl.ControllerImpl, VisualGDB.VSPackage.CombinedConsoleToolWindow, VisualGDB.GUI.Portable.ToolWindows.ConsoleActivationReason>(this.windowManager, common, new System.Nullable<PackageCommandSet>(PackageCommandSet.ShowCombinedConsole), ToolWindowOptions.Persistent);
-        gdbSessionWindow = new ToolWindowRegistration<VisualGDB.GUI.Portable.Debugging.GDBSessionToolControl.ModelImpl, VisualGDB.VSPackage.GDBSessionToolWindow, VisualGDB.GUI.Portable.Debugging.GDBSessionActivationReason>(this.windowManager, common, new System.Nullable<PackageCommandSet>(PackageCommandSet.ShowGdbSession), ToolWindowOptions.Persistent);
-        this.diagnosticsWindow = new ToolWindowControl<VisualGDB.Add_In.Tool_Windows.WPF.DiagnosticsToolControl, VisualGDB.VSPackage.DiagnosticsToolWindow, ToolWindowActivationReason>(this.windowManager, common);
-        hardwareRegistersWindow = new ToolWindowControl<VisualGDB.Add_In.Tool_Windows.WPF.HardwareRegisters.HardwareRegistersToolControl, VisualGDB.VSPackage.EmbeddedRegistersToolWindow, VisualGDB.Add_In.Tool_Windows.WPF.HardwareRegisters.HardwareRegistersActivationReason>(this.windowManager, common, new System.Nullable<PackageCommandSet>(PackageCommandSet.ShowHardwareRegisters), false);
-        this.logCatWindow = new ToolWindowControl<LogCatControl, VisualGDB.VSPackage.LogCatToolWindow, ToolWindowActivationReason>(this.windowManager, common);
-        this.androidFileManagerWindow = new ToolWindowControl<AndroidFileControl, VisualGDB.VSPackage.AndroidFileManagerToolWindow, ToolWindowActivationReason>(this.windowManager, common);
-        this.rawTerminalWindow = new ToolWindowRegistration<DravidorDevGUI.Terminal.LowLevel.LowLevelTerminalToolControl.ModelImpl, VisualGDB.VSPackage.RawTerminalToolWindow, DravidorDevGUI.Terminal.LowLevel.RawTerminalActivationReason>(this.windowManager, common, new System.Nullable<PackageCommandSet>(PackageCommandSet.ShowRawTerminal), ToolWindowOptions.KeyboardInput);
-        memoryExplorerWindow = new ToolWindowControl<VisualGDB.Add_In.Tool_Windows.WPF.MemoryExplorerToolControl, VisualGDB.VSPackage.MemoryExplorerToolWindow, VisualGDB.Add_In.Tool_Windows.WPF.MemoryExplorerActivationReason>(this.windowManager, common, new System.Nullable<PackageCommandSet>(PackageCommandSet.ShowMemoryExplorer), true);
-        profilerWindow = new ToolWindowControl<ProfilerControl, VisualGDB.VSPackage.ProfilerToolWindow, VisualGDB.Add_In.Tool_Windows.ProfilerActivationReason>(this.windowManager, common, new System.Nullable<PackageCommandSet>(PackageCommandSet.ShowProfiler), false);
-        this.realTimeWatchWindow = new ToolWindowControl<VisualGDB.GUI.AdvancedAnalysis.GUI.AdvancedAnalysis.RealTimeWatch.RealTimeWatchToolControl, VisualGDB.VSPackage.RealTimeWatchToolWindow, VisualGDB.GUI.AdvancedAnalysis.GUI.RealTimeWatchActivationReason>(this.windowManager, common, new System.Nullable<PackageCommandSet>(PackageCommandSet.ShowRealTimeWatch), false);
-        integrationTestWindow = new ToolWindowControl<VisualGDB.WPF.IntegrationTests.IntegrationTestStatusToolControl, VisualGDB.VSPackage.EmbeddedIntegrationTestToolWindow, VisualGDB.WPF.IntegrationTests.IntegrationTestActivationReason>(this.windowManager, common, new System.Nullable<PackageCommandSet>(PackageCommandSet.ShowIntegrationTests), false);
-        chronometerWindow = new ToolWindowControl<VisualGDB.Add_In.Tool_Windows.WPF.ChronometerToolControl, VisualGDB.VSPackage.ChronometerToolWindow, VisualGDB.Add_In.Tool_Windows.WPF.ChronometerActivationReason>(this.windowManager, common, new System.Nullable<PackageCommandSet>(PackageCommandSet.ShowChronometer), false);
-        this.codeCoverageWindow = new ToolWindowControl<VisualGDB.Add_In.Tool_Windows.WPF.CoverageReportsToolControl, VisualGDB.VSPackage.CodeCoverageToolWindow, VisualGDB.Add_In.Tool_Windows.WPF.CodeCoverageActivationReason>(this.windowManager, common, new System.Nullable<PackageCommandSet>(PackageCommandSet.ShowCodeCoverage), true);
-        liveTracingWindow = new ToolWindowControl<VisualGDB.Add_In.Tool_Windows.WPF.LiveTracingToolControl, VisualGDB.VSPackage.LiveTracingToolWindow, VisualGDB.GUI.Portable.Analysis.HardwareTracingActivationReason>(this.windowManager, common, new System.Nullable<PackageCommandSet>(PackageCommandSet.ShowLiveTracing), false);
-        cmakeDebuggerWindow = new ToolWindowControl<VisualGDB.Add_In.Tool_Windows.WPF.CMakeDebugToolControl, VisualGDB.VSPackage.CMakeDebuggerToolWindow, VisualGDB.Add_In.Tool_Windows.WPF.CMakeDebuggerActivationReason>(this.windowManager, common, new System.Nullable<PackageCommandSet>(PackageCommandSet.ShowCMakeDebugger), false);
-        this.xsctSessionWindow = new ToolWindowRegistration<VisualGDB.GUI.Portable.ToolWindows.XSCTSessionToolControl.ControllerImpl, VisualGDB.VSPackage.XSCTSessionToolWindow, ToolWindowActivationReason>(this.windowManager, common, new System.Nullable<PackageCommandSet>(PackageCommandSet.ShowXsctSession), ToolWindowOptions.KeyboardInput);
-        pioDebuggerWindow = new ToolWindowControl<VisualGDB.Integration.RaspberryPi.GUI.RaspberryPi.PIO.PIODebuggerToolControl, VisualGDB.VSPackage.PIODebuggerToolWindow, VisualGDB.Integration.RaspberryPi.GUI.RaspberryPi.PIO.PIODebuggerActivationReason>(this.windowManager, common, new System.Nullable<PackageCommandSet>(PackageCommandSet.ShowPioDebugger), false);
-        this.profilingReportsWindow = new ToolWindowControl<VisualGDB.Add_In.Tool_Windows.WPF.ProjectReportsToolControl, VisualGDB.VSPackage.ProfilingReportsToolWindow, VisualGDB.Add_In.Tool_Windows.WPF.ProjectReportsActivationReason>(this.windowManager, common, new System.Nullable<PackageCommandSet>(PackageCommandSet.ShowProfilingReports), true);
-        this.liveWatchWindow = new ToolWindowControl<VisualGDB.GUI.AdvancedAnalysis.GUI.LiveWatch.LiveWatchToolControl, VisualGDB.VSPackage.LiveWatchToolWindow, VisualGDB.GUI.AdvancedAnalysis.LiveWatch.LiveWatchActivationReason>(this.windowManager, common, new System.Nullable<PackageCommandSet>(PackageCommandSet.ShowLiveWatch), true);
-        visualWatchWindow = new ToolWindowControl<VisualGDB.GUI.AdvancedAnalysis.GUI.AdvancedAnalysis.VisualWatch.VisualWatchToolControl, VisualGDB.VSPackage.VisualWatchToolWindow, VisualGDB.GUI.AdvancedAnalysis.GUI.AdvancedAnalysis.VisualWatch.VisualWatchActivationReason>(this.windowManager, common, new System.Nullable<PackageCommandSet>(PackageCommandSet.ShowVisualWatch), true);
-        this.advancedBuildLogWindow = new ToolWindowControl<VisualGDB.Add_In.Tool_Windows.WPF.AdvancedBuildLogToolControl, VisualGDB.VSPackage.AdvancedBuildLogToolWindow, ToolWindowActivationReason>(this.windowManager, common, new System.Nullable<PackageCommandSet>(PackageCommandSet.ShowAdvancedBuildLog), true);
-        codeExplorerWindow = new ToolWindowControl<VisualGDB.Add_In.Tool_Windows.WPF.CodeExplorer.CodeExplorerToolControl, VisualGDB.VSPackage.CodeExplorerToolWindow, VisualGDB.Add_In.Tool_Windows.WPF.CodeExplorer.CodeExplorerActivationReason>(this.windowManager, common, new System.Nullable<PackageCommandSet>(PackageCommandSet.ShowCodeExplorer), true);
-        this.codeExplorerDetailsWindow = new ToolWindowControl<VisualGDB.Add_In.Tool_Windows.WPF.CodeExplorer.CodeExplorerDetailsToolControl, VisualGDB.VSPackage.CodeExplorerDetailsToolWindow, ToolWindowActivationReason>(this.windowManager, common);
-        sshChannelWindow = new ToolWindowControl<SshConsoleControl, VisualGDB.VSPackage.SSHChannelToolWindow, VisualGDB.Add_In.SSHConsoleActivationReason>(this.windowManager, common, new System.Nullable<PackageCommandSet>(PackageCommandSet.ShowSshConsole), false);
-        this.cppEngineStatusWindow = new ToolWindowControl<VisualGDB.Add_In.Tool_Windows.WPF.ClangIntellISenseDiagnosticsToolControl, VisualGDB.VSPackage.CppEngineStatusToolWindow, ToolWindowActivationReason>(this.windowManager, common);
-        findSymbolResultsWindow = new ToolWindowRegistration<DravidorDevGUI.Search.SymbolResultsToolWindow.ModelImpl, VisualGDB.VSPackage.FindSymbolResultsToolWindow, SymbolSearchActivation.ActivationReason>(this.windowManager, common, default(System.Nullable<PackageCommandSet>), ToolWindowOptions.Persistent);
-        this.preprocessorLensWindow = new ToolWindowControl<PreprocessorLensControl2, VisualGDB.VSPackage.PreprocessorLensToolWindow, ToolWindowActivationReason>(this.windowManager, common);
-        tracepointListWindow = new ToolWindowControl<VisualGDB.GUI.AdvancedAnalysis.GUI.AdvancedAnalysis.Tracing.ToolControls.TracePointsToolControl, VisualGDB.VSPackage.TracepointListWindow, VisualGDB.GUI.AdvancedAnalysis.GUI.AdvancedAnalysis.Tracing.ToolControls.SoftwareTracingActivationReason>(this.windowManager, common, new System.Nullable<PackageCommandSet>(PackageCommandSet.ShowTracepoints), true);
-        this.traceDataWindow = new ToolWindowControl<VisualGDB.GUI.AdvancedAnalysis.GUI.AdvancedAnalysis.Tracing.ToolControls.TraceDataToolControl, VisualGDB.VSPackage.TraceDataWindow, VisualGDB.GUI.AdvancedAnalysis.GUI.AdvancedAnalysis.Tracing.ToolControls.SoftwareTracingActivationReason>(this.windowManager, common);
-        smartTerminalWindow = new ToolWindowRegistration<DravidorDevGUI.Terminal.SmartTerminalToolWindow.ModelImpl, VisualGDB.VSPackage.SmartTerminalToolWindowObject, ToolWindowActivationReason>(this.windowManager, common, new System.Nullable<PackageCommandSet>(PackageCommandSet.ShowSmartTerminal), ToolWindowOptions.KeyboardInput | ToolWindowOptions.MultiInstance);
-        aiSessionWindow = new ToolWindowRegistration<DravidorAICodingEngine.GUI.ToolWindows.AdvancedLinearSessionWindow.ModelImpl, VisualGDB.VSPackage.AISessionToolWindowObject, ToolWindowActivationReason>(this.windowManager, common, new System.Nullable<PackageCommandSet>(PackageCommandSet.ShowAiSession), ToolWindowOptions.KeyboardInput | ToolWindowOptions.MultiInstance);
-        this.aiContextWindow = new ToolWindowRegistration<DravidorAICodingEngine.GUI.ToolWindows.ContextFineTuningWindow.ModelImpl, VisualGDB.VSPackage.AIContextToolWindowObject, ToolWindowActivationReason>(this.windowManager, common, new System.Nullable<PackageCommandSet>(PackageCommandSet.ShowAiContext), ToolWindowOptions.KeyboardInput | ToolWindowOptions.MultiInstance);
-        this.aiDiagnosticsWindow = new ToolWindowRegistration<DravidorAICodingEngine.GUI.ToolWindows.AIDiagnosticsToolWindow.ViewModel, VisualGDB.VSPackage.AIDiagnosticsToolWindowObject, ToolWindowActivationReason>(this.windowManager, common, new System.Nullable<PackageCommandSet>(PackageCommandSet.ShowAiDiagnostics), ToolWindowOptions.KeyboardInput | ToolWindowOptions.MultiInstance);
+        ConsoleWindows.ProgramConsole = new IdePackageHost.ToolWindowRegistration<VisualGDB.VSPackage.ProgramConsoleToolWindow>(this.Services, this, PackageCommandSet.ShowProgramConsole, true);
+        ConsoleWindows.GdbServerConsole = new IdePackageHost.ToolWindowRegistration<VisualGDB.VSPackage.GDBServerConsoleToolWindow>(this.Services, this, PackageCommandSet.ShowGdbServerConsole, true);
+        ConsoleWindows.VirtualGdbOutput = new IdePackageHost.ToolWindowRegistration<VisualGDB.VSPackage.VirtualGDBOutputToolWindow>(this.Services, this, PackageCommandSet.ShowVirtualGdbOutput, true);
+        this.combinedConsoleWindow = new ToolWindowRegistration<VisualGDB.GUI.Portable.ToolWindows.CombinedOutputToolControl.ControllerImpl, VisualGDB.VSPackage.CombinedConsoleToolWindow, VisualGDB.GUI.Portable.ToolWindows.ConsoleActivationReason>(this.Services, common, new System.Nullable<PackageCommandSet>(PackageCommandSet.ShowCombinedConsole), ToolWindowOptions.Persistent);
+        gdbSessionWindow = new ToolWindowRegistration<VisualGDB.GUI.Portable.Debugging.GDBSessionToolControl.ModelImpl, VisualGDB.VSPackage.GDBSessionToolWindow, VisualGDB.GUI.Portable.Debugging.GDBSessionActivationReason>(this.Services, common, new System.Nullable<PackageCommandSet>(PackageCommandSet.ShowGdbSession), ToolWindowOptions.Persistent);
+        this.diagnosticsWindow = new ToolWindowControl<VisualGDB.Add_In.Tool_Windows.WPF.DiagnosticsToolControl, VisualGDB.VSPackage.DiagnosticsToolWindow, ToolWindowActivationReason>(this.Services, common);
+        hardwareRegistersWindow = new ToolWindowControl<VisualGDB.Add_In.Tool_Windows.WPF.HardwareRegisters.HardwareRegistersToolControl, VisualGDB.VSPackage.EmbeddedRegistersToolWindow, VisualGDB.Add_In.Tool_Windows.WPF.HardwareRegisters.HardwareRegistersActivationReason>(this.Services, common, new System.Nullable<PackageCommandSet>(PackageCommandSet.ShowHardwareRegisters), false);
+        this.logCatWindow = new ToolWindowControl<LogCatControl, VisualGDB.VSPackage.LogCatToolWindow, ToolWindowActivationReason>(this.Services, common);
+        this.androidFileManagerWindow = new ToolWindowControl<AndroidFileControl, VisualGDB.VSPackage.AndroidFileManagerToolWindow, ToolWindowActivationReason>(this.Services, common);
+        this.rawTerminalWindow = new ToolWindowRegistration<DravidorDevGUI.Terminal.LowLevel.LowLevelTerminalToolControl.ModelImpl, VisualGDB.VSPackage.RawTerminalToolWindow, DravidorDevGUI.Terminal.LowLevel.RawTerminalActivationReason>(this.Services, common, new System.Nullable<PackageCommandSet>(PackageCommandSet.ShowRawTerminal), ToolWindowOptions.KeyboardInput);
+        memoryExplorerWindow = new ToolWindowControl<VisualGDB.Add_In.Tool_Windows.WPF.MemoryExplorerToolControl, VisualGDB.VSPackage.MemoryExplorerToolWindow, VisualGDB.Add_In.Tool_Windows.WPF.MemoryExplorerActivationReason>(this.Services, common, new System.Nullable<PackageCommandSet>(PackageCommandSet.ShowMemoryExplorer), true);
+        profilerWindow = new ToolWindowControl<ProfilerControl, VisualGDB.VSPackage.ProfilerToolWindow, VisualGDB.Add_In.Tool_Windows.ProfilerActivationReason>(this.Services, common, new System.Nullable<PackageCommandSet>(PackageCommandSet.ShowProfiler), false);
+        this.realTimeWatchWindow = new ToolWindowControl<VisualGDB.GUI.AdvancedAnalysis.GUI.AdvancedAnalysis.RealTimeWatch.RealTimeWatchToolControl, VisualGDB.VSPackage.RealTimeWatchToolWindow, VisualGDB.GUI.AdvancedAnalysis.GUI.RealTimeWatchActivationReason>(this.Services, common, new System.Nullable<PackageCommandSet>(PackageCommandSet.ShowRealTimeWatch), false);
+        integrationTestWindow = new ToolWindowControl<VisualGDB.WPF.IntegrationTests.IntegrationTestStatusToolControl, VisualGDB.VSPackage.EmbeddedIntegrationTestToolWindow, VisualGDB.WPF.IntegrationTests.IntegrationTestActivationReason>(this.Services, common, new System.Nullable<PackageCommandSet>(PackageCommandSet.ShowIntegrationTests), false);
+        chronometerWindow = new ToolWindowControl<VisualGDB.Add_In.Tool_Windows.WPF.ChronometerToolControl, VisualGDB.VSPackage.ChronometerToolWindow, VisualGDB.Add_In.Tool_Windows.WPF.ChronometerActivationReason>(this.Services, common, new System.Nullable<PackageCommandSet>(PackageCommandSet.ShowChronometer), false);
+        this.codeCoverageWindow = new ToolWindowControl<VisualGDB.Add_In.Tool_Windows.WPF.CoverageReportsToolControl, VisualGDB.VSPackage.CodeCoverageToolWindow, VisualGDB.Add_In.Tool_Windows.WPF.CodeCoverageActivationReason>(this.Services, common, new System.Nullable<PackageCommandSet>(PackageCommandSet.ShowCodeCoverage), true);
+        liveTracingWindow = new ToolWindowControl<VisualGDB.Add_In.Tool_Windows.WPF.LiveTracingToolControl, VisualGDB.VSPackage.LiveTracingToolWindow, VisualGDB.GUI.Portable.Analysis.HardwareTracingActivationReason>(this.Services, common, new System.Nullable<PackageCommandSet>(PackageCommandSet.ShowLiveTracing), false);
+        cmakeDebuggerWindow = new ToolWindowControl<VisualGDB.Add_In.Tool_Windows.WPF.CMakeDebugToolControl, VisualGDB.VSPackage.CMakeDebuggerToolWindow, VisualGDB.Add_In.Tool_Windows.WPF.CMakeDebuggerActivationReason>(this.Services, common, new System.Nullable<PackageCommandSet>(PackageCommandSet.ShowCMakeDebugger), false);
+        this.xsctSessionWindow = new ToolWindowRegistration<VisualGDB.GUI.Portable.ToolWindows.XSCTSessionToolControl.ControllerImpl, VisualGDB.VSPackage.XSCTSessionToolWindow, ToolWindowActivationReason>(this.Services, common, new System.Nullable<PackageCommandSet>(PackageCommandSet.ShowXsctSession), ToolWindowOptions.KeyboardInput);
+        pioDebuggerWindow = new ToolWindowControl<VisualGDB.Integration.RaspberryPi.GUI.RaspberryPi.PIO.PIODebuggerToolControl, VisualGDB.VSPackage.PIODebuggerToolWindow, VisualGDB.Integration.RaspberryPi.GUI.RaspberryPi.PIO.PIODebuggerActivationReason>(this.Services, common, new System.Nullable<PackageCommandSet>(PackageCommandSet.ShowPioDebugger), false);
+        this.profilingReportsWindow = new ToolWindowControl<VisualGDB.Add_In.Tool_Windows.WPF.ProjectReportsToolControl, VisualGDB.VSPackage.ProfilingReportsToolWindow, VisualGDB.Add_In.Tool_Windows.WPF.ProjectReportsActivationReason>(this.Services, common, new System.Nullable<PackageCommandSet>(PackageCommandSet.ShowProfilingReports), true);
+        this.liveWatchWindow = new ToolWindowControl<VisualGDB.GUI.AdvancedAnalysis.GUI.LiveWatch.LiveWatchToolControl, VisualGDB.VSPackage.LiveWatchToolWindow, VisualGDB.GUI.AdvancedAnalysis.LiveWatch.LiveWatchActivationReason>(this.Services, common, new System.Nullable<PackageCommandSet>(PackageCommandSet.ShowLiveWatch), true);
+        visualWatchWindow = new ToolWindowControl<VisualGDB.GUI.AdvancedAnalysis.GUI.AdvancedAnalysis.VisualWatch.VisualWatchToolControl, VisualGDB.VSPackage.VisualWatchToolWindow, VisualGDB.GUI.AdvancedAnalysis.GUI.AdvancedAnalysis.VisualWatch.VisualWatchActivationReason>(this.Services, common, new System.Nullable<PackageCommandSet>(PackageCommandSet.ShowVisualWatch), true);
+        this.advancedBuildLogWindow = new ToolWindowControl<VisualGDB.Add_In.Tool_Windows.WPF.AdvancedBuildLogToolControl, VisualGDB.VSPackage.AdvancedBuildLogToolWindow, ToolWindowActivationReason>(this.Services, common, new System.Nullable<PackageCommandSet>(PackageCommandSet.ShowAdvancedBuildLog), true);
+        codeExplorerWindow = new ToolWindowControl<VisualGDB.Add_In.Tool_Windows.WPF.CodeExplorer.CodeExplorerToolControl, VisualGDB.VSPackage.CodeExplorerToolWindow, VisualGDB.Add_In.Tool_Windows.WPF.CodeExplorer.CodeExplorerActivationReason>(this.Services, common, new System.Nullable<PackageCommandSet>(PackageCommandSet.ShowCodeExplorer), true);
+        this.codeExplorerDetailsWindow = new ToolWindowControl<VisualGDB.Add_In.Tool_Windows.WPF.CodeExplorer.CodeExplorerDetailsToolControl, VisualGDB.VSPackage.CodeExplorerDetailsToolWindow, ToolWindowActivationReason>(this.Services, common);
+        sshConsoleWindow = new ToolWindowControl<SshConsoleControl, VisualGDB.VSPackage.SSHChannelToolWindow, VisualGDB.Add_In.SSHConsoleActivationReason>(this.Services, common, new System.Nullable<PackageCommandSet>(PackageCommandSet.ShowSshConsole), false);
+        this.cppEngineStatusWindow = new ToolWindowControl<VisualGDB.Add_In.Tool_Windows.WPF.ClangIntellISenseDiagnosticsToolControl, VisualGDB.VSPackage.CppEngineStatusToolWindow, ToolWindowActivationReason>(this.Services, common);
+        findSymbolResultsWindow = new ToolWindowRegistration<DravidorDevGUI.Search.SymbolResultsToolWindow.ModelImpl, VisualGDB.VSPackage.FindSymbolResultsToolWindow, SymbolSearchActivation.ActivationReason>(this.Services, common, default(System.Nullable<PackageCommandSet>), ToolWindowOptions.Persistent);
+        this.preprocessorLensWindow = new ToolWindowControl<PreprocessorLensControl2, VisualGDB.VSPackage.PreprocessorLensToolWindow, ToolWindowActivationReason>(this.Services, common);
+        tracepointListWindow = new ToolWindowControl<VisualGDB.GUI.AdvancedAnalysis.GUI.AdvancedAnalysis.Tracing.ToolControls.TracePointsToolControl, VisualGDB.VSPackage.TracepointListWindow, VisualGDB.GUI.AdvancedAnalysis.GUI.AdvancedAnalysis.Tracing.ToolControls.SoftwareTracingActivationReason>(this.Services, common, new System.Nullable<PackageCommandSet>(PackageCommandSet.ShowTracepoints), true);
+        this.traceDataWindow = new ToolWindowControl<VisualGDB.GUI.AdvancedAnalysis.GUI.AdvancedAnalysis.Tracing.ToolControls.TraceDataToolControl, VisualGDB.VSPackage.TraceDataWindow, VisualGDB.GUI.AdvancedAnalysis.GUI.AdvancedAnalysis.Tracing.ToolControls.SoftwareTracingActivationReason>(this.Services, common);
+        smartTerminalWindow = new ToolWindowRegistration<DravidorDevGUI.Terminal.SmartTerminalToolWindow.ModelImpl, VisualGDB.VSPackage.SmartTerminalToolWindowObject, ToolWindowActivationReason>(this.Services, common, new System.Nullable<PackageCommandSet>(PackageCommandSet.ShowSmartTerminal), ToolWindowOptions.KeyboardInput | ToolWindowOptions.MultiInstance);
+        aiSessionWindow = new ToolWindowRegistration<DravidorAICodingEngine.GUI.ToolWindows.AdvancedLinearSessionWindow.ModelImpl, VisualGDB.VSPackage.AISessionToolWindowObject, ToolWindowActivationReason>(this.Services, common, new System.Nullable<PackageCommandSet>(PackageCommandSet.ShowAiSession), ToolWindowOptions.KeyboardInput | ToolWindowOptions.MultiInstance);
+        this.aiContextWindow = new ToolWindowRegistration<DravidorAICodingEngine.GUI.ToolWindows.ContextFineTuningWindow.ModelImpl, VisualGDB.VSPackage.AIContextToolWindowObject, ToolWindowActivationReason>(this.Services, common, new System.Nullable<PackageCommandSet>(PackageCommandSet.ShowAiContext), ToolWindowOptions.KeyboardInput | ToolWindowOptions.MultiInstance);
+        this.aiDiagnosticsWindow = new ToolWindowRegistration<DravidorAICodingEngine.GUI.ToolWindows.AIDiagnosticsToolWindow.ViewModel, VisualGDB.VSPackage.AIDiagnosticsToolWindowObject, ToolWindowActivationReason>(this.Services, common, new System.Nullable<PackageCommandSet>(PackageCommandSet.ShowAiDiagnostics), ToolWindowOptions.KeyboardInput | ToolWindowOptions.MultiInstance);
         // The language service may be absent. In that case code-jump popups and language service
         // events are simply not wired up, and the remaining setup still runs.
-        wiring.LanguageService = base.services.GetCppLanguageServiceInstance();
+        wiring.LanguageService = base.m_Package.GetCppLanguageServiceInstance();
         if (wiring.LanguageService != null) {
             wiring.LanguageService.InnerService.JumpNavigator.PopupFactory = new System.Func<CodeJumpsRequest, CppProjectEngine.CodeJumps.ICodeJumpsPopup>(wiring.CreateCodeJumpsPopup);
             wiring.LanguageService.InnerService.AddEventHandler(new System.EventHandler<LanguageServiceEventArgs>(wiring.OnLanguageServiceEvent));
@@ -73,9 +73,9 @@ internal partial class IdePackageHost : PackageBase, System.IDisposable {
         this.registeredItems.Add((RegisteredItem)this.liveWatchWindow);
         visualWatchWindow.ControlCreated += new ToolWindowControl<VisualGDB.GUI.AdvancedAnalysis.GUI.AdvancedAnalysis.VisualWatch.VisualWatchToolControl, VisualGDB.VSPackage.VisualWatchToolWindow, VisualGDB.GUI.AdvancedAnalysis.GUI.AdvancedAnalysis.VisualWatch.VisualWatchActivationReason>.ControlCreatedHandler(wiring.OnVisualWatchCreated);
         this.registeredItems.Add((RegisteredItem)visualWatchWindow);
-        sshChannelWindow.ControlCreated += new ToolWindowControl<SshConsoleControl, VisualGDB.VSPackage.SSHChannelToolWindow, VisualGDB.Add_In.SSHConsoleActivationReason>.ControlCreatedHandler(wiring.OnSshChannelCreated);
-        this.registeredItems.Add((RegisteredItem)sshChannelWindow);
-        buildLog.AddEntryListener(new System.EventHandler<BuildLog.BuildLogEntry>(wiring.OnBuildLogEntry));
+        sshConsoleWindow.ControlCreated += new ToolWindowControl<SshConsoleControl, VisualGDB.VSPackage.SSHChannelToolWindow, VisualGDB.Add_In.SSHConsoleActivationReason>.ControlCreatedHandler(wiring.OnSshChannelCreated);
+        this.registeredItems.Add((RegisteredItem)sshConsoleWindow);
+        Log.AddEntryListener(new System.EventHandler<BuildLog.BuildLogEntry>(wiring.OnBuildLogEntry));
         // RegisterAll adds the console registrations to the same list.
         ConsoleWindows.RegisterAll(this.registeredItems);
         // The combined console is wired after RegisterAll, so it is added to registeredItems after
@@ -185,7 +185,7 @@ internal partial class IdePackageHost : PackageBase, System.IDisposable {
             if (string.IsNullOrEmpty(settings.Android.Tools.NDKPath)) {
                 // NDK and Ant paths come from the IDE's own per-user configuration hive, built
                 // from dte.RegistryRoot.
-                Microsoft.Win32.RegistryKey? ndkKey = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(dte.RegistryRoot + "_Config\\setup\\vs\\SecondaryInstaller\\AndroidNDK");
+                Microsoft.Win32.RegistryKey? ndkKey = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(m_DTE.RegistryRoot + "_Config\\setup\\vs\\SecondaryInstaller\\AndroidNDK");
                 string? ndkPath = ((ndkKey != null) ? ndkKey.GetValue("NDK_HOME") : null) as string;
                 if (ndkPath != null && System.IO.Directory.Exists(ndkPath)) {
                     settings.Android.Tools.NDKPath = ndkPath;
@@ -193,7 +193,7 @@ internal partial class IdePackageHost : PackageBase, System.IDisposable {
                 }
             }
             if (string.IsNullOrEmpty(settings.Android.Tools.ANTPath)) {
-                Microsoft.Win32.RegistryKey? antKey = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(dte.RegistryRoot + "_Config\\setup\\vs\\SecondaryInstaller\\Ant");
+                Microsoft.Win32.RegistryKey? antKey = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(m_DTE.RegistryRoot + "_Config\\setup\\vs\\SecondaryInstaller\\Ant");
                 string? antPath = ((antKey != null) ? antKey.GetValue("ANT_HOME") : null) as string;
                 if (antPath != null && System.IO.Directory.Exists(antPath)) {
                     settings.Android.Tools.ANTPath = antPath;
@@ -217,8 +217,8 @@ internal partial class IdePackageHost : PackageBase, System.IDisposable {
     }
 
     public void Dispose() {
-        this.solutionWatcher?.Dispose();
-        this.buildWatcher?.Dispose();
+        this.projectWatcher?.Dispose();
+        this.buildManagerWatcher?.Dispose();
         // Interlocked.Exchange takes the shared builder and clears the static field in one step.
         // If Dispose runs twice, only one caller gets a non-null builder and disposes it.
         InlineBuilder? builder = System.Threading.Interlocked.Exchange(ref IdePackageHost.inlineBuilder, default(InlineBuilder));
@@ -238,7 +238,7 @@ internal partial class IdePackageHost : PackageBase, System.IDisposable {
 
     private void RegisterDebugEngine() {
         try {
-            Microsoft.VisualStudio.Shell.ServiceProvider provider = new Microsoft.VisualStudio.Shell.ServiceProvider((Microsoft.VisualStudio.OLE.Interop.IServiceProvider)this.dte);
+            Microsoft.VisualStudio.Shell.ServiceProvider provider = new Microsoft.VisualStudio.Shell.ServiceProvider((Microsoft.VisualStudio.OLE.Interop.IServiceProvider)this.m_DTE);
             Microsoft.VisualStudio.Shell.Interop.IVsDebugger debugger = (Microsoft.VisualStudio.Shell.Interop.IVsDebugger)provider.GetService(typeof(Microsoft.VisualStudio.Shell.Interop.SVsShellDebugger));
             // The handlers are kept in static fields as well as passed to the interceptor, so the
             // delegates stay referenced for as long as the interceptor may call them.
@@ -260,12 +260,12 @@ internal partial class IdePackageHost : PackageBase, System.IDisposable {
     private bool SaveLaunchProjectInfo(string settingsFile, string? arguments, out string? infoFile) {
         infoFile = null;
         try {
-            EnvDTE.Project project = ProjectLocator.FindProject(this.dte, settingsFile);
+            EnvDTE.Project project = ProjectLocator.FindProject(this.m_DTE, settingsFile);
             if (project == null) {
                 return false;
             }
             string fileName = PopupServices.GetTempFileName();
-            BSPEngine.XmlTools.SaveObject(LaunchInfoBuilder.Create(this.GetProjectInfo(project, true), ProjectSettingsLoader.Load(new VisualGDB.ProjectSettingsFileInfo(settingsFile))), fileName, System.Array.Empty<System.Type>());
+            BSPEngine.XmlTools.SaveObject(LaunchInfoBuilder.Create(this.e2(project, true), VisualGDB.Backend.Subsystems.ProjectSettingsLoader.e(new VisualGDB.Backend.Subsystems.ProjectSettingsFileInfo { SettingsFile = settingsFile })), fileName, System.Array.Empty<System.Type>());
             infoFile = fileName;
             return true;
         } catch (System.Exception ex) {
@@ -299,7 +299,7 @@ internal partial class IdePackageHost : PackageBase, System.IDisposable {
             // A .vgdbsettings path is resolved to its project. An .exe path, or a null path, is
             // redirected with no project. Any other extension is not redirected.
             if (exePath != null && exePath.EndsWith(".vgdbsettings", System.StringComparison.InvariantCultureIgnoreCase)) {
-                project = ProjectLocator.FindProject(this.dte, exePath);
+                project = ProjectLocator.FindProject(this.m_DTE, exePath);
             } else if (exePath != null && !exePath.EndsWith(".exe", System.StringComparison.InvariantCultureIgnoreCase)) {
                 return false;
             }
@@ -345,7 +345,7 @@ internal partial class IdePackageHost : PackageBase, System.IDisposable {
 
     internal void LaunchDebugSession(VisualGDB.GDBSessionLaunchOptions options, bool noDebug = false) {
         try {
-            Microsoft.VisualStudio.Shell.ServiceProvider provider = new Microsoft.VisualStudio.Shell.ServiceProvider((Microsoft.VisualStudio.OLE.Interop.IServiceProvider)this.dte);
+            Microsoft.VisualStudio.Shell.ServiceProvider provider = new Microsoft.VisualStudio.Shell.ServiceProvider((Microsoft.VisualStudio.OLE.Interop.IServiceProvider)this.m_DTE);
             Microsoft.VisualStudio.Shell.Interop.IVsDebugger debugger = (Microsoft.VisualStudio.Shell.Interop.IVsDebugger)provider.GetService(typeof(Microsoft.VisualStudio.Shell.Interop.SVsShellDebugger));
             // bstrExe names no real program. The custom engine and port supplier ids route the
             // launch to the GDB engine, which gets its real settings from the serialized options

@@ -133,7 +133,7 @@ internal partial class IdePackageHost : PackageBase, IDisposable
 
 	private static bool debugEngineRegistered;
 
-	private InlineBuilder inlineBuilder;
+	private static InlineBuilder inlineBuilder;
 
 	private SessionState sessionState;
 
@@ -157,7 +157,7 @@ internal partial class IdePackageHost : PackageBase, IDisposable
 
 	internal int updateCounter;
 
-	public DTE Dte => b;
+	public DTE Dte => m_DTE;
 
 	public static void RequestCppConfigurationInvalidation()
 	{
@@ -403,12 +403,12 @@ internal partial class IdePackageHost : PackageBase, IDisposable
 		ll2.j();
 		// If parsing fails, result stays 0, and the Android tool detection further down is skipped
 		// because it requires 14 or more.
-		int.TryParse(xt3.v1(this.b.Version, '.', null), out var result);
+		int.TryParse(xt3.v1(m_DTE.Version, '.', null), out var result);
 		// The build manager service is required. Without it the constructor throws before any
 		// other setup is done.
 		IVsSolutionBuildManager vsSolutionBuildManager = a.GetService<SVsSolutionBuildManager, IVsSolutionBuildManager>() ?? throw new Exception("Could not get solution build manager");
 		this.buildManagerWatcher = new BuildManagerWatcher(vsSolutionBuildManager, this);
-		base.o.ProjectLoadMonitor.b_2 += new Action(Log.k);
+		base.m_Package.ProjectLoadMonitor.b_2 += new Action(Log.k);
 		this.Debugger = new DebuggerIntegration(a, this, c);
 		this.EditorEvents = new EditorEventHandler(this);
 		this.shortcutProvider = new CustomShortcutProvider(this.EditorEvents, this);
@@ -451,7 +451,7 @@ internal partial class IdePackageHost : PackageBase, IDisposable
 			bool workaroundsDisabled = registryKey != null && registryKey.GetValue("DisableVAXWorkarounds") is int num && num != 0;
 			if (!workaroundsDisabled)
 			{
-				string text2 = nt2.e().d(this.b, this.b.MainWindow.HWnd);
+				string text2 = nt2.e().d(m_DTE, m_DTE.MainWindow.HWnd);
 				if (text2 != null)
 				{
 					ErrorReporter.b("Failed to install a workaround for VAX compatibility issues: " + text2);
@@ -469,18 +469,18 @@ internal partial class IdePackageHost : PackageBase, IDisposable
 		// The static flag limits registration to once per process, even if the host is constructed
 		// again. It is only set after RegisterDebugEngine returns, so an exception there leaves
 		// the flag false.
-		if (!debugEngineRegistered && this.b != null && PopupServices.p2.q1().Common.Debug.EnableLaunchPatcher)
+		if (!debugEngineRegistered && m_DTE != null && PopupServices.p2.q1().Common.Debug.EnableLaunchPatcher)
 		{
 			RegisterDebugEngine();
 			debugEngineRegistered = true;
 		}
 		projectWatcher = new ProjectWatcher(this);
-		base.o.DocumentManager.p();
-		base.o.RegisterLanguageServices(b);
-		base.o.CheckoutFeaturesAndShowWelcomeMessages();
+		base.m_Package.DocumentManager.p();
+		base.m_Package.RegisterLanguageServices(b);
+		base.m_Package.CheckoutFeaturesAndShowWelcomeMessages();
 		using (Diagnostics2.u.d("Checking fonts/colors", -1))
 		{
-			base.o.EnsureAllFontsAndColorsItemsExist(this.b);
+			base.m_Package.EnsureAllFontsAndColorsItemsExist(m_DTE);
 		}
 		// A request raised by RequestCppConfigurationInvalidation before the language services
 		// existed is applied here, once they are registered. The flag is cleared first, so the
@@ -488,7 +488,7 @@ internal partial class IdePackageHost : PackageBase, IDisposable
 		if (invalidateCppConfigurationPending)
 		{
 			invalidateCppConfigurationPending = false;
-			base.o.GetCppLanguageServiceInstance()?.InvalidateProjectConfiguration(null);
+			base.m_Package.GetCppLanguageServiceInstance()?.InvalidateProjectConfiguration(null);
 		}
 		// A non-null activation result from CheckActivation is only acted on now, after language
 		// services and welcome messages have been set up.
@@ -523,8 +523,8 @@ internal partial class IdePackageHost : PackageBase, IDisposable
 			DetectAndroidTools(settings);
 		}
 		commandHandlers = new CommandHandlers(this);
-		shellHost = new ShellHost(Dte, base.o, new hm3(base.o));
-		base.o.CommandManager.StartupProjectChanged += new Action<ProjectCommandRouter.StartupProjectInfo>(OnStartupProjectChanged);
+		shellHost = new ShellHost(Dte, base.m_Package, new hm3(base.m_Package));
+		base.m_Package.CommandManager.StartupProjectChanged += new Action<ProjectCommandRouter.StartupProjectInfo>(HandleActiveProjectChange);
 		if (of2.n() && of2.h() && !PopupServices.p2.h_2())
 		{
 			of2.a();
@@ -541,7 +541,7 @@ internal partial class IdePackageHost : PackageBase, IDisposable
 			LoadServiceProfiles(CodingEngine.j, PopupServices.f4("AIEngine"));
 			// The engine is subscribed to the same project-load event as the build log, which was
 			// hooked earlier at line 396.
-			base.o.ProjectLoadMonitor.b_2 += this.CodingEngine.o1;
+			base.m_Package.ProjectLoadMonitor.b_2 += this.CodingEngine.o1;
 		}
 		catch (Exception ex)
 		{
@@ -584,8 +584,8 @@ internal partial class IdePackageHost : PackageBase, IDisposable
 	/// </summary>
 	public void InitializeUi()
 	{
-		InitializeToolWindows(base.o);
-		OnStartupProjectChanged(base.o.CommandManager.CurrentStartupProject);
+		InitializeToolWindows(base.m_Package);
+		HandleActiveProjectChange(base.m_Package.CommandManager.CurrentStartupProject);
 	}
 
 	private Assembly ResolveAssembly(object b, ResolveEventArgs a)
