@@ -16,7 +16,7 @@ namespace VisualGDB.VSPackage
 	[ProvideAutoLoad(VSConstants.UICONTEXT.NoSolution_string, PackageAutoLoadFlags.BackgroundLoad)]
 	[ProvideAutoLoad(VSConstants.UICONTEXT.SolutionExists_string, PackageAutoLoadFlags.BackgroundLoad)]
 	[Guid(PackageGuidString)]
-	public partial class VisualGDBPackageCommon : AsyncPackage
+	public partial class VisualGDBPackageCommon : AsyncPackage, PopupServices.IPackageImplementation, DravidorDevGUI.IShellEventSource
 	{
 		public const string PackageGuidString = "5b7a7f1e-6c1d-4f38-9d1a-3c0e2b8f4a61";
 
@@ -59,6 +59,52 @@ namespace VisualGDB.VSPackage
 		public CppLanguageService.CppLanguageServiceObject GetCppLanguageServiceInstance() => CppLanguageService.CppLanguageServiceObject.ActiveService;
 
 		public ProjectLoadMonitor ProjectLoadMonitor { get; } = new ProjectLoadMonitor();
+
+		/// <summary>Raised when the IDE closes the package.</summary>
+		public event EventHandler Closing;
+
+		protected override void Dispose(bool disposing)
+		{
+			if (disposing)
+				Closing?.Invoke(this, EventArgs.Empty);
+			base.Dispose(disposing);
+		}
+
+		public PopupServices.IDevelopmentEnvironment DTE_TryGetOrAttachIfNeeded() => DTE == null ? null : new DevelopmentEnvironment(DTE);
+
+		/// <summary>Opens files in the IDE's editor through the DTE.</summary>
+		class DevelopmentEnvironment : PopupServices.IDevelopmentEnvironment
+		{
+			readonly DTE m_DTE;
+
+			public DevelopmentEnvironment(DTE dte)
+			{
+				m_DTE = dte;
+			}
+
+			public void OpenFileAndGoToLine(string file, int line, int column, SourceOpenMode mode)
+			{
+				m_DTE.ItemOperations.OpenFile(file);
+				(m_DTE.ActiveDocument?.Selection as TextSelection)?.GotoLine(line, false);
+			}
+		}
+
+		/// <summary>Makes the C/C++ language service the one the package hands out, unless one is registered already.</summary>
+		public void RegisterLanguageServices(DTE dte)
+		{
+			if (CppLanguageService.CppLanguageServiceObject.ActiveService == null)
+				CppLanguageService.CppLanguageServiceObject.ActiveService = new CppLanguageService.CppLanguageServiceObject();
+		}
+
+		/// <summary>Checks out the licensed features and shows their welcome messages: the licence stand-ins grant none, so there is nothing to show.</summary>
+		public void CheckoutFeaturesAndShowWelcomeMessages()
+		{
+		}
+
+		/// <summary>The package's Fonts and Colors items are declared by its registration; the IDE creates them when it reads that.</summary>
+		public void EnsureAllFontsAndColorsItemsExist(DTE dte)
+		{
+		}
 
 		/// <summary>Shows one of the advanced tool windows (a WPF window of the IDE) and returns its control.</summary>
 		public TControl ShowAdvancedToolWindow<TControl, TWindow>(int resourceId) where TControl : class

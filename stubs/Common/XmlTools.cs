@@ -16,9 +16,10 @@ namespace BSPEngine
             }
         }
 
-        public static void SaveObject(object obj, string path)
+        public static void SaveObject(object obj, string path, params Type[] extraTypes)
         {
-            File.WriteAllBytes(path, SaveObjectToByteArray(obj));
+            using (var stream = File.Create(path))
+                new XmlSerializer(obj.GetType(), extraTypes).Serialize(stream, obj);
         }
 
         public static string SaveObjectToString(object obj, params Type[] extraTypes)

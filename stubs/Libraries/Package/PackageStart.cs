@@ -48,7 +48,7 @@ public partial class nt2
     public static nt2 e() => instance;
 
     /// <summary>Returns an error text, or null when nothing failed.</summary>
-    public string d(DTE dte, int mainWindow) => null;
+    public string d(DTE dte, IntPtr mainWindow) => null;
 }
 
 /// <summary>The debug engine's pause between a resume and the next break-in, in milliseconds.</summary>

@@ -1,0 +1,118 @@
+// Stand-ins for the back end's helpers that the package host and its base call: the string check of the core library, the build log
+// and document tracking members, the project-settings checks, the project hierarchy and the code engine's jump popups and events.
+using EnvDTE;
+using System;
+using System.Collections.Generic;
+using VisualGDB;
+
+namespace Dravidor.Core.Tools
+{
+    public static partial class DataExtensions
+    {
+        public static bool IsNullOrEmpty(string text) => string.IsNullOrEmpty(text);
+    }
+}
+
+public partial class BuildLog
+{
+    readonly List<BuildLogEntry> entries = new List<BuildLogEntry>();
+
+    public event EventHandler<BuildLogEntry> EntryAdded;
+
+    public IReadOnlyList<BuildLogEntry> Entries => entries;
+
+    public void AddEntryListener(EventHandler<BuildLogEntry> listener) => EntryAdded += listener;
+
+    public void Add(BuildLogEntry entry)
+    {
+        entries.Add(entry);
+        EntryAdded?.Invoke(this, entry);
+    }
+
+    /// <summary>A project was loaded or reloaded: the entries of the earlier builds no longer apply.</summary>
+    public void k() => entries.Clear();
+}
+
+public static partial class ProjectConfigHelper
+{
+    /// <summary>The settings of the project's active configuration, and whether the project is one the extension builds.</summary>
+    public static SettingsState LoadFirstVisualGDBSettings(DTE dte, Project project, out VisualGDBProjectSettings2 settings)
+    {
+        settings = null;
+        if (project == null)
+            return SettingsState.Unknown;
+        return VisualGDB.ProjectConfigHelper.TryLoadSettings(dte, project, out settings) ? SettingsState.VisualGDBProject : SettingsState.NOT_GDB;
+    }
+
+    public static bool IsValid(VisualGDBProjectSettings2 settings) => settings != null;
+
+    public static bool IsValidEmbeddedLinuxProject(VisualGDBProjectSettings2 settings) => settings != null && settings.Subtype != ProjectSubtype.Unknown;
+}
+
+/// <summary>The project hierarchy of a project the extension builds; its configurations are read again once invalidated.</summary>
+public partial class VisualGDBProjectHierarchy
+{
+    public int ConfigurationVersion { get; private set; }
+
+    public void InvalidateAllConfigurations() => ConfigurationVersion++;
+}
+
+namespace VisualGDB
+{
+    public partial class DocumentManager
+    {
+        public bool Tracking { get; private set; }
+
+        /// <summary>Starts following the IDE's documents.</summary>
+        public void p() => Tracking = true;
+    }
+}
+
+public partial class CodeJumpsRequest
+{
+    public string Symbol;
+}
+
+public partial class LanguageServiceEventArgs : EventArgs
+{
+    public string Message;
+}
+
+namespace CppProjectEngine.CodeJumps
+{
+    /// <summary>The popup that lists where a symbol is used (a WPF popup in the real library).</summary>
+    public partial interface ICodeJumpsPopup
+    {
+    }
+
+    public partial class CodeJumpNavigator
+    {
+        public Func<CodeJumpsRequest, ICodeJumpsPopup> PopupFactory;
+    }
+}
+
+namespace CppProjectEngine
+{
+    public partial class CppEngineService
+    {
+        public CodeJumps.CodeJumpNavigator JumpNavigator { get; } = new CodeJumps.CodeJumpNavigator();
+
+        public event EventHandler<LanguageServiceEventArgs> Event;
+
+        public void AddEventHandler(EventHandler<LanguageServiceEventArgs> handler) => Event += handler;
+    }
+}
+
+namespace VisualGDB
+{
+    public partial class ProjectLoadMonitor
+    {
+        /// <summary>The IDE opened a solution.</summary>
+        public void RaiseSolutionOpened() => c_2?.Invoke();
+
+        /// <summary>The IDE closed the solution.</summary>
+        public void RaiseSolutionClosed() => b_2?.Invoke();
+
+        public void RaiseProjectAdded(EnvDTE.Project project) => i?.Invoke(project);
+    }
+}
