@@ -201,6 +201,9 @@ public static partial class ProjectWrapperFactory
         }
 
         public string FullPath { get; }
+
+        /// <summary>The IDE's own item list holds no per-configuration exclusions.</summary>
+        public bool IsExcludedFromBuild(string configurationName) => false;
     }
 }
 
@@ -218,14 +221,6 @@ public static partial class JdkLocator
         if (string.IsNullOrEmpty(home) || !(File.Exists(Path.Combine(home, "bin", "java")) || File.Exists(Path.Combine(home, "bin", "java.exe"))))
             throw new FileNotFoundException("No JDK found (JAVA_HOME)");
         return home;
-    }
-}
-
-namespace VisualGDB.Interfaces.Plugins
-{
-    public partial interface IProjectFile
-    {
-        string FullPath { get; }
     }
 }
 

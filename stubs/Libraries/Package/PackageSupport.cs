@@ -1,17 +1,9 @@
-// Stand-ins for the back end's helpers that the package host and its base call: the string check of the core library, the build log
+// Stand-ins for the back end's helpers that the package host and its base call: the build log
 // and document tracking members, the project-settings checks, the project hierarchy and the code engine's jump popups and events.
 using EnvDTE;
 using System;
 using System.Collections.Generic;
 using VisualGDB;
-
-namespace Dravidor.Core.Tools
-{
-    public static partial class DataExtensions
-    {
-        public static bool IsNullOrEmpty(string text) => string.IsNullOrEmpty(text);
-    }
-}
 
 public partial class BuildLog
 {
@@ -41,7 +33,7 @@ public static partial class ProjectConfigHelper
         settings = null;
         if (project == null)
             return SettingsState.Unknown;
-        return VisualGDB.ProjectConfigHelper.TryLoadSettings(dte, project, out settings) ? SettingsState.VisualGDBProject : SettingsState.NOT_GDB;
+        return TryLoadSettings(dte, project, out settings) ? SettingsState.VisualGDBProject : SettingsState.NOT_GDB;
     }
 
     public static bool IsValid(VisualGDBProjectSettings2 settings) => settings != null;
