@@ -84,6 +84,22 @@ public enum SettingsState
 
 public static partial class ProjectConfigHelper
 {
+    /// <summary>
+    /// Loads the settings of the project's active configuration: a project with settings is the
+    /// extension's own, one without is not a GDB project, and no project has no state.
+    /// </summary>
+    public static SettingsState LoadFirstVisualGDBSettings(EnvDTE.DTE dte, EnvDTE.Project project, out VisualGDBProjectSettings2 settings)
+    {
+        settings = null;
+        if (project == null)
+            return SettingsState.Unknown;
+        return TryLoadSettings(dte, project, out settings) ? SettingsState.VisualGDBProject : SettingsState.NOT_GDB;
+    }
+
+    public static bool IsValid(VisualGDBProjectSettings2 settings) => settings != null;
+
+    public static bool IsValidEmbeddedLinuxProject(VisualGDBProjectSettings2 settings) => a(settings);
+
     /// <summary>True when the project targets a known platform.</summary>
     public static bool d(VisualGDBProjectSettings2 settings) => settings != null && settings.Subtype != ProjectSubtype.Unknown;
 
@@ -130,18 +146,25 @@ namespace VisualGDB.Backend.Subsystems
         public bool SettingsFileExists;
     }
 
+    /// <summary>A project's file and its active configuration.</summary>
+    public partial class ProjectFileDescription
+    {
+        public string ProjectFile;
+        public string Configuration;
+    }
+
     public static partial class ProjectFileResolver
     {
-        /// <summary>The path of the project's file.</summary>
-        public static string q(EnvDTE.Project project, bool includeUnloaded, object cache) => project.FullName;
+        public static ProjectFileDescription q(EnvDTE.Project project, bool includeUnloaded, object cache)
+            => new ProjectFileDescription { ProjectFile = project.FullName, Configuration = project.ConfigurationManager?.ActiveConfiguration?.ConfigurationName };
     }
 
     public static partial class ProjectSettingsFileLocator
     {
-        /// <summary>The settings of a project file are the .vgdbsettings file beside it with the same name.</summary>
-        public static ProjectSettingsFileInfo d(string projectFile)
+        /// <summary>The settings of a configuration are the file "Project-Configuration.vgdbsettings" beside the project.</summary>
+        public static ProjectSettingsFileInfo d(ProjectFileDescription project)
         {
-            string file = Path.ChangeExtension(projectFile, ".vgdbsettings");
+            string file = Path.Combine(Path.GetDirectoryName(project.ProjectFile), Path.GetFileNameWithoutExtension(project.ProjectFile) + "-" + project.Configuration + ".vgdbsettings");
             return new ProjectSettingsFileInfo { SettingsFile = file, SettingsFileExists = File.Exists(file) };
         }
     }

@@ -129,12 +129,10 @@ public static partial class ProjectConfigHelper
 	public static bool TryLoadSettings(DTE dte, Project project, out VisualGDB.VisualGDBProjectSettings2 settings)
 	{
 		settings = null;
-		string dir = Path.GetDirectoryName(project.FullName);
-		string configuration = project.ConfigurationManager?.ActiveConfiguration?.ConfigurationName;
-		string file = Path.Combine(dir, Path.GetFileNameWithoutExtension(project.FullName) + "-" + configuration + ".vgdbsettings");
-		if (!File.Exists(file))
+		var info = VisualGDB.Backend.Subsystems.ProjectSettingsFileLocator.d(VisualGDB.Backend.Subsystems.ProjectFileResolver.q(project, false, null));
+		if (!info.SettingsFileExists)
 			return false;
-		settings = BSPEngine.XmlTools.LoadObject<VisualGDB.VisualGDBProjectSettings2>(file);
+		settings = VisualGDB.Backend.Subsystems.ProjectSettingsLoader.e(info);
 		return settings != null;
 	}
 }
