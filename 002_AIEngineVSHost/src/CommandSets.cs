@@ -58,21 +58,3 @@ internal static class CommandSetGuids
 {
     public static readonly Guid a = new Guid("d36b0f96-21e1-49f0-b6d6-b943ca5417dd");
 }
-
-/// <summary>
-/// The UI context that is active while the startup project is a valid project of the extension's
-/// own; commands bound to it show only then.
-/// </summary>
-[Guid("330c7d6e-de88-4e58-9f9b-b92f2e092db5")]
-internal static class DebugUiContextGuid
-{
-}
-
-/// <summary>
-/// The UI context that is active while the startup project is an embedded Linux project of the
-/// extension's own.
-/// </summary>
-[Guid("876e0cae-6e07-4d50-b05b-7c8dc503593a")]
-internal static class BuildUiContextGuid
-{
-}

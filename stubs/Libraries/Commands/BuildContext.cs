@@ -84,22 +84,6 @@ public enum SettingsState
 
 public static partial class ProjectConfigHelper
 {
-    /// <summary>
-    /// Loads the settings of the project's active configuration: a project with settings is the
-    /// extension's own, one without is not a GDB project, and no project has no state.
-    /// </summary>
-    public static SettingsState LoadFirstVisualGDBSettings(EnvDTE.DTE dte, EnvDTE.Project project, out VisualGDBProjectSettings2 settings)
-    {
-        settings = null;
-        if (project == null)
-            return SettingsState.Unknown;
-        return TryLoadSettings(dte, project, out settings) ? SettingsState.VisualGDBProject : SettingsState.NOT_GDB;
-    }
-
-    public static bool IsValid(VisualGDBProjectSettings2 settings) => settings != null;
-
-    public static bool IsValidEmbeddedLinuxProject(VisualGDBProjectSettings2 settings) => a(settings);
-
     /// <summary>True when the project targets a known platform.</summary>
     public static bool d(VisualGDBProjectSettings2 settings) => settings != null && settings.Subtype != ProjectSubtype.Unknown;
 
