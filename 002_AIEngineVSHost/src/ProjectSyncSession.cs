@@ -545,7 +545,10 @@ internal partial class ProjectSyncSession : IProjectEditContext, IDisposable {
                         // counted as one step.
                         if (existingFiles.TryGetValue(Path.GetFullPath(entry.FullPath.Replace('\\', '/')), out existing)) {
                             existing.Matched = true;
-                        } else {
+                            if (entry.IsRemoved) {
+                                existing.File.Remove();
+                            }
+                        } else if (!entry.IsRemoved) {
                             try {
                                 VCFile added = null;
                                 try {

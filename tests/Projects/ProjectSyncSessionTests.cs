@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Xml.Linq;
+using Ide;
 using Microsoft.VisualStudio.VCProjectEngine;
 using Xunit;
 
@@ -19,7 +20,7 @@ namespace Tests.Projects
 
             public IEnumerable<VCFile> b => Enumerable.Empty<VCFile>();
 
-            public VCProject u => null;
+            public VCProject u { get; set; }
 
             public IDisposable n() => new System.IO.MemoryStream();
         }
@@ -61,6 +62,47 @@ namespace Tests.Projects
             Assert.DoesNotContain("Header Files|", Items(project + ".filters", "Filter"));
             var definitions = XDocument.Load(project).Descendants().Single(e => e.Attribute("Label")?.Value == "VisualGDBPackageDefinitions");
             Assert.Equal("arm-eabi", definitions.Elements().Single(e => e.Name.LocalName == "ToolchainID").Value);
+        }
+
+        [Fact]
+        public void AVcprojSessionRewritesTheFileList()
+        {
+            string project = Path.Combine(ProjectFixture.NewFolder(), "Old.vcproj");
+            File.WriteAllText(project, "<VisualStudioProject><Files><Filter Name=\"Source Files\" Filter=\"cpp;c\"><File RelativePath=\".\\a.c\" /></Filter></Files></VisualStudioProject>");
+            using (var session = new ProjectSyncSession(new EditedProject(project), "test"))
+            {
+                session.CategorizedFolders.Sources.AddFile("b.c");
+                session.CategorizedFolders.Sources.RemoveFileByName("a.c");
+                session.CategorizedFolders.Headers.AddFile("b.h");
+                session.RequestOfflineUpdate();
+            }
+
+            var files = XDocument.Load(project).Descendants("File").Select(f => f.Parent.Attribute("Name")?.Value + "|" + f.Attribute("RelativePath").Value);
+            Assert.Equal(new[] { "|.\\b.h", "Source Files|.\\b.c" }, files.OrderBy(f => f));
+        }
+
+        [Fact]
+        public void ASmallBatchGoesThroughTheIdesProjectModel()
+        {
+            string project = ProjectFixture.CopyProject(ProjectFixture.NewFolder(), "App");
+            string dir = Path.GetDirectoryName(project);
+            var log = new List<string>();
+            object Collection(params object[] items) => new IdeObject(log, "Collection").Answer("GetEnumerator", a => items.GetEnumerator()).Object;
+            var old = new IdeObject(log, "old.c").Answer("get_FullPath", a => Path.Combine(dir, "old.c")).Object;
+            var sources = new IdeObject(log, "Source Files").Answer("get_Name", a => "Source Files").Answer("get_Filter", a => "cpp;c")
+                .Answer("get_Files", a => Collection(old)).Answer("AddFile", a => new IdeObject(log, "VCFile").Object).Object;
+            var vcProject = (VCProject)new IdeObject(log, "VCProject").Answer("get_Filters", a => Collection(sources)).Object;
+            string before = File.ReadAllText(project);
+            using (var session = new ProjectSyncSession(new EditedProject(project) { u = vcProject }, "test"))
+            {
+                session.CategorizedFolders.Sources.AddFile("new1.c");
+                session.CategorizedFolders.Sources.RemoveFileByName("old.c");
+            }
+
+            Assert.Contains("Source Files.AddFile(new1.c)", log);
+            Assert.Contains("old.c.Remove()", log);
+            Assert.DoesNotContain("Source Files.AddFile(old.c)", log);
+            Assert.Equal(before, File.ReadAllText(project));
         }
     }
 }
