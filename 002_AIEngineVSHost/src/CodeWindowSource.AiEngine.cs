@@ -10,8 +10,8 @@ partial class CodeWindowSource
 		PopupContent GetParseResult(int line);
 	}
 
-	/// <summary>What a popup over a line shows.</summary>
-	public class PopupContent
+	/// <summary>What a popup over a line shows (the review's popups implement it).</summary>
+	public interface PopupContent
 	{
 	}
 
