@@ -11,14 +11,6 @@ public static partial class PopupServices
     public static object GetServiceLocator() => _ServiceLocator;
 
     public static SettingsSourceHost SettingsSource { get; } = new SettingsSourceHost();
-
-    /// <summary>The GUI services handed to the AI engine at its start.</summary>
-    public static AiEngineGuiServices e { get; } = new AiEngineGuiServices();
-}
-
-public partial class AiEngineGuiServices : hg5
-{
-    public object l() => this;
 }
 
 /// <summary>The back end's settings of this session.</summary>
