@@ -305,9 +305,9 @@ public interface LanguageService : IDisposable
 
     void OnPositionChanged(SourceView view, int position);
 
-    ScannedToken ScanToken(TextSourceBase source, string text);
+    ScannedToken GetCompletionDetails(TextSourceBase source, string text);
 
-    string[] GetWordsAt(SourceView view, SourceCoordinates position, int count);
+    string[] GetTooltipInformation(SourceView view, SourceCoordinates position, int count);
 
     SourceRange GetExtentAt(SourceView view, SourceCoordinates position);
 
@@ -335,11 +335,11 @@ public interface LanguageService : IDisposable
 
     Guid ExtensionId { get; }
 
-    IFileEncodingManager EncodingManager { set; }
+    IFileEncodingManager FileEncodingManager { set; }
 
     bool IsAvailable { get; }
 
-    SemanticModel Encoding { get; }
+    SemanticModel SemanticModel { get; }
 }
 
 public interface ICodeMapBackend
@@ -444,14 +444,14 @@ internal interface CommandHost
 }
 
 /// <summary>
-/// In default(CommenterInfo) all three strings are null and IsEnabled is false.
+/// In default(CommenterInfo) all three strings are null and UseLineComments is false.
 /// </summary>
 public struct CommenterInfo
 {
-    public string LineComment;
+    public string LineStart;
     public string BlockStart;
     public string BlockEnd;
-    public bool IsEnabled;
+    public bool UseLineComments;
 }
 
 public interface IToolWindowLifecycle

@@ -14,7 +14,7 @@ internal class LineTextSource : TextSourceBase
 
 	private readonly int length;
 
-	public object Buffer => buffer;
+	public object Tag => buffer;
 
 	public int Length => length;
 
@@ -28,5 +28,16 @@ internal class LineTextSource : TextSourceBase
 	{
 		// The text is fetched once, so later buffer edits are not seen by this instance.
 		return cachedText ?? (cachedText = host.GetBufferText(buffer));
+	}
+
+	public int GetOffset(int line)
+	{
+		Microsoft.VisualStudio.ErrorHandler.ThrowOnFailure(buffer.GetPositionOfLine(line, out int position));
+		return position;
+	}
+
+	public string GetTextInRange(DravidorDevTools.Editor.Coordinates.SourceRange range)
+	{
+		return DravidorDevTools.Editor.Coordinates.SpanConverter.GetRangeContents(buffer, range, false);
 	}
 }

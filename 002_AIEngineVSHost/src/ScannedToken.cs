@@ -16,6 +16,9 @@ public class ScannedToken
 
 	public TokenTriggers Triggers;
 
+	/// <summary>What the text before the caret asks for: a member list, parameter info or nothing.</summary>
+	public CommandAction Actions;
+
 	public ScannedToken(int startIndex, int endIndex, TokenType type, TokenColor color, TokenTriggers triggers = TokenTriggers.None)
 	{
 		StartIndex = startIndex;

@@ -17,7 +17,7 @@ class SourceFile : IDisposable, IOpenedSourceFile
 	public readonly EditorCache Editors;
 	private readonly CompletionHost host;
 	private readonly TextBufferRegistry.TrackedBuffer buffer;
-	private readonly LanguageDefinition language;
+	private readonly ILanguageService language;
 	private BackgroundTokenizer tokenizer;
 	private CodeWindowSource parser;
 	private LanguageService extension;
@@ -32,7 +32,7 @@ class SourceFile : IDisposable, IOpenedSourceFile
 	/// <summary>
 	/// Tracks the text lines of an opened file and the tokenizer, parser and language objects attached to it.
 	/// </summary>
-	public SourceFile(IVsTextLines lines, CompletionHost host, LanguageDefinition language, RecreateCallback recreateCallback)
+	public SourceFile(IVsTextLines lines, CompletionHost host, ILanguageService language, RecreateCallback recreateCallback)
 	{
 		TextLines = lines;
 		Editors = new EditorCache(lines, host);

@@ -12,7 +12,7 @@ class SuggestionDeclarations : Declarations
 	CompletionHost host;
 	public readonly CompletionQueryResult data;
 	private CompletionResultSet suggestions = null;
-	SourceCoordinates coordinates = null;
+	SourceCoordinates coordinates = default;
 
 	public SourceCoordinates Coordinates => coordinates;
 
@@ -47,7 +47,7 @@ class SuggestionDeclarations : Declarations
 
 	public override int GetGlyph(int index)
 	{
-		return this.host.b_2.GetIndexOfKnownImage(this.Suggestions.j().TryGet(index)?.g_2() ?? default);
+		return this.host.LanguageServiceImageList.GetIndexOfKnownImage(this.Suggestions.j().TryGet(index)?.g_2() ?? default);
 	}
 
 	public override string GetDisplayText(int index)

@@ -1,6 +1,13 @@
 // Stands in for the C/C++ code engine's contracts (CppProjectEngine.Interfaces).
 namespace CppProjectEngine.Interfaces
 {
+    public enum LogSeverity
+    {
+        Info,
+        Warning,
+        Error,
+    }
+
     public partial interface IFileEncodingManager
     {
     }
@@ -17,8 +24,10 @@ namespace CppProjectEngine.Interfaces
     {
     }
 
+    /// <summary>The images of the completion list.</summary>
     public partial interface ILanguageServiceImageList
     {
+        int GetIndexOfKnownImage(Dravidor.Core.Tools.ImageKey key);
     }
 
     public partial class CompilerFlagChunkForCodeSense

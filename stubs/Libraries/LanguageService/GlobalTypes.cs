@@ -3,9 +3,40 @@ public partial class GDBDebugEngine
 {
 }
 
-/// <summary>The logger that the language service hands to its parts.</summary>
+/// <summary>The logger that the language service hands to its parts: keeps the messages and writes them to the trace.</summary>
 public partial class ExtentProvider
 {
+    public readonly System.Collections.Generic.List<string> Messages = new System.Collections.Generic.List<string>();
+
+    public void LogMessage(string message, LogLevel level)
+    {
+        lock (Messages)
+            Messages.Add($"[{level}] {message}");
+        System.Diagnostics.Trace.WriteLine(message, level.ToString());
+    }
+
+    public void LogException(System.Exception ex, string context, CppProjectEngine.Interfaces.LogSeverity severity)
+    {
+        LogMessage($"{ex.GetType().Name} {context}: {ex.Message}", severity == CppProjectEngine.Interfaces.LogSeverity.Error ? LogLevel.Error : LogLevel.Warning);
+    }
+}
+
+public enum LogLevel
+{
+    Trace,
+    Debug,
+    Info,
+    Normal,
+    Warning,
+    Error,
+}
+
+/// <summary>How an editor holds its document: a temporary (preview) view, the active document, or another view.</summary>
+public enum FocusState
+{
+    Regular,
+    ActiveDocument,
+    Temporary,
 }
 
 public partial class CommandContext

@@ -50,7 +50,8 @@ namespace Dravidor.LanguageServices.Interfaces
     {
     }
 
-    public partial class SourceDocument
+    /// <summary>A source file that the language extension works on.</summary>
+    public partial interface SourceDocument
     {
     }
 
