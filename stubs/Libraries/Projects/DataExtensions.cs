@@ -15,6 +15,6 @@ namespace Dravidor.Core.Tools
             return result;
         }
 
-        public static bool IsNullOrEmpty(string value) => string.IsNullOrEmpty(value);
+        public static bool IsNullOrEmpty(this string value) => string.IsNullOrEmpty(value);
     }
 }
