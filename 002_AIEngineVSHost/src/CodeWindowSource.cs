@@ -9,7 +9,7 @@ using DravidorDevTools.Editor.Coordinates;
 /// The framework's Source of one C/C++ buffer: it owns the colourizer, answers the completion and
 /// parameter-info requests of the views and keeps the snippet action that waits for a command.
 /// </summary>
-class CodeWindowSource : Source
+partial class CodeWindowSource : Source
 {
 	readonly SourceFile file;
 

@@ -19,8 +19,6 @@ public partial class CompletionHost : Microsoft.VisualStudio.Package.LanguageSer
 {
 	public const string LanguageName = "C/C++ (VisualGDB)";
 
-	static readonly Guid BufferMonikerGuid = new Guid("978A8E17-4DF8-432A-9623-D530A26452BC");
-
 	private LanguagePreferences preferences;
 
 	/// <summary>The buffers opened in the editor.</summary>
@@ -56,16 +54,7 @@ public partial class CompletionHost : Microsoft.VisualStudio.Package.LanguageSer
 	/// <summary>The scanner of the buffer's colourizer (CompletionHost.Sources.cs creates the colourizer).</summary>
 	public override IScanner GetScanner(IVsTextLines buffer) => GetColorizer(buffer).Scanner;
 
-	public string GetFilePath(IVsTextLines lines)
-	{
-		if (lines is IVsUserData data)
-		{
-			var guid = BufferMonikerGuid;
-			if (ErrorHandler.Succeeded(data.GetData(ref guid, out object moniker)))
-				return moniker as string;
-		}
-		return null;
-	}
+	public string GetFilePath(IVsTextLines lines) => GetDocumentPath(lines);
 
 	public string GetBufferText(IVsTextLines lines)
 	{

@@ -1,13 +1,6 @@
 // Stands in for the C/C++ code engine's contracts (CppProjectEngine.Interfaces).
 namespace CppProjectEngine.Interfaces
 {
-    public enum LogSeverity
-    {
-        Info,
-        Warning,
-        Error,
-    }
-
     public partial interface IFileEncodingManager
     {
     }

@@ -15,20 +15,10 @@ public partial class ExtentProvider
         System.Diagnostics.Trace.WriteLine(message, level.ToString());
     }
 
-    public void LogException(System.Exception ex, string context, CppProjectEngine.Interfaces.LogSeverity severity)
+    public void LogException(System.Exception ex, string context, LogSeverity severity)
     {
-        LogMessage($"{ex.GetType().Name} {context}: {ex.Message}", severity == CppProjectEngine.Interfaces.LogSeverity.Error ? LogLevel.Error : LogLevel.Warning);
+        LogMessage($"{ex.GetType().Name} {context}: {ex.Message}", severity == LogSeverity.Error ? LogLevel.Error : LogLevel.Warning);
     }
-}
-
-public enum LogLevel
-{
-    Trace,
-    Debug,
-    Info,
-    Normal,
-    Warning,
-    Error,
 }
 
 /// <summary>How an editor holds its document: a temporary (preview) view, the active document, or another view.</summary>

@@ -299,6 +299,11 @@ public enum LogLevel
 {
     Normal,
     Verbose,
+    Trace,
+    Debug,
+    Info,
+    Warning,
+    Error,
 }
 
 public enum LogSeverity
