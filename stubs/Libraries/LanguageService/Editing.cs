@@ -80,6 +80,14 @@ namespace DravidorDevTools.Editor.Coordinates
         }
     }
 
+    /// <summary>How an editor holds its document: a temporary (preview) view, the active document, or another view.</summary>
+    public enum FocusState
+    {
+        Regular,
+        ActiveDocument,
+        Temporary,
+    }
+
     public enum ViewEventKind
     {
         FileClosed,

@@ -21,14 +21,6 @@ public partial class ExtentProvider
     }
 }
 
-/// <summary>How an editor holds its document: a temporary (preview) view, the active document, or another view.</summary>
-public enum FocusState
-{
-    Regular,
-    ActiveDocument,
-    Temporary,
-}
-
 public partial class CommandContext
 {
 }
