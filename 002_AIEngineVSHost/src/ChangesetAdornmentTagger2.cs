@@ -711,7 +711,7 @@ internal class ChangesetAdornmentTagger2 : ITagger<InterLineAdornmentTag>, ITagg
 			if (range.IsSameLine)
 			{
 				int removedLength = range.ExclusiveEnd.CharOffset - range.InclusiveStart.CharOffset;
-				this._linesTagged.TryGet(range.InclusiveStart.Line)?.ShiftEdits(range.InclusiveStart.CharOffset, removedLength, -removedLength);
+				this._linesTagged.TryGet(range.InclusiveStart.Line)?.ShiftEdits(range.InclusiveStart.CharOffset, range.ExclusiveEnd.CharOffset, -removedLength);
 				return;
 			}
 
