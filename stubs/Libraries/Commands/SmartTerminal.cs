@@ -4,8 +4,6 @@ using System.Collections.Generic;
 
 namespace DravidorDevGUI.Terminal
 {
-    public delegate void EditChangedHandler<TSender, TEvent>(TSender sender, TEvent e);
-
     [Flags]
     public enum TerminalProjectSaveFlags
     {
