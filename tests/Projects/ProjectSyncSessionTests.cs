@@ -104,5 +104,29 @@ namespace Tests.Projects
             Assert.DoesNotContain("Source Files.AddFile(old.c)", log);
             Assert.Equal(before, File.ReadAllText(project));
         }
+
+        [Fact]
+        public void ReplacedContentsWithMacrosAreCheckedAgainstTheProjectModel()
+        {
+            string project = ProjectFixture.CopyProject(ProjectFixture.NewFolder(), "App");
+            var log = new List<string>();
+            object Collection(params object[] items) => new IdeObject(log, "Collection").Answer("GetEnumerator", a => items.GetEnumerator()).Object;
+            var reference = new VisualGDB.Interfaces.Plugins.FlexibleFileReference { ExpandedFullPath = Path.Combine(Path.GetDirectoryName(project), "src", "b.c"), UnexpandedFormIfRelevant = "$(SRC)/b.c" };
+            void Sync(string fileInModel, string unexpanded)
+            {
+                var file = new IdeObject(log, fileInModel).Answer("get_Name", a => fileInModel).Answer("get_UnexpandedRelativePath", a => unexpanded).Object;
+                var vcProject = (VCProject)new IdeObject(log, "VCProject").Answer("get_Files", a => Collection(file)).Answer("get_Filters", a => Collection()).Object;
+                using (var session = new ProjectSyncSession(new EditedProject(project) { u = vcProject }, "test"))
+                    session.RootFolder.ReplaceContents(new[] { reference });
+            }
+
+            string before = File.ReadAllText(project);
+            Sync("b.c", "$(SRC)/b.c");
+            Assert.Equal(before, File.ReadAllText(project));
+            Assert.DoesNotContain(log, l => l.Contains("AddFile"));
+
+            Sync("a.c", "$(SRC)/a.c");
+            Assert.Contains("$(SRC)/b.c|", Items(project, "ClCompile"));
+        }
     }
 }
