@@ -10,11 +10,6 @@ partial class CodeWindowSource
 		PopupContent GetParseResult(int line);
 	}
 
-	/// <summary>What a popup over a line shows (the review's popups implement it).</summary>
-	public interface PopupContent
-	{
-	}
-
 	public IParseClient ActiveSession { get; set; }
 
 	/// <summary>Reparses the buffer on request.</summary>

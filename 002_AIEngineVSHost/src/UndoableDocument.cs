@@ -192,7 +192,7 @@ internal class UndoableDocument : ChangesetView, IDisposable
 			session.SetConfirmed(enabled);
 		}
 
-		public CodeWindowSource.PopupContent GetParseResult(int line)
+		public PopupContent GetParseResult(int line)
 		{
 			return session.CreatePopupRequest(line);
 		}
@@ -239,7 +239,7 @@ internal class UndoableDocument : ChangesetView, IDisposable
 				host = a_Host;
 			}
 
-			public UIInvoker Invoker => PopupServices.GetInstance().Invoker;
+			public DravidorDevGUI.GuiInvoker Invoker => PopupServices.GetInstance().Invoker;
 
 			public bool? AskUser(string message)
 			{
