@@ -138,7 +138,6 @@ internal class DebuggerIntegration : PackageServiceBase, IDisposable
 	public DebuggerIntegration(VisualGDBPackageCommon package, IdePackageHost core, IGlobalServices services)
 	{
 		m_Core = core;
-		IdePackageHost.Instance = core;
 		m_Package = package;
 		m_Statusbar = package.GetService<SVsStatusbar, IVsStatusbar>();
 		m_SettingsHandle = services.GetSettingsHandle();
