@@ -5,6 +5,13 @@ using Xunit;
 
 namespace Tests.Package
 {
+    [CollectionDefinition(nameof(DeadlockDetectorTests), DisableParallelization = true)]
+    public class DeadlockDetectorCollection
+    {
+    }
+
+    // The WinForms timer is served by the message loop of the thread that made it; other tests' loops are kept out of its way.
+    [Collection(nameof(DeadlockDetectorTests))]
     public class DeadlockDetectorTests
     {
         // The package creates the watchdog on its UI thread when a timeout is set (IdePackageHost's constructor).
@@ -18,7 +25,7 @@ namespace Tests.Package
             {
                 var before = detector.LastActivityTime;
                 var clock = Stopwatch.StartNew();
-                while (detector.LastActivityTime == before && clock.ElapsedMilliseconds < 8000)
+                while (detector.LastActivityTime == before && clock.ElapsedMilliseconds < 15000)
                 {
                     Application.DoEvents();
                     Thread.Sleep(20);
