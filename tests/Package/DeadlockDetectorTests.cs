@@ -10,34 +10,47 @@ namespace Tests.Package
     {
     }
 
-    // The WinForms timer is served by the message loop of the thread that made it; other tests' loops are kept out of its way.
     [Collection(nameof(DeadlockDetectorTests))]
     public class DeadlockDetectorTests
     {
-        // The package creates the watchdog on its UI thread when a timeout is set (IdePackageHost's constructor).
+        // The package creates the watchdog on its UI thread when a timeout is set (IdePackageHost's constructor); here a
+        // thread of its own plays that UI thread and pumps its messages.
         [Fact]
         public void TheWatchdogSeesTheUiThreadAliveWhileItPumpsMessages()
         {
             var other = PopupServices.Preferences.Get().Common.Other;
             other.DeadlockCheckTimeout = 60000;
-            var detector = new DeadlockDetector();
-            try
+            bool refreshed = false;
+            long sinceRefresh = -1;
+            var uiThread = new Thread(() =>
             {
-                var before = detector.LastActivityTime;
-                var clock = Stopwatch.StartNew();
-                while (detector.LastActivityTime == before && clock.ElapsedMilliseconds < 15000)
+                // As in the package's start, a control is created on the UI thread before the watchdog.
+                using (var control = new Control())
+                    control.CreateControl();
+                var detector = new DeadlockDetector();
+                try
                 {
-                    Application.DoEvents();
-                    Thread.Sleep(20);
+                    var before = detector.LastActivityTime;
+                    var clock = Stopwatch.StartNew();
+                    while (detector.LastActivityTime == before && clock.ElapsedMilliseconds < 15000)
+                    {
+                        Application.DoEvents();
+                        Thread.Sleep(20);
+                    }
+                    refreshed = detector.LastActivityTime != before;
+                    sinceRefresh = detector.LastActivityTime.GetElapsedMilliseconds();
                 }
-                Assert.NotSame(before, detector.LastActivityTime);
-                Assert.True(detector.LastActivityTime.GetElapsedMilliseconds() < 1000);
-            }
-            finally
-            {
-                detector.Dispose();
-                other.DeadlockCheckTimeout = 0;
-            }
+                finally
+                {
+                    detector.Dispose();
+                }
+            });
+            uiThread.SetApartmentState(ApartmentState.STA);
+            uiThread.Start();
+            uiThread.Join();
+            other.DeadlockCheckTimeout = 0;
+            Assert.True(refreshed);
+            Assert.InRange(sinceRefresh, 0, 1000);
         }
     }
 }
