@@ -110,6 +110,45 @@ partial class CodeWindowSource : Source
 		public SnippetViewFilter Filter;
 	}
 
+	/// <summary>The view filters' command tracker: the command being executed and what it queued.</summary>
+	public readonly CommandDispatch Commands = new CommandDispatch();
+
+	/// <summary>True when data tips are off for this buffer.</summary>
+	public bool m;
+
+	/// <summary>The last go-to command of a view.</summary>
+	public VSConstants.VSStd97CmdID u;
+
+	/// <summary>True when complete-word bypasses the framework's handler.</summary>
+	public bool i;
+
+	/// <summary>The go-to-definition and find-references handler, when the code engine gives one.</summary>
+	public GotoHandler g2;
+
+	/// <summary>The line changes of the last edit of the buffer.</summary>
+	public TextLineChange[] z1;
+
+	public override void OnChangeLineText(TextLineChange[] lineChange, int last)
+	{
+		z1 = lineChange;
+		base.OnChangeLineText(lineChange, last);
+	}
+
+	/// <summary>Smart indentation of the caret line; false leaves it to the editor.</summary>
+	public bool w(IVsTextView view) => false;
+
+	/// <summary>Collapses the buffer to its definitions; plain buffers have no outline to collapse.</summary>
+	public void f()
+	{
+	}
+
+	public class GotoHandler
+	{
+		public virtual void n(bool findAllReferences)
+		{
+		}
+	}
+
 	public override void Dispose()
 	{
 		try

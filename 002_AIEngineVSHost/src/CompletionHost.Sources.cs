@@ -56,3 +56,28 @@ public partial class CompletionHost
 		context.Handler?.Parser?.DismissCompletor();
 	}
 }
+
+public partial class CompletionHost
+{
+	/// <summary>A view gained or lost the focus, or closed: the focused view's buffer becomes the active document.</summary>
+	internal void f1(SnippetViewFilter filter, DravidorDevTools.Editor.Coordinates.ViewEventKind kind)
+	{
+		if (kind == DravidorDevTools.Editor.Coordinates.ViewEventKind.FocusGained)
+			Documents.ActiveDocument = Documents.FindBuffer(filter.EditorSource.GetTextLines());
+	}
+
+	/// <summary>Whether Escape is taken by the language service's own popups; it shows none beside the framework's.</summary>
+	internal bool g1(CodeWindowSource source) => false;
+
+	/// <summary>The single-file project that builds the file, if one does.</summary>
+	internal object j_2(string path) => null;
+
+	/// <summary>The command id bound to the function list by the options; 0 when none.</summary>
+	internal int x;
+
+	/// <summary>The snippet expansions the language extension may use.</summary>
+	internal Dravidor.LanguageServices.Interfaces.ExpansionContext e;
+
+	/// <summary>Whether the function list was opened by its own command.</summary>
+	internal bool u1;
+}

@@ -14,10 +14,10 @@ using VisualGDB.Interfaces.Plugins;
 
 public enum CommandKind
 {
-    Kind0 = 0,
-    Kind1 = 1,
-    Kind2 = 2,
-    Kind3 = 3,
+    MetadataGoto = 0,
+    ContextAction = 1,
+    Rename = 2,
+    FuncFinder = 3,
 }
 
 public enum ItemKind

@@ -63,7 +63,7 @@ internal class SnippetViewFilter : ViewFilter
 	{
 		wrapSelectionWithBraces = wrapSelection;
 		EditorSource = manager.Source as CodeWindowSource ?? throw new InvalidOperationException("Incompatible source object");
-		EditorSource.o.i.e(this);
+		EditorSource.File.Editors.Register(this);
 		viewState = new TextViewEditor(this);
 	}
 
@@ -86,17 +86,17 @@ internal class SnippetViewFilter : ViewFilter
 	public override void Close()
 	{
 		viewState.OnAccessChanged(ViewEventKind.FileClosed);
-		EditorSource.o.i.d(this);
-		EditorSource.n2?.f1(this, ViewEventKind.FileClosed);
+		EditorSource.File.Editors.Unregister(this);
+		EditorSource.CompletionHost?.f1(this, ViewEventKind.FileClosed);
 		base.Close();
-		vj1.i<ExpansionSession>(ref activeSession);
+		DravidorDevTools.Documents.DisposeUtils.Release(ref activeSession);
 	}
 
 	public override int GetDataTipText(TextSpan[] span, out string text)
 	{
 		// During debugging, when an expression extent is found, this returns 0x00045001 with empty
 		// text rather than a tooltip.
-		if (EditorSource.n2.IsDebugging && span != null && span.Length >= 1 && ErrorHandler.Succeeded(GetWordExtent(span[0].iStartLine, span[0].iStartIndex, 8, span)))
+		if (EditorSource.CompletionHost.IsDebugging && span != null && span.Length >= 1 && ErrorHandler.Succeeded(GetWordExtent(span[0].iStartLine, span[0].iStartIndex, 8, span)))
 		{
 			text = "";
 			return 0x00045001;
@@ -106,8 +106,8 @@ internal class SnippetViewFilter : ViewFilter
 			text = "";
 			return VSConstants.E_FAIL;
 		}
-		var iworkspaceparser = EditorSource.n2;
-		if (iworkspaceparser != null && iworkspaceparser.r_2.ShouldCancelParse(ParseReasonWrapper.QuickInfo))
+		var iworkspaceparser = EditorSource.CompletionHost;
+		if (iworkspaceparser != null && iworkspaceparser.Language.ShouldCancelParse(ParseReasonWrapper.QuickInfo))
 		{
 			text = null;
 			return VSConstants.E_ABORT;
@@ -118,17 +118,17 @@ internal class SnippetViewFilter : ViewFilter
 	public override void HandleGoto(VSConstants.VSStd97CmdID command)
 	{
 		EditorSource.u = command;
-		if (EditorSource.n2 != null)
-			EditorSource.n2.r_2.DebugLogger.c_2("GoTo request: " + command.ToString(), LogLevel.Trace);
+		if (EditorSource.CompletionHost != null)
+			EditorSource.CompletionHost.Language.DebugLogger.LogMessage("GoTo request: " + command.ToString(), LogLevel.Trace);
 		base.HandleGoto(command);
 	}
 
 	public override bool HandlePreExec(ref Guid guidCmdGroup, uint nCmdId, uint nCmdexecopt, IntPtr pvaIn, IntPtr pvaOut)
 	{
 		if (guidCmdGroup == VSConstants.VSStd2K && nCmdId == (uint)VSConstants.VSStd2KCmdID.COMPLETEWORD)
-			EditorSource.n2.r_2.DebugLogger.c_2("Completion start", LogLevel.Info);
+			EditorSource.CompletionHost.Language.DebugLogger.LogMessage("Completion start", LogLevel.Info);
 		var noDefaultAction = false;
-		var languageservice = EditorSource.o.z;
+		var languageservice = EditorSource.File.Extension;
 		if (guidCmdGroup == VSConstants.VSStd2K)
 		{
 			if (nCmdId == (uint)VSConstants.VSStd2KCmdID.RETURN)
@@ -137,11 +137,11 @@ internal class SnippetViewFilter : ViewFilter
 				// newline is inserted.
 				if (activeSession != null && activeSession.TryCancelExpansion())
 					return true;
-				languageservice?.q_2(GetViewEditor(), '\n', ref noDefaultAction);
+				languageservice?.OnTypeChar(GetViewEditor(), '\n', ref noDefaultAction);
 			}
 			else if (nCmdId == (uint)VSConstants.VSStd2KCmdID.TAB)
 			{
-				languageservice?.q_2(GetViewEditor(), '\t', ref noDefaultAction);
+				languageservice?.OnTypeChar(GetViewEditor(), '\t', ref noDefaultAction);
 			}
 			if (activeSession != null)
 			{
@@ -156,9 +156,9 @@ internal class SnippetViewFilter : ViewFilter
 			// A snippet request queued with PreExec timing replaces the Tab keystroke itself.
 			// Interlocked.Exchange takes the request and clears it in one step, so it runs at most
 			// once even if PostExec handling sees it too.
-			if (EditorSource.q2?.Timing == ExpansionTiming.PreExec && nCmdId == (uint)VSConstants.VSStd2KCmdID.TAB && languageservice != null)
+			if (EditorSource.PendingAction?.Timing == ExpansionTiming.PreExec && nCmdId == (uint)VSConstants.VSStd2KCmdID.TAB && languageservice != null)
 			{
-				Interlocked.Exchange(ref EditorSource.q2, null)?.Activate(this);
+				Interlocked.Exchange(ref EditorSource.PendingAction, null)?.Activate(this);
 				return true;
 			}
 		}
@@ -172,7 +172,7 @@ internal class SnippetViewFilter : ViewFilter
 					// service shows it, the paste is deferred to ExecutePaste.
 					var pt = GetCaretScreenPoint(TextView);
 					if (ErrorHandler.Succeeded(this.TextView.GetLineHeight(out int lineHeight)))
-						if (languageservice.p_2(new Point(pt.X, pt.Y + lineHeight), new ThreadStart(ExecutePaste)))
+						if (languageservice.TryPostInvoke(new Point(pt.X, pt.Y + lineHeight), new ThreadStart(ExecutePaste)))
 							return true;
 				}
 			}
@@ -180,7 +180,7 @@ internal class SnippetViewFilter : ViewFilter
 			{
 				var args = new CommandEventArgs();
 				PreCommand?.Invoke(this, args);
-				if (args.a())
+				if (args.Handled)
 					return true;
 			}
 		}
@@ -192,7 +192,7 @@ internal class SnippetViewFilter : ViewFilter
 			if (guidCmdGroup == VSConstants.VSStd2K && nCmdId == (uint)VSConstants.VSStd2KCmdID.TYPECHAR)
 			{
 				char charRes = Convert.ToChar(Marshal.GetObjectForNativeVariant(pvaIn));
-				languageservice?.q_2(GetViewEditor(), charRes, ref noDefaultAction);
+				languageservice?.OnTypeChar(GetViewEditor(), charRes, ref noDefaultAction);
 
 				if (wrapSelectionWithBraces && WrapSelection(charRes))
 					return true;
@@ -214,7 +214,7 @@ internal class SnippetViewFilter : ViewFilter
 
 	public override bool HandleSmartIndent()
 	{
-		if (EditorSource.o.z == null)
+		if (EditorSource.File.Extension == null)
 			return base.HandleSmartIndent();
 		return EditorSource.w(TextView);
 	}
@@ -222,39 +222,39 @@ internal class SnippetViewFilter : ViewFilter
 	public override void OnChangeCaretLine(IVsTextView view, int line, int column)
 	{
 		base.OnChangeCaretLine(view, line, column);
-		EditorSource.o.z?.i_2(EditorSource?.k(view), line);
+		EditorSource.File.Extension?.OnPositionChanged(EditorSource?.File.Editors.EditorFor(view), line);
 		viewState.RaiseCaretMoved();
 	}
 
 	public override void OnKillFocus(IVsTextView view)
 	{
-		EditorSource.n2.f1(this, ViewEventKind.FocusLost);
+		EditorSource.CompletionHost.f1(this, ViewEventKind.FocusLost);
 		base.OnKillFocus(view);
 		viewState.OnAccessChanged(ViewEventKind.FocusLost);
 	}
 
 	public override void OnSetFocus(IVsTextView view)
 	{
-		EditorSource.n2.f1(this, ViewEventKind.FocusGained);
+		EditorSource.CompletionHost.f1(this, ViewEventKind.FocusGained);
 		base.OnSetFocus(view);
 		viewState.OnAccessChanged(ViewEventKind.FocusGained);
 	}
 
-	private TextViewEditor GetViewEditor() => EditorSource?.k(TextView);
+	private TextViewEditor GetViewEditor() => EditorSource?.File.Editors.EditorFor(TextView);
 
 	protected override int ExecCommand(ref Guid guidCmdGroup, uint nCmdId, uint nCmdexecopt, IntPtr pvaIn, IntPtr pvaOut)
 	{
 		// Escape is consumed only when the first check is false and the parser object accepts the
 		// cancel; otherwise it goes on to normal dispatch.
-		if (guidCmdGroup == VSConstants.VSStd2K && nCmdId == (uint)VSConstants.VSStd2KCmdID.CANCEL && !EditorSource.c2() && EditorSource.n2.g1(EditorSource))
+		if (guidCmdGroup == VSConstants.VSStd2K && nCmdId == (uint)VSConstants.VSStd2KCmdID.CANCEL && !EditorSource.IsCompletorActive && EditorSource.CompletionHost.g1(EditorSource))
 			return VSConstants.S_OK;
 
-		using (var call = EditorSource.x2.c(guidCmdGroup, nCmdId, nCmdexecopt, pvaIn, pvaOut, this))
+		using (var call = EditorSource.Commands.Begin(guidCmdGroup, nCmdId, nCmdexecopt, pvaIn, pvaOut, this))
 		{
 			// A pre-decided result from the command tracker ends dispatch at once. The using block
 			// disposes the tracker on every exit path.
-			if (call.d_2.HasValue)
-				return call.d_2.Value;
+			if (call.Result.HasValue)
+				return call.Result.Value;
 
 			// Undo and Redo are bracketed by SetCompoundDepth(true/false). The reset sits in the
 			// finally block so it runs even if the command throws.
@@ -266,15 +266,15 @@ internal class SnippetViewFilter : ViewFilter
 					viewState?.SetCompoundDepth(true);
 				}
 
-			var languageservice = EditorSource.o.z;
+			var languageservice = EditorSource.File.Extension;
 			if (languageservice != null && guidCmdGroup == new Guid("6cd672f5-9c1a-11d1-ade3-00c04fb6be4c") && nCmdId == 35113)
 			{
-				languageservice.w_2(CommandKind.MetadataGoto, GetViewEditor(), null);
+				languageservice.Execute(CommandKind.MetadataGoto, GetViewEditor(), null);
 				return VSConstants.S_OK;
 			}
 			if (guidCmdGroup == VSConstants.VSStd2K && nCmdId == 138 && languageservice != null)
 			{
-				languageservice.w_2(CommandKind.ContextAction, GetViewEditor(), null);
+				languageservice.Execute(CommandKind.ContextAction, GetViewEditor(), null);
 				return VSConstants.S_OK;
 			}
 			if (guidCmdGroup == VSConstants.VSStd2K && nCmdId == 133 && languageservice != null)
@@ -284,13 +284,13 @@ internal class SnippetViewFilter : ViewFilter
 			}
 			if (guidCmdGroup == VSConstants.VSStd2K && nCmdId == 1550 && languageservice != null)
 			{
-				languageservice.w_2(CommandKind.Rename, GetViewEditor(), null);
+				languageservice.Execute(CommandKind.Rename, GetViewEditor(), null);
 				return VSConstants.S_OK;
 			}
 			if (guidCmdGroup == VSConstants.VSStd2K && nCmdId == 350)
 			{
 				var path = EditorSource.GetFilePath();
-				if (EditorSource.n2.j_2(path) is SingleFileProject project)
+				if (EditorSource.CompletionHost.j_2(path) is SingleFileProject project)
 				{
 					project.b_4_2(path, SingleFileBuildMode.Autodetect);
 					return VSConstants.S_OK;
@@ -301,7 +301,7 @@ internal class SnippetViewFilter : ViewFilter
 			{
 				if (languageservice != null)
 				{
-					Guid languageGuid = languageservice.l_2;
+					Guid languageGuid = languageservice.ExtensionId;
 					if (languageGuid != Guid.Empty)
 					{
 						TextView.GetBuffer(out IVsTextLines buffer);
@@ -321,16 +321,16 @@ internal class SnippetViewFilter : ViewFilter
 					}
 				}
 			}
-			var optionID = (uint)EditorSource.n2.x;
+			var optionID = (uint)EditorSource.CompletionHost.x;
 			if ((guidCmdGroup == FunctionListCommandSet && nCmdId == FunctionListCommandId)
 				|| (guidCmdGroup == typeof(ViewCommandId).GUID && optionID != 0 && nCmdId == optionID))
 			{
 				if (languageservice != null)
 				{
-					var glist = EditorSource.n2.e;
+					var glist = EditorSource.CompletionHost.e;
 					if (glist != null)
 					{
-						languageservice.w_2(CommandKind.FuncFinder, GetViewEditor(), glist);
+						languageservice.Execute(CommandKind.FuncFinder, GetViewEditor(), glist);
 						return VSConstants.S_OK;
 					}
 				}
@@ -347,7 +347,7 @@ internal class SnippetViewFilter : ViewFilter
 						return VSConstants.S_OK;
 					}
 					if (languageservice != null)
-						return languageservice.a1(GetViewEditor(), viewCommand, nCmdexecopt, pvaIn, pvaOut);
+						return languageservice.ExecuteCommand(GetViewEditor(), viewCommand, nCmdexecopt, pvaIn, pvaOut);
 				}
 				else if (guidCmdGroup == typeof(VSConstants.VSStd97CmdID).GUID && nCmdId == 1915)
 				{
@@ -363,10 +363,10 @@ internal class SnippetViewFilter : ViewFilter
 					{
 						object clipboardState = null;
 						if (languageservice != null)
-							languageservice.o_2(GetViewEditor(), out clipboardState);
+							languageservice.GetState(GetViewEditor(), out clipboardState);
 						var res = base.ExecCommand(ref guidCmdGroup, nCmdId, nCmdexecopt, pvaIn, pvaOut);
 						if (languageservice != null)
-							languageservice.x_2(GetViewEditor(), clipboardState);
+							languageservice.SetState(GetViewEditor(), clipboardState);
 						return res;
 					}
 				}
@@ -383,24 +383,24 @@ internal class SnippetViewFilter : ViewFilter
 
 	public override void HandlePostExec(ref Guid guidCmdGroup, uint nCmdId, uint nCmdexecopt, IntPtr pvaIn, IntPtr pvaOut, bool noDefaultAction)
 	{
-		var call = EditorSource.x2.h();
+		var call = EditorSource.Commands.Current();
 		if (call != null)
 		{
 			// A queued character is replayed as a TYPECHAR command, and a queued parameter-info
 			// request as PARAMINFO, before base post-processing runs.
-			if (call.e != 0)
+			if (call.Marker != 0)
 			{
 				using (var varWrapper = new VariantBuffer())
 				{
-					Marshal.GetNativeVariantForObject(call.e, varWrapper.a);
-					ExecuteCommand(VSConstants.VSStd2KCmdID.TYPECHAR, varWrapper.a);
+					Marshal.GetNativeVariantForObject(call.Marker, varWrapper.Pointer);
+					ExecuteCommand(VSConstants.VSStd2KCmdID.TYPECHAR, varWrapper.Pointer);
 				}
 			}
-			if (call.c)
+			if (call.IsDisposed)
 				ExecuteCommand(VSConstants.VSStd2KCmdID.PARAMINFO);
 			// When the tracked call asks for it, base post-processing and the paste and snippet
 			// steps below are skipped.
-			if (call.a.a)
+			if (call.Owner.a)
 				return;
 		}
 
@@ -413,10 +413,10 @@ internal class SnippetViewFilter : ViewFilter
 			var changes = EditorSource.z1;
 			if (changes != null && changes.Length > 0)
 			{
-				var languageservice = EditorSource.o.z;
+				var languageservice = EditorSource.File.Extension;
 				if (languageservice != null)
 				{
-					var collection = languageservice.y_2(GetViewEditor(), SpanConverter.b(
+					var collection = languageservice.Format(GetViewEditor(), SpanConverter.ToSourceRange(
 						new TextSpan
 						{
 							iStartLine = changes[0].iStartLine,
@@ -432,9 +432,9 @@ internal class SnippetViewFilter : ViewFilter
 
 		// Requests with PostExec timing run after the command has been applied. Taking them with
 		// Interlocked.Exchange means each request fires only once.
-		if (EditorSource.q2?.Timing == ExpansionTiming.PostExec)
+		if (EditorSource.PendingAction?.Timing == ExpansionTiming.PostExec)
 		{
-			ExpansionAction requestCopy = Interlocked.Exchange(ref EditorSource.q2, null);
+			ExpansionAction requestCopy = Interlocked.Exchange(ref EditorSource.PendingAction, null);
 			if (requestCopy != null)
 				requestCopy.Activate(this);
 		}
@@ -446,19 +446,19 @@ internal class SnippetViewFilter : ViewFilter
 		// it is valid and contains the queried point; otherwise the default word extent applies.
 		if ((flags & 8) != 0)
 		{
-			var languageservice = EditorSource.o.z;
+			var languageservice = EditorSource.File.Extension;
 
 			if (languageservice != null)
 			{
 				var src = new SourceCoordinates(line, index);
-				SourceRange res = languageservice.b1(GetViewEditor(), src);
+				SourceRange res = languageservice.GetExtentAt(GetViewEditor(), src);
 				if (res.IsValid && res.Contains(src))
 				{
-					span[0] = SpanConverter.f(res);
+					span[0] = SpanConverter.ToTextSpan(res);
 					return VSConstants.S_OK;
 				}
 			}
-			else if (EditorSource.n2?.r_2 is ExpressionResolver resolver)
+			else if (EditorSource.CompletionHost?.Language is ExpressionResolver resolver)
 			{
 				if (resolver.TryGetFullExpression(EditorSource.GetLine(line), index, out int startOffset, out int endOffset))
 				{
@@ -472,7 +472,7 @@ internal class SnippetViewFilter : ViewFilter
 
 	private HierarchyCommandTarget GetHierarchyTarget()
 	{
-		if (Microsoft.VisualStudio.Shell.VsShellUtilities.IsDocumentOpen(EditorSource.n2.Site, EditorSource.GetFilePath(), VSConstants.LOGVIEWID_Code, out IVsUIHierarchy hierarchy, out uint pitemid, out IVsWindowFrame window))
+		if (Microsoft.VisualStudio.Shell.VsShellUtilities.IsDocumentOpen(EditorSource.CompletionHost.Site, EditorSource.GetFilePath(), VSConstants.LOGVIEWID_Code, out IVsUIHierarchy hierarchy, out uint pitemid, out IVsWindowFrame window))
 			return new HierarchyCommandTarget { Hierarchy = hierarchy, ItemId = pitemid };
 		return new HierarchyCommandTarget();
 	}
@@ -483,7 +483,7 @@ internal class SnippetViewFilter : ViewFilter
 		{
 			if (expansionManager == null)
 			{
-				if (!(EditorSource.n2.GetService(typeof(SVsTextManager)) is IVsTextManager2 vsTextManager2))
+				if (!(EditorSource.CompletionHost.GetService(typeof(SVsTextManager)) is IVsTextManager2 vsTextManager2))
 					return null;
 				vsTextManager2.GetExpansionManager(out expansionManager);
 			}
@@ -493,35 +493,35 @@ internal class SnippetViewFilter : ViewFilter
 
 	protected override int QueryCommandStatus(ref Guid guidCmdGroup, uint nCmdId)
 	{
-		var languageservice = EditorSource.o.z;
+		var languageservice = EditorSource.File.Extension;
 
 		if (guidCmdGroup == new Guid("6cd672f5-9c1a-11d1-ade3-00c04fb6be4c")
 			&& nCmdId == 35113
 			&& languageservice != null
-			&& languageservice.u_2(CommandKind.MetadataGoto, GetViewEditor()))
+			&& languageservice.CanExecute(CommandKind.MetadataGoto, GetViewEditor()))
 			return (int)OLECMDF.OLECMDF_ENABLED | (int)OLECMDF.OLECMDF_SUPPORTED;
 
 		if (guidCmdGroup == VSConstants.VSStd2K)
 		{
 			if (nCmdId == 138)
-				if (languageservice != null && languageservice.u_2(CommandKind.ContextAction, GetViewEditor()))
+				if (languageservice != null && languageservice.CanExecute(CommandKind.ContextAction, GetViewEditor()))
 					return (int)OLECMDF.OLECMDF_ENABLED | (int)OLECMDF.OLECMDF_SUPPORTED;
 			if (nCmdId == 150)
 				return (int)OLECMDF.OLECMDF_ENABLED | (int)OLECMDF.OLECMDF_SUPPORTED;
 			if (nCmdId == 323 || nCmdId == 1561)
 			{
 				if (languageservice != null)
-					if (languageservice.l_2 != Guid.Empty)
+					if (languageservice.ExtensionId != Guid.Empty)
 						return (int)OLECMDF.OLECMDF_ENABLED | (int)OLECMDF.OLECMDF_SUPPORTED;
 			}
-			if (nCmdId == 1550 && languageservice != null && languageservice.u_2(CommandKind.Rename, GetViewEditor()))
+			if (nCmdId == 1550 && languageservice != null && languageservice.CanExecute(CommandKind.Rename, GetViewEditor()))
 				return (int)OLECMDF.OLECMDF_ENABLED | (int)OLECMDF.OLECMDF_SUPPORTED;
 			if (nCmdId == 133)
 				return (int)OLECMDF.OLECMDF_ENABLED | (int)OLECMDF.OLECMDF_SUPPORTED;
 			if (nCmdId == 350)
 			{
 				var path = EditorSource.GetFilePath();
-				if (EditorSource.n2.j_2(path) is SingleFileProject project)
+				if (EditorSource.CompletionHost.j_2(path) is SingleFileProject project)
 				{
 					if (project.a_6_2(path, SingleFileBuildMode.Autodetect))
 						return (int)OLECMDF.OLECMDF_ENABLED | (int)OLECMDF.OLECMDF_SUPPORTED;
@@ -532,14 +532,14 @@ internal class SnippetViewFilter : ViewFilter
 		}
 		else if (guidCmdGroup == typeof(ViewCommandId).GUID)
 		{
-			var optionID = EditorSource.n2.x;
+			var optionID = EditorSource.CompletionHost.x;
 			if (optionID != 0 && (int)nCmdId == optionID)
 			{
 				// Once the function-list command set has been queried, this option-bound duplicate
 				// is disabled unless u1 holds, so it is not offered twice.
-				if (functionListQueried && !EditorSource.n2.u1)
+				if (functionListQueried && !EditorSource.CompletionHost.u1)
 					return 0;
-				if (languageservice != null && languageservice.u_2(CommandKind.FuncFinder, GetViewEditor()))
+				if (languageservice != null && languageservice.CanExecute(CommandKind.FuncFinder, GetViewEditor()))
 					return (int)OLECMDF.OLECMDF_ENABLED | (int)OLECMDF.OLECMDF_SUPPORTED;
 				return 0;
 			}
@@ -552,14 +552,14 @@ internal class SnippetViewFilter : ViewFilter
 					return (int)OLECMDF.OLECMDF_ENABLED | (int)OLECMDF.OLECMDF_SUPPORTED;
 			}
 			if (languageservice != null)
-				return languageservice.s_2(GetViewEditor(), viewCommand);
+				return languageservice.QueryCommandStatus(GetViewEditor(), viewCommand);
 		}
 		if (guidCmdGroup == FunctionListCommandSet && nCmdId == FunctionListCommandId)
 		{
 			// The flag is set before the availability check, so a query that returns disabled
 			// still counts as queried.
 			functionListQueried = true;
-			if (languageservice != null && languageservice.u_2(CommandKind.FuncFinder, GetViewEditor()))
+			if (languageservice != null && languageservice.CanExecute(CommandKind.FuncFinder, GetViewEditor()))
 				return (int)OLECMDF.OLECMDF_ENABLED | (int)OLECMDF.OLECMDF_SUPPORTED;
 		}
 		else if (guidCmdGroup == typeof(VSConstants.VSStd97CmdID).GUID)
@@ -743,13 +743,13 @@ internal class SnippetViewFilter : ViewFilter
 
 		public int FormatSpan(IVsTextLines buffer, TextSpan[] spans)
 		{
-			var ls = source.o.z;
+			var ls = source.File.Extension;
 			if (ls != null)
 			{
-				var markers = ls.y_2(source.k(view), SpanConverter.b(spans[0]), FormatMode.FormatTightly, out SourceRange? pivot);
+				var markers = ls.Format(source.File.Editors.EditorFor(view), SpanConverter.ToSourceRange(spans[0]), FormatMode.FormatTightly, out SourceRange? pivot);
 				if (markers != null)
 				{
-					var editor = source.k(view);
+					var editor = source.File.Editors.EditorFor(view);
 					if (editor == null)
 						return VSConstants.S_OK;
 					FormattingService.d(editor, markers, pivot, null);
@@ -821,7 +821,7 @@ internal class SnippetViewFilter : ViewFilter
 		{
 			PrepareSelection();
 
-			MSXML.DOMDocument document = new MSXML.DOMDocumentClass();
+			MSXML.DOMDocument document = (MSXML.DOMDocument)new MSXML.DOMDocumentClass();
 			// External resolution is off, so loading the snippet XML never fetches external
 			// entities. Malformed XML throws.
 			document.resolveExternals = false;
@@ -935,14 +935,14 @@ internal class SnippetViewFilter : ViewFilter
 		/// </summary>
 		public void Activate(SnippetViewFilter context)
 		{
-			var languageservice = context.EditorSource.o.z;
+			var languageservice = context.EditorSource.File.Extension;
 			context.TextView.GetBuffer(out IVsTextLines buffer);
 			if (languageservice != null)
 			{
 				if (buffer is IVsExpansion expansion)
 				{
 					context.activeSession?.Dispose();
-					var session = new ExpansionSession(context.EditorSource, context.TextView, expansion, languageservice.l_2, Span, false);
+					var session = new ExpansionSession(context.EditorSource, context.TextView, expansion, languageservice.ExtensionId, Span, false);
 					ApplyExpansion(session);
 					context.activeSession = session;
 				}

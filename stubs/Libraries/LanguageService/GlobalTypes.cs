@@ -29,6 +29,14 @@ public partial class CommandArgs
 {
 }
 
+/// <summary>What a typed character did to a completion session: a is true when the view filter skips its own handling of the key.</summary>
 public partial struct CommandResult
 {
+    public bool a;
+
+    /// <summary>True for a character that ends a completion session (one that cannot be part of an identifier).</summary>
+    public static bool c(char ch) => !(char.IsLetterOrDigit(ch) || ch == '_');
+
+    /// <summary>The result of a typed character; a commit by Tab or Enter consumes the key.</summary>
+    public static CommandResult b(char ch, bool committed) => new CommandResult { a = committed && (ch == '\t' || ch == '\n' || ch == '\r') };
 }

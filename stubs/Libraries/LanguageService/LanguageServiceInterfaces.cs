@@ -14,12 +14,14 @@ namespace Dravidor.LanguageServices.Interfaces
 
     public enum FormatMode
     {
-        Document = 0,
-        Selection = 1,
+        FormatTightly = 0,
+        WholeLinesAtBothEnds = 1,
     }
 
+    /// <summary>Why a parse is requested.</summary>
     public partial class ParseReasonWrapper
     {
+        public static readonly ParseReasonWrapper QuickInfo = new ParseReasonWrapper();
     }
 
     public partial class ExtensionOwner
