@@ -1361,9 +1361,9 @@ internal class ChangesetAdornmentTagger2 : ITagger<InterLineAdornmentTag>, ITagg
 
 				_session.UpdateLineIndices();
 
-				// If no edit lies after the caret, index 0 is used so forward navigation wraps to
-				// the first edit.
-				int matchedIndex = 0;
+				// If no edit lies after the caret, forward navigation wraps to the first edit and
+				// backward navigation goes to the last one.
+				int matchedIndex = backward ? allModifications.Length - 1 : 0;
 				for (int i = 0; i < allModifications.Length; i++)
 				{
 					EditRange range = allModifications[i].GetEditRange();
