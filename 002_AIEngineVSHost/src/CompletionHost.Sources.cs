@@ -78,6 +78,9 @@ public partial class CompletionHost
 	/// <summary>The snippet expansions the language extension may use.</summary>
 	internal Dravidor.LanguageServices.Interfaces.ExpansionContext e;
 
+	/// <summary>The word-extent provider of the view, when the editor replaces the framework's completion; null keeps the framework's list.</summary>
+	internal object u(IVsTextView view) => null;
+
 	/// <summary>Whether the function list was opened by its own command.</summary>
 	internal bool u1;
 }

@@ -72,9 +72,9 @@ class SuggestionCompletionSet : CompletionSet
 		this.view = view;
 		// A non-null result selects word-extent mode, which also rules out the custom presenter
 		// below.
-		useWordExtent = codeWindowSource.n2.u(view) != null;
+		useWordExtent = codeWindowSource.CompletionHost.u(view) != null;
 
-		var doc = codeWindowSource.n2.r_2 as IPresenterHost;
+		var doc = codeWindowSource.CompletionHost.Language as IPresenterHost;
 
 		CustomPresenterFactory ptr = doc?.CustomSuggestionPresenterFactory;
 
@@ -153,7 +153,7 @@ class SuggestionCompletionSet : CompletionSet
 						var v = new TextInputHandler(codeWindowSource, Unwrap(view), m, new TextViewEditor(view), suggestionDeclarations?.Coordinates ?? default, textSoFar, index, selected != 0, (char)commitChar);
 						if (handler.a_4_2_2_2_2_2(v))
 						{
-							completeWord = v.o;
+							completeWord = v.Text;
 							SuggestionCommitted = true;
 							// The custom presenter inserts the text itself, so the base class gets
 							// no word to insert a second time.
@@ -544,7 +544,7 @@ class SuggestionCompletionSet : CompletionSet
 			ErrorHandler.ThrowOnFailure(innerView.GetPointOfLineColumn(iLine, iIndex, new POINT[1]));
 			ErrorHandler.ThrowOnFailure(innerView.GetLineHeight(out int iLineHeight));
 
-			var m = owner.presenterFactory?.a(innerView, new SourceCoordinates(iLine, iIndex));
+			var m = owner.presenterFactory?.GetTokenAt(innerView, new SourceCoordinates(iLine, iIndex));
 			customPresenterFactory.ShowCompletionPopupForSession(session, m);
 			popupShown = true;
 			// The popup now owns the session, and ActiveSession clears itself when the session is
@@ -575,7 +575,7 @@ class SuggestionCompletionSet : CompletionSet
 
 		public string GetTextInRange(SourceRange range, bool produceUserReadableVersion = true)
 		{
-			return SpanConverter.d(buffer, range, produceUserReadableVersion);
+			return SpanConverter.GetRangeContents(buffer, range, produceUserReadableVersion);
 		}
 
 		public void ReplaceRange(SourceRange o, string e)
@@ -587,7 +587,7 @@ class SuggestionCompletionSet : CompletionSet
 				ErrorHandler.ThrowOnFailure(view.ReplaceTextOnLine(o.InclusiveStart.Line, o.InclusiveStart.CharOffset, o.ExclusiveEnd.CharOffset - o.InclusiveStart.CharOffset, e ?? "", e?.Length ?? 0));
 			}
 			else
-				SpanConverter.e(this.buffer, o.InclusiveStart, o.ExclusiveEnd, e);
+				SpanConverter.ReplaceRange(this.buffer, o.InclusiveStart, o.ExclusiveEnd, e);
 		}
 	}
 }

@@ -90,7 +90,10 @@ namespace DravidorDevTools.Editor.Coordinates
     {
     }
 
+    /// <summary>A completion popup of its own that may replace the IDE's list.</summary>
     public partial class CustomPresenterFactory
     {
+        /// <summary>The IDE's list is used unless the popup is enabled.</summary>
+        public bool IsEnabled { get; set; }
     }
 }
