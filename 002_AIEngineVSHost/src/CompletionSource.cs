@@ -557,7 +557,7 @@ class CompletionSource : IAsyncCompletionSource, IAsyncCompletionItemManager, IA
 
 		ITextSnapshot Snapshot => _View.TextSnapshot;
 
-		public SourceCoordinates Caret
+		public SourceCoordinates CaretCoordinates
 		{
 			get
 			{
@@ -572,7 +572,7 @@ class CompletionSource : IAsyncCompletionSource, IAsyncCompletionItemManager, IA
 			}
 		}
 
-		public SourceCoordinates GetCaretCoordinates() => Caret;
+		public SourceCoordinates GetCaretCoordinates() => CaretCoordinates;
 
 		public int LineCount => Snapshot.LineCount;
 
@@ -588,7 +588,7 @@ class CompletionSource : IAsyncCompletionSource, IAsyncCompletionItemManager, IA
 			return line.Length;
 		}
 
-		public string GetText(SourceRange range, bool throwOnOutOfRange = true)
+		public string GetTextInRange(SourceRange range, bool throwOnOutOfRange = true)
 		{
 			try
 			{
@@ -631,7 +631,7 @@ class CompletionSource : IAsyncCompletionSource, IAsyncCompletionItemManager, IA
 			return Snapshot.GetLineFromLineNumber(coords.Line).Start.Position + coords.CharOffset;
 		}
 
-		public void ReplaceText(SourceRange range, string text)
+		public void ReplaceRange(SourceRange range, string text)
 		{
 			int start = GetOffset(range.InclusiveStart);
 			int end = GetOffset(range.ExclusiveEnd);

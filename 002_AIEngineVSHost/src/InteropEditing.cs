@@ -102,12 +102,12 @@ class TextLinesEditor : IPositionMapper, ISourceNavigator, ISourceRangeProvider,
 		return result;
 	}
 
-	public virtual void ReplaceText(SourceRange range, string newValue)
+	public virtual void ReplaceRange(SourceRange range, string newValue)
 	{
 		SpanConverter.ReplaceRange(textLines, range.InclusiveStart, range.ExclusiveEnd, newValue);
 	}
 
-	public string GetText(SourceRange range, bool tagsForEmbeddedBlocks)
+	public string GetTextInRange(SourceRange range, bool tagsForEmbeddedBlocks)
 	{
 		// Reading the range is marshalled to the GUI thread, so this can be called from background
 		// work.

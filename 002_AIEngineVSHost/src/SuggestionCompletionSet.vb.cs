@@ -589,5 +589,12 @@ class SuggestionCompletionSet : CompletionSet
 			else
 				SpanConverter.ReplaceRange(this.buffer, o.InclusiveStart, o.ExclusiveEnd, e);
 		}
+
+		public int LineCount { get { ErrorHandler.ThrowOnFailure(buffer.GetLineCount(out int count)); return count; } }
+
+		public int GetLineLength(int line) { ErrorHandler.ThrowOnFailure(buffer.GetLengthOfLine(line, out int length)); return length; }
+
+		// The view has no tokenizer of its own: the token at a position is empty.
+		public TokenSpan GetTokenInfo(SourceCoordinates coords) => new TokenSpan(0, coords.CharOffset, coords.CharOffset);
 	}
 }

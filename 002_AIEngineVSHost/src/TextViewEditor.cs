@@ -37,7 +37,7 @@ class TextViewEditor : TextLinesEditor, ISourceFileEditorWithSnippets, SourceVie
 		filter.PreCommand += ForwardPreCommand;
 	}
 
-	public SourceCoordinates Caret
+	public SourceCoordinates CaretCoordinates
 	{
 		get
 		{
@@ -77,7 +77,7 @@ class TextViewEditor : TextLinesEditor, ISourceFileEditorWithSnippets, SourceVie
 		parser?.InsertCodeSnippet(snippet, where);
 	}
 
-	public override void ReplaceText(SourceRange range, string newValue)
+	public override void ReplaceRange(SourceRange range, string newValue)
 	{
 		// Single-line edits go through the view; others go through the buffer.
 		if (range.InclusiveStart.Line == range.ExclusiveEnd.Line && textView != null)
@@ -85,7 +85,7 @@ class TextViewEditor : TextLinesEditor, ISourceFileEditorWithSnippets, SourceVie
 			ErrorHandler.ThrowOnFailure(textView.ReplaceTextOnLine(range.InclusiveStart.Line, range.InclusiveStart.CharOffset, range.ExclusiveEnd.CharOffset - range.InclusiveStart.CharOffset, newValue ?? "", newValue?.Length ?? 0));
 		}
 		else
-			base.ReplaceText(range, newValue);
+			base.ReplaceRange(range, newValue);
 	}
 
 	public void RaiseCaretMoved()
@@ -169,7 +169,7 @@ class TextViewEditor : TextLinesEditor, ISourceFileEditorWithSnippets, SourceVie
 
 	public SourceCoordinates GetCaret()
 	{
-		return Caret;
+		return CaretCoordinates;
 	}
 
 	private void ForwardPreCommand(object sender, CommandEventArgs e)

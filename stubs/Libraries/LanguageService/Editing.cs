@@ -32,15 +32,15 @@ namespace DravidorDevTools.Editor.Coordinates
     /// <summary>Reads the text of a range.</summary>
     public partial interface ISourceTextAccess
     {
-        string GetText(SourceRange range, bool tagsForEmbeddedBlocks);
+        string GetTextInRange(SourceRange range, bool tagsForEmbeddedBlocks);
     }
 
     /// <summary>An editor with a caret that can change the text.</summary>
     public partial interface ISourceEditor : ISourceTextAccess
     {
-        SourceCoordinates Caret { get; set; }
+        SourceCoordinates CaretCoordinates { get; set; }
 
-        void ReplaceText(SourceRange range, string newValue);
+        void ReplaceRange(SourceRange range, string newValue);
     }
 
     public partial interface ISelectionProvider

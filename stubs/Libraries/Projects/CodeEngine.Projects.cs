@@ -317,7 +317,7 @@ public partial class ExtentProvider
 {
     public void c_2(string message, LogLevel level) => Trace.WriteLine(message, "CodeEngine");
 
-    public void b_2(Exception exception, string doing, LogSeverity severity) => Trace.WriteLine(severity + " " + doing + ": " + exception, "CodeEngine");
+    public void b_2(Exception exception, string doing, LogSeverity severity = LogSeverity.Error) => Trace.WriteLine(severity + " " + doing + ": " + exception, "CodeEngine");
 
     /// <summary>A logged scope: the message, then its duration when disposed.</summary>
     public IDisposable a_2(string message, int timeoutMs, l65 options)
