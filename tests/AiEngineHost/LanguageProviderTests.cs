@@ -1,4 +1,3 @@
-// Not compiled yet: rename to LanguageProviderTests.cs once the hub files (ClangLanguageProvider, SourceNavigation5, UndoableDocument, ...) are in part 002's build.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -96,9 +95,9 @@ namespace Tests.AiEngineHost
 
         /// <summary>An undo unit of the stand-in editor: the text before its edit, and the units added into it.</summary>
         static IOleParentUndoUnit EditUnit(List<string> log, string before, List<IOleUndoUnit> children) => (IOleParentUndoUnit)new IdeObject(log, "unit")
-            .Answer("Add", a => { children.Add((IOleUndoUnit)a[0]); return 0; })
+            .Answer("Add", a => { children.Add((IOleUndoUnit)a[0]); return null; })
             .Answer("FindUnit", a => children.Contains((IOleUndoUnit)a[0]) ? 0 : 1)
-            .Answer("GetDescription", a => { a[0] = before; return 0; }).Object;
+            .Answer("GetDescription", a => { a[0] = before; return null; }).Object;
 
         [Fact]
         public void AReviewBindingTakesACheckpointAndRevertsTheEditsMadeSinceToItsText()
@@ -118,7 +117,7 @@ namespace Tests.AiEngineHost
                             ((IOleUndoUnit[])n[1])[0] = items.Dequeue();
                         return 0;
                     }).Object;
-                    return 0;
+                    return null;
                 })
                 .Answer("Exec", a =>
                 {
