@@ -39,6 +39,7 @@ internal class CommandDispatch
         public bool IsDisposed;
         public global::CommandResult Owner;
         public char Marker;
+        public bool ShowParameterInfo;
 
         public CommandResult(Guid id, uint depth, uint index, IntPtr handle, IntPtr targetHandle, SnippetViewFilter options)
         {

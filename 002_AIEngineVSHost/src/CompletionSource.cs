@@ -14,6 +14,7 @@ using DravidorDevGUI.Suggestions;
 using DravidorDevTools.Editor.Coordinates;
 using DravidorDevTools.Editor.Suggestions;
 using DravidorDevTools.Parsing;
+using CppProjectEngine;
 using System;
 using System.Collections.Generic;
 using System.Collections.Immutable;
@@ -43,11 +44,11 @@ class CompletionSource : IAsyncCompletionSource, IAsyncCompletionItemManager, IA
 		_Owner = owner;
 		_ViewAdapter = viewAdapter;
 
-		var owner0 = _Owner.OwningProject0 ?? throw new Exception("Failed to locate the language service object");
+		var owner0 = _Owner.CompletionHost ?? throw new Exception("Failed to locate the language service object");
 		_ImageManager = owner0.ImageManager as ImageCache;
 		if(_ImageManager == null)
 			owner0.ImageManager = _ImageManager = new ImageCache(owner0.LanguageServiceImageList);
-		_Manager = _Owner.OwningProject0.Project.DebugLogger;
+		_Manager = _Owner.CompletionHost.Language.DebugLogger;
 	}
 
 	//This is the span of the identifier that the caret is currently in. If the caret is right after the identifier with a space in between, it will return a non-null span at that position
@@ -60,7 +61,7 @@ class CompletionSource : IAsyncCompletionSource, IAsyncCompletionItemManager, IA
 		int validStart = pos, validEnd = validStart;
 		// Walks left from the caret over characters for which IsBlankOrNonSpace is true. The span
 		// ends at the caret and is empty when the preceding character fails that test.
-		for (int i = text.Length - 1; i >= 0 && text[i].IsBlankOrNonSpace(); i--)
+		for (int i = text.Length - 1; i >= 0 && CppTextEngine.IsIdentifierChar(text[i]); i--)
 			validStart--;
 		return new SourceLineSpan
 		{
@@ -74,17 +75,17 @@ class CompletionSource : IAsyncCompletionSource, IAsyncCompletionItemManager, IA
 	{
 		_Manager?.LogMessage("GetCompletionContextAsync() - starting");
 		var margins = GetTokenMargins(triggerLocation);
-		var parser = (IParser)_Owner.OwningProject0.Project.Parser;
+		var parser = (IParser)_Owner.CompletionHost.Language.Parser;
 		// Backspace-triggered requests pass false here, and every other trigger passes true, to
 		// both the completion context and the parse request.
 		bool isMacro = (triggerValue.Reason != CompletionTriggerReason.Backspace);
 		var requestInfo = new CompletionRequestInfo(_Owner.TargetOptions,
 				null,
 				margins.ToSourceCoordinates(),
-				TokenInfoHelper.GetTokenType(_Owner.GetTokenInfo(margins.LineNumber, margins.StartColumn)),
+				_Owner.GetTokenInfo(margins.LineNumber, margins.StartColumn).Type,
 				_Owner.GetCompletionContext(margins.LineNumber, margins.EndColumn, isMacro));
 		var document = new TextViewAdapter(session.TextView, _Owner);
-		var request = new SourceParseRequest.CodeComplete(_Owner.OwningProject.BaseObject.ConfigurationKey, requestInfo, document, null, null, isMacro);
+		var request = new SourceParseRequest.CodeComplete(null, requestInfo, document, null, null, isMacro);
 		// The parse runs on a pool thread so that a slow parser does not block the caller; the
 		// result is read from request.Result afterwards.
 		await Task.Run(() => parser.SendParseRequest(request));
@@ -92,28 +93,28 @@ class CompletionSource : IAsyncCompletionSource, IAsyncCompletionItemManager, IA
 		var result = request.Result?.ToSuggestions(document, new SourceCoordinates(margins.LineNumber, margins.StartColumn)) ?? default(CompletionQueryResult);
 		// A null hint list means the parser produced nothing usable, for example when Result was
 		// null and default(CompletionQueryResult) was used.
-		if(result.hints == null)
+		if(result.f == null)
 		{
 			_Manager?.LogMessage($"GetCompletionContextAsync({margins}) -> empty");
 			return CompletionContext.Empty; //Returning non-null CompletionContext will interrupt the completion session even when we do not have any results
 		}
 
-		var range = result.range;
+		var range = result.c;
 
 		try
 		{
-			var hints0 = result.updatedText;
-			if(hints0.oldText != null && hints0.newText != null)
+			var hints0 = result.a;
+			if(hints0.f())
 			{
-				int delta = hints0.newText.Length - hints0.oldText.Length;
+				int delta = hints0.d.Length - hints0.a.Length;
 				// The replaced text is taken as ending at the token start, e.g. StartPosition 20
 				// with oldText "->" gives Span(18, 2).
-				var old = new Span(margins.StartPosition - hints0.oldText.Length, hints0.oldText.Length);
+				var old = new Span(margins.StartPosition - hints0.a.Length, hints0.a.Length);
 				// The buffer is rewritten only if the text there still matches oldText, because
 				// the user may have kept typing while the parser ran.
-				if(session.TextView.TextBuffer.CurrentSnapshot.GetText(old) == hints0.oldText)
+				if(session.TextView.TextBuffer.CurrentSnapshot.GetText(old) == hints0.a)
 				{
-					session.TextView.TextBuffer.Replace(old, hints0.newText);
+					session.TextView.TextBuffer.Replace(old, hints0.d);
 					// The token margins move by the length change so later search text is measured
 					// from the right place. For example, replacing "." with "->" gives delta 1.
 					margins.StartPosition += delta;
@@ -121,7 +122,7 @@ class CompletionSource : IAsyncCompletionSource, IAsyncCompletionItemManager, IA
 					// Replace creates a new snapshot, so the line is fetched again by number; the
 					// old ITextSnapshotLine would still point into the previous snapshot.
 					margins.Line = session.TextView.TextSnapshot.GetLineFromLineNumber(margins.Line.LineNumber);
-					hints0.AdjustRange(ref range);
+					hints0.g(ref range);
 				}
 			}
 		}
@@ -130,19 +131,19 @@ class CompletionSource : IAsyncCompletionSource, IAsyncCompletionItemManager, IA
 		}
 
 		var guiNew = new CompletionSessionData(new CompletionResultSet(result));
-		(_Owner.OwningProject0.Project as IPresenterHost)?.BindSessionParametersToPersistentSettings(guiNew);
+		(_Owner.CompletionHost.Language as IPresenterHost)?.BindSessionParametersToPersistentSettings(guiNew);
 
 		_Manager?.LogMessage("GetCompletionContextAsync() before switch to GUI thread");
 
 		_Manager?.LogMessage("GetCompletionContextAsync() switched to GUI thread");
 		// Attach stores the extension in session.Properties; every other callback finds it through
 		// GetSession and returns early or cancels when it is missing.
-		new CompletionSession(session, guiNew, margins, _Owner, _Owner.OwningProject0, document, result.match, range).Attach();
+		new CompletionSession(session, guiNew, margins, _Owner, _Owner.CompletionHost, document, result.d, range).Attach();
 
 		// The items carry only an index ("#0", "#1", ...) into the typed hints;
 		// UpdateCompletionListAsync rebuilds the visible items from the session extension, so the
 		// order here must match GetSymbols().
-		var results = new CompletionItem[guiNew.GetTypedHints().GetSymbols().Length];
+		var results = new CompletionItem[guiNew.Suggestions.j().Length];
 		for(int i = 0; i < results.Length; i++)
 			results[i] = new CompletionItem("#" + i, this);
 
@@ -157,10 +158,10 @@ class CompletionSource : IAsyncCompletionSource, IAsyncCompletionItemManager, IA
 			var extension = CompletionSession.GetSession(session) ?? throw new Exception("Missing session extension");
 			if(!item.Properties.TryGetProperty(_HintProperty, out int hintId))
 				return "";
-			var hint = extension.result.Suggestions.TryGet(hintId, DescriptionKind.Default);
+			var hint = extension.result.Suggestions.f(hintId, DescriptionKind.Default);
 			if(hint == null)
 				return "";
-			return PopupServices.SwitchToGuiThread(()=>new SuggestionDescriptionPopup(PopupServices.GetResources(), hint, null));
+			return PopupServices.Invoke(()=>new SuggestionDescriptionPopup(PopupServices.GetResources(), hint, null));
 		}
 		catch
 		{
@@ -213,7 +214,7 @@ class CompletionSource : IAsyncCompletionSource, IAsyncCompletionItemManager, IA
 		}
 		catch (Exception ex)
 		{
-			Diagnostics2.Default2.Handle(ex, "failed to create completion session");
+			Diagnostics2.Default2.HandleException(ex, "failed to create completion session");
 		}
 		return new CompletionStartData();
 	}
@@ -240,7 +241,7 @@ class CompletionSource : IAsyncCompletionSource, IAsyncCompletionItemManager, IA
 		_Manager?.LogMessage($"UpdateCompletionListAsync() UpdateList done");
 
 		var newItems = updated.filteredItems.Entries.EnsureNotNull()
-			.Select(entry => VisibleHintToCompletionItem(extension.result.GetTypedHints().GetSymbols().TryGet(entry.Index), entry.Index))
+			.Select(entry => VisibleHintToCompletionItem(extension.result.Suggestions.j().TryGet(entry.Index), entry.Index))
 			.ToArray();
 		_Manager?.LogMessage($"UpdateCompletionListAsync() created items");
 
@@ -291,7 +292,7 @@ class CompletionSource : IAsyncCompletionSource, IAsyncCompletionItemManager, IA
 		if (text == null)
 			return false;
 		foreach (var c in text)
-			if (!c.IsBlankOrNonSpace())
+			if (!CppTextEngine.IsIdentifierChar(c))
 				return true;
 		return false;
 	}
@@ -300,7 +301,7 @@ class CompletionSource : IAsyncCompletionSource, IAsyncCompletionItemManager, IA
 	{
 		// The filter object is cached in button.Tag so the same CompletionFilter instance is
 		// reused across updates, and only its selected state is refreshed.
-		var filter = button.Tag as CompletionFilterWithState ?? new CompletionFilterWithState(new CompletionFilter(button.Text, new string(button.AccessKey, 1), _ImageManager.CreateImageElement(new ImageKey(button.Icon))), true, button.IsChecked);
+		var filter = button.Tag as CompletionFilterWithState ?? new CompletionFilterWithState(new CompletionFilter(button.Text, new string(button.AccessKey, 1), _ImageManager.CreateImageElement(button.Icon)), true, button.IsChecked);
 		button.Tag = filter = filter.WithSelected(button.IsChecked);
 		return filter;
 	}
@@ -309,8 +310,8 @@ class CompletionSource : IAsyncCompletionSource, IAsyncCompletionItemManager, IA
 	{
 		// An index with no symbol still yields an item, shown as "???" with no image, so the item
 		// count matches the filtered entries.
-		string text = symbol?.GetDisplayText() ?? "???";
-		var image = symbol == null ? default(ImageKey) : symbol.GetImageKey();
+		string text = symbol?.a_2() ?? "???";
+		var image = symbol == null ? default(ImageKey) : symbol.g_2();
 		var item = new CompletionItem(text, this, _ImageManager.CreateImageElement(image));
 		item.Properties[_HintProperty] = index;
 		// Highlighted symbols get their whole display text marked as a highlight span.
@@ -336,7 +337,7 @@ class CompletionSource : IAsyncCompletionSource, IAsyncCompletionItemManager, IA
 
 			string searchText = extension.GetSearchText();
 			// Without a filter state, a character commits only when it fails IsBlankOrNonSpace.
-			bool result = extension.filterState?.ShouldCommit(searchText, extension.selectedIndex, typedChar) ?? !typedChar.IsBlankOrNonSpace();
+			bool result = extension.filterState?.d_2(searchText, extension.selectedIndex, typedChar) ?? !CppTextEngine.IsIdentifierChar(typedChar);
 			_Manager?.LogMessage($"ShouldCommitCompletion('{typedChar}', {token.IsCancellationRequested}) -> {result}");
 			return result;
 		}
@@ -364,7 +365,7 @@ class CompletionSource : IAsyncCompletionSource, IAsyncCompletionItemManager, IA
 			return new CommitResult(true, CommitBehavior.CancelCommit);
 
 		string searchText = extension.GetSearchText();
-		extension.result.GetTypedHints().GetSymbols().TryGet(hintIndex)?.RecordUsage();
+		extension.result.Suggestions.j().TryGet(hintIndex)?.RecordUsage();
 
 		bool isCommit = true;
 		var handler = extension.filterState as CommitHandler;
@@ -373,7 +374,7 @@ class CompletionSource : IAsyncCompletionSource, IAsyncCompletionItemManager, IA
 			var request = new TextInputHandler(_Owner, viewAdapter, extension.result.Suggestions, extension.textView, extension.triggerCoordinates, searchText, hintIndex, isCommit, typedChar);
 			// If the handler declines, the plain request text replaces the applicable span
 			// instead. An empty text leaves the buffer unchanged.
-			if (!handler.TryCommit(request))
+			if (!handler.a_4_2_2_2_2_2(request))
 			{
 				_Manager?.LogMessage("TryCommit(): fallback commit of '" + request.Text + "'");
 				if (!request.Text.IsNullOrEmpty())
@@ -381,11 +382,11 @@ class CompletionSource : IAsyncCompletionSource, IAsyncCompletionItemManager, IA
 			}
 		}
 
-		var commandResult = CommandResult.Create(typedChar, isCommit);
-		var pending = _Owner.Commands.GetPendingCommand();
+		var commandResult = CommandResult.b(typedChar, isCommit);
+		var pending = _Owner.Commands.Current();
 		if (pending != null)
 		{
-			pending.Result = commandResult;
+			pending.Owner = commandResult;
 			var caret = session.TextView.Selection.Start;
 			try
 			{
@@ -398,21 +399,21 @@ class CompletionSource : IAsyncCompletionSource, IAsyncCompletionItemManager, IA
 			{
 			}
 
-			if (!commandResult.PassThrough)
+			if (!commandResult.a)
 			{
 				// Opening brackets are passed on to the editor after the commit, so the typed
 				// character is still inserted.
 				if (typedChar == '(' || typedChar == '<' || typedChar == '[')
 				{
-					pending.Result.PassThrough = true;
-					pending.TriggerChar = typedChar;
+					pending.Owner.a = true;
+					pending.Marker = typedChar;
 				}
 			}
 		}
 
 		// When the pending command passes through, the editor's remaining Return/Tab handlers
 		// still run after the commit.
-		return new CommitResult(true, pending != null && pending.Result.PassThrough ? CommitBehavior.RaiseFurtherReturnKeyAndTabKeyCommandHandlers : CommitBehavior.None);
+		return new CommitResult(true, pending != null && pending.Owner.a ? CommitBehavior.RaiseFurtherReturnKeyAndTabKeyCommandHandlers : CommitBehavior.None);
 	}
 
 	public class CompletionPresenter : ICompletionPresenter, IDisposable
@@ -494,7 +495,7 @@ class CompletionSource : IAsyncCompletionSource, IAsyncCompletionItemManager, IA
 
 		public ImageElement CreateImageElement(ImageKey id)
 		{
-			if (!id.IsValid())
+			if (id == ImageKey.None)
 				return null;
 
 			IImageHandle handle;
@@ -576,7 +577,7 @@ class CompletionSource : IAsyncCompletionSource, IAsyncCompletionItemManager, IA
 
 		public int LineCount => Snapshot.LineCount;
 
-		public SourceCoordinates CoordinatesAt(int pos)
+		public SourceCoordinates GetCoordinatesAt(int pos)
 		{
 			var line = Snapshot.GetLineFromPosition(pos);
 			return new SourceCoordinates(line.LineNumber, pos - line.Start.Position);
@@ -606,8 +607,8 @@ class CompletionSource : IAsyncCompletionSource, IAsyncCompletionItemManager, IA
 				// The same sentinel values for the end column mean "to the end of that line".
 				if(exclOffset < 0 || exclOffset == int.MaxValue)
 					exclOffset = snapshot.GetLineFromLineNumber(exclLine).Length;
-				var start = GetOffset(range.InclusiveStart);
-				var end = GetOffset(new SourceCoordinates(exclLine, exclOffset));
+				var start = GetCharIndex(range.InclusiveStart);
+				var end = GetCharIndex(new SourceCoordinates(exclLine, exclOffset));
 				return _View.TextSnapshot.GetText(start, end - start);
 			}
 			catch (Exception) when (!throwOnOutOfRange)
@@ -616,25 +617,25 @@ class CompletionSource : IAsyncCompletionSource, IAsyncCompletionItemManager, IA
 			}
 		}
 
-		public TokenSpan GetTokenAt(SourceCoordinates pos)
+		public TokenSpan GetTokenInfo(SourceCoordinates pos)
 		{
 			// A negative column asks for the tokenizer state at the start of the line, returned as
 			// an empty token.
 			if (pos.CharOffset < 0)
-				return new TokenSpan(_Owner.GetTokenStartState(pos.Line), 0, 0);
+				return new TokenSpan(_Owner.GetLineState(pos.Line), 0, 0);
 			var inf = _Owner.GetTokenInfo(pos.Line, pos.CharOffset);
 			return new TokenSpan(inf.Token, inf.StartIndex, inf.EndIndex);
 		}
 
-		public int GetOffset(SourceCoordinates coords)
+		public int GetCharIndex(SourceCoordinates coords)
 		{
 			return Snapshot.GetLineFromLineNumber(coords.Line).Start.Position + coords.CharOffset;
 		}
 
 		public void ReplaceRange(SourceRange range, string text)
 		{
-			int start = GetOffset(range.InclusiveStart);
-			int end = GetOffset(range.ExclusiveEnd);
+			int start = GetCharIndex(range.InclusiveStart);
+			int end = GetCharIndex(range.ExclusiveEnd);
 			_View.TextBuffer.Replace(new Span(start, end - start), text);
 		}
 	}
@@ -672,7 +673,7 @@ class CompletionSource : IAsyncCompletionSource, IAsyncCompletionItemManager, IA
 			session.ItemCommitted += OnItemCommitted;
 			_Owner = vg;
 			vg.SessionInfo = this;
-			_SelectionLock = host?.Project?.SuppressTopLevelBarChanges();
+			_SelectionLock = host?.Language?.SuppressTopLevelBarChanges();
 		}
 
 		void Unlock()

@@ -4,6 +4,9 @@ using System;
 public static partial class PopupServices
 {
     public static PopupServiceHost Instance { get; } = new PopupServiceHost();
+
+    /// <summary>The style resources of the popups; the stand-in popups use none.</summary>
+    public static object GetResources() => null;
 }
 
 /// <summary>The popup services of the running IDE.</summary>
