@@ -97,12 +97,6 @@ namespace VisualGDB
 		public TrackedDocument ActiveDocument { get; set; }
 
 		public IVsWindowFrame ActiveFrame { get; set; }
-
-		public void RaiseFrameShown(DocumentEventArgs e) => FrameShown?.Invoke(this, e);
-
-		public void RaiseFrameClosed(DocumentEventArgs e) => FrameClosed?.Invoke(this, e);
-
-		public void RaiseDocumentSaved(DocumentEventArgs e) => DocumentSaved?.Invoke(this, e);
 	}
 
 	/// <summary>The bar of provider content shown over the editors.</summary>

@@ -43,16 +43,6 @@ namespace CppLanguageService
     }
 }
 
-namespace VisualGDB
-{
-    public partial class ProjectLoadMonitor
-    {
-        public void RaiseProjectOpened(IVsHierarchy hierarchy) => e_2?.Invoke(hierarchy, false);
-
-        public void RaiseProjectClosing(IVsHierarchy hierarchy) => i_2?.Invoke(hierarchy, false);
-    }
-}
-
 namespace CppProjectEngine
 {
     public partial class CppEngineService

@@ -78,16 +78,5 @@ namespace Dravidor.GUI.Portable.Services
 		public event EventHandler<LocateMainApplicationWindowEventArgs> LocateMainApplicationWindow;
 
 		public void LogWindowRelatedLine(string text) => OutputDebugLine?.Invoke(text);
-
-		/// <summary>Tells the listeners that a top-level window of the GUI library was shown (ON) or closed.</summary>
-		public void OnTopLevelWindowChanged(object window, WindowOperation operation) => TopLevelWindowChanged?.Invoke(this, new TopLevelWindowChangedEventArgs { TopLevelWindow = window, Operation = operation });
-
-		/// <summary>Asks the host for the window that owns the GUI library's dialogs.</summary>
-		public IntPtr LocateMainApplicationWindow2()
-		{
-			var args = new LocateMainApplicationWindowEventArgs();
-			LocateMainApplicationWindow?.Invoke(this, args);
-			return args.Window;
-		}
 	}
 }
