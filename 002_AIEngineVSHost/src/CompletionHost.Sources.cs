@@ -31,7 +31,7 @@ public partial class CompletionHost
 	/// <summary>Each view gets the snippet filter and, in front of it, the completion command filter of its source file.</summary>
 	public override ViewFilter CreateViewFilter(CodeWindowManager mgr, IVsTextView newView)
 	{
-		var filter = new SnippetViewFilter(mgr, newView, true);
+		var filter = new SnippetViewFilter(mgr, newView, Language.SupportAutoBracesAroundSelection);
 		var source = (CodeWindowSource)mgr.Source;
 		var commandFilter = new CommandFilter(this, newView);
 		commandFilter.SetContext(null, source.File, source.GetTextLines(), null, null);

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Runtime.InteropServices;
 using CppProjectEngine;
 using CppProjectEngine.Interfaces;
 using Dravidor.Core.Tools;
@@ -15,6 +16,7 @@ using Microsoft.VisualStudio.TextManager.Interop;
 /// file, colourizer, source and view filters of each C/C++ buffer and answers its completion and
 /// parameter-info requests from the code engine.
 /// </summary>
+[Guid("3f6b2c9e-8d41-4a7c-b5e2-9c1d0a7e4f23")]
 public partial class CompletionHost : Microsoft.VisualStudio.Package.LanguageService
 {
 	public const string LanguageName = "C/C++ (VisualGDB)";
@@ -81,7 +83,7 @@ public partial class CompletionHost : Microsoft.VisualStudio.Package.LanguageSer
 				string prefix = line.Substring(start, col - start);
 				var symbols = CppTextEngine.FindIdentifiers(req.Text, prefix)
 					.Select(name => new CompletionSymbol(name, name, ImageKey.Variable, null)).ToArray();
-				var result = new CompletionQueryResult { f = new SuggestionList(symbols), c = new SourceCoordinates(req.Line, start), e = Language.DebugLogger };
+				var result = new CompletionQueryResult { f = new SuggestionList(symbols), c = new SourceCoordinates(req.Line, start), d = new CommitHandler(), e = Language.DebugLogger };
 				return new EngineScope(new SuggestionDeclarations(this, result), null);
 			case ParseReason.MethodTip:
 				return new EngineScope(null, FindCall(req, line, col));

@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.Linq;
 using CppProjectEngine;
 using CppProjectEngine.Interfaces;
+using Dravidor.Core.Tools;
 using Dravidor.LanguageServices.Interfaces;
 using Dravidor.ProjectSystems.CodeModel.Reconstructed;
 using DravidorDevTools.Editor.Coordinates;
@@ -15,7 +16,7 @@ class CppLanguageDefinition : ILanguageService
 {
 	readonly ExtentProvider logger = new ExtentProvider();
 
-	public ICodeParser Parser => null;
+	public ICodeParser Parser { get; } = new CppParser();
 
 	public CommenterInfo Commenter => new CommenterInfo { LineStart = "//", BlockStart = "/*", BlockEnd = "*/", UseLineComments = true };
 
@@ -55,6 +56,26 @@ class CppLanguageDefinition : ILanguageService
 
 	public void Dispose()
 	{
+	}
+}
+
+/// <summary>The engine's parser: a completion request gets the identifiers of the document's text that start with the typed word.</summary>
+class CppParser : ICodeParser, IParser
+{
+	/// <summary>Nothing asks the stand-in engine for a parse of a whole file.</summary>
+	public ParseResult ParseFile(IParseContext context, bool isBackground) => null;
+
+	public void SendParseRequest(SourceParseRequest request)
+	{
+		if (!(request is SourceParseRequest.CodeComplete complete))
+			return;
+		SourceCoordinates start = complete.Info.Position, caret = complete.Document.CaretCoordinates;
+		string prefix = caret.Line == start.Line && caret.CharOffset > start.CharOffset ? complete.Document.GetTextInRange(new SourceRange(start, caret), false) : "";
+		string text = complete.Document.GetTextInRange(SourceRange.EntireDocument, false);
+		complete.Result = new SourceParseRequest.CodeCompleteResult
+		{
+			Symbols = CppTextEngine.FindIdentifiers(text, prefix).Select(name => new CompletionSymbol(name, name, ImageKey.Variable, null)).ToArray()
+		};
 	}
 }
 

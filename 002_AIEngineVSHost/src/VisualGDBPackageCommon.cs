@@ -15,6 +15,7 @@ namespace VisualGDB.VSPackage
 	[PackageRegistration(UseManagedResourcesOnly = true, AllowsBackgroundLoading = true)]
 	[ProvideAutoLoad(VSConstants.UICONTEXT.NoSolution_string, PackageAutoLoadFlags.BackgroundLoad)]
 	[ProvideAutoLoad(VSConstants.UICONTEXT.SolutionExists_string, PackageAutoLoadFlags.BackgroundLoad)]
+	[ProvideLanguageService(typeof(CompletionHost), CompletionHost.LanguageName, 0)]
 	[Guid(PackageGuidString)]
 	public partial class VisualGDBPackageCommon : AsyncPackage, PopupServices.IPackageImplementation, DravidorDevGUI.IShellEventSource
 	{
@@ -89,11 +90,22 @@ namespace VisualGDB.VSPackage
 			}
 		}
 
-		/// <summary>Makes the C/C++ language service the one the package hands out, unless one is registered already.</summary>
+		CompletionHost languageService;
+
+		/// <summary>
+		/// Makes the C/C++ code engine the one the package hands out, unless one is registered already, and offers the
+		/// editor the package's C/C++ language service.
+		/// </summary>
 		public void RegisterLanguageServices(DTE dte)
 		{
 			if (CppLanguageService.CppLanguageServiceObject.ActiveService == null)
 				CppLanguageService.CppLanguageServiceObject.ActiveService = new CppLanguageService.CppLanguageServiceObject();
+			if (languageService != null)
+				return;
+			languageService = new CompletionHost();
+			languageService.SetSite(this);
+			((System.ComponentModel.Design.IServiceContainer)this).AddService(typeof(CompletionHost), languageService, true);
+			Closing += (sender, e) => languageService.Dispose();
 		}
 
 		/// <summary>Checks out the licensed features and shows their welcome messages: the licence stand-ins grant none, so there is nothing to show.</summary>

@@ -136,7 +136,7 @@ public partial class SourceParseRequest
     {
         public CompletionSymbol[] Symbols;
 
-        public CompletionQueryResult ToSuggestions(ISourceEditor document, SourceCoordinates start) => new CompletionQueryResult { f = new SuggestionList(Symbols), c = start };
+        public CompletionQueryResult ToSuggestions(ISourceEditor document, SourceCoordinates start) => new CompletionQueryResult { f = new SuggestionList(Symbols), c = start, d = new CommitHandler() };
     }
 }
 

@@ -136,8 +136,8 @@ namespace DravidorDevTools.Editor.Coordinates
     }
 }
 
-/// <summary>The commit rule of a query whose suggestions a custom presenter may commit: a request with text to insert is committed.</summary>
+/// <summary>The commit rule of a query: the chosen symbol replaces the typed text.</summary>
 public partial class CommitHandler : Dravidor.Core.Tools.SuggestionFilterState
 {
-    public bool a_4_2_2_2_2_2(Dravidor.Core.Tools.CommitRequest request) => !string.IsNullOrEmpty(request.Text);
+    public bool a_4_2_2_2_2_2(Dravidor.Core.Tools.CommitRequest request) => request.Commit();
 }

@@ -187,23 +187,34 @@ namespace Dravidor.Core.Tools
         protected readonly CompletionResultSet Results;
         protected readonly ISourceEditor Editor;
         protected readonly SourceCoordinates Position;
-        protected readonly int Length;
+        protected readonly int Index;
         protected readonly bool Complete;
         protected readonly char CommitChar;
 
-        public CommitRequest(CompletionResultSet results, ISourceEditor editor, SourceCoordinates position, string text, int length, bool complete, char commitChar)
+        public CommitRequest(CompletionResultSet results, ISourceEditor editor, SourceCoordinates position, string text, int index, bool complete, char commitChar)
         {
             Results = results;
             Editor = editor;
             Position = position;
             Text = text;
-            Length = length;
+            Index = index;
             Complete = complete;
             CommitChar = commitChar;
         }
 
-        /// <summary>The text that the commit inserts.</summary>
-        public string Text { get; }
+        /// <summary>The typed text, and once committed the text that the commit inserted.</summary>
+        public string Text { get; private set; }
+
+        /// <summary>Replaces the typed text, from the position to the caret, by the chosen symbol's name; false when none is chosen.</summary>
+        internal bool Commit()
+        {
+            var symbol = Results?.j().TryGet(Index);
+            if (!Complete || symbol == null)
+                return false;
+            Text = symbol.f_2();
+            Editor.ReplaceRange(new SourceRange(Position, Editor.CaretCoordinates), Text);
+            return true;
+        }
 
         /// <summary>Inserts a snippet for the range; plain symbols have none.</summary>
         public virtual void InsertExpansion(object expansion, SourceRange range, bool deferred)
