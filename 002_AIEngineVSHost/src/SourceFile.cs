@@ -109,6 +109,7 @@ class SourceFile : IDisposable, IOpenedSourceFile
 		var formattingRules = language.Commenter;
 		CodeWindowSource source = new CodeWindowSource(host, TextLines, tokenizer, new CommentInfo() {BlockEnd=formattingRules.BlockEnd, BlockStart = formattingRules.BlockStart, LineStart = formattingRules.LineStart, UseLineComments = formattingRules.UseLineComments }, this);
 		parser = source;
+		new PropertyStore(TextLines).SetValue(typeof(CodeWindowSource), source);
 		source.Destroyed += OnParserDestroyed;
 		return source;
 	}

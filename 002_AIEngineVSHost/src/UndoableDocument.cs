@@ -143,6 +143,20 @@ internal class UndoableDocument : ChangesetView, IDisposable
 			editor.Close();
 	}
 
+	/// <summary>
+	/// Shows a changeset in the bound view as a review session: the view's changeset tagger builds the session's edits
+	/// from the changeset. Null while no view is bound.
+	/// </summary>
+	public IChangesetSession ShowChangeset(ChangesetModel model)
+	{
+		if (editor == null)
+			return null;
+		var session = provider.ChangesetAdornment.GetTagger(editor, model, reviewContext);
+		session.Rebuild();
+		editor.TextBuffer.Properties.TryGetProperty(typeof(CodeWindowSource), out CodeWindowSource source);
+		return new DocumentParseSession(this, model, source, session);
+	}
+
 	public void RequestReparse()
 	{
 		if (editor != null && editor.TextBuffer.Properties.TryGetProperty(typeof(CodeWindowSource), out CodeWindowSource source) && source != null)

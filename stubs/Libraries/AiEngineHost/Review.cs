@@ -94,6 +94,8 @@ namespace DravidorDevTools.Documents
         StructurallyEditableDocumentCheckpoint CreateCheckpoint(EditorConnection connection);
         void CloseView();
         void RequestReparse();
+        /// <summary>Shows the assistant's changes in the editor for review.</summary>
+        DravidorDevTools.Editor.IChangesetSession ShowChangeset(ChangesetModel model);
     }
 }
 
