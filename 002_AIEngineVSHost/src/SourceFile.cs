@@ -50,6 +50,9 @@ class SourceFile : IDisposable, IOpenedSourceFile
 		extension = language.CreateSourceFileExtension(this);
 		if(extension != null)
 			extension.FileEncodingManager = new FileEncodingManager(lines);
+		// The editor's annotation tagger of the buffer reads the extension's line source from the buffer's registry.
+		ExtensionChanged += (sender, e) => ServiceRegistry.FromTextLines(lines)?.Publish(extension?.Tokens);
+		ServiceRegistry.FromTextLines(lines)?.Publish(extension?.Tokens);
 		if (buffer != null)
 		{
 			buffer.PathChanged += OnPathChanged;
