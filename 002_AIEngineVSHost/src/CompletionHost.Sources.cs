@@ -59,11 +59,16 @@ public partial class CompletionHost
 
 public partial class CompletionHost
 {
-	/// <summary>A view gained or lost the focus, or closed: the focused view's buffer becomes the active document.</summary>
+	/// <summary>
+	/// A view gained or lost the focus, or closed: the focused view's buffer becomes the active document, and its source
+	/// file runs the parse it deferred while inactive.
+	/// </summary>
 	internal void f1(SnippetViewFilter filter, DravidorDevTools.Editor.Coordinates.ViewEventKind kind)
 	{
-		if (kind == DravidorDevTools.Editor.Coordinates.ViewEventKind.FocusGained)
+		bool focused = kind == DravidorDevTools.Editor.Coordinates.ViewEventKind.FocusGained;
+		if (focused)
 			Documents.ActiveDocument = Documents.FindBuffer(filter.EditorSource.GetTextLines());
+		filter.EditorSource.File.SetActive(focused);
 	}
 
 	/// <summary>Whether Escape is taken by the language service's own popups; it shows none beside the framework's.</summary>
