@@ -41,9 +41,11 @@ public static partial class ProjectConfigHelper
     public static bool IsValidEmbeddedLinuxProject(VisualGDBProjectSettings2 settings) => settings != null && settings.Subtype != ProjectSubtype.Unknown;
 }
 
-/// <summary>The project hierarchy of a project the extension builds; its configurations are read again once invalidated.</summary>
-public partial class VisualGDBProjectHierarchy
+/// <summary>The project hierarchy of a project the extension builds (its project node is g2); its configurations are read again once invalidated.</summary>
+public partial class VisualGDBProjectHierarchy : ProjectHierarchy
 {
+    public ProjectLoadEvent g2 { get; set; }
+
     public int ConfigurationVersion { get; private set; }
 
     public void InvalidateAllConfigurations() => ConfigurationVersion++;
