@@ -81,9 +81,7 @@ public partial class CompletionHost : Microsoft.VisualStudio.Package.LanguageSer
 				while (start > 0 && CppTextEngine.IsIdentifierChar(line[start - 1]))
 					start--;
 				string prefix = line.Substring(start, col - start);
-				var symbols = CppTextEngine.FindIdentifiers(req.Text, prefix)
-					.Select(name => new CompletionSymbol(name, name, ImageKey.Variable, null)).ToArray();
-				var result = new CompletionQueryResult { f = new SuggestionList(symbols), c = new SourceCoordinates(req.Line, start), d = new CommitHandler(), e = Language.DebugLogger };
+				var result = new CompletionQueryResult { f = new SuggestionList(CppParser.FindSymbols(req.Text, prefix)), c = new SourceCoordinates(req.Line, start), d = new CommitHandler(), e = Language.DebugLogger };
 				return new EngineScope(new SuggestionDeclarations(this, result), null);
 			case ParseReason.MethodTip:
 				return new EngineScope(null, FindCall(req, line, col));

@@ -72,11 +72,12 @@ class CppParser : ICodeParser, IParser
 		SourceCoordinates start = complete.Info.Position, caret = complete.Document.CaretCoordinates;
 		string prefix = caret.Line == start.Line && caret.CharOffset > start.CharOffset ? complete.Document.GetTextInRange(new SourceRange(start, caret), false) : "";
 		string text = complete.Document.GetTextInRange(SourceRange.EntireDocument, false);
-		complete.Result = new SourceParseRequest.CodeCompleteResult
-		{
-			Symbols = CppTextEngine.FindIdentifiers(text, prefix).Select(name => new CompletionSymbol(name, name, ImageKey.Variable, null)).ToArray()
-		};
+		complete.Result = new SourceParseRequest.CodeCompleteResult { Symbols = FindSymbols(text, prefix) };
 	}
+
+	/// <summary>The identifiers of the text that start with the prefix, as completion symbols.</summary>
+	internal static CompletionSymbol[] FindSymbols(string text, string prefix) =>
+		CppTextEngine.FindIdentifiers(text, prefix).Select(name => new CompletionSymbol(name, name, ImageKey.Variable, null)).ToArray();
 }
 
 /// <summary>Colours a line from the engine's tokens.</summary>

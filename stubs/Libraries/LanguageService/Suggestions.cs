@@ -189,7 +189,6 @@ namespace Dravidor.Core.Tools
         protected readonly SourceCoordinates Position;
         protected readonly int Index;
         protected readonly bool Complete;
-        protected readonly char CommitChar;
 
         public CommitRequest(CompletionResultSet results, ISourceEditor editor, SourceCoordinates position, string text, int index, bool complete, char commitChar)
         {
@@ -199,7 +198,6 @@ namespace Dravidor.Core.Tools
             Text = text;
             Index = index;
             Complete = complete;
-            CommitChar = commitChar;
         }
 
         /// <summary>The typed text, and once committed the text that the commit inserted.</summary>

@@ -41,11 +41,9 @@ public static partial class ProjectConfigHelper
     public static bool IsValidEmbeddedLinuxProject(VisualGDBProjectSettings2 settings) => settings != null && settings.Subtype != ProjectSubtype.Unknown;
 }
 
-/// <summary>The project hierarchy of a project the extension builds (its project node is g2); its configurations are read again once invalidated.</summary>
-public partial class VisualGDBProjectHierarchy : ProjectHierarchy
+/// <summary>The project hierarchy of a project the extension builds; its configurations are read again once invalidated.</summary>
+public partial class VisualGDBProjectHierarchy
 {
-    public ProjectLoadEvent g2 { get; set; }
-
     public int ConfigurationVersion { get; private set; }
 
     public void InvalidateAllConfigurations() => ConfigurationVersion++;
