@@ -60,7 +60,12 @@ internal partial class IdePackageHost
 
 		public void ActivatePreprocessorLens() => Host.preprocessorLensWindow.Activate(ToolWindowActivationReason.Automatic);
 
-		public void OnBuildLogEntry(object sender, BuildLog.BuildLogEntry entry) => Host.advancedBuildLogWindow.InvokeIfOpen(c => { });
+		/// <summary>An entry goes to the build log window and to the AI engine's language provider (the last build's issues).</summary>
+		public void OnBuildLogEntry(object sender, BuildLog.BuildLogEntry entry)
+		{
+			Host.advancedBuildLogWindow.InvokeIfOpen(c => { });
+			Host.languageProvider?.OnBuildLogEntry(entry);
+		}
 
 		public void OnGdbSessionCreated(ToolWindowHost<VisualGDB.GUI.Portable.Debugging.GDBSessionToolControl.ModelImpl> control) { }
 		public void OnLogCatCreated(LogCatControl control) { }
@@ -128,26 +133,62 @@ internal partial class IdePackageHost
 		}
 	}
 
-	/// <summary>Passes the IDE's solution events on to the package's project-load monitor.</summary>
-	internal class ProjectWatcher : IDisposable
+	/// <summary>
+	/// Passes the IDE's solution events on to the package's project-load monitor: the solution's opening and closing and
+	/// added projects from the DTE, each project hierarchy's opening and closing from the solution's own events.
+	/// </summary>
+	internal class ProjectWatcher : IVsSolutionEvents, IDisposable
 	{
 		readonly SolutionEvents m_Events;
 		readonly ProjectLoadMonitor m_Monitor;
+		readonly IVsSolution m_Solution;
+		uint m_Cookie;
 
 		public ProjectWatcher(IdePackageHost host)
+			: this(host.m_DTE.Events.SolutionEvents, host.m_Package.GetService<SVsSolution, IVsSolution>(), host.m_Package.ProjectLoadMonitor)
 		{
-			m_Monitor = host.m_Package.ProjectLoadMonitor;
-			m_Events = host.m_DTE.Events.SolutionEvents;
+		}
+
+		public ProjectWatcher(SolutionEvents events, IVsSolution solution, ProjectLoadMonitor monitor)
+		{
+			m_Monitor = monitor;
+			m_Events = events;
+			m_Solution = solution;
 			m_Events.Opened += m_Monitor.RaiseSolutionOpened;
 			m_Events.AfterClosing += m_Monitor.RaiseSolutionClosed;
 			m_Events.ProjectAdded += m_Monitor.RaiseProjectAdded;
+			m_Solution.AdviseSolutionEvents(this, out m_Cookie);
 		}
+
+		public int OnAfterOpenProject(IVsHierarchy pHierarchy, int fAdded)
+		{
+			m_Monitor.RaiseHierarchyOpened(pHierarchy, fAdded != 0);
+			return VSConstants.S_OK;
+		}
+
+		public int OnBeforeCloseProject(IVsHierarchy pHierarchy, int fRemoved)
+		{
+			m_Monitor.RaiseHierarchyClosing(pHierarchy, fRemoved != 0);
+			return VSConstants.S_OK;
+		}
+
+		public int OnQueryCloseProject(IVsHierarchy pHierarchy, int fRemoving, ref int pfCancel) => VSConstants.S_OK;
+		public int OnAfterLoadProject(IVsHierarchy pStubHierarchy, IVsHierarchy pRealHierarchy) => VSConstants.S_OK;
+		public int OnQueryUnloadProject(IVsHierarchy pRealHierarchy, ref int pfCancel) => VSConstants.S_OK;
+		public int OnBeforeUnloadProject(IVsHierarchy pRealHierarchy, IVsHierarchy pStubHierarchy) => VSConstants.S_OK;
+		public int OnAfterOpenSolution(object pUnkReserved, int fNewSolution) => VSConstants.S_OK;
+		public int OnQueryCloseSolution(object pUnkReserved, ref int pfCancel) => VSConstants.S_OK;
+		public int OnBeforeCloseSolution(object pUnkReserved) => VSConstants.S_OK;
+		public int OnAfterCloseSolution(object pUnkReserved) => VSConstants.S_OK;
 
 		public void Dispose()
 		{
 			m_Events.Opened -= m_Monitor.RaiseSolutionOpened;
 			m_Events.AfterClosing -= m_Monitor.RaiseSolutionClosed;
 			m_Events.ProjectAdded -= m_Monitor.RaiseProjectAdded;
+			if (m_Cookie != 0)
+				m_Solution.UnadviseSolutionEvents(m_Cookie);
+			m_Cookie = 0;
 		}
 	}
 
@@ -157,9 +198,9 @@ internal partial class IdePackageHost
 		common.CommandManager.AddSolutionMenuCommand();
 	}
 
+	/// <summary>The package's start has set PopupServices.VisualGDBPackageImpl before the windows were made (VisualGDBPackageCommon.Host.cs).</summary>
 	private void InitializeEditorServices(VisualGDBPackageCommon common)
 	{
-		PopupServices.VisualGDBPackageImpl = common;
 	}
 
 	private void InitializeDebuggerServices(VisualGDBPackageCommon common)

@@ -551,9 +551,9 @@ internal partial class IdePackageHost : PackageBase, IDisposable
 
 	private static void LoadServiceProfiles(iq4 a, string b)
 	{
-		// Directory.GetFiles throws if the ServiceProfiles folder does not exist. That exception
-		// is caught by the constructor's AI-engine catch block.
-		string[] files = Directory.GetFiles(Path.Combine(b, "ServiceProfiles"), "*.aiservice");
+		// A missing ServiceProfiles folder gives no profiles.
+		string folder = Path.Combine(b, "ServiceProfiles");
+		string[] files = Directory.Exists(folder) ? Directory.GetFiles(folder, "*.aiservice") : new string[0];
 		foreach (string text in files)
 		{
 			// A profile that fails to load is skipped silently, and the remaining files are still

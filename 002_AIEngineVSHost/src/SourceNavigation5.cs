@@ -112,7 +112,7 @@ public class SymbolSearchProvider : IChangesetSource, IDisposable
 		token = source.Token;
 		if (source.Includes(NameMatchTypes.AllCurrentFileReferences))
 		{
-			foreach (var manager in provider.CppService.ProjectManager.GetProjectWrappers())
+			foreach (ProjectTracker.ITrackedProject manager in provider.CppService.ProjectManager.GetProjectWrappers())
 				manager.CollectSourceFiles(m_KnownFiles);
 			foreach (var doc in provider.VisualGDBPackage.DocumentManager.OpenDocuments)
 			{

@@ -22,6 +22,9 @@ namespace VisualGDB.VSPackage
 			await JoinableTaskFactory.SwitchToMainThreadAsync(cancellationToken);
 			DTE = (DTE)await GetServiceAsync(typeof(DTE));
 			activeInstance = this;
+			// Set before the host makes its tool windows, whose hosts hook the package's Closing event through it.
+			PopupServices.VisualGDBPackageImpl = this;
+			FontsAndColorsReader = new EditorFontsAndColorsReader(this);
 			host = new IdePackageHost(DTE, this, new GlobalServices());
 			host.InitializeUi();
 			if (DTE.RegistryRoot?.EndsWith("Exp", StringComparison.OrdinalIgnoreCase) == true)

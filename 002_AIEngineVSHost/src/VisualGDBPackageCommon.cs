@@ -93,13 +93,21 @@ namespace VisualGDB.VSPackage
 		CompletionHost languageService;
 
 		/// <summary>
-		/// Makes the C/C++ code engine the one the package hands out, unless one is registered already, and offers the
-		/// editor the package's C/C++ language service.
+		/// Starts the C/C++ code engine and makes it the one the package hands out, unless one is registered already: the
+		/// engine answers with the package's services and project events, and the package's project tracker is its project
+		/// manager. Then offers the editor the package's C/C++ language service.
 		/// </summary>
 		public void RegisterLanguageServices(DTE dte)
 		{
 			if (CppLanguageService.CppLanguageServiceObject.ActiveService == null)
-				CppLanguageService.CppLanguageServiceObject.ActiveService = new CppLanguageService.CppLanguageServiceObject();
+			{
+				var engine = new CppProjectEngine.CppEngineService();
+				var service = new CppLanguageService.CppLanguageServiceObject { DTE = dte, InnerService = engine, InnerHost = new CppLanguageService.CodeEngineHost(engine), Package = this, ProjectLoadMonitor = ProjectLoadMonitor };
+				CppLanguageService.CppLanguageServiceObject.ActiveService = service;
+				var tracker = new ProjectTracker(service, dte, new zb2(), new xg4());
+				service.ProjectManager = tracker;
+				Closing += (sender, e) => tracker.Dispose();
+			}
 			if (languageService != null)
 				return;
 			languageService = new CompletionHost();

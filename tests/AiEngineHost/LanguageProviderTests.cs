@@ -24,14 +24,24 @@ namespace Tests.AiEngineHost
         /// <summary>Plays the package's project tracker: each project lists its source files.</summary>
         public class Projects
         {
-            public List<Project> Wrappers = new List<Project>();
+            readonly object[] _Wrappers;
 
-            public object[] GetProjectWrappers() => Wrappers.ToArray();
+            public Projects(params object[] wrappers)
+            {
+                _Wrappers = wrappers;
+            }
+
+            public object[] GetProjectWrappers() => _Wrappers;
         }
 
-        public class Project
+        /// <summary>A tracked project that, like the tracker's own, the caller sees only through the public interface.</summary>
+        internal class Project : ProjectTracker.ITrackedProject
         {
             public string[] Files;
+
+            public x CompilerArgs => null;
+
+            public bool ContainsFile2(string path) => false;
 
             public void CollectSourceFiles(HashSet<DocumentPath> files)
             {
@@ -72,7 +82,7 @@ namespace Tests.AiEngineHost
             var package = (VisualGDBPackageCommon)FormatterServices.GetUninitializedObject(typeof(VisualGDBPackageCommon));
             typeof(VisualGDBPackageCommon).GetField("<DocumentManager>k__BackingField", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).SetValue(package, new DocumentManager());
             typeof(ClangLanguageProvider).GetField("VisualGDBPackage").SetValue(_Provider, package);
-            _Service.ProjectManager = new Projects { Wrappers = { new Project { Files = new[] { main } }, new Project { Files = new[] { util } } } };
+            _Service.ProjectManager = new Projects(new Project { Files = new[] { main } }, new Project { Files = new[] { util } });
             package.DocumentManager.OpenDocuments.Add(new OpenDocument { FilePath = new DocumentPath(header) });
 
             var source = _Provider.CreateChangesetSource(new ChangesetQuery

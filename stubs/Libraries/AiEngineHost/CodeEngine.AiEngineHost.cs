@@ -15,10 +15,10 @@ namespace CppLanguageService
 {
     public partial class CppLanguageServiceObject
     {
-        /// <summary>The IDE's services by service type; the IDE (or a test playing it) registers them.</summary>
-        public readonly Dictionary<Type, object> Services = new Dictionary<Type, object>();
+        /// <summary>The package that created the engine: the engine answers with its services (the IDE's).</summary>
+        public IServiceProvider Package { get; set; }
 
-        public TI GetService<TS, TI>() where TI : class => Services.TryGetValue(typeof(TS), out var service) ? service as TI : null;
+        public TI GetService<TS, TI>() where TI : class => Package?.GetService(typeof(TS)) as TI;
 
         public CodeEngineHost InnerHost { get; set; }
 

@@ -106,5 +106,9 @@ namespace VisualGDB
         public void RaiseSolutionClosed() => b_2?.Invoke();
 
         public void RaiseProjectAdded(EnvDTE.Project project) => i?.Invoke(project);
+
+        public void RaiseHierarchyOpened(Microsoft.VisualStudio.Shell.Interop.IVsHierarchy hierarchy, bool added) => e_2?.Invoke(hierarchy, added);
+
+        public void RaiseHierarchyClosing(Microsoft.VisualStudio.Shell.Interop.IVsHierarchy hierarchy, bool removed) => i_2?.Invoke(hierarchy, removed);
     }
 }

@@ -20,8 +20,8 @@ namespace CppLanguageService
 
         public LogManager LogManager { get; } = new LogManager();
 
-        /// <summary>Reports the IDE's project and solution events; the IDE (or a test playing it) raises them.</summary>
-        public VisualGDB.ProjectLoadMonitor ProjectLoadMonitor { get; } = new VisualGDB.ProjectLoadMonitor();
+        /// <summary>Reports the IDE's project and solution events: the monitor of the package that created the engine.</summary>
+        public VisualGDB.ProjectLoadMonitor ProjectLoadMonitor { get; set; }
 
         public CppProjectEngine.Settings.CppLanguageServiceSettings Settings { get; } = new CppProjectEngine.Settings.CppLanguageServiceSettings();
 

@@ -87,8 +87,9 @@ public static partial class PopupServices
         public VisualGDBSettings q1() => Preferences.Get();
     }
 
-    public partial class EngineServices
+    /// <summary>The GUI services that the AI engine is given.</summary>
+    public partial class EngineServices : hg5
     {
-        public hg5 l() => null;
+        public hg5 l() => this;
     }
 }
