@@ -198,9 +198,10 @@ internal partial class IdePackageHost
 		common.CommandManager.AddSolutionMenuCommand();
 	}
 
-	/// <summary>The package's start has set PopupServices.VisualGDBPackageImpl before the windows were made (VisualGDBPackageCommon.Host.cs).</summary>
+	/// <summary>The editor's parts read the editor's fonts and colours through the package.</summary>
 	private void InitializeEditorServices(VisualGDBPackageCommon common)
 	{
+		common.FontsAndColorsReader = common;
 	}
 
 	private void InitializeDebuggerServices(VisualGDBPackageCommon common)

@@ -24,7 +24,6 @@ namespace VisualGDB.VSPackage
 			activeInstance = this;
 			// Set before the host makes its tool windows, whose hosts hook the package's Closing event through it.
 			PopupServices.VisualGDBPackageImpl = this;
-			FontsAndColorsReader = new EditorFontsAndColorsReader(this);
 			host = new IdePackageHost(DTE, this, new GlobalServices());
 			host.InitializeUi();
 			if (DTE.RegistryRoot?.EndsWith("Exp", StringComparison.OrdinalIgnoreCase) == true)

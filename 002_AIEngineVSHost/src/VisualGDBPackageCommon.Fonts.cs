@@ -5,20 +5,13 @@ using Microsoft.VisualStudio.Shell.Interop;
 
 namespace VisualGDB.VSPackage
 {
-	/// <summary>The text editor's font and its plain-text colour, read from the IDE's font-and-colour storage.</summary>
-	internal class EditorFontsAndColorsReader : IFontsAndColorsReader
+	public partial class VisualGDBPackageCommon : IFontsAndColorsReader
 	{
-		readonly VisualGDBPackageCommon m_Package;
-
-		public EditorFontsAndColorsReader(VisualGDBPackageCommon package)
-		{
-			m_Package = package;
-		}
-
+		/// <summary>The text editor's font and its plain-text colour, read from the IDE's font-and-colour storage.</summary>
 		public FontAndColorInfo b_2()
 		{
 			var info = new EditorFontInfo();
-			var storage = m_Package.GetService<SVsFontAndColorStorage, IVsFontAndColorStorage>();
+			var storage = GetService<SVsFontAndColorStorage, IVsFontAndColorStorage>();
 			var category = DefGuidList.guidTextEditorFontCategory;
 			if (storage != null && ErrorHandler.Succeeded(storage.OpenCategory(ref category, (uint)(__FCSTORAGEFLAGS.FCSF_READONLY | __FCSTORAGEFLAGS.FCSF_LOADDEFAULTS))))
 			{
