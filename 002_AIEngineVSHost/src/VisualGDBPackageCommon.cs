@@ -17,6 +17,7 @@ namespace VisualGDB.VSPackage
 	[ProvideAutoLoad(VSConstants.UICONTEXT.SolutionExists_string, PackageAutoLoadFlags.BackgroundLoad)]
 	[ProvideLanguageService(typeof(CompletionHost), CompletionHost.LanguageName, 0)]
 	[Guid(PackageGuidString)]
+	[ProvideMenuResource("Menus.ctmenu", 1)]
 	public partial class VisualGDBPackageCommon : AsyncPackage, PopupServices.IPackageImplementation, DravidorDevGUI.IShellEventSource
 	{
 		public const string PackageGuidString = "5b7a7f1e-6c1d-4f38-9d1a-3c0e2b8f4a61";
