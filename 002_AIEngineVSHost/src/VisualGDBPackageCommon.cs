@@ -107,6 +107,7 @@ namespace VisualGDB.VSPackage
 				CppLanguageService.CppLanguageServiceObject.ActiveService = service;
 				var tracker = new ProjectTracker(service, dte, new zb2(), new xg4());
 				service.ProjectManager = tracker;
+				tracker.AddExistingProjects();
 				Closing += (sender, e) => tracker.Dispose();
 			}
 			if (languageService != null)
