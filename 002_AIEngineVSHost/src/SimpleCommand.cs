@@ -31,12 +31,12 @@ internal class SimpleCommand : OleMenuCommand
 		try
 		{
 			this.FindItem(this.CurrentCommandId)?.Execute();
-			this.ResetMatch();
 		}
 		catch (Exception ex)
 		{
 			ErrorReporter.x(ex);
 		}
+		this.ResetMatch();
 	}
 
 	private void ResetMatch()

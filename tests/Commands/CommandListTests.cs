@@ -14,8 +14,9 @@ namespace Tests.Commands
         {
             public readonly string Name;
             public int Runs;
+            public Exception Failure;
             public Item(string name) { Name = name; }
-            public void Execute() { Runs++; }
+            public void Execute() { Runs++; if (Failure != null) throw Failure; }
             public override string ToString() => Name;
         }
 
@@ -44,7 +45,7 @@ namespace Tests.Commands
         public void TheDynamicListShowsOneItemASlotAndRunsTheChosenOne()
         {
             var first = new Item("Flash");
-            var second = new Item("Reset");
+            var second = new Item("Reset") { Failure = new InvalidOperationException("no device") };
             var cmd = new SimpleCommand(new Items { Helpers = new ICommandItem[] { first, second } }, PackageCommandSet.CustomShortcutList);
             int baseId = (int)PackageCommandSet.CustomShortcutList;
 
@@ -52,13 +53,14 @@ namespace Tests.Commands
             cmd.Invoke(null);
             Assert.Equal(0, first.Runs);
             Assert.Equal(1, second.Runs);
+            // Even after the chosen item failed, the menu's next opening starts from the first slot.
+            int unused = cmd.OleStatus;
+            Assert.Equal("Flash", cmd.Text);
+            Assert.True(cmd.Visible);
 
             // A slot without an item is hidden, and ids past the list's range belong to no slot.
             Assert.False(cmd.DynamicItemMatch(baseId + 2));
             Assert.False(cmd.DynamicItemMatch((int)PackageCommandSet.SolutionMenu));
-            int unused = cmd.OleStatus;
-            Assert.Equal("Flash", cmd.Text);
-            Assert.True(cmd.Visible);
         }
 
         [Fact]
