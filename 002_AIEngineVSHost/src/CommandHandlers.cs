@@ -49,14 +49,18 @@ internal class CommandHandlers
 
     /// <summary>
     /// The alternate debugger setups of the projects in scope. The chosen setup is remembered by
-    /// name; until one is chosen, the projects' selected setup is current. Running launches the
-    /// current setup.
+    /// name and by its place among the listed setups of that name; until one is chosen, the
+    /// projects' selected setup is current. Running launches the current setup.
     /// </summary>
     public class DebuggerSetupList : ExtraCommandHost
     {
         private readonly CustomShortcutProvider provider;
 
         private string chosenName;
+
+        private int chosenRank;
+
+        private object[] listed = new object[0];
 
         public DebuggerSetupList(CustomShortcutProvider provider)
         {
@@ -67,18 +71,19 @@ internal class CommandHandlers
 
         public event EventHandler Saved;
 
-        public object[] Items => provider.GetDebuggerSetupCommands(Scope, out _);
+        public object[] Items => listed = provider.GetDebuggerSetupCommands(Scope, out _);
 
         public object Current
         {
             get
             {
                 CommandItem2[] setups = provider.GetDebuggerSetupCommands(Scope, out ICommandItem selected);
-                return (object)setups.FirstOrDefault(s => s.ToString() == chosenName) ?? selected;
+                return (object)setups.Where(s => s.ToString() == chosenName).ElementAtOrDefault(chosenRank) ?? selected;
             }
             set
             {
                 chosenName = value?.ToString();
+                chosenRank = listed.Take(Array.IndexOf(listed, value)).Count(s => s.ToString() == chosenName);
                 RaiseChanged();
             }
         }
