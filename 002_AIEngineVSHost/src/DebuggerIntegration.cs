@@ -1444,11 +1444,8 @@ internal class DebuggerIntegration : PackageServiceBase, IDisposable
 			{
 				foreach (ProjectItem item in project.ProjectItems)
 				{
-					if (!(item.Object is EnvDTE.Project))
-						continue;
-
 					EnvDTE.Project nested = null;
-					try { nested = (EnvDTE.Project)item.Object; }
+					try { nested = item.Object as EnvDTE.Project; }
 					catch { }
 
 					if (nested == null)

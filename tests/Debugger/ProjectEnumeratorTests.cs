@@ -15,9 +15,10 @@ namespace Tests.Debugger
 
         readonly List<string> log = new List<string>();
 
+        // A null item object stands for a broken item, whose Object throws.
         Project MakeProject(string name, string kind, params object[] itemObjects)
         {
-            var items = new IdeObject(log, name + " items").Answer("GetEnumerator", a => itemObjects.Select(o => new IdeObject(log, "item").Answer("get_Object", b => o).Object).GetEnumerator()).Object;
+            var items = new IdeObject(log, name + " items").Answer("GetEnumerator", a => itemObjects.Select(o => new IdeObject(log, "item").Answer("get_Object", b => o ?? throw new COMException("unloaded")).Object).GetEnumerator()).Object;
             return (Project)new IdeObject(log, name).Answer("get_Kind", a => kind).Answer("get_ProjectItems", a => items).Object;
         }
 
@@ -27,7 +28,7 @@ namespace Tests.Debugger
         {
             var first = MakeProject("First", CppProjectKind);
             var nested = MakeProject("Nested", CppProjectKind);
-            var top = new object[] { first, MakeProject("Folder", SolutionFolderKind, nested, "readme.txt"), MakeProject("Misc", MiscellaneousFilesKind), null };
+            var top = new object[] { first, MakeProject("Folder", SolutionFolderKind, null, nested, "readme.txt"), MakeProject("Misc", MiscellaneousFilesKind), null };
             var projects = new IdeObject(log, "Projects").Answer("get_Count", a => top.Length).Answer("Item", a => top[(int)a[0] - 1] ?? throw new COMException("unloaded")).Object;
             var solution = new IdeObject(log, "Solution").Answer("get_Projects", a => projects).Object;
             var dte = (DTE)new IdeObject(log, "DTE").Answer("get_Solution", a => solution).Object;
