@@ -140,7 +140,7 @@ internal static class PropertyEditorFactory
                 return false;
 
             // A plain split keeps empty entries, so "a;;b" differs from a default of a, b.
-            var parts = str?.Split(_separator) ?? new string[0];
+            var parts = string.IsNullOrEmpty(str) ? new string[0] : str.Split(_separator);
             var defaultParts = _list.GetDefaultStrings() ?? new string[0];
 
             return parts.SequenceEqual(defaultParts);

@@ -12,7 +12,8 @@ namespace Tests.PropertyPages
             public string[] Items = { "DEBUG", "ARM" };
             public string[] GetStrings() => Items;
             public void SetStrings(string[] values) => Items = values;
-            public string[] GetDefaultStrings() => new[] { "DEBUG" };
+            public string[] Defaults = { "DEBUG" };
+            public string[] GetDefaultStrings() => Defaults;
         }
 
         class LinkerScript : CommandSource
@@ -51,6 +52,11 @@ namespace Tests.PropertyPages
             defines.SetValue(page, "DEBUG;;STM32");
             Assert.Equal(new[] { "DEBUG", "STM32" }, page.Defines.Items);
             defines.SetValue(page, "DEBUG");
+            Assert.False(defines.ShouldSerializeValue(page));
+
+            // An empty list is the default when the default holds no items.
+            page.Defines.Defaults = new string[0];
+            defines.SetValue(page, "");
             Assert.False(defines.ShouldSerializeValue(page));
         }
 
