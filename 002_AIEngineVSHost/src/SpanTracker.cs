@@ -139,11 +139,14 @@ internal class SpanTracker : x02
                         list.Add(s2);
                     }
                 }
-                // The whole initial set is replaced atomically and the previous spans' keys are
-                // disposed.
+                // The whole initial set is replaced atomically; the keys of previous spans that
+                // are not handed again are disposed.
                 foreach (TrackedSpan item2 in Interlocked.Exchange(ref initialSpans, list))
                 {
-                    item2.Dispose();
+                    if (!list.Exists(s => s.Key == item2.Key))
+                    {
+                        item2.Dispose();
+                    }
                 }
                 RaiseSpansChanged();
             }

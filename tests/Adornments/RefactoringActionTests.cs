@@ -38,7 +38,7 @@ namespace Tests.Adornments
             var buffer = new TextBuffer("int a = old_name;\nint b = old_name + 1;\n", "C/C++ (VisualGDB)");
             var view = new TextView(buffer);
             var rename = new RefactoringItem("Rename to new_name", () => buffer.Replace(Word(buffer.CurrentSnapshot, 1, "old_name"), "new_name"));
-            buffer.Properties.AddProperty(typeof(ServiceProxyBackend), new ServiceProxyBackend(new om3(8, 8, rename)));
+            buffer.Properties.AddProperty(typeof(ServiceProxyBackend), new ServiceProxyBackend(buffer, new om3(8, 8, rename)));
 
             var source = new SuggestedActionsSourceProvider().CreateSuggestedActionsSource(view, buffer);
             for (int i = 0; i < 300 && !source.HasSuggestedActionsAsync(null, Word(buffer.CurrentSnapshot, 0, "old_name"), default).Result; i++)
@@ -46,6 +46,9 @@ namespace Tests.Adornments
                 Application.DoEvents();
                 Thread.Sleep(10);
             }
+            // A second view of the buffer is handed the same proposal, which stays alive.
+            new SuggestedActionsSourceProvider().CreateSuggestedActionsSource(new TextView(buffer), buffer);
+            Application.DoEvents();
             buffer.Insert(0, "// header\n");
 
             var snapshot = buffer.CurrentSnapshot;
@@ -56,6 +59,10 @@ namespace Tests.Adornments
 
             action.Invoke(default);
             Assert.Equal("// header\nint a = new_name;\nint b = old_name + 1;\n", buffer.CurrentSnapshot.GetText());
+
+            // Once its text is deleted, the proposal is no longer offered.
+            buffer.Delete(Word(buffer.CurrentSnapshot, 1, "new_name"));
+            Assert.False(source.HasSuggestedActionsAsync(null, Word(buffer.CurrentSnapshot, 1, ";"), default).Result);
         }
     }
 }

@@ -1,6 +1,8 @@
 // Stand-in for the AI coding engine's refactoring types (proposed spans, their actions, the per-document backend), which no registry serves.
 using System;
 using System.Collections.Generic;
+using System.Linq;
+using Microsoft.VisualStudio.Text;
 
 /// <summary>A refactoring the engine proposes; the key of a tracked span.</summary>
 public partial interface IRefactorAction : IDisposable
@@ -74,6 +76,8 @@ public partial class om3 : IRefactorAction
     /// <summary>Subscribes to the notice that the proposal changed and its span is stale.</summary>
     public void c_2(EventHandler handler) => Changed += handler;
 
+    internal void RaiseChanged() => Changed?.Invoke(this, EventArgs.Empty);
+
     public IEnumerable<RefactoringItem> GetActions() => _actions;
 
     public void Dispose()
@@ -101,14 +105,24 @@ public partial interface a95
     void a();
 }
 
-/// <summary>The engine's backend of one document: it hands its proposals to the tracker that attaches to it.</summary>
+/// <summary>
+/// The engine's backend of one document: it hands its proposals to the tracker that attaches to it, and follows the
+/// document's edits: a proposal whose text is deleted is announced as changed.
+/// </summary>
 public partial class ServiceProxyBackend : a95
 {
     private readonly List<om3> _proposals;
 
-    public ServiceProxyBackend(params om3[] proposals)
+    public ServiceProxyBackend(ITextBuffer document, params om3[] proposals)
     {
         _proposals = new List<om3>(proposals);
+        var spans = _proposals.Select(p => document.CurrentSnapshot.CreateTrackingSpan(p.e_2(), p.m(), SpanTrackingMode.EdgeInclusive)).ToArray();
+        document.Changed += (sender, e) =>
+        {
+            for (int i = 0; i < spans.Length; i++)
+                if (spans[i].GetSpan(e.After).IsEmpty)
+                    _proposals[i].RaiseChanged();
+        };
     }
 
     public x02 Tracker { get; private set; }
