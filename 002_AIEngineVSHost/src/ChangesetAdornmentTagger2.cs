@@ -898,7 +898,8 @@ internal class ChangesetAdornmentTagger2 : ITagger<InterLineAdornmentTag>, ITagg
 
 		public void MoveToFirstEdit()
 		{
-			_changesetRelay.NavigateEdit(false, new SourceCoordinates(0, 0));
+			// From before the first line, so that an edit at line 0, column 0 lies after it.
+			_changesetRelay.NavigateEdit(false, new SourceCoordinates(-1, 0));
 		}
 
 		public void SetConfirmed(bool revert)
