@@ -16,6 +16,9 @@ namespace VisualGDB.VSPackage
 	[ProvideAutoLoad(VSConstants.UICONTEXT.NoSolution_string, PackageAutoLoadFlags.BackgroundLoad)]
 	[ProvideAutoLoad(VSConstants.UICONTEXT.SolutionExists_string, PackageAutoLoadFlags.BackgroundLoad)]
 	[ProvideLanguageService(typeof(CompletionHost), CompletionHost.LanguageName, 0)]
+	[ProvideLanguageExtension(typeof(CompletionHost), ".c")]
+	[ProvideLanguageExtension(typeof(CompletionHost), ".cpp")]
+	[ProvideLanguageExtension(typeof(CompletionHost), ".h")]
 	[Guid(PackageGuidString)]
 	public partial class VisualGDBPackageCommon : AsyncPackage, PopupServices.IPackageImplementation, DravidorDevGUI.IShellEventSource
 	{
