@@ -12,12 +12,20 @@ namespace Tests.LanguageService
         public void ALineOfCGetsItsTokensAndColoursFromTheColourizer()
         {
             var editor = new VsEditor("int x = 42; // answer");
-            var colorizer = new CompletionHost().GetColorizer(editor.Buffer);
+            var host = new CompletionHost();
+            var colorizer = host.GetColorizer(editor.Buffer);
             Assert.IsType<BackgroundTokenizer>(colorizer);
             var tokens = colorizer.GetLineInfo(editor.Buffer, 0, (IVsTextColorState)editor.Buffer).Where(t => t.Type != TokenType.WhiteSpace).ToArray();
             Assert.Equal(new[] { TokenColor.Keyword, TokenColor.Identifier, TokenColor.Text, TokenColor.Number, TokenColor.Text, TokenColor.Comment }, tokens.Select(t => t.Color).ToArray());
             Assert.Equal(new[] { 0, 4, 6, 8, 10, 12 }, tokens.Select(t => t.StartIndex).ToArray());
             Assert.Equal(20, tokens.Last().EndIndex);
+
+            foreach (var line in new[] { "x = 1; /* note", "x = 1; /*" })
+            {
+                var commented = new VsEditor(line);
+                var last = host.GetColorizer(commented.Buffer).GetLineInfo(commented.Buffer, 0, (IVsTextColorState)commented.Buffer).Last();
+                Assert.Equal((TokenColor.Comment, 7, line.Length - 1), (last.Color, last.StartIndex, last.EndIndex));
+            }
         }
     }
 }

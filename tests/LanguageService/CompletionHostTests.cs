@@ -33,8 +33,8 @@ namespace Tests.LanguageService
         public void ParameterInfoShowsBothOverloadsOfAFunctionDeclaredTwice()
         {
             var host = new CompletionHost();
-            const string code = "int add(int a, int b);\ndouble add(double a, double b, double c);\nvoid g()\n{\n\tadd(1, ";
-            var methods = Parse(host, code, ParseReason.MethodTip).GetMethods(4, 9, "add");
+            const string code = "int add(int a, int b);\ndouble add(double a, double b, double c);\nvoid g()\n{\n\tif (x) f();\n\telse\n\t\tadd(1, 2);\n\tadd(1, ";
+            var methods = Parse(host, code, ParseReason.MethodTip).GetMethods(7, 9, "add");
             Assert.Equal(2, methods.GetCount());
             Assert.Equal("int add(int a, int b)", methods.GetDescription(0));
             Assert.Equal(3, methods.GetParameterCount(1));

@@ -49,12 +49,11 @@ namespace CppProjectEngine
                 int start = i;
                 char ch = line[i];
                 CppTokenKind kind;
-                if (state == InBlockComment)
+                if (state == InBlockComment || ch == '/' && i + 1 < line.Length && line[i + 1] == '*')
                 {
-                    int end = line.IndexOf("*/", i, StringComparison.Ordinal);
+                    int end = line.IndexOf("*/", state == InBlockComment ? i : i + 2, StringComparison.Ordinal);
                     i = end < 0 ? line.Length : end + 2;
-                    if (end >= 0)
-                        state = 0;
+                    state = end < 0 ? InBlockComment : 0;
                     kind = CppTokenKind.Comment;
                 }
                 else if (char.IsWhiteSpace(ch))
@@ -67,12 +66,6 @@ namespace CppProjectEngine
                 {
                     i = line.Length;
                     kind = CppTokenKind.Comment;
-                }
-                else if (ch == '/' && i + 1 < line.Length && line[i + 1] == '*')
-                {
-                    state = InBlockComment;
-                    i += 2;
-                    continue;
                 }
                 else if (ch == '"' || ch == '\'')
                 {
@@ -123,7 +116,7 @@ namespace CppProjectEngine
         /// <summary>The declarations of a function in the text: "type name(parameters)", one per declaration.</summary>
         public static FunctionDeclaration[] FindDeclarations(string text, string name)
         {
-            var pattern = new Regex(@"^\s*(?<type>[A-Za-z_][\w\s\*&:<>]*?)\s*\b" + Regex.Escape(name) + @"\s*\((?<args>[^()]*)\)\s*(;|\{|$)", RegexOptions.Multiline);
+            var pattern = new Regex(@"^\s*(?<type>[A-Za-z_][\w \t\*&:<>]*?)[ \t]*\b" + Regex.Escape(name) + @"\s*\((?<args>[^()]*)\)\s*(;|\{|$)", RegexOptions.Multiline);
             return pattern.Matches(text ?? "").Cast<Match>()
                 .Where(m => m.Groups["type"].Value.Trim() != "return")
                 .Select(m => new FunctionDeclaration(
