@@ -22,10 +22,10 @@ class BackgroundTokenizer : Colorizer, IDisposable
 		LineScanner = scanner;
 	}
 
-	public new void Dispose()
+	public override void CloseColorizer()
 	{
 		LineScanner.Dispose();
-		base.Dispose();
+		base.CloseColorizer();
 		released?.Invoke(this);
 	}
 }

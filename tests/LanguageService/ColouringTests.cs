@@ -26,6 +26,13 @@ namespace Tests.LanguageService
                 var last = host.GetColorizer(commented.Buffer).GetLineInfo(commented.Buffer, 0, (IVsTextColorState)commented.Buffer).Last();
                 Assert.Equal((TokenColor.Comment, 7, line.Length - 1), (last.Color, last.StartIndex, last.EndIndex));
             }
+
+            // The buffer keeps its colourizer until the IDE closes it; then the host drops the buffer's source file.
+            var file = host.GetSourceFile(editor.Buffer);
+            Assert.Same(colorizer, host.GetColorizer(editor.Buffer));
+            ((IVsColorizer)colorizer).CloseColorizer();
+            Assert.NotSame(file, host.GetSourceFile(editor.Buffer));
+            Assert.NotSame(colorizer, host.GetColorizer(editor.Buffer));
         }
     }
 }

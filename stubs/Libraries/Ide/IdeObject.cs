@@ -11,7 +11,8 @@ namespace Ide
 {
     /// <summary>
     /// Answers calls made through any interface: a method without an answer returns its type's default (S_OK for an
-    /// HRESULT); an answer gets the arguments and may set the out ones. Each call is logged as "name.Method(args)".
+    /// HRESULT), and Equals compares identity as a COM object's does; an answer gets the arguments and may set the out ones.
+    /// Each call is logged as "name.Method(args)".
     /// </summary>
     public partial class IdeObject : RealProxy, IRemotingTypeInfo
     {
@@ -49,6 +50,8 @@ namespace Ide
             object result = null;
             if (_answers.TryGetValue(method.Name, out var answer))
                 result = answer(args);
+            else if (method.DeclaringType == typeof(object) && method.Name == nameof(Equals))
+                result = ReferenceEquals(args[0], GetTransparentProxy());
             else if (method.ReturnType.IsValueType && method.ReturnType != typeof(void))
                 result = Activator.CreateInstance(method.ReturnType);
             return new ReturnMessage(result, args, args.Length, call.LogicalCallContext, call);
