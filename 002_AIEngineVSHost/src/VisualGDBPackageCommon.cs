@@ -16,6 +16,7 @@ namespace VisualGDB.VSPackage
 	[ProvideAutoLoad(VSConstants.UICONTEXT.NoSolution_string, PackageAutoLoadFlags.BackgroundLoad)]
 	[ProvideAutoLoad(VSConstants.UICONTEXT.SolutionExists_string, PackageAutoLoadFlags.BackgroundLoad)]
 	[ProvideLanguageService(typeof(CompletionHost), CompletionHost.LanguageName, 0)]
+	[ProvideService(typeof(CompletionHost), ServiceName = CompletionHost.LanguageName)]
 	[ProvideLanguageExtension(typeof(CompletionHost), ".c")]
 	[ProvideLanguageExtension(typeof(CompletionHost), ".cpp")]
 	[ProvideLanguageExtension(typeof(CompletionHost), ".h")]
