@@ -5,24 +5,17 @@ using System;
 using System.Collections.Generic;
 using VisualGDB;
 
+/// <summary>The build log: the back end fills it from the builds' output; nothing builds here, so it keeps no entries.</summary>
 public partial class BuildLog
 {
-    readonly List<BuildLogEntry> entries = new List<BuildLogEntry>();
-
     public event EventHandler<BuildLogEntry> EntryAdded;
-
-    public IReadOnlyList<BuildLogEntry> Entries => entries;
 
     public void AddEntryListener(EventHandler<BuildLogEntry> listener) => EntryAdded += listener;
 
-    public void Add(BuildLogEntry entry)
+    /// <summary>The solution was closed: the entries of its builds no longer apply (there are none to drop).</summary>
+    public void k()
     {
-        entries.Add(entry);
-        EntryAdded?.Invoke(this, entry);
     }
-
-    /// <summary>A project was loaded or reloaded: the entries of the earlier builds no longer apply.</summary>
-    public void k() => entries.Clear();
 }
 
 public static partial class ProjectConfigHelper
