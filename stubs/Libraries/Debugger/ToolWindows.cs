@@ -118,7 +118,7 @@ namespace VisualGDB.GUI.Portable.Debugging
 
 	public partial class GDBSessionToolControl
 	{
-		public partial class ModelImpl : IPortableToolWindow
+		public partial class ModelImpl
 		{
 			public IProgressCallbackProvider Progress { get; set; }
 		}
@@ -129,7 +129,7 @@ namespace VisualGDB.GUI.Portable.ToolWindows
 {
 	public partial class XSCTSessionToolControl
 	{
-		public partial class ControllerImpl : IPortableToolWindow
+		public partial class ControllerImpl
 		{
 			public XsctSession Session;
 
@@ -173,16 +173,11 @@ public partial class SymbolSearchActivation
 	public enum ActivationReason { Code }
 }
 
-/// <summary>The content of a tool window that the GUI library hosts (ToolWindowHost).</summary>
-public partial interface IPortableToolWindow
-{
-}
-
 namespace DravidorDevGUI.Search
 {
 	public partial class SymbolResultsToolWindow
 	{
-		public partial class ModelImpl : IPortableToolWindow
+		public partial class ModelImpl
 		{
 			public readonly List<SymbolNavigationRequest> Operations = new List<SymbolNavigationRequest>();
 
@@ -217,7 +212,7 @@ namespace DravidorDevGUI.Terminal
 
 	public partial class SmartTerminalToolWindow
 	{
-		public partial class ModelImpl : IPortableToolWindow
+		public partial class ModelImpl
 		{
 			public string CurrentDirectory { get; set; }
 
@@ -234,7 +229,7 @@ namespace DravidorDevGUI.Terminal.LowLevel
 
 	public partial class LowLevelTerminalToolControl
 	{
-		public partial class ModelImpl : IPortableToolWindow
+		public partial class ModelImpl
 		{
 			public VsDiagnosticLaunchSink Settings;
 
