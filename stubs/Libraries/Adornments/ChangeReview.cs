@@ -117,23 +117,19 @@ namespace Dravidor.GUI.Portable.Controls.Specialized
     /// <summary>Brushes of a colored text block, one pair per value of an enum.</summary>
     public partial class ColoredTextBlockBrushes
     {
-        public readonly Type KindType;
         public readonly BrushPair[] BrushesByType;
 
         public ColoredTextBlockBrushes(Type kindType, int count)
         {
-            KindType = kindType;
             BrushesByType = new BrushPair[count];
         }
 
         public partial class BrushPair
         {
-            public readonly Brush Background;
             public readonly Brush Foreground;
 
             public BrushPair(Brush background, Brush foreground)
             {
-                Background = background;
                 Foreground = foreground;
             }
         }
@@ -145,12 +141,10 @@ namespace Dravidor.GUI.Portable.Controls.Specialized
         public partial class DiffText
         {
             public readonly string Text;
-            public readonly bool IsOld;
 
-            public DiffText(string text, bool isOld)
+            public DiffText(string text)
             {
                 Text = text;
-                IsOld = isOld;
             }
         }
 
@@ -182,11 +176,8 @@ namespace DravidorDevGUI.Editor
     /// <summary>The bar above a reviewed file: its name, the edit count and the review commands.</summary>
     public partial class ChangesetNavigationBar : ContentControl
     {
-        public readonly dl Model;
-
         public ChangesetNavigationBar(dl model, bool showDocumentName)
         {
-            Model = model;
             Content = showDocumentName ? model.DocumentName : null;
         }
     }

@@ -1,7 +1,6 @@
 // Stand-in for the AI engine's changeset model (the blocks, lines and spans of a proposed change, and its edit items), which no registry serves.
 using System;
 using System.Collections.Generic;
-using System.Linq;
 using DravidorDevTools.Editor.Coordinates;
 
 /// <summary>Where a change lies: e/j are the start and length in the old text, h/f in the new one.</summary>
@@ -11,14 +10,6 @@ public partial struct ChangeSpan
     public int j;
     public int h;
     public int f;
-
-    public ChangeSpan(int oldStart, int oldLength, int newStart, int newLength)
-    {
-        e = oldStart;
-        j = oldLength;
-        h = newStart;
-        f = newLength;
-    }
 
     /// <summary>The end in the new text.</summary>
     public int a() => h + f;
@@ -35,11 +26,6 @@ public partial class ChangesetTextSource
 {
     public readonly string Text;
 
-    public ChangesetTextSource(string text)
-    {
-        Text = text;
-    }
-
     /// <summary>The line as it was written, or with its tabs expanded for display.</summary>
     public string a(TextFormatOptions options, TextFormatKind kind) => kind == TextFormatKind.Display ? options.g(Text) : Text;
 }
@@ -49,12 +35,6 @@ public partial class ChangesetText
 {
     public ChangesetTextSource[] g;
     public TextFormatOptions e;
-
-    public ChangesetText(IEnumerable<string> lines, TextFormatOptions options)
-    {
-        g = lines.Select(l => new ChangesetTextSource(l)).ToArray();
-        e = options;
-    }
 
     /// <summary>The line count.</summary>
     public int b() => g.Length;
@@ -110,11 +90,6 @@ public partial class ChangesetBlock : EditCollection
 public partial class ChangesetInsertionBlock : ChangesetBlock
 {
     public ChangeSpan b;
-
-    public ChangesetInsertionBlock(ChangeSpan span)
-    {
-        b = span;
-    }
 }
 
 /// <summary>A line changed within itself: line g of the old text became line m of the new one.</summary>
@@ -130,11 +105,6 @@ public partial class ChangesetLine : ChangesetBlock
         public ChangeSpan a;
         public ChangesetEdit? Revision;
 
-        public f(ChangeSpan span)
-        {
-            a = span;
-        }
-
         /// <summary>Gives the revision when the change is one.</summary>
         public bool d(ref ChangesetEdit revision)
         {
@@ -145,16 +115,10 @@ public partial class ChangesetLine : ChangesetBlock
         }
     }
 
-    public ChangesetLine(int newLine, int oldLine)
-    {
-        m = newLine;
-        g = oldLine;
-    }
-
     /// <summary>The old or new text of the line.</summary>
     public string b(ChangesetModel model, bool old) => (old ? model.e.g[g] : model.f1.g[m]).Text;
 
     /// <summary>The text of one side of the line for a diff popup, padded to the given width.</summary>
     public Dravidor.GUI.Portable.Controls.Specialized.SimpleDiffPopup.DiffText o(string text, bool old, int width)
-        => new Dravidor.GUI.Portable.Controls.Specialized.SimpleDiffPopup.DiffText(text.TrimEnd('\r', '\n').PadRight(width), old);
+        => new Dravidor.GUI.Portable.Controls.Specialized.SimpleDiffPopup.DiffText(text.TrimEnd('\r', '\n').PadRight(width));
 }

@@ -28,12 +28,10 @@ namespace DravidorDevTools.Editor.Coordinates
     public partial class TextFormatOptions
     {
         public readonly int TabSize;
-        public readonly bool UseTabs;
 
         public TextFormatOptions(int tabSize, bool useTabs)
         {
             TabSize = tabSize;
-            UseTabs = useTabs;
         }
 
         /// <summary>The text with its tabs expanded to the next tab stop.</summary>

@@ -33,12 +33,8 @@ public partial interface LanguageProviderBase
 
 public partial class LanguageDescriptor
 {
-    public readonly string ID, Name;
-
     public LanguageDescriptor(string id, string name)
     {
-        ID = id;
-        Name = name;
     }
 }
 
@@ -53,7 +49,6 @@ public partial class DocumentOpenedInfo
 /// <summary>A file the assistant changed; files of one group are announced together.</summary>
 public partial class ChangedFile
 {
-    public DocumentPath Path;
     public int GroupID;
     public bool Sessionless;
 
@@ -88,18 +83,9 @@ public partial class ActionRequest
     public bool IsHistorical;
 }
 
-/// <summary>A place the assistant can be pointed at: a file, a line and what is wrong there.</summary>
+/// <summary>A place the assistant can be pointed at.</summary>
 public partial class ActionableReference
 {
-    public readonly string FilePath, Message;
-    public readonly int Line;
-
-    public ActionableReference(string filePath, int line, string message)
-    {
-        FilePath = filePath;
-        Line = line;
-        Message = message;
-    }
 }
 
 public partial interface ActionableItem
@@ -190,7 +176,6 @@ namespace DravidorDevTools.Parsing.SemanticOutline
     /// <summary>An outline node with where it stands in its file.</summary>
     public partial class RootedSemanticOutlineNode
     {
-        public SemanticOutlineNode Node;
         public SourceCoordinates PrimaryLocation;
     }
 }
@@ -228,10 +213,8 @@ namespace DravidorDevTools.Parsing.BuildLog
     public partial class BuildRecord
     {
         public ParsedBuildMessageType Type;
-        public string FilePath, Text;
-        public int Line;
 
-        public ActionableReference GetActionableReference() => new ActionableReference(FilePath, Line, Text);
+        public ActionableReference GetActionableReference() => new ActionableReference();
     }
 }
 

@@ -1,4 +1,4 @@
-// Plain stand-in for the AI coding engine (AiEngine) and its list of chat services: it holds the language provider and the
+// Plain stand-in for the AI coding engine (AiEngine) and its list of chat services: it holds the
 // chat-service drivers the package hands it; the chat itself is the engine's GUI and is not rebuilt.
 using System.Collections.Generic;
 using CommonAIClients;
@@ -57,15 +57,11 @@ public partial class ChatSession
 
 public partial class AiEngine
 {
-    public readonly LanguageProviderBase LanguageProvider;
-    public readonly string Directory;
     public readonly iq4 j = new iq4();
     readonly ChatSession _Chat = new ChatSession();
 
     public AiEngine(object services, object ide, object context, string directory, LanguageProviderBase languageProvider, jr5 host)
     {
-        Directory = directory;
-        LanguageProvider = languageProvider;
     }
 
     public ChatSession ChatToolWindow() => _Chat;

@@ -236,14 +236,13 @@ namespace VisualGDB
         {
             public ChangeTarget Target;
 
-            public ActionableReference ToActionableReference() => new ActionableReference(Target.FilePath, Target.Line, Target.Message);
+            public ActionableReference ToActionableReference() => new ActionableReference();
         }
 
         public partial class ChangeTarget
         {
             public MatchKind Kind;
-            public string FilePath, Message;
-            public int Line;
+            public string FilePath;
         }
     }
 }

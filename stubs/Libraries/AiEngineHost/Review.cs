@@ -47,13 +47,8 @@ namespace DravidorDevTools.Documents
 
     public partial struct DocumentLocation
     {
-        public readonly DocumentPath Document;
-        public readonly SourceCoordinates Coordinates;
-
         public DocumentLocation(DocumentPath document, SourceCoordinates coordinates)
         {
-            Document = document;
-            Coordinates = coordinates;
         }
     }
 
@@ -139,13 +134,11 @@ namespace DravidorDevTools.Editor.Interfaces
     {
         public readonly IUndoStateReference UndoState;
         public readonly string Text;
-        public readonly object Metadata;
 
         public StructurallyEditableDocumentCheckpoint(IUndoStateReference undoState, string text, object metadata)
         {
             UndoState = undoState;
             Text = text;
-            Metadata = metadata;
         }
     }
 }

@@ -23,15 +23,13 @@ namespace DravidorDevTools.Parsing.SemanticOutline
         public bool IsAborted() => _Token.IsCancellationRequested;
     }
 
-    /// <summary>The text of a source file, and its path when it came from a project.</summary>
+    /// <summary>A source file's text as the engine holds it, with its path when it came from a project.</summary>
     public partial class SourceText
     {
-        public readonly string Text;
         public string Path { get; set; }
 
         public SourceText(string text)
         {
-            Text = text;
         }
     }
 
@@ -40,31 +38,25 @@ namespace DravidorDevTools.Parsing.SemanticOutline
     {
     }
 
-    /// <summary>The document an outline is asked for, its project file when known, and the document the request came from.</summary>
+    /// <summary>The document an outline is asked for.</summary>
     public partial class SourceDocumentRequest
     {
         public readonly DocumentPath Path;
-        public readonly ProjectFile File;
-        public readonly DocumentPath ContextPath;
 
         public SourceDocumentRequest(DocumentPath path, ProjectFile file, DocumentPath contextPath)
         {
             Path = path;
-            File = file;
-            ContextPath = contextPath;
         }
     }
 
     public partial class SemanticOutlineRequest
     {
         public readonly string FilePath;
-        public readonly int Version;
         public readonly SourceDocumentRequest Document;
 
         public SemanticOutlineRequest(string filePath, int version, SourceDocumentRequest document)
         {
             FilePath = filePath;
-            Version = version;
             Document = document;
         }
     }

@@ -118,18 +118,12 @@ namespace DravidorDevTools.Parsing.SemanticOutline
         public partial class SymbolMatch : SearchResult
         {
             public readonly DriverSpecificSymbolID SymbolID;
-            public readonly SymbolKind Kind;
-            public readonly string Language, DisplayName, Parent;
-            public readonly bool IsBest;
+            public readonly string DisplayName;
 
             public SymbolMatch(DocumentPath document, DriverSpecificSymbolID id, SymbolKind kind, string language, string displayName, string parent, bool isBest) : base(document)
             {
                 SymbolID = id;
-                Kind = kind;
-                Language = language;
                 DisplayName = displayName;
-                Parent = parent;
-                IsBest = isBest;
             }
         }
     }
