@@ -41,7 +41,7 @@ public partial class ProjectContext : IDisposable
     /// <summary>Adds the project's artifacts that a terminal can use.</summary>
     public void p(List<ProjectLevelSmartTerminalContext.IProjectLevelArtifact> artifacts)
     {
-        artifacts.Add(new ProjectLevelSmartTerminalContext.FolderArtifact(w4));
+        artifacts.Add(new ProjectLevelSmartTerminalContext.FolderArtifact());
     }
 
     public void Dispose() => IsDisposed = true;
@@ -102,10 +102,9 @@ namespace VisualGDB.Backend.Subsystems
         None = 0,
     }
 
-    /// <summary>The IDE's view of a project that a build uses: the project and the configuration and platform overrides.</summary>
+    /// <summary>The IDE's view of a project that a build uses: the configuration and platform overrides.</summary>
     public partial class IDELevelProjectInfoForBuilding
     {
-        public IdeProjectInfo Project;
         public string ConfigurationNameOverride;
         public string ExplicitPlatformName;
     }
@@ -116,7 +115,7 @@ namespace VisualGDB.Backend.Subsystems
 
     public static partial class BuildInfoFactory
     {
-        public static IDELevelProjectInfoForBuilding b(IdeProjectInfo project, bool activeConfiguration) => new IDELevelProjectInfoForBuilding { Project = project };
+        public static IDELevelProjectInfoForBuilding b(IdeProjectInfo project, bool activeConfiguration) => new IDELevelProjectInfoForBuilding();
     }
 
     public static partial class IdeProjectInfoConverter

@@ -19,33 +19,23 @@ namespace DravidorDevGUI.Terminal
     {
     }
 
-    /// <summary>What a terminal knows about one project: its settings, the user's preferences and the project's artifacts.</summary>
+    /// <summary>What a terminal knows about one project: its settings and the user's preferences.</summary>
     public partial class ProjectLevelSmartTerminalContext
     {
-        public readonly List<IProjectLevelArtifact> Artifacts;
-
         public SmartTerminalSettings Settings;
 
         public TerminalPreferences LocalPreferences;
 
         public ProjectLevelSmartTerminalContext(List<IProjectLevelArtifact> artifacts)
         {
-            Artifacts = artifacts;
         }
 
         public partial interface IProjectLevelArtifact
         {
-            string Path { get; }
         }
 
         public partial class FolderArtifact : IProjectLevelArtifact
         {
-            public string Path { get; }
-
-            public FolderArtifact(string path)
-            {
-                Path = path;
-            }
         }
     }
 
@@ -59,11 +49,8 @@ namespace DravidorDevGUI.Terminal
         /// <summary>Asks the terminals to write their state into the context before it is saved.</summary>
         public partial class FillContext : SmartTerminalProjectEvent
         {
-            public readonly ProjectLevelSmartTerminalContext Context;
-
             public FillContext(ProjectLevelSmartTerminalContext context)
             {
-                Context = context;
             }
         }
     }

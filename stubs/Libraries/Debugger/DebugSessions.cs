@@ -109,7 +109,6 @@ namespace VisualGDB
 
 	public partial struct AddressRange
 	{
-		public ulong Start, End;
 	}
 
 	/// <summary>A code context of the debug engine for an address of a session.</summary>
@@ -117,12 +116,7 @@ namespace VisualGDB
 	{
 		public VsExpressionCodeContext(DebugSessionWrapper session, ulong address, string function, string file, AddressRange range)
 		{
-			Session = session;
-			Address = address;
 		}
-
-		public DebugSessionWrapper Session { get; }
-		public ulong Address { get; }
 	}
 
 	public enum GDBServerBreakMode
@@ -139,16 +133,7 @@ namespace VisualGDB
 	{
 		public VsDiagnosticLaunchSink(DeviceTerminalSettings terminal, VisualGDBProjectSettings2 project, string compilerRootDirectory, GDBServerBreakMode breakMode)
 		{
-			Terminal = terminal;
-			Project = project;
-			CompilerRootDirectory = compilerRootDirectory;
-			BreakMode = breakMode;
 		}
-
-		public DeviceTerminalSettings Terminal { get; }
-		public VisualGDBProjectSettings2 Project { get; }
-		public string CompilerRootDirectory { get; }
-		public GDBServerBreakMode BreakMode { get; }
 	}
 
 	public partial class XsctSession
@@ -224,7 +209,6 @@ namespace VisualGDB
 
 	public partial interface IMemoryView
 	{
-		void AttachMemoryAccessor(int resourceId, object accessor);
 	}
 
 	public partial interface ICompletionCache

@@ -37,10 +37,7 @@ namespace VisualGDB
 		public FilePreservingException(Exception inner, string fileName)
 			: base(inner.Message + " (" + fileName + ")", inner)
 		{
-			FileName = fileName;
 		}
-
-		public string FileName { get; }
 	}
 
 	/// <summary>A document opened in the IDE's editor, edited line by line (0-based).</summary>

@@ -1,7 +1,6 @@
 // Stands in for the package's settings objects that the debugger integration reads (VisualGDB): the language
 // service switches, the command manager's switch, and the task, value and memory windows it opens.
 using System;
-using System.Collections.Generic;
 
 namespace VisualGDB
 {
@@ -30,16 +29,10 @@ namespace VisualGDB
 		}
 	}
 
-	/// <summary>Plain stand-in for the GUI library's value windows (WPF): it records the requests.</summary>
+	/// <summary>Plain stand-in for the GUI library's value windows (WPF): it makes none.</summary>
 	public partial class ValueWindowFactory
 	{
-		public readonly List<ValueWindowRequest> Requests = new List<ValueWindowRequest>();
-
-		public IValueWindow Create(ValueWindowRequest request, IOutputPane output)
-		{
-			Requests.Add(request);
-			return null;
-		}
+		public IValueWindow Create(ValueWindowRequest request, IOutputPane output) => null;
 	}
 
 	/// <summary>The memory pane of the debugger.</summary>

@@ -149,11 +149,6 @@ namespace VisualGDBExtensibility.LiveWatch
 	internal static partial class NamespaceAnchor { }
 }
 
-namespace Dravidor.GUI.WPF
-{
-	internal static partial class NamespaceAnchor { }
-}
-
 namespace DravidorVsWpfGUI
 {
 	internal static partial class NamespaceAnchor { }
@@ -197,12 +192,7 @@ namespace DravidorDevTools.Terminal.LowLevel
 	{
 		public ExecutableEntry(string commandLine, string executable, ModifiedEnvirionment environment)
 		{
-			CommandLine = commandLine;
-			Executable = executable;
 		}
-
-		public string CommandLine { get; }
-		public string Executable { get; }
 	}
 }
 

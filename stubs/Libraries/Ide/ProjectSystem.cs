@@ -35,11 +35,8 @@ namespace Microsoft.VisualStudio.ProjectSystem.Debug
 	[AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
 	public partial class ExportDebuggerAttribute : Attribute
 	{
-		public string DebuggerName { get; }
-
 		public ExportDebuggerAttribute(string debuggerName)
 		{
-			DebuggerName = debuggerName;
 		}
 	}
 

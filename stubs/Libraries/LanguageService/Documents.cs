@@ -13,15 +13,12 @@ namespace DravidorDevTools.Documents
 
     public partial class PathChangedEventArgs : EventArgs
     {
-        public PathChangedEventArgs(DocumentPath newPath) { NewPath = newPath; }
-
         public DocumentPath NewPath { get; }
     }
 
     /// <summary>An editor buffer that the document registry follows.</summary>
     public partial interface ITrackedBuffer
     {
-        IVsTextLines TextLines { get; }
     }
 
     /// <summary>A source file opened in an editor, as the document registry knows it.</summary>
@@ -60,12 +57,10 @@ namespace DravidorDevTools.Documents
     public partial struct IndentationSettings
     {
         public int IndentSize;
-        public bool InsertTabs;
 
         public IndentationSettings(int indentSize, bool insertTabs)
         {
             IndentSize = indentSize;
-            InsertTabs = insertTabs;
         }
     }
 
@@ -100,21 +95,18 @@ namespace DravidorDevTools.Documents
         {
             var buffer = FindBuffer(lines);
             if (buffer == null)
-                buffers[lines] = buffer = new TrackedBuffer(lines, new DocumentPath(path));
+                buffers[lines] = buffer = new TrackedBuffer(lines);
             return buffer;
         }
 
         public partial class TrackedBuffer : ITrackedBuffer
         {
-            public TrackedBuffer(IVsTextLines lines, DocumentPath path)
+            public TrackedBuffer(IVsTextLines lines)
             {
                 TextLines = lines;
-                Path = path;
             }
 
             public IVsTextLines TextLines { get; }
-
-            public DocumentPath Path { get; private set; }
 
             public IOpenedSourceFile SourceFile { get; set; }
 

@@ -60,23 +60,16 @@ namespace DravidorDevTools.Editor.Coordinates
     /// <summary>Base of the scopes that end when disposed.</summary>
     public partial class DisposableScope : IDisposable
     {
-        public bool IsDisposed { get; private set; }
-
-        public virtual void Dispose() => IsDisposed = true;
+        public virtual void Dispose()
+        {
+        }
     }
 
     /// <summary>The token (or line state, for a negative column) at a position and its column span.</summary>
     public partial struct TokenSpan
     {
-        public int Token;
-        public int StartIndex;
-        public int EndIndex;
-
         public TokenSpan(int token, int startIndex, int endIndex)
         {
-            Token = token;
-            StartIndex = startIndex;
-            EndIndex = endIndex;
         }
     }
 
@@ -98,9 +91,9 @@ namespace DravidorDevTools.Editor.Coordinates
 
     public partial class AccessChangedEventArgs : EventArgs
     {
-        public AccessChangedEventArgs(ViewEventKind kind) { Kind = kind; }
-
-        public ViewEventKind Kind { get; }
+        public AccessChangedEventArgs(ViewEventKind kind)
+        {
+        }
     }
 
     /// <summary>A command about to run in a view; a handler sets Handled to stop it.</summary>

@@ -3,17 +3,10 @@ public partial class GDBDebugEngine
 {
 }
 
-/// <summary>The logger that the language service hands to its parts: keeps the messages and writes them to the trace.</summary>
+/// <summary>The logger that the language service hands to its parts: writes the messages to the trace.</summary>
 public partial class ExtentProvider
 {
-    public readonly System.Collections.Generic.List<string> Messages = new System.Collections.Generic.List<string>();
-
-    public void LogMessage(string message, LogLevel level)
-    {
-        lock (Messages)
-            Messages.Add($"[{level}] {message}");
-        System.Diagnostics.Trace.WriteLine(message, level.ToString());
-    }
+    public void LogMessage(string message, LogLevel level) => System.Diagnostics.Trace.WriteLine(message, level.ToString());
 
     public void LogException(System.Exception ex, string context, LogSeverity severity)
     {

@@ -23,15 +23,8 @@ namespace DravidorDevTools.Editor.Navigation
     /// <summary>The text typed since the session started, its range, and whether it is all identifier characters.</summary>
     public partial class CapturedText
     {
-        public readonly string Text;
-        public readonly SourceRange Range;
-        public readonly bool IsIdentifier;
-
         public CapturedText(string text, SourceRange range, bool isIdentifier)
         {
-            Text = text;
-            Range = range;
-            IsIdentifier = isIdentifier;
         }
     }
 

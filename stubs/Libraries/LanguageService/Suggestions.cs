@@ -15,17 +15,11 @@ namespace Dravidor.Core.Tools
         public ExtentProvider e;
     }
 
-    /// <summary>A replacement of the text just before the caret (such as "." by "->") that completion applies first.</summary>
+    /// <summary>A replacement of the text just before the caret (a, such as ".", by d, such as "->") that completion applies first.</summary>
     public partial struct TextReplacement
     {
         public string a;
         public string d;
-
-        public TextReplacement(string oldText, string newText)
-        {
-            a = oldText;
-            d = newText;
-        }
 
         /// <summary>True when there is something to replace.</summary>
         public bool f() => a != null && d != null;
