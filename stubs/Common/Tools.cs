@@ -29,10 +29,7 @@ namespace Dravidor.Core.Settings
 [AttributeUsage(AttributeTargets.Class)]
 public class SettingsSectionAttribute : Attribute
 {
-    public string Path { get; }
-
     public SettingsSectionAttribute(string path)
     {
-        Path = path;
     }
 }

@@ -17,13 +17,8 @@ namespace VisualGDB.Common_GUI.WPF
 
         public partial class Controller : IDisposable
         {
-            public StackTrace StackTrace { get; }
-            public IDeadlockInfoProvider Provider { get; }
-
             public Controller(StackTrace stackTrace, IDeadlockInfoProvider provider)
             {
-                StackTrace = stackTrace;
-                Provider = provider;
             }
 
             public void Dispose()

@@ -82,11 +82,8 @@ public static partial class of2
 /// <summary>The shell's command helper over the package object (the package, typed as object here).</summary>
 public partial class hm3
 {
-    public readonly object Package;
-
     public hm3(object package)
     {
-        Package = package;
     }
 }
 

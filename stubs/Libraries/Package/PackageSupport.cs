@@ -62,12 +62,10 @@ namespace VisualGDB
 
 public partial class CodeJumpsRequest
 {
-    public string Symbol;
 }
 
 public partial class LanguageServiceEventArgs : EventArgs
 {
-    public string Message;
 }
 
 namespace CppProjectEngine.CodeJumps

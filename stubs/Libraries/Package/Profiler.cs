@@ -8,11 +8,8 @@ namespace DravidorProfiler.Logic
 {
     public partial class ProfilerReportFile : IDisposable
     {
-        public string FileName { get; }
-
         public ProfilerReportFile(string fileName)
         {
-            FileName = fileName;
         }
 
         public void Dispose()

@@ -1,6 +1,6 @@
 // Plain stand-in for the C/C++ code engine where the project tracker drives it (CppLanguageService, CppProjectEngine, obfuscated
-// helper names): one back end a project (x) that keeps the project's files and flags, a profile provider (zb2) that gives every
-// C/C++ configuration a profile, the engine's log (ExtentProvider) and settings. It parses nothing.
+// helper names): one back end a project (x) that keeps the project's changed files and flags, a profile provider (zb2) that
+// gives every C/C++ configuration a profile, the engine's log (ExtentProvider) and settings. It parses nothing.
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -218,7 +218,6 @@ namespace CppProjectEngine.Interfaces
 
     public partial interface IProjectSettingsAccessor
     {
-        CodeSenseProfile Profile { get; }
     }
 
     public partial class ObservableEngineStatus
@@ -228,7 +227,6 @@ namespace CppProjectEngine.Interfaces
     /// <summary>What the engine knows of a project at one moment.</summary>
     public partial class ProjectSnapshot
     {
-        public readonly ObservableEngineStatus Status;
         public readonly List<FileSnapshot> AllFiles = new List<FileSnapshot>();
         public string CFLAGS;
         public string CXXFLAGS;
@@ -237,7 +235,6 @@ namespace CppProjectEngine.Interfaces
 
         public ProjectSnapshot(ObservableEngineStatus status, CppLanguageServiceObject service)
         {
-            Status = status;
         }
 
         public partial class FileSnapshot
@@ -423,11 +420,9 @@ public partial class CodeModel
     public object k() => Environment;
 }
 
-/// <summary>The engine's back end of one project: its files, flags and settings (it parses nothing).</summary>
+/// <summary>The engine's back end of one project: its changed files, flags and settings (it parses nothing).</summary>
 public partial class x : IDisposable
 {
-    public readonly ICppProjectFrontend Frontend;
-    public readonly uv4 Sources;
     public CompilerFlagChunkForCodeSense CFLAGS;
     public CompilerFlagChunkForCodeSense CXXFLAGS;
     public PerProjectCodeSenseSettings Settings;
@@ -435,10 +430,8 @@ public partial class x : IDisposable
     public int ReparseCount;
     public bool IsDisposed;
 
-    public x(ICppProjectFrontend frontend, uv4 sources, CodeSenseProfile profile)
+    public x(CodeSenseProfile profile)
     {
-        Frontend = frontend;
-        Sources = sources;
         CFLAGS = profile.DefaultCFLAGS;
         CXXFLAGS = profile.DefaultCXXFLAGS;
         Settings = profile.Settings;
@@ -489,7 +482,7 @@ public partial class x : IDisposable
 /// <summary>Makes the back end of a project.</summary>
 public partial class xg4
 {
-    public x a(ICppProjectFrontend frontend, uv4 sources, CodeSenseProfile profile) => new x(frontend, sources, profile);
+    public x a(ICppProjectFrontend frontend, uv4 sources, CodeSenseProfile profile) => new x(profile);
 }
 
 /// <summary>Finds the code-sense profile of a project configuration: every configuration of a C/C++ project gets one, with no flags.</summary>
@@ -516,7 +509,7 @@ public partial class zb2
     /// <summary>Whether the engine serves a project with this profile.</summary>
     public bool i(CodeSenseProfile profile) => profile != null;
 
-    public IProjectSettingsAccessor c(CodeSenseProfile profile, object ideInfo) => new SettingsAccessor { Profile = profile };
+    public IProjectSettingsAccessor c(CodeSenseProfile profile, object ideInfo) => new SettingsAccessor();
 
     /// <summary>Lets the user edit a project's settings; nobody edits them here.</summary>
     public void d(IVsHierarchy hierarchy, CodeSenseProfile profile, IMultiProjectInformationProvider projects, bool quiet, ref bool updated)
@@ -526,7 +519,6 @@ public partial class zb2
 
     partial class SettingsAccessor : IProjectSettingsAccessor
     {
-        public CodeSenseProfile Profile { get; set; }
     }
 }
 

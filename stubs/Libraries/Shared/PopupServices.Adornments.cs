@@ -34,10 +34,6 @@ namespace DravidorDevGUI
         public CommonColors CommonColors => _commonColors ?? (_commonColors = new CommonColors());
 
         public MessageBoxes MessageBoxes { get; } = new MessageBoxes();
-
-        public void Install(FrameworkElement element)
-        {
-        }
     }
 
     public partial class GuiInvoker
