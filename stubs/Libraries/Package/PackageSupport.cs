@@ -55,12 +55,10 @@ namespace VisualGDB
 
 public partial class CodeJumpsRequest
 {
-    public string Symbol;
 }
 
 public partial class LanguageServiceEventArgs : EventArgs
 {
-    public string Message;
 }
 
 namespace CppProjectEngine.CodeJumps
