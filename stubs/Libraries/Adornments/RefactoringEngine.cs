@@ -20,12 +20,6 @@ public partial struct o94
 {
     public int b;
     public int a;
-
-    public o94(int start, int length)
-    {
-        b = start;
-        a = length;
-    }
 }
 
 /// <summary>One action of a refactoring: its title, the edit it applies and its sub-actions.</summary>
