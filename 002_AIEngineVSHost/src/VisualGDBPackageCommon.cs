@@ -127,9 +127,14 @@ namespace VisualGDB.VSPackage
 		{
 		}
 
-		/// <summary>The package's Fonts and Colors items are declared by its registration; the IDE creates them when it reads that.</summary>
+		/// <summary>
+		/// The package's Fonts and Colors items (its editor formats) are declared by its registration and MEF parts; reading the
+		/// text editor's items through the DTE makes the IDE create every declared item, so the storage has them.
+		/// </summary>
 		public void EnsureAllFontsAndColorsItemsExist(DTE dte)
 		{
+			var items = (FontsAndColorsItems)dte.get_Properties("FontsAndColors", "TextEditor").Item("FontsAndColorsItems").Object;
+			Diagnostics2.Default2.Log("Text editor colour items: " + items.Count);
 		}
 
 		/// <summary>Shows one of the advanced tool windows (a WPF window of the IDE) and returns its control.</summary>
