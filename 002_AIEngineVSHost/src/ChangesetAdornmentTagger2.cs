@@ -78,7 +78,13 @@ internal class ChangesetAdornmentTagger2 : ITagger<InterLineAdornmentTag>, ITagg
 		{
 			SourceRange originalSourceSpan = CoordinateConverter.ToSourceRange(new SnapshotSpan(e.Before, change.OldSpan));
 			SourceRange modifiedSourceSpan = CoordinateConverter.ToSourceRange(new SnapshotSpan(e.After, change.NewSpan));
-			CurrentAdornments?.ApplyChange(new TextChangeInfo(originalSourceSpan.InclusiveStart, originalSourceSpan.ExclusiveEnd, modifiedSourceSpan.ExclusiveEnd));
+			// After-snapshot coordinates are shifted by the earlier changes, which are applied
+			// later, so the new end is measured from the original start by the new text's extent.
+			SourceCoordinates start = originalSourceSpan.InclusiveStart;
+			SourceCoordinates newEnd = modifiedSourceSpan.IsSameLine
+				? new SourceCoordinates(start.Line, start.CharOffset + change.NewLength)
+				: new SourceCoordinates(start.Line + modifiedSourceSpan.ExclusiveEnd.Line - modifiedSourceSpan.InclusiveStart.Line, modifiedSourceSpan.ExclusiveEnd.CharOffset);
+			CurrentAdornments?.ApplyChange(new TextChangeInfo(start, originalSourceSpan.ExclusiveEnd, newEnd));
 		}
 	}
 
@@ -720,8 +726,14 @@ internal class ChangesetAdornmentTagger2 : ITagger<InterLineAdornmentTag>, ITagg
 
 			if ((firstLine == null) && (lastLine == null))
 			{
-				// When neither boundary line has a state, nothing has to be merged and the removed
-				// slots are dropped; the end line's slot moves up to the start line.
+				// When neither boundary line has a state, nothing has to be merged: the edits and
+				// deletion blocks of the lines between lose their text and are rejected, and the
+				// removed slots are dropped; the end line's slot moves up to the start line.
+				for (int i = range.InclusiveStart.Line + 1; i < range.ExclusiveEnd.Line; i++)
+				{
+					this._linesTagged.TryGet(i)?.Block?.Reject();
+					this._linesTagged.TryGet(i)?.ClearEdits();
+				}
 				this._linesTagged.RemoveRange(range.InclusiveStart.Line, range.ExclusiveEnd.Line - range.InclusiveStart.Line);
 				return;
 			}
@@ -848,8 +860,8 @@ internal class ChangesetAdornmentTagger2 : ITagger<InterLineAdornmentTag>, ITagg
 					block.EndLine = lastLine;
 			}
 
-			// Edits ending after the split column move to the last line. For a split at column 10
-			// that ends at column 4, an edit at column 15 moves to column 9.
+			// Edits starting at or after the split column move to the last line. For a split at
+			// column 10 that ends at column 4, an edit at column 15 moves to column 9.
 			firstLine.MoveEdits(lastLine, modifiedRange.ExclusiveEnd.CharOffset - modifiedRange.InclusiveStart.CharOffset, modifiedRange.InclusiveStart.CharOffset);
 
 			// Any edit still on the first line that reaches past the split point is rejected, as
@@ -925,7 +937,7 @@ internal class ChangesetAdornmentTagger2 : ITagger<InterLineAdornmentTag>, ITagg
 			List<ChangesetLine> editedLines = new List<ChangesetLine>();
 			List<SimpleDiffPopup.DiffLine> diff = new List<SimpleDiffPopup.DiffLine>();
 
-			for (int lineIndex = lineIndexInSourceSnapshot - appliedLinesToBefore - 1; lineIndex < lineIndexInSourceSnapshot + appliedLinesToAfter; lineIndex++)
+			for (int lineIndex = lineIndexInSourceSnapshot - appliedLinesToBefore + 1; lineIndex < lineIndexInSourceSnapshot + appliedLinesToAfter; lineIndex++)
 			{
 				var modification = _linesTagged.TryGet(lineIndex)?.Block2;
 				if (modification == null)
@@ -1069,7 +1081,7 @@ internal class ChangesetAdornmentTagger2 : ITagger<InterLineAdornmentTag>, ITagg
 			}
 
 			/// <summary>
-			/// Moves every edit that ends after the threshold to the target line, adding
+			/// Moves every edit that starts at or after the threshold to the target line, adding
 			/// offsetDelta to its offset. The threshold scan assumes the edits are ordered by
 			/// offset.
 			/// </summary>
@@ -1082,7 +1094,7 @@ internal class ChangesetAdornmentTagger2 : ITagger<InterLineAdornmentTag>, ITagg
 					target._deletions = new List<EditBase.ReplacementEdit>();
 
 				int index = 0;
-				while (index < _deletions.Count && _deletions[index].EndOffset <= threshold)
+				while (index < _deletions.Count && _deletions[index].Offset < threshold)
 					index++;
 
 				foreach (EditBase.ReplacementEdit edit in _deletions.Skip(index))
@@ -1320,6 +1332,9 @@ internal class ChangesetAdornmentTagger2 : ITagger<InterLineAdornmentTag>, ITagg
 				}
 
 				_session._owner.RebuildAllAdornments();
+				// Undoing an edit may have added or removed lines, so the indices are recomputed
+				// before the next edit is looked up.
+				_session.UpdateLineIndices();
 				HighlightNextEdit(selectedIndices[0]);
 				// Once no unconfirmed edits are left, the same command as confirm-all-on-save is
 				// raised.

@@ -217,7 +217,7 @@ public class ClangLanguageProvider : LanguageProviderBase
 		_PendingDocuments.Remove(aPath.ToFullPath());
 	}
 
-	internal void OnTextViewClosed(IWpfTextView textView)
+	internal void OnTextViewCreated(IWpfTextView textView)
 	{
 		// Only views whose buffer has an ITextDocument can be matched, because matching is by its
 		// FilePath.

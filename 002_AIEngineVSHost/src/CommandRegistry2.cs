@@ -260,10 +260,14 @@ class ProjectCommandRouter : IVsSelectionEvents, IDisposable
         try
         {
             object project = null;
-            sel.GetCurrentSelection(out IntPtr ppHier, out uint pitemid, out var _, out var _);
+            sel.GetCurrentSelection(out IntPtr ppHier, out uint pitemid, out var _, out IntPtr ppSC);
+            // The selection hands out references of its own, released once the hierarchy is wrapped.
+            if (ppSC != IntPtr.Zero)
+                Marshal.Release(ppSC);
             if (ppHier != IntPtr.Zero)
             {
                 IVsHierarchy vsHierarchy = Marshal.GetTypedObjectForIUnknown(ppHier, typeof(IVsHierarchy)) as IVsHierarchy;
+                Marshal.Release(ppHier);
                 vsHierarchy?.GetProperty(pitemid, -2027, out project);
                 // When the selected hierarchy gives no project object but is a HierarchyItem, a
                 // wrapper for that item is returned instead.

@@ -429,11 +429,13 @@ class CompletionSource : IAsyncCompletionSource, IAsyncCompletionItemManager, IA
 		public void Close()
 		{
 			// Removing the agent raises AgentChanged with a null new agent, so the handler is
-			// detached first to avoid calling Close again.
+			// detached while it is removed to avoid calling Close again, and then attached again
+			// for the next session's agent.
 			if (_Agent != null && _SpaceManager != null)
 			{
 				_SpaceManager.AgentChanged -= OnAgentChanged;
 				_SpaceManager.RemoveAgent(_Agent);
+				_SpaceManager.AgentChanged += OnAgentChanged;
 				_Agent = null;
 			}
 		}

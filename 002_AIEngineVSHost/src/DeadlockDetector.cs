@@ -117,6 +117,7 @@ class DeadlockDetector : IDisposable, IDeadlockInfoProvider
 	public void Dispose()
 	{
 		m_Exit.Set();
+		m_Timer.Dispose();
 	}
 
 	public StackTrace GetUpdatedStackTrace()

@@ -57,9 +57,9 @@ internal class DebuggerIntegration : PackageServiceBase, IDisposable
 	private const string m_CustomActionOutputPaneGuid = "946793FC-9735-4CCB-BE80-8D979DFB9BB3";
 	private const string m_AdvancedProjectOutputPaneID = "52A2C266-5D62-4F14-88E9-6D135A54812E";
 
-	private const uint FrameCloseDiscardChanges = 0x10100;
-	private const uint FrameCloseSaveChanges = 0x10200;
-	private const uint FrameClosePrompt = 0x10400;
+	private const uint FrameCloseDiscardChanges = (uint)__FRAMECLOSE.FRAMECLOSE_NoSave;
+	private const uint FrameCloseSaveChanges = (uint)__FRAMECLOSE.FRAMECLOSE_SaveIfDirty;
+	private const uint FrameClosePrompt = (uint)__FRAMECLOSE.FRAMECLOSE_PromptSave;
 	private const uint NewDocumentStateProvisional = 1;
 
 	public readonly SessionManager sessionManager;
@@ -157,6 +157,7 @@ internal class DebuggerIntegration : PackageServiceBase, IDisposable
 		catch (COMException x)
 		{
 			VisualGDBPackageCommon.ReportMissingVCPPTools("failed to query DebuggerEvents object from Visual Studio", x);
+			m_FlushTimer.Stop();
 			throw new OperationCanceledException();
 		}
 
@@ -1007,6 +1008,10 @@ internal class DebuggerIntegration : PackageServiceBase, IDisposable
 	public void Dispose()
 	{
 		Disposing?.Invoke();
+		m_FlushTimer.Stop();
+		debuggerEvents.OnEnterBreakMode -= OnEnterBreakMode;
+		debuggerEvents.OnEnterRunMode -= OnEnterRunMode;
+		debuggerEvents.OnEnterDesignMode -= OnEnterDesignMode;
 		DisposableAction.DisposeAndClear(ref m_SourceBarManager);
 	}
 
@@ -1385,6 +1390,8 @@ internal class DebuggerIntegration : PackageServiceBase, IDisposable
 
 				public void Dispose()
 				{
+					if (m_Registration.target is ISourceBarProviderWithNotifications notifying)
+						notifying.RemoveChangeHandler(OnContentChanged);
 					Release();
 				}
 
@@ -1517,10 +1524,9 @@ internal class DebuggerIntegration : PackageServiceBase, IDisposable
 
 		public void InsertAtLine(int beforeLine, string newText)
 		{
-			// Despite its name, this inserts the text at the end of the given line, because the
-			// position is taken from that line's length.
-			ErrorHandler.ThrowOnFailure(m_Buffer.GetLengthOfLine(beforeLine, out var firstPosition));
-			var sourcePosition = new SourceCoordinates(beforeLine, firstPosition);
+			// The text goes in at the start of the given line, before its existing content.
+			ErrorHandler.ThrowOnFailure(m_Buffer.GetLengthOfLine(beforeLine, out _));
+			var sourcePosition = new SourceCoordinates(beforeLine, 0);
 			SpanConverter.ReplaceFragment(m_Buffer, sourcePosition, sourcePosition, newText);
 		}
 

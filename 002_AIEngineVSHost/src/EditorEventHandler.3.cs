@@ -93,7 +93,7 @@ internal partial class EditorEventHandler
 		public void OpenEnvironmentSetEditor()
 		{
 			this.SaveSettings(TerminalProjectSaveFlags.RemoteSettingsAlreadyUpdated);
-			PopupServices.p2.i1().j3(base.Settings.SavedFileName, true, typeof(SmartTerminalSettingsPage.Stub));
+			PopupServices.p2.i1().j3(base.Settings?.SavedFileName, true, typeof(SmartTerminalSettingsPage.Stub));
 		}
 
 		public override void SaveSettings(TerminalProjectSaveFlags a)

@@ -199,6 +199,16 @@ internal partial class EditorEventHandler : IDisposable
 
 	public void Dispose()
 	{
+		this.packageHost.m_Package.ProjectLoadMonitor.b -= this.OnProjectLoadEvent;
+		this.packageHost.m_Package.ProjectLoadMonitor.i -= this.OnProjectAdded;
+		this.packageHost.m_Package.ProjectLoadMonitor.e_2 -= this.OnHierarchyAdded;
+		this.packageHost.m_Package.ProjectLoadMonitor.i_2 -= this.OnHierarchyRemoved;
+		this.packageHost.m_Package.ProjectLoadMonitor.c_2 -= this.OnProjectsLoaded;
+		this.packageHost.m_Package.ProjectLoadMonitor.b_2 -= this.OnProjectsUnloaded;
+		this.packageHost.OnHierarchyChanged -= this.OnHierarchyClosed;
+		foreach (ProjectContext context in this.projects.Values)
+			context?.Dispose();
+		this.projects.Clear();
 	}
 
 	private void OnProjectLoadEvent(ProjectLoadEvent a)

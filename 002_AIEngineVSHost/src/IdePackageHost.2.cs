@@ -138,7 +138,8 @@ internal partial class IdePackageHost : PackageBase, System.IDisposable {
             // registry view. A 32-bit process reads SOFTWARE directly, so both processes end up at
             // the same key.
             string keyPath = (System.IntPtr.Size == 8 ? "SOFTWARE\\Wow6432Node" : "SOFTWARE") + "\\Dravidor\\VisualGDB\\Settings\\Android";
-            object? value = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(keyPath)?.GetValue("Enabled");
+            using Microsoft.Win32.RegistryKey? key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(keyPath);
+            object? value = key?.GetValue("Enabled");
             // Only an integer value counts. A missing key, a missing value or a non-integer value
             // all mean disabled, and any nonzero integer means enabled.
             if (value is int) {
@@ -168,14 +169,16 @@ internal partial class IdePackageHost : PackageBase, System.IDisposable {
             if (string.IsNullOrEmpty(settings.Android.Tools.AndroidStudioPath)) {
                 // Android Studio is looked up in the 64-bit registry view. The SDK is looked up
                 // through Registry.LocalMachine, which follows the process bitness.
-                string? studioPath = (PopupServices.Open64BitLocalMachine()?.OpenSubKey("SOFTWARE\\Android Studio")?.GetValue("Path")) as string;
+                using Microsoft.Win32.RegistryKey? localMachine = PopupServices.Open64BitLocalMachine();
+                using Microsoft.Win32.RegistryKey? studioKey = localMachine?.OpenSubKey("SOFTWARE\\Android Studio");
+                string? studioPath = studioKey?.GetValue("Path") as string;
                 if (studioPath != null && System.IO.Directory.Exists(studioPath)) {
                     settings.Android.Tools.AndroidStudioPath = studioPath;
                     changed = true;
                 }
             }
             if (string.IsNullOrEmpty(settings.Android.Tools.SDKPath)) {
-                Microsoft.Win32.RegistryKey? sdkKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey("SOFTWARE\\Android SDK Tools");
+                using Microsoft.Win32.RegistryKey? sdkKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey("SOFTWARE\\Android SDK Tools");
                 string? sdkPath = ((sdkKey != null) ? sdkKey.GetValue("Path") : null) as string;
                 if (sdkPath != null && System.IO.Directory.Exists(sdkPath)) {
                     settings.Android.Tools.SDKPath = sdkPath;
@@ -185,7 +188,7 @@ internal partial class IdePackageHost : PackageBase, System.IDisposable {
             if (string.IsNullOrEmpty(settings.Android.Tools.NDKPath)) {
                 // NDK and Ant paths come from the IDE's own per-user configuration hive, built
                 // from dte.RegistryRoot.
-                Microsoft.Win32.RegistryKey? ndkKey = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(m_DTE.RegistryRoot + "_Config\\setup\\vs\\SecondaryInstaller\\AndroidNDK");
+                using Microsoft.Win32.RegistryKey? ndkKey = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(m_DTE.RegistryRoot + "_Config\\setup\\vs\\SecondaryInstaller\\AndroidNDK");
                 string? ndkPath = ((ndkKey != null) ? ndkKey.GetValue("NDK_HOME") : null) as string;
                 if (ndkPath != null && System.IO.Directory.Exists(ndkPath)) {
                     settings.Android.Tools.NDKPath = ndkPath;
@@ -193,7 +196,7 @@ internal partial class IdePackageHost : PackageBase, System.IDisposable {
                 }
             }
             if (string.IsNullOrEmpty(settings.Android.Tools.ANTPath)) {
-                Microsoft.Win32.RegistryKey? antKey = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(m_DTE.RegistryRoot + "_Config\\setup\\vs\\SecondaryInstaller\\Ant");
+                using Microsoft.Win32.RegistryKey? antKey = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(m_DTE.RegistryRoot + "_Config\\setup\\vs\\SecondaryInstaller\\Ant");
                 string? antPath = ((antKey != null) ? antKey.GetValue("ANT_HOME") : null) as string;
                 if (antPath != null && System.IO.Directory.Exists(antPath)) {
                     settings.Android.Tools.ANTPath = antPath;
@@ -370,12 +373,18 @@ internal partial class IdePackageHost : PackageBase, System.IDisposable {
             }
             // The structure is copied into unmanaged memory because LaunchDebugTargets takes a
             // pointer to an array of VsDebugTargetInfo; the count passed below is 1, so the buffer
-            // holds exactly one entry of cbSize bytes.
+            // holds exactly one entry of cbSize bytes. The strings that StructureToPtr allocates in
+            // it are freed with it.
             nint buffer = System.Runtime.InteropServices.Marshal.AllocCoTaskMem((int)target.cbSize);
-            System.Runtime.InteropServices.Marshal.StructureToPtr(target, buffer, false);
+            bool marshalled = false;
             try {
+                System.Runtime.InteropServices.Marshal.StructureToPtr(target, buffer, false);
+                marshalled = true;
                 debugger.LaunchDebugTargets(1u, buffer);
             } finally {
+                if (marshalled) {
+                    System.Runtime.InteropServices.Marshal.DestroyStructure(buffer, typeof(Microsoft.VisualStudio.Shell.Interop.VsDebugTargetInfo));
+                }
                 if (buffer != (nint)System.IntPtr.Zero) {
                     System.Runtime.InteropServices.Marshal.FreeCoTaskMem(buffer);
                 }

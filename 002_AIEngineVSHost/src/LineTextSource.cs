@@ -12,11 +12,9 @@ internal class LineTextSource : TextSourceBase
 
 	private string cachedText;
 
-	private readonly int length;
-
 	public object Tag => buffer;
 
-	public int Length => length;
+	public int Length => GetText().Length;
 
 	public LineTextSource(CompletionHost host, IVsTextLines textLines)
 	{

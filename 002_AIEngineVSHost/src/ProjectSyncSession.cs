@@ -645,6 +645,20 @@ internal partial class ProjectSyncSession : IProjectEditContext, IDisposable {
                     Diagnostics2.o.c(ex, "Failed to exclude " + entry.RelativePath + " from build");
                 }
             }
+            if (entry.Configuration?.Settings != null) {
+                IVCCollection configurations = (IVCCollection)file.FileConfigurations;
+                foreach (ConditionalSetting setting in entry.Configuration.Settings) {
+                    // As in the project file writer, a per-configuration setting goes to the
+                    // configuration of that name on the VisualGDB platform, and one without a
+                    // name to every configuration.
+                    for (int index = 1; index <= configurations.Count; index++) {
+                        VCFileConfiguration configuration = (VCFileConfiguration)configurations.Item(index);
+                        if (setting.ConfigurationName == null || configuration.Name == setting.ConfigurationName + "|VisualGDB") {
+                            ((IVCRulePropertyStorage)configuration.Tool).SetPropertyValue(setting.SettingName, setting.SettingValue);
+                        }
+                    }
+                }
+            }
         }
 
         public void Apply(ProjectSyncSession session) {
@@ -816,10 +830,10 @@ internal partial class ProjectSyncSession : IProjectEditContext, IDisposable {
             // Header extensions are applied after source extensions, so an extension listed in
             // both counts as a header. Missing settings give an empty list and fall through to the
             // checks by suffix.
-            foreach (string extension in (PopupServices.Preferences.Get().Common.Files.SourceExtensionsToImport ?? "").Split(';')) {
+            foreach (string extension in (PopupServices.Preferences.Get().Common.Files.SourceExtensionsToImport ?? "").Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries)) {
                 isSourceByExtension[extension] = true;
             }
-            foreach (string extension in (PopupServices.Preferences.Get().Common.Files.HeaderExtensionsToImport ?? "").Split(';')) {
+            foreach (string extension in (PopupServices.Preferences.Get().Common.Files.HeaderExtensionsToImport ?? "").Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries)) {
                 isSourceByExtension[extension] = false;
             }
             if (folder.IsRemoved) {
@@ -858,6 +872,12 @@ internal partial class ProjectSyncSession : IProjectEditContext, IDisposable {
                             // item type is fixed at element creation, so a reused element keeps
                             // its old type.
                             item = new XmlItem(itemGroup.AppendChild(projectDocument.CreateElement(itemType, MSBuildNamespace)) as XmlElement);
+                        } else {
+                            // A reused element stays in the project, and its old filter entry
+                            // gives way to the one written below.
+                            item.IsRemoved = false;
+                            item.FilterElement?.ParentNode?.RemoveChild(item.FilterElement);
+                            item.FilterElement = null;
                         }
                         item.IsPresent = true;
                         item.Element.SetAttribute("Include", entry.Value.ItemPath);
@@ -875,7 +895,7 @@ internal partial class ProjectSyncSession : IProjectEditContext, IDisposable {
                                     // element with no Condition.
                                     condition = "'$(Configuration)|$(Platform)'=='" + setting.ConfigurationName + "|VisualGDB'";
                                 }
-                                XmlElement settingElement = item.Element.SelectNodes(setting.SettingName).OfType<XmlElement>().FirstOrDefault(el => (el.GetAttribute("Condition") ?? "") == (condition ?? ""));
+                                XmlElement settingElement = item.Element.SelectNodes("x:" + setting.SettingName, projectNamespaces).OfType<XmlElement>().FirstOrDefault(el => (el.GetAttribute("Condition") ?? "") == (condition ?? ""));
                                 if (settingElement == null) {
                                     settingElement = item.Element.OwnerDocument.CreateElement(setting.SettingName, MSBuildNamespace);
                                     item.Element.AppendChild(settingElement);

@@ -137,7 +137,16 @@ class ProjectTracker : IDisposable, IVsUpdateSolutionEvents, IMultiProjectInform
                     wrappers = projects.Values.ToList();
 
                 foreach (var project in wrappers)
-                    project.RunBackgroundWork();  //IMPORTANT: do not insert any locks here, as it might call user code!
+                {
+                    try
+                    {
+                        project.RunBackgroundWork();  //IMPORTANT: do not insert any locks here, as it might call user code!
+                    }
+                    catch (Exception ex)
+                    {
+                        logger.b_2(ex, "while trying to update compiler flags for a project", LogSeverity.Error);
+                    }
+                }
 
                 // Only wrappers that raised a reattach request during this pass go to
                 // NotifyChanged, which posts the reattach to the message queue.
@@ -273,7 +282,7 @@ class ProjectTracker : IDisposable, IVsUpdateSolutionEvents, IMultiProjectInform
                     codeDbDirectory = codeDBDir;
                 }
                 else if(String.IsNullOrEmpty(codeDBDirBase))
-                    codeDbDirectory = string.Format(Path.GetDirectoryName(dte.Solution.FullName).TrimEnd('\\') + "\\.visualgdb\\" + languageService.Settings.Indexing.Other.CodeDBFolderName + "\\" + ivcproj.Name + "-" + ivcconfig.NameIncludingPlatform.Replace('|', '-'));
+                    codeDbDirectory = Path.GetDirectoryName(dte.Solution.FullName).TrimEnd('\\') + "\\.visualgdb\\" + languageService.Settings.Indexing.Other.CodeDBFolderName + "\\" + ivcproj.Name + "-" + ivcconfig.NameIncludingPlatform.Replace('|', '-');
                 else
                 {
                     if (!System.IO.Path.IsPathRooted(codeDBDirBase))
@@ -694,6 +703,12 @@ class ProjectTracker : IDisposable, IVsUpdateSolutionEvents, IMultiProjectInform
             buildManager.UnadviseUpdateSolutionEvents(updateEventsCookie);
             updateEventsCookie = 0;
         }
+
+        projectItemsEvents.ItemRenamed -= OnItemRenamed;
+        languageService.ProjectLoadMonitor.e_2 -= OnProjectLoaded;
+        languageService.ProjectLoadMonitor.i_2 -= OnProjectClosing;
+        languageService.ProjectLoadMonitor.c_2 -= OnSolutionOpened;
+        languageService.ProjectLoadMonitor.b_2 -= OnSolutionClosed;
 
         //Detach callbacks for individual projects
 

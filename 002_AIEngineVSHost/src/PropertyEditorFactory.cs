@@ -165,7 +165,7 @@ internal static class PropertyEditorFactory
 
         public object[] SuggestedValues
         {
-            get { return _ds.GetEntries().Cast<object>().ToArray(); }
+            get { return _ds.GetEntries().EnsureNotNull().Cast<object>().ToArray(); }
         }
 
         public object Value

@@ -162,9 +162,10 @@ internal class SnippetViewFilter : ViewFilter
 				return true;
 			}
 		}
-		else if (guidCmdGroup == typeof(VSConstants.VSStd97CmdID).GUID)
+		else if (guidCmdGroup == typeof(VSConstants.VSStd97CmdID).GUID || guidCmdGroup == PopupCommandSet)
 		{
-			if (nCmdId == 655 || (guidCmdGroup == PopupCommandSet && nCmdId == 1))
+			bool isStd97 = guidCmdGroup == typeof(VSConstants.VSStd97CmdID).GUID;
+			if (isStd97 ? nCmdId == 655 : nCmdId == 1)
 			{
 				if (languageservice != null)
 				{
@@ -176,7 +177,7 @@ internal class SnippetViewFilter : ViewFilter
 							return true;
 				}
 			}
-			else if (nCmdId == 377)
+			else if (isStd97 && nCmdId == 377)
 			{
 				var args = new CommandEventArgs();
 				PreCommand?.Invoke(this, args);

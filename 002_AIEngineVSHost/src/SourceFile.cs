@@ -142,6 +142,9 @@ class SourceFile : IDisposable, IOpenedSourceFile
 			buffer.PathChanged -= OnPathChanged;
 			buffer.Closing -= OnClosingView;
 		}
+		// A parser that outlives the file must not call back into it when it is destroyed.
+		if (parser != null)
+			parser.Destroyed -= OnParserDestroyed;
 		DisposeUtils.Release(ref tokenizer);
 		DisposeUtils.Release(ref extension);
 	}

@@ -58,8 +58,7 @@ class SuggestedActionsFactory
 
 	public static object CreateSuggestedActions(ITextView textView, ITextBuffer buffer)
 	{
-		// Unlike the tagger factory, this does not check for null, so a buffer without a tracker
-		// still gets a source built around a null tracker.
+		// A buffer without a tracker gets a new one attached, so every buffer gets a source.
 		var rsFinder = SpanTracker.ForBuffer(textView, buffer);
 
 		Diagnostics2.Debug.Log("Creating a SuggestedActionsProvider for " + GetFileName(buffer) + "...");
@@ -95,8 +94,6 @@ class SuggestedActionsSource : ISuggestedActionsSource, IDisposable, ITelemetryI
 	public SuggestedActionsSource(SpanTracker service)
 	{
 		_Service = service;
-
-		// Never unsubscribed because Dispose is empty, so the tracker keeps this source alive.
 		service.SpansChanged += Service_TagsChanged;
 	}
 	private void Service_TagsChanged(object sender, EventArgs e) => SuggestedActionsChanged?.Invoke(sender, e);
@@ -104,6 +101,7 @@ class SuggestedActionsSource : ISuggestedActionsSource, IDisposable, ITelemetryI
 
 	public void Dispose()
 	{
+		_Service.SpansChanged -= Service_TagsChanged;
 	}
 	public IEnumerable<SuggestedActionSet> GetSuggestedActions(ISuggestedActionCategorySet requestedActionCategories, SnapshotSpan range, CancellationToken cancellationToken)
 	{

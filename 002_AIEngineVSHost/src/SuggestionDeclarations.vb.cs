@@ -132,7 +132,8 @@ class SuggestionDeclarations : Declarations
 
 				// The one character before the caret is replaced by the replacement text, given a
 				// fixed new length of 2.
-				view.ReplaceTextOnLine(line, (column - 1), 1, autoComplete.d, 2);
+				if (ErrorHandler.Failed(view.ReplaceTextOnLine(line, (column - 1), 1, autoComplete.d, 2)))
+					return false;
 
 				return true;
 			}

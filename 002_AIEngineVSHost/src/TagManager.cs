@@ -378,7 +378,7 @@ class CoordinateConverter : ITagger<InterLineAdornmentTag>
 
     private void _TextView_Closed(object sender, EventArgs e)
     {
-        _ServerConnections.Clear();
+        ClearDocuments();
     }
 
     #endregion

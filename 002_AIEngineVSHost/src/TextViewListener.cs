@@ -11,12 +11,12 @@ public class TextViewListener : IWpfTextViewCreationListener
 	ClangLanguageProvider _Host;
 
 	/// <summary>
-	/// Fires when a view is created, yet reports it to the host as closed; does nothing until
-	/// SetHost has been called.
+	/// Fires when a view is created and reports it to the host; does nothing until SetHost has
+	/// been called.
 	/// </summary>
 	public void TextViewCreated(IWpfTextView textView)
 	{
-		_Host?.OnTextViewClosed(textView);
+		_Host?.OnTextViewCreated(textView);
 	}
 
 	public void SetHost(ClangLanguageProvider host)

@@ -90,6 +90,7 @@ public class ManagedPropertyPage : IPropertyPage, IVsPropertyPage
     private const int WM_KEYLAST = 0x0108;
     private const int WM_MOUSEFIRST = 0x0200;
     private const int WM_MOUSELAST = 0x020A;
+    private const uint SW_HIDE = 0;
 
     public ManagedPropertyPage(string primaryTitle, string categoryTitle = null)
     {
@@ -238,7 +239,7 @@ public class ManagedPropertyPage : IPropertyPage, IVsPropertyPage
     [DllImport("User32", ExactSpelling = true, CharSet = CharSet.Auto)]
     public static extern IntPtr SetParent(IntPtr hWndChild, IntPtr hWndParent);
 
-    public void Show(uint nCmdShow) { _window.Visible = true; }
+    public void Show(uint nCmdShow) { if (_window != null) _window.Visible = nCmdShow != SW_HIDE; }
 
     public void Move(RECT[] pRect)
     {
@@ -635,11 +636,11 @@ public partial class CustomTypeDescriptor : ICustomTypeDescriptor
         }
 
         /// <summary>
-        /// Editor-backed values are written immediately rather than held until Apply.
+        /// Editor-backed values are held until Apply on a deferring page, like reflected ones.
         /// </summary>
         protected override bool RequiresExplicitCommit
         {
-            get { return true; }
+            get { return false; }
         }
         protected override object GetRawValue()
         {

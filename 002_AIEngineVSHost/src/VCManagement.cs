@@ -103,8 +103,8 @@ class VCConfigurationWrapper : IVCConfiguration
     public string GetCustomPropertyValue(string rule, string name, bool asRaw)
     {
         var target = GetRuleByName(rule);
-        // asRaw set to false returns the unevaluated value, and true returns the evaluated one.
-        if (!asRaw)
+        // asRaw set to true returns the unevaluated value, and false returns the evaluated one.
+        if (asRaw)
             return target.GetUnevaluatedPropertyValue(name);
         else
             return target.GetEvaluatedPropertyValue(name);

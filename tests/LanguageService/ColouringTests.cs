@@ -19,6 +19,8 @@ namespace Tests.LanguageService
             Assert.Equal(new[] { TokenColor.Keyword, TokenColor.Identifier, TokenColor.Text, TokenColor.Number, TokenColor.Text, TokenColor.Comment }, tokens.Select(t => t.Color).ToArray());
             Assert.Equal(new[] { 0, 4, 6, 8, 10, 12 }, tokens.Select(t => t.StartIndex).ToArray());
             Assert.Equal(20, tokens.Last().EndIndex);
+            var text = new LineTextSource(host, editor.Buffer);
+            Assert.Equal(text.GetText().Length, text.Length);
 
             foreach (var line in new[] { "x = 1; /* note", "x = 1; /*" })
             {

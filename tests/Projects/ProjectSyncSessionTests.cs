@@ -5,6 +5,7 @@ using System.Linq;
 using System.Xml.Linq;
 using Ide;
 using Microsoft.VisualStudio.VCProjectEngine;
+using VisualGDB.Interfaces.Plugins;
 using Xunit;
 
 namespace Tests.Projects
@@ -32,20 +33,43 @@ namespace Tests.Projects
         public void ASessionAddsAndRemovesFilesInTheProjectAndFiltersFiles()
         {
             string project = ProjectFixture.CopyProject(ProjectFixture.NewFolder(), "App");
+            var files = PopupServices.Preferences.Get().Common.Files;
+            files.HeaderExtensionsToImport = "h;hpp;hh;hxx;";
             using (var session = new ProjectSyncSession(new EditedProject(project), "test"))
             {
                 session.CategorizedFolders.Sources.AddFile("new1.c");
                 session.CategorizedFolders.Sources.AddFile(Path.Combine(Path.GetDirectoryName(project), "new2.c"));
                 session.CategorizedFolders.Sources.RemoveFileByName("old.c");
                 session.RootFolder.AddFolder("docs").AddFile("readme.txt");
+                session.RootFolder.AddFile("Makefile");
                 session.RequestOfflineUpdate();
             }
+            files.HeaderExtensionsToImport = "h;hpp;hh;hxx";
 
             Assert.Equal(new[] { "main.c|", "new1.c|", "new2.c|" }, Items(project, "ClCompile"));
-            Assert.Equal(new[] { "readme.txt|" }, Items(project, "None"));
+            Assert.Equal(new[] { "Makefile|", "readme.txt|" }, Items(project, "None"));
             Assert.Equal(new[] { "main.c|Source Files", "new1.c|Source Files", "new2.c|Source Files" }, Items(project + ".filters", "ClCompile"));
             Assert.Equal(new[] { "readme.txt|docs" }, Items(project + ".filters", "None"));
             Assert.Contains("docs|", Items(project + ".filters", "Filter"));
+        }
+
+        [Fact]
+        public void AFileMovedToAnotherFolderKeepsItsItemWithOneElementPerSetting()
+        {
+            string project = ProjectFixture.CopyProject(ProjectFixture.NewFolder(), "App");
+            File.WriteAllText(project, File.ReadAllText(project).Replace("<ClCompile Include=\"old.c\" />",
+                "<ClCompile Include=\"old.c\"><ExcludedFromBuild Condition=\"'$(Configuration)|$(Platform)'=='Debug|VisualGDB'\">true</ExcludedFromBuild></ClCompile>"));
+            var setting = new ConditionalSetting { ConfigurationName = "Debug", SettingName = "ExcludedFromBuild", SettingValue = "false" };
+            using (var session = new ProjectSyncSession(new EditedProject(project), "test"))
+            {
+                session.CategorizedFolders.Sources.RemoveFileByName("old.c");
+                session.RootFolder.AddFileByFullPath(Path.Combine(Path.GetDirectoryName(project), "old.c"), new AdvancedFileConfiguration { Settings = new[] { setting } });
+                session.RequestOfflineUpdate();
+            }
+
+            var old = XDocument.Load(project).Descendants().Single(e => e.Attribute("Include")?.Value == "old.c");
+            Assert.Equal("false", old.Elements().Single(e => e.Name.LocalName == "ExcludedFromBuild").Value);
+            Assert.Equal(new[] { "main.c|Source Files" }, Items(project + ".filters", "ClCompile"));
         }
 
         [Fact]
@@ -89,17 +113,23 @@ namespace Tests.Projects
             var log = new List<string>();
             object Collection(params object[] items) => new IdeObject(log, "Collection").Answer("GetEnumerator", a => items.GetEnumerator()).Object;
             var old = new IdeObject(log, "old.c").Answer("get_FullPath", a => Path.Combine(dir, "old.c")).Object;
+            object Configuration(string name) => new IdeObject(log, name).Answer("get_Name", a => name).Answer("get_Tool", a => new IdeObject(log, name + " tool").Object).Object;
+            var configurations = new[] { Configuration("Debug|VisualGDB"), Configuration("Release|VisualGDB") };
+            var fileConfigurations = new IdeObject(log, "FileConfigurations").Answer("get_Count", a => 2).Answer("Item", a => configurations[(int)a[0] - 1]).Object;
             var sources = new IdeObject(log, "Source Files").Answer("get_Name", a => "Source Files").Answer("get_Filter", a => "cpp;c")
-                .Answer("get_Files", a => Collection(old)).Answer("AddFile", a => new IdeObject(log, "VCFile").Object).Object;
+                .Answer("get_Files", a => Collection(old)).Answer("AddFile", a => new IdeObject(log, "VCFile").Answer("get_FileConfigurations", b => fileConfigurations).Object).Object;
             var vcProject = (VCProject)new IdeObject(log, "VCProject").Answer("get_Filters", a => Collection(sources)).Object;
             string before = File.ReadAllText(project);
             using (var session = new ProjectSyncSession(new EditedProject(project) { u = vcProject }, "test"))
             {
                 session.CategorizedFolders.Sources.AddFile("new1.c");
                 session.CategorizedFolders.Sources.RemoveFileByName("old.c");
+                session.CategorizedFolders.Sources.AddFileByFullPath(Path.Combine(dir, "new2.c"), new AdvancedFileConfiguration { Settings = new[] { new ConditionalSetting { ConfigurationName = "Debug", SettingName = "ExcludedFromBuild", SettingValue = "true" } } });
             }
 
             Assert.Contains("Source Files.AddFile(new1.c)", log);
+            Assert.Contains("Debug|VisualGDB tool.SetPropertyValue(ExcludedFromBuild, true)", log);
+            Assert.DoesNotContain(log, l => l.StartsWith("Release|VisualGDB tool.SetPropertyValue"));
             Assert.Contains("old.c.Remove()", log);
             Assert.DoesNotContain("Source Files.AddFile(old.c)", log);
             Assert.Equal(before, File.ReadAllText(project));

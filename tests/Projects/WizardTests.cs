@@ -21,7 +21,7 @@ namespace Tests.Projects
         {
             var tools = new IdeObject(log, "Tools").Answer("Item", a => new IdeObject(log, (string)a[0]).Object).Object;
             configurations.Add(new IdeObject(log, "Debug").Answer("get_Tools", a => tools).Answer("Evaluate", a => ((string)a[0]).Replace("$(Configuration)", "Debug"))
-                .Answer("get_Rules", a => new IdeObject(log, "Rules").Object).Object);
+                .Answer("get_Rules", a => new IdeObject(log, "Rules").Answer("Item", b => (string)b[0] == "CL" ? new IdeObject(log, "CL").Answer("GetUnevaluatedPropertyValue", c => "$(Prefix)gcc").Object : null).Object).Object);
             var configurationList = new IdeObject(log, "Configurations").Answer("GetEnumerator", a => configurations.GetEnumerator()).Object;
             var vcProject = new IdeObject(log, "VCProject").Answer("get_Configurations", a => configurationList)
                 .Answer("AddFilter", a => new IdeObject(log, "Filter " + a[0]).Object).Object;
@@ -95,6 +95,7 @@ namespace Tests.Projects
             Assert.Contains("VCCLCompilerTool.set_Optimization(optimizeFull)", log);
             Assert.Contains("VCLinkerTool.set_GenerateDebugInformation(True)", log);
             Assert.Throws<ArgumentException>(() => msbuild.GetCustomPropertyValue("NoSuchRule", "Name", false));
+            Assert.Equal("$(Prefix)gcc", msbuild.GetCustomPropertyValue("CL", "Compiler", true));
         }
     }
 }

@@ -88,6 +88,7 @@ namespace Tests.PropertyPages
             Assert.Equal(4, jobs.GetValue(settings));
             Assert.Null(props["Ratio"]);
             Assert.Equal(1, page.IsPageDirty());
+            page.Show(0);
 
             jobs.SetValue(settings, 8);
             Assert.Equal(0, page.IsPageDirty());
@@ -159,7 +160,8 @@ namespace Tests.PropertyPages
         public void TheChoiceEditorListsThePropertysChoicesAndStoresTheChosenValue()
         {
             var page = new ToolchainPage();
-            var prop = new CustomTypeDescriptor(new ObjectHolder { Instance = page }, true, null).GetProperties().Cast<PropertyDescriptor>().Single();
+            var descriptor = new CustomTypeDescriptor(new ObjectHolder { Instance = page }, true, null);
+            var prop = descriptor.GetProperties().Cast<PropertyDescriptor>().Single();
             Assert.Equal("Optimization_level", prop.Name);
             Assert.Equal("Optimization level", prop.DisplayName);
             Assert.Equal(new[] { "None", "Speed", "Size" }, prop.Converter.GetStandardValues().Cast<object>().Select(o => o.ToString()));
@@ -168,6 +170,8 @@ namespace Tests.PropertyPages
             Assert.False(prop.ShouldSerializeValue(page));
 
             prop.SetValue(page, "Speed");
+            Assert.Equal("-O0", page.Choice.Current);
+            descriptor.CommitPending();
             Assert.Equal("-O2", page.Choice.Current);
             Assert.True(prop.ShouldSerializeValue(page));
         }

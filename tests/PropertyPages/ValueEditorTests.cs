@@ -26,6 +26,16 @@ namespace Tests.PropertyPages
             public string Resolve(string current) => "/ld/" + (current == "" ? "default.ld" : current);
         }
 
+        /// <summary>A choice whose entries are not known yet.</summary>
+        class Board : ChoiceSource
+        {
+            public IEnumerable<ChoiceItem> GetEntries() => null;
+            public string GetCurrentValue() => "";
+            public void SetCurrentValue(string value) { }
+            public bool SupportsCustomValues() => true;
+            public ChoiceItem GetDefaultValue() => new ChoiceItem();
+        }
+
         class Page : IPropertyProvider
         {
             public readonly Defines Defines = new Defines();
@@ -35,6 +45,7 @@ namespace Tests.PropertyPages
             {
                 new PropertyDefinition { Name = "Defines", Binding = Defines },
                 new PropertyDefinition { Name = "Linker script", Binding = Script },
+                new PropertyDefinition { Name = "Board", Binding = new Board() },
             };
         }
 
@@ -74,6 +85,8 @@ namespace Tests.PropertyPages
             script.SetValue(page, "Browse...");
             Assert.Equal("/ld//ld/default.ld", page.Script.Current);
             Assert.True(script.ShouldSerializeValue(page));
+
+            Assert.Empty(PropertiesOf(page)["Board"].Converter.GetStandardValues());
         }
     }
 }

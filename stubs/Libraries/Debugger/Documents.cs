@@ -113,6 +113,7 @@ namespace VisualGDB
 	public partial interface ISourceBarProviderWithNotifications : ISourceBarProvider
 	{
 		void AddChangeHandler(EventHandler handler);
+		void RemoveChangeHandler(EventHandler handler);
 	}
 
 	public partial interface ISourceBarContent : IDisposable

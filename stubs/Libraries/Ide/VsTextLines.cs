@@ -17,6 +17,7 @@ namespace Ide
             Lines = text.Split('\n').ToList();
             Buffer = (IVsTextLines)new IdeObject(Log, "Buffer")
                 .Answer("GetLineCount", a => { a[0] = Lines.Count; return 0; })
+                .Answer("GetLastLineIndex", a => { a[0] = Lines.Count - 1; a[1] = Lines[Lines.Count - 1].Length; return 0; })
                 .Answer("GetLengthOfLine", a => { a[1] = Lines[(int)a[0]].Length; return 0; })
                 .Answer("GetLineText", a => { a[4] = GetText((int)a[0], (int)a[1], (int)a[2], (int)a[3]); return 0; })
                 .Object;
