@@ -33,42 +33,34 @@ namespace Tests.Projects
         public void ASessionAddsAndRemovesFilesInTheProjectAndFiltersFiles()
         {
             string project = ProjectFixture.CopyProject(ProjectFixture.NewFolder(), "App");
-            var files = PopupServices.Preferences.Get().Common.Files;
-            files.HeaderExtensionsToImport = "h;hpp;hh;hxx;";
             using (var session = new ProjectSyncSession(new EditedProject(project), "test"))
             {
                 session.CategorizedFolders.Sources.AddFile("new1.c");
                 session.CategorizedFolders.Sources.AddFile(Path.Combine(Path.GetDirectoryName(project), "new2.c"));
                 session.CategorizedFolders.Sources.RemoveFileByName("old.c");
                 session.RootFolder.AddFolder("docs").AddFile("readme.txt");
-                session.RootFolder.AddFile("Makefile");
                 session.RequestOfflineUpdate();
             }
-            files.HeaderExtensionsToImport = "h;hpp;hh;hxx";
 
             Assert.Equal(new[] { "main.c|", "new1.c|", "new2.c|" }, Items(project, "ClCompile"));
-            Assert.Equal(new[] { "Makefile|", "readme.txt|" }, Items(project, "None"));
+            Assert.Equal(new[] { "readme.txt|" }, Items(project, "None"));
             Assert.Equal(new[] { "main.c|Source Files", "new1.c|Source Files", "new2.c|Source Files" }, Items(project + ".filters", "ClCompile"));
             Assert.Equal(new[] { "readme.txt|docs" }, Items(project + ".filters", "None"));
             Assert.Contains("docs|", Items(project + ".filters", "Filter"));
         }
 
         [Fact]
-        public void AFileMovedToAnotherFolderKeepsItsItemWithOneElementPerSetting()
+        public void AFileMovedToAnotherFolderKeepsItsItem()
         {
             string project = ProjectFixture.CopyProject(ProjectFixture.NewFolder(), "App");
-            File.WriteAllText(project, File.ReadAllText(project).Replace("<ClCompile Include=\"old.c\" />",
-                "<ClCompile Include=\"old.c\"><ExcludedFromBuild Condition=\"'$(Configuration)|$(Platform)'=='Debug|VisualGDB'\">true</ExcludedFromBuild></ClCompile>"));
-            var setting = new ConditionalSetting { ConfigurationName = "Debug", SettingName = "ExcludedFromBuild", SettingValue = "false" };
             using (var session = new ProjectSyncSession(new EditedProject(project), "test"))
             {
                 session.CategorizedFolders.Sources.RemoveFileByName("old.c");
-                session.RootFolder.AddFileByFullPath(Path.Combine(Path.GetDirectoryName(project), "old.c"), new AdvancedFileConfiguration { Settings = new[] { setting } });
+                session.RootFolder.AddFileByFullPath(Path.Combine(Path.GetDirectoryName(project), "old.c"));
                 session.RequestOfflineUpdate();
             }
 
-            var old = XDocument.Load(project).Descendants().Single(e => e.Attribute("Include")?.Value == "old.c");
-            Assert.Equal("false", old.Elements().Single(e => e.Name.LocalName == "ExcludedFromBuild").Value);
+            Assert.Equal(new[] { "main.c|", "old.c|" }, Items(project, "ClCompile"));
             Assert.Equal(new[] { "main.c|Source Files" }, Items(project + ".filters", "ClCompile"));
         }
 

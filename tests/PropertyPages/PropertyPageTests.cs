@@ -88,7 +88,6 @@ namespace Tests.PropertyPages
             Assert.Equal(4, jobs.GetValue(settings));
             Assert.Null(props["Ratio"]);
             Assert.Equal(1, page.IsPageDirty());
-            page.Show(0);
 
             jobs.SetValue(settings, 8);
             Assert.Equal(0, page.IsPageDirty());
