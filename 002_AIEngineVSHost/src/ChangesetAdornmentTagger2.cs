@@ -731,8 +731,9 @@ internal class ChangesetAdornmentTagger2 : ITagger<InterLineAdornmentTag>, ITagg
 				// removed slots are dropped; the end line's slot moves up to the start line.
 				for (int i = range.InclusiveStart.Line + 1; i < range.ExclusiveEnd.Line; i++)
 				{
-					this._linesTagged.TryGet(i)?.Block?.Reject();
-					this._linesTagged.TryGet(i)?.ClearEdits();
+					LineState removedLine = this._linesTagged.TryGet(i);
+					removedLine?.Block?.Reject();
+					removedLine?.ClearEdits();
 				}
 				this._linesTagged.RemoveRange(range.InclusiveStart.Line, range.ExclusiveEnd.Line - range.InclusiveStart.Line);
 				return;
