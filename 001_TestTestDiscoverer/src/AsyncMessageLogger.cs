@@ -29,7 +29,7 @@ internal class AsyncMessageLogger : LoggerBase, ITestMessageSink
     // or on Dispose.
     try
     {
-      this.Invoker.BeginInvoke(new Action(this.DispatchQueuedMessages1));
+      this.Invoker.BeginInvoke(new Action(this.DispatchQueuedMessages));
     }
     catch
     {
@@ -70,7 +70,7 @@ internal class AsyncMessageLogger : LoggerBase, ITestMessageSink
     }
     try
     {
-      this.Invoker.BeginInvoke(new Action(this.DispatchQueuedMessages2));
+      this.Invoker.BeginInvoke(new Action(this.DispatchQueuedMessages));
     }
     catch
     {
@@ -86,16 +86,6 @@ internal class AsyncMessageLogger : LoggerBase, ITestMessageSink
   public IItemizedProgressReporter CreateProgressReporter(params string[] stages)
   {
     return new ProgressReporter(this.Invoker, this.m_Logger);
-  }
-
-  private void DispatchQueuedMessages1()
-  {
-    this.DispatchQueuedMessages();
-  }
-
-  private void DispatchQueuedMessages2()
-  {
-    this.DispatchQueuedMessages();
   }
 
   private class ProgressReporter : IItemizedProgressReporter, IGuiThreadInvoker
@@ -182,6 +172,6 @@ internal class AsyncMessageLogger : LoggerBase, ITestMessageSink
   {
     public string text;
 
-    public Microsoft.VisualStudio.TestPlatform.ObjectModel.Logging.TestMessageLevel level;
+    public TestMessageLevel level;
   }
 }

@@ -17,10 +17,6 @@ namespace TestTestDiscoverer
   [Export(typeof(ITestDiscoverer))]
   public class VisualGDBTestDiscoverer : ITestDiscoverer
   {
-    public VisualGDBTestDiscoverer()
-    {
-    }
-
     public void DiscoverTests(IEnumerable<string> sources, IDiscoveryContext discoveryContext, IMessageLogger logger, ITestCaseDiscoverySink discoverySink)
     {
       try
@@ -29,29 +25,29 @@ namespace TestTestDiscoverer
         // discovery returns.
         using (AsyncMessageLogger messageLogger = new AsyncMessageLogger(logger))
         {
-          foreach (string sc in sources)
+          foreach (string source in sources)
           {
-            if (sc.EndsWith(".vgdbtestcontainer", System.StringComparison.InvariantCultureIgnoreCase))
+            if (source.EndsWith(".vgdbtestcontainer", System.StringComparison.InvariantCultureIgnoreCase))
             {
-              logger.SendMessage(TestMessageLevel.Informational, "Loading " + sc + "...");
+              logger.SendMessage(TestMessageLevel.Informational, "Loading " + source + "...");
               try
               {
                 // A null container skips the source without a message; a failure while opening or
                 // listing is logged as a full exception and the loop moves on to the next source.
-                using (TestContainer tce = TestContainer.Open(sc, messageLogger, null, null))
+                using (TestContainer container = TestContainer.Open(source, messageLogger, null, null))
                 {
-                  if (tce == null)
+                  if (container == null)
                     continue;
 
-                  var plist = tce.GetTestList();
-                  if (plist != null)
-                    foreach (var p in plist)
-                      discoverySink.SendTestCase(BuildTestCase(sc, tce, p));
+                  var tests = container.GetTestList();
+                  if (tests != null)
+                    foreach (var test in tests)
+                      discoverySink.SendTestCase(BuildTestCase(source, container, test));
                 }
               }
-              catch (System.Exception ex2)
+              catch (System.Exception sourceError)
               {
-                logger.SendMessage(TestMessageLevel.Error, ex2.ToString());
+                logger.SendMessage(TestMessageLevel.Error, sourceError.ToString());
               }
             }
           }
@@ -63,14 +59,14 @@ namespace TestTestDiscoverer
       }
     }
 
-    public static TestCase BuildTestCase(string settingsFile, TestContainer ctx, ContainerTest test)
+    public static TestCase BuildTestCase(string containerFile, TestContainer container, ContainerTest test)
     {
       // The source passed in becomes the test's container, and the executor URI matches the one
       // declared on the class.
-      return new TestCase(test.GetTestPath(), new System.Uri("executor://VisualGDB/TestRunner"), settingsFile)
+      return new TestCase(test.GetTestPath(), new System.Uri("executor://VisualGDB/TestRunner"), containerFile)
       {
         DisplayName = test.Name,
-        Id = ctx.TestStatus.TypeAndNameToGuid(test.OriginalName),
+        Id = container.TestStatus.TypeAndNameToGuid(test.OriginalName),
         CodeFilePath = test.File ?? "unknown.cpp",
         LineNumber = (int)test.Line
       };
