@@ -63,7 +63,7 @@ internal partial class IdePackageHost
 	}
 
 	/// <summary>A C/C++ project of the solution, as the back end edits it.</summary>
-	internal class VCProjectWrapper : vcxproj2_2
+	internal class VCProjectWrapper : VcxprojProject
 	{
 		public VCProjectWrapper(IdePackageHost host, Project project)
 			: base(host.Dte.Solution, (VCProject)project.Object, project.FullName)

@@ -245,7 +245,7 @@ class ProjectTracker : IDisposable, IVsUpdateSolutionEvents, IMultiProjectInform
 
         logger.c_2(string.Format("{0}: found {1} source files", projectPath, sources.Count), LogLevel.Normal);
 
-        var pr = new j93(this.projectFactory, solution, ep);
+        var pr = new ProjectHelper(this.projectFactory, solution, ep);
         var profile = initialProfile;
         var eligible = false;
         // An explicit profile, such as one carried by a reattach request, skips detection.
@@ -1226,12 +1226,12 @@ class ProjectTracker : IDisposable, IVsUpdateSolutionEvents, IMultiProjectInform
         readonly string configName;
         uint eventCookie = 0;
         readonly IVsHierarchy hierarchy;
-        j93 projectHelper;
+        ProjectHelper projectHelper;
         bool pendingBackgroundInit;
         public bool queueReloadOnComplete;
 
-        public HierarchyProject(ProjectTracker owner, IVsHierarchy hierarchy, j93 projectHelper, IVCConfiguration configuration, x compilerArgs, uv4 sourceFiles, CodeSenseProfile profile, bool initializeInBackground)
-          : base(owner, sourceFiles, profile, compilerArgs, hierarchy, projectHelper.g)
+        public HierarchyProject(ProjectTracker owner, IVsHierarchy hierarchy, ProjectHelper projectHelper, IVCConfiguration configuration, x compilerArgs, uv4 sourceFiles, CodeSenseProfile profile, bool initializeInBackground)
+          : base(owner, sourceFiles, profile, compilerArgs, hierarchy, projectHelper.FullPath)
         {
             configName = configuration.NameIncludingPlatform;
             this.projectHelper = projectHelper;
@@ -1415,7 +1415,7 @@ class ProjectTracker : IDisposable, IVsUpdateSolutionEvents, IMultiProjectInform
                 if (fn != null && owner.languageService.IsSourceFileExtension(System.IO.Path.GetExtension(fn)))
                 {
                     // A file the helper cannot find counts as included.
-                    var include = !(projectHelper.f().TryGetFileByName(fn)?.IsExcludedFromBuild(configName) ?? false);
+                    var include = !(projectHelper.ResolveProject().TryGetFileByName(fn)?.IsExcludedFromBuild(configName) ?? false);
                     lock (sourceFiles)
                     {
                         if (!sourceFiles.ContainsFile(new DocumentPath(fn), out bool wasIncluded))
@@ -1458,7 +1458,7 @@ class ProjectTracker : IDisposable, IVsUpdateSolutionEvents, IMultiProjectInform
 
         public EnvDTE.Project Project
         {
-            get { return projectHelper.a(); }
+            get { return projectHelper.GetProject(); }
         }
 
         void OnProjectPropertiesChanged(object sender, EventArgs e)

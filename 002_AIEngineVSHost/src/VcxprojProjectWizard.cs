@@ -124,17 +124,17 @@ public class VcxprojProjectWizard : genericVCProject, IProjectResolver
         if (importReport == null && !isNmake)   //When importing a project, we cannot reset the project type!
             foreach (VCConfiguration config in (IVCCollection)p2.Configurations)
                 config.ConfigurationType = ConfigurationTypes.typeUnknown;
-        return new vcxproj2_2(solution, p2, project.FullName);
+        return new VcxprojProject(solution, p2, project.FullName);
     }
 
-    internal static vcxproj2_2 WrapProject(Solution solution, Project project)
+    internal static VcxprojProject WrapProject(Solution solution, Project project)
     {
         // Returns null for projects whose automation object is not a VCProject, e.g. non-C++
         // projects.
         VCProject p = project.Object as VCProject;
         if (p == null)
             return null;
-        return new vcxproj2_2(solution, p, project.FullName);
+        return new VcxprojProject(solution, p, project.FullName);
     }
 
     public IVCProject ResolveProject(Solution solution, Project project)

@@ -8,12 +8,12 @@ using VisualGDB.Interfaces.Plugins;
 /// A C/C++ project of the IDE's project model, as the back end sees it: its configurations are
 /// wrapped as NMake (makefile) or MSBuild configurations by their type, its files by name.
 /// </summary>
-class vcxproj2_2 : IVCProject
+class VcxprojProject : IVCProject
 {
     readonly EnvDTE.Solution solution;
     readonly VCProject project;
 
-    public vcxproj2_2(EnvDTE.Solution solution, VCProject project, string fullPath)
+    public VcxprojProject(EnvDTE.Solution solution, VCProject project, string fullPath)
     {
         this.solution = solution;
         this.project = project;
