@@ -15,9 +15,9 @@ internal partial class EditorEventHandler : IDisposable
 
 	private readonly IVsSolution solution;
 
-	private ProjectItem2 activeProject;
-
 	private ProjectItem2 startupProject;
+
+	private ProjectItem2 selectedProject;
 
 	private Dictionary<IVsHierarchy, ProjectContext> projects = new Dictionary<IVsHierarchy, ProjectContext>();
 
@@ -25,32 +25,32 @@ internal partial class EditorEventHandler : IDisposable
 
 	public event EventHandler Changed;
 
-	public EditorEventHandler(IdePackageHost a)
+	public EditorEventHandler(IdePackageHost packageHost)
 	{
-		this.packageHost = a;
-		this.solution = a.m_Package.GetService<SVsSolution, IVsSolution>() ?? throw new Exception("Missing SVsSolution");
-		a.m_Package.ProjectLoadMonitor.b += this.OnProjectLoadEvent;
-		a.m_Package.ProjectLoadMonitor.i += this.OnProjectAdded;
-		a.m_Package.ProjectLoadMonitor.e_2 += this.OnHierarchyAdded;
-		a.m_Package.ProjectLoadMonitor.i_2 += this.OnHierarchyRemoved;
-		a.m_Package.ProjectLoadMonitor.c_2 += this.OnProjectsLoaded;
-		a.m_Package.ProjectLoadMonitor.b_2 += this.OnProjectsUnloaded;
-		a.OnHierarchyChanged += this.OnHierarchyClosed;
+		this.packageHost = packageHost;
+		this.solution = packageHost.m_Package.GetService<SVsSolution, IVsSolution>() ?? throw new Exception("Missing SVsSolution");
+		packageHost.m_Package.ProjectLoadMonitor.b += this.OnProjectLoadEvent;
+		packageHost.m_Package.ProjectLoadMonitor.i += this.OnProjectAdded;
+		packageHost.m_Package.ProjectLoadMonitor.e_2 += this.OnHierarchyAdded;
+		packageHost.m_Package.ProjectLoadMonitor.i_2 += this.OnHierarchyRemoved;
+		packageHost.m_Package.ProjectLoadMonitor.c_2 += this.OnProjectsLoaded;
+		packageHost.m_Package.ProjectLoadMonitor.b_2 += this.OnProjectsUnloaded;
+		packageHost.OnHierarchyChanged += this.OnProjectConfigurationChanged;
 	}
 
-	public void OnHierarchyClosed(IVsHierarchy a)
+	public void OnProjectConfigurationChanged(IVsHierarchy hierarchy)
 	{
-		if (a != null)
+		if (hierarchy != null)
 		{
-			this.projects.GetOrDefault(a)?.ReloadSettings();
+			this.projects.GetOrDefault(hierarchy)?.ReloadSettings();
 		}
 	}
 
-	public void ReloadProjectSettings(Project a)
+	public void ReloadProjectSettings(Project project)
 	{
 		foreach (KeyValuePair<IVsHierarchy, ProjectContext> pair in this.projects)
 		{
-			if (pair.Value?.Project == a)
+			if (pair.Value?.Project == project)
 			{
 				pair.Value.ReloadSettings();
 			}
@@ -61,13 +61,13 @@ internal partial class EditorEventHandler : IDisposable
 	/// A ProjectHierarchy counts as a terminal project without checking its type GUID; any other
 	/// hierarchy must report TerminalProjectTypeGuid on its root item.
 	/// </summary>
-	private static bool IsTerminalProject(IVsHierarchy a)
+	private static bool IsTerminalProject(IVsHierarchy hierarchy)
 	{
-		if (a is ProjectHierarchy)
+		if (hierarchy is ProjectHierarchy)
 		{
 			return true;
 		}
-		a.GetGuidProperty(VSConstants.VSITEMID_ROOT, (int)__VSHPROPID.VSHPROPID_TypeGuid, out Guid typeGuid);
+		hierarchy.GetGuidProperty(VSConstants.VSITEMID_ROOT, (int)__VSHPROPID.VSHPROPID_TypeGuid, out Guid typeGuid);
 		return typeGuid == TerminalProjectTypeGuid;
 	}
 
@@ -118,11 +118,11 @@ internal partial class EditorEventHandler : IDisposable
 		return DataExtensions.WhereNotNullArray(this.projects.Values);
 	}
 
-	private ProjectContext CreateContext(IVsHierarchy a)
+	private ProjectContext CreateContext(IVsHierarchy hierarchy)
 	{
-		if (IsTerminalProject(a))
+		if (IsTerminalProject(hierarchy))
 		{
-			return new ProjectContext(this, a);
+			return new ProjectContext(this, hierarchy);
 		}
 		return null;
 	}
@@ -132,29 +132,11 @@ internal partial class EditorEventHandler : IDisposable
 		return this.GetProjectContexts();
 	}
 
-	public ProjectItem2 GetActiveProject()
+	public ProjectItem2 GetStartupProject()
 	{
 		// The cached context is reused while the hierarchy is unchanged; otherwise it is looked up
 		// or created without a full rescan.
 		IVsHierarchy hierarchy = this.packageHost.m_Package.CommandManager.CurrentStartupProject.Hierarchy;
-		if (hierarchy == this.activeProject?.hierarchy)
-		{
-			return this.activeProject;
-		}
-		if (hierarchy == null)
-		{
-			this.activeProject = null;
-		}
-		else
-		{
-			this.activeProject = this.projects.GetOrInsert(hierarchy, this.CreateContext);
-		}
-		return this.activeProject;
-	}
-
-	public ProjectItem2 GetStartupProject()
-	{
-		IVsHierarchy hierarchy = this.packageHost.m_Package.CommandManager.SelectedHierarchy;
 		if (hierarchy == this.startupProject?.hierarchy)
 		{
 			return this.startupProject;
@@ -170,23 +152,41 @@ internal partial class EditorEventHandler : IDisposable
 		return this.startupProject;
 	}
 
+	public ProjectItem2 GetSelectedProject()
+	{
+		IVsHierarchy hierarchy = this.packageHost.m_Package.CommandManager.SelectedHierarchy;
+		if (hierarchy == this.selectedProject?.hierarchy)
+		{
+			return this.selectedProject;
+		}
+		if (hierarchy == null)
+		{
+			this.selectedProject = null;
+		}
+		else
+		{
+			this.selectedProject = this.projects.GetOrInsert(hierarchy, this.CreateContext);
+		}
+		return this.selectedProject;
+	}
+
 	private void InvalidateProjectList()
 	{
 		this.projectListStale = true;
 	}
 
-	public ProjectItem2[] GetProjectsInScope(VisualGDBSettings.CommonSettings.ProjectScopeFilter a)
+	public ProjectItem2[] GetProjectsInScope(VisualGDBSettings.CommonSettings.ProjectScopeFilter scope)
 	{
 		ProjectItem2[] result;
-		switch (a)
+		switch (scope)
 		{
-		// SingleStartupProject maps to the active-project lookup and OnlySelectedProject to the
-		// startup-project lookup; ProjectItem2.IsInScope compares against the same two sources.
+		// SingleStartupProject maps to the startup-project lookup and OnlySelectedProject to the
+		// selected-project lookup; ProjectItem2.IsInScope compares against the same two sources.
 		case VisualGDBSettings.CommonSettings.ProjectScopeFilter.SingleStartupProject:
-			result = new ProjectItem2[] { this.GetActiveProject() };
+			result = new ProjectItem2[] { this.GetStartupProject() };
 			break;
 		case VisualGDBSettings.CommonSettings.ProjectScopeFilter.OnlySelectedProject:
-			result = new ProjectItem2[] { this.GetStartupProject() };
+			result = new ProjectItem2[] { this.GetSelectedProject() };
 			break;
 		default:
 			result = this.GetProjects();
@@ -205,23 +205,23 @@ internal partial class EditorEventHandler : IDisposable
 		this.packageHost.m_Package.ProjectLoadMonitor.i_2 -= this.OnHierarchyRemoved;
 		this.packageHost.m_Package.ProjectLoadMonitor.c_2 -= this.OnProjectsLoaded;
 		this.packageHost.m_Package.ProjectLoadMonitor.b_2 -= this.OnProjectsUnloaded;
-		this.packageHost.OnHierarchyChanged -= this.OnHierarchyClosed;
+		this.packageHost.OnHierarchyChanged -= this.OnProjectConfigurationChanged;
 		foreach (ProjectContext context in this.projects.Values)
 			context?.Dispose();
 		this.projects.Clear();
 	}
 
-	private void OnProjectLoadEvent(ProjectLoadEvent a)
+	private void OnProjectLoadEvent(ProjectLoadEvent loadEvent)
 	{
 		this.InvalidateProjectList();
 	}
 
-	private void OnProjectAdded(Project a)
+	private void OnProjectAdded(Project project)
 	{
 		this.InvalidateProjectList();
 	}
 
-	private void OnHierarchyAdded(IVsHierarchy a, bool b)
+	private void OnHierarchyAdded(IVsHierarchy hierarchy, bool b)
 	{
 		this.InvalidateProjectList();
 	}
@@ -229,11 +229,11 @@ internal partial class EditorEventHandler : IDisposable
 	/// <summary>
 	/// Cached terminal state is saved before the entry is dropped on the next rescan.
 	/// </summary>
-	private void OnHierarchyRemoved(IVsHierarchy a, bool b)
+	private void OnHierarchyRemoved(IVsHierarchy hierarchy, bool b)
 	{
-		if (a != null)
+		if (hierarchy != null)
 		{
-			this.projects.GetOrDefault(a)?.RefreshIfContextCached();
+			this.projects.GetOrDefault(hierarchy)?.RefreshIfContextCached();
 		}
 		this.InvalidateProjectList();
 	}
