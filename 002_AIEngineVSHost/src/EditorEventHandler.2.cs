@@ -54,10 +54,10 @@ internal partial class EditorEventHandler
 			get
 			{
 				object pvar;
-				object obj = ((!Microsoft.VisualStudio.ErrorHandler.Succeeded(this.hierarchy.GetProperty(VSConstants.VSITEMID_ROOT, (int)__VSHPROPID.VSHPROPID_ExtObject, out pvar))) ? null : (pvar as Project));
-				if (obj != null)
+				Project project = ((!Microsoft.VisualStudio.ErrorHandler.Succeeded(this.hierarchy.GetProperty(VSConstants.VSITEMID_ROOT, (int)__VSHPROPID.VSHPROPID_ExtObject, out pvar))) ? null : (pvar as Project));
+				if (project != null)
 				{
-					return (Project)obj;
+					return project;
 				}
 				return null;
 			}
@@ -87,19 +87,19 @@ internal partial class EditorEventHandler
 			}
 		}
 
-		protected ProjectItem2(EditorEventHandler b, IVsHierarchy a)
+		protected ProjectItem2(EditorEventHandler owner, IVsHierarchy hierarchy)
 		{
 			this.settingsStale = true;
-			this.owner = b;
-			this.hierarchy = a;
-			this.projectLoadEvent = (a as ProjectHierarchy)?.g2;
-			if (this.projectLoadEvent is ProjectSettingsHost mk)
+			this.owner = owner;
+			this.hierarchy = hierarchy;
+			this.projectLoadEvent = (hierarchy as ProjectHierarchy)?.g2;
+			if (this.projectLoadEvent is ProjectSettingsHost settingsHost)
 			{
-				mk.x1(OnSettingsChanged);
+				settingsHost.x1(OnSettingsChanged);
 			}
 		}
 
-		public abstract void SaveSettings(TerminalProjectSaveFlags a);
+		public abstract void SaveSettings(TerminalProjectSaveFlags flags);
 
 		protected virtual void OnInvalidated()
 		{
@@ -108,9 +108,9 @@ internal partial class EditorEventHandler
 
 		private VisualGDBProjectSettings2 GetSettings()
 		{
-			if (this.projectLoadEvent is ProjectSettingsHost mk4)
+			if (this.projectLoadEvent is ProjectSettingsHost settingsHost)
 			{
-				return mk4.z1();
+				return settingsHost.z1();
 			}
 			// Cached settings are reused for 3000 ms after the last check unless marked stale;
 			// when a ProjectSettingsHost is present, it supplies the settings instead.
@@ -123,25 +123,25 @@ internal partial class EditorEventHandler
 			return this.settings;
 		}
 
-		public global::ProjectContext GetBuildContext(bool a = false)
+		public global::ProjectContext GetBuildContext(bool refreshIdeInfo = false)
 		{
-			VisualGDBProjectSettings2 o = this.GetSettings();
-			if (o == null)
+			VisualGDBProjectSettings2 projectSettings = this.GetSettings();
+			if (projectSettings == null)
 			{
 				return null;
 			}
 			IDELevelProjectInfoForPropertyEditing iDELevelProjectInfoForPropertyEditing = null;
-			// Only when a is true does the IDE-level info get refreshed, and only for
+			// Only when refreshIdeInfo is true does the IDE-level info get refreshed, and only for
 			// ProjectSettingsHost projects.
-			if (this.projectLoadEvent is ProjectSettingsHost host && a)
+			if (this.projectLoadEvent is ProjectSettingsHost host && refreshIdeInfo)
 			{
 				iDELevelProjectInfoForPropertyEditing = host.u1_4_2_2_2(null);
 				if (iDELevelProjectInfoForPropertyEditing != null)
 				{
-					IDELevelProjectInfoForBuilding xi = this.buildContext?.m();
+					IDELevelProjectInfoForBuilding buildingInfo = this.buildContext?.m();
 					// A change of configuration name or platform makes the cached build context
 					// unusable.
-					if (xi != null && (iDELevelProjectInfoForPropertyEditing.ConfigurationNameOverride != xi.ConfigurationNameOverride || iDELevelProjectInfoForPropertyEditing.ExplicitPlatformName != xi.ExplicitPlatformName))
+					if (buildingInfo != null && (iDELevelProjectInfoForPropertyEditing.ConfigurationNameOverride != buildingInfo.ConfigurationNameOverride || iDELevelProjectInfoForPropertyEditing.ExplicitPlatformName != buildingInfo.ExplicitPlatformName))
 					{
 						this.buildContext = null;
 					}
@@ -163,7 +163,7 @@ internal partial class EditorEventHandler
 					projectInfo = this.owner.packageHost.e2(project, true);
 				}
 				this.aliasesTimestamp = PopupServices.p2.c_2().n.m();
-				this.buildContext = new global::ProjectContext(o, null, iDELevelProjectInfoForPropertyEditing ?? BuildInfoFactory.b(projectInfo, true), true, null, default(BuildFlags), null);
+				this.buildContext = new global::ProjectContext(projectSettings, null, iDELevelProjectInfoForPropertyEditing ?? BuildInfoFactory.b(projectInfo, true), true, null, default(BuildFlags), null);
 			}
 			else if (iDELevelProjectInfoForPropertyEditing != null)
 			{
@@ -224,9 +224,9 @@ internal partial class EditorEventHandler
 			return null;
 		}
 
-		public bool IsInScope(VisualGDBSettings.CommonSettings.ProjectScopeFilter a)
+		public bool IsInScope(VisualGDBSettings.CommonSettings.ProjectScopeFilter scope)
 		{
-			switch (a)
+			switch (scope)
 			{
 			case VisualGDBSettings.CommonSettings.ProjectScopeFilter.SingleStartupProject:
 				return this.owner.packageHost.m_Package.CommandManager.CurrentStartupProject.Hierarchy == this.hierarchy;

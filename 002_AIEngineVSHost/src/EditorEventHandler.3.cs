@@ -19,8 +19,8 @@ internal partial class EditorEventHandler
 			{
 				try
 				{
-					global::ProjectContext obj = this.GetBuildContext();
-					return ProjectPathResolver.a(obj.w4, obj.s1());
+					global::ProjectContext buildContext = this.GetBuildContext();
+					return ProjectPathResolver.a(buildContext.w4, buildContext.s1());
 				}
 				catch (Exception ex)
 				{
@@ -40,8 +40,8 @@ internal partial class EditorEventHandler
 				{
 					return this.lastKnownContext;
 				}
-				VisualGDBProjectSettings2 b = base.Settings;
-				if (b == null)
+				VisualGDBProjectSettings2 settings = base.Settings;
+				if (settings == null)
 				{
 					return null;
 				}
@@ -51,14 +51,14 @@ internal partial class EditorEventHandler
 				this.GetBuildContext().p(artifacts);
 				return this.lastKnownContext = new ProjectLevelSmartTerminalContext(artifacts)
 				{
-					Settings = b.SmartTerminalSettings,
-					LocalPreferences = b.Preferences.Terminal
+					Settings = settings.SmartTerminalSettings,
+					LocalPreferences = settings.Preferences.Terminal
 				};
 			}
 		}
 
-		public ProjectContext(EditorEventHandler b, IVsHierarchy a)
-			: base(b, a)
+		public ProjectContext(EditorEventHandler owner, IVsHierarchy hierarchy)
+			: base(owner, hierarchy)
 		{
 		}
 
@@ -96,28 +96,28 @@ internal partial class EditorEventHandler
 			PopupServices.p2.i1().j3(base.Settings?.SavedFileName, true, typeof(SmartTerminalSettingsPage.Stub));
 		}
 
-		public override void SaveSettings(TerminalProjectSaveFlags a)
+		public override void SaveSettings(TerminalProjectSaveFlags flags)
 		{
 			// Lets listeners write their current state into LastKnownContext before it is copied
 			// into the settings.
 			this.RaiseFillContext();
-			VisualGDBProjectSettings2 b = base.Settings;
-			if (b != null)
+			VisualGDBProjectSettings2 settings = base.Settings;
+			if (settings != null)
 			{
-				b.Preferences.Terminal = this.LastKnownContext.LocalPreferences;
-				b.SmartTerminalSettings = this.LastKnownContext.Settings;
-				if (base.projectLoadEvent is ProjectSettingsHost mk)
+				settings.Preferences.Terminal = this.LastKnownContext.LocalPreferences;
+				settings.SmartTerminalSettings = this.LastKnownContext.Settings;
+				if (base.projectLoadEvent is ProjectSettingsHost settingsHost)
 				{
-					mk.r2();
+					settingsHost.r2();
 					// RemoteSettingsAlreadyUpdated skips the second step of the host save.
-					if (!a.HasFlag(TerminalProjectSaveFlags.RemoteSettingsAlreadyUpdated))
+					if (!flags.HasFlag(TerminalProjectSaveFlags.RemoteSettingsAlreadyUpdated))
 					{
-						mk.h();
+						settingsHost.h();
 					}
 				}
 				else
 				{
-					b.SaveOrThrow();
+					settings.SaveOrThrow();
 				}
 			}
 		}
@@ -139,9 +139,9 @@ internal partial class EditorEventHandler
 
 		public void MarkDirty()
 		{
-			if (base.projectLoadEvent is ProjectSettingsHost mk)
+			if (base.projectLoadEvent is ProjectSettingsHost settingsHost)
 			{
-				mk.r2();
+				settingsHost.r2();
 			}
 		}
 	}
