@@ -17,24 +17,24 @@ internal class CommandBatch
 
 	public virtual MenuCommand[] Commands => new OleMenuCommand[2] { primaryCommand, secondaryCommand };
 
-	public CommandBatch(CommandHost c, ToolCommandSet b, ToolCommandSet a)
+	public CommandBatch(CommandHost host, ToolCommandSet primaryCommandId, ToolCommandSet itemListCommandId)
 	{
-		this.host = c;
-		primaryCommand = new OleMenuCommand(OnPrimaryCommand, new CommandID(typeof(ToolCommandSet).GUID, (int)b));
+		this.host = host;
+		primaryCommand = new OleMenuCommand(OnPrimaryCommand, new CommandID(typeof(ToolCommandSet).GUID, (int)primaryCommandId));
 		// "$" marks the command as taking an argument, as an IDE combo box expects.
 		primaryCommand.ParametersDescription = "$";
-		secondaryCommand = new OleMenuCommand(OnItemListRequested, new CommandID(typeof(ToolCommandSet).GUID, (int)a));
+		secondaryCommand = new OleMenuCommand(OnItemListRequested, new CommandID(typeof(ToolCommandSet).GUID, (int)itemListCommandId));
 		this.UpdateState();
 		this.host.Changed += OnStateChanged;
 	}
 
 	private void UpdateState()
 	{
-		CommandState q = this.host.Editor;
+		CommandState state = this.host.Editor;
 		// Enabled only in state State2 and hidden only in state State0; other states show a
 		// disabled command.
-		primaryCommand.Enabled = q == CommandState.State2;
-		primaryCommand.Visible = q != CommandState.State0;
+		primaryCommand.Enabled = state == CommandState.State2;
+		primaryCommand.Visible = state != CommandState.State0;
 	}
 
 	private void OnPrimaryCommand(object sender, EventArgs e)
@@ -61,29 +61,29 @@ internal class CommandBatch
 	private string[] GetItemNames()
 	{
 		// A null item list gives an empty drop-down and clears the name map.
-		object[] array = this.host.Items ?? new object[0];
+		object[] items = this.host.Items ?? new object[0];
 		this.itemsByName.Clear();
-		string[] array2 = new string[array.Length];
-		for (int i = 0; i < array.Length; i++)
+		string[] names = new string[items.Length];
+		for (int i = 0; i < items.Length; i++)
 		{
-			array2[i] = array[i].ToString();
+			names[i] = items[i].ToString();
 			// Duplicate names get a suffix: a second "Debug" becomes "Debug (#2)", a third "Debug
 			// (#3)". After 998 tries the plain name is kept and overwrites the earlier mapping.
-			if (this.itemsByName.ContainsKey(array2[i]))
+			if (this.itemsByName.ContainsKey(names[i]))
 			{
 				for (int j = 2; j < 1000; j++)
 				{
-					string text = $"{array2[i]} (#{j})";
-					if (!this.itemsByName.ContainsKey(text))
+					string candidate = $"{names[i]} (#{j})";
+					if (!this.itemsByName.ContainsKey(candidate))
 					{
-						array2[i] = text;
+						names[i] = candidate;
 						break;
 					}
 				}
 			}
-			this.itemsByName[array2[i]] = array[i];
+			this.itemsByName[names[i]] = items[i];
 		}
-		return array2;
+		return names;
 	}
 
 	private void OnItemListRequested(object sender, EventArgs e)

@@ -9,11 +9,11 @@ internal class ProjectMenuCommandGroup : CommandBatch
 
 	private readonly ExtraCommandHost extraHost;
 
-	public ProjectMenuCommandGroup(ExtraCommandHost b, ToolCommandSet a, ToolCommandSet d, ToolCommandSet c)
-		: base(b, a, d)
+	public ProjectMenuCommandGroup(ExtraCommandHost host, ToolCommandSet primaryCommandId, ToolCommandSet itemListCommandId, ToolCommandSet runCommandId)
+		: base(host, primaryCommandId, itemListCommandId)
 	{
-		this.extraHost = b;
-		this.runCommand = new MenuCommand(this.OnRunCommand, new CommandID(typeof(ToolCommandSet).GUID, (int)c));
+		this.extraHost = host;
+		this.runCommand = new MenuCommand(this.OnRunCommand, new CommandID(typeof(ToolCommandSet).GUID, (int)runCommandId));
 		// The base constructor calls its own private UpdateState, so the run command needs its own
 		// update here.
 		this.UpdateState();
@@ -22,9 +22,9 @@ internal class ProjectMenuCommandGroup : CommandBatch
 
 	private void UpdateState()
 	{
-		CommandState c = this.extraHost.Document;
-		this.runCommand.Enabled = c == CommandState.State2;
-		this.runCommand.Visible = c != CommandState.State0;
+		CommandState state = this.extraHost.Document;
+		this.runCommand.Enabled = state == CommandState.State2;
+		this.runCommand.Visible = state != CommandState.State0;
 	}
 
 	private void OnRunCommand(object sender, EventArgs e)

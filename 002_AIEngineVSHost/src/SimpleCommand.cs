@@ -17,13 +17,13 @@ internal class SimpleCommand : OleMenuCommand
 		}
 	}
 
-	public SimpleCommand(ItemSource b, PackageCommandSet a)
-		: base((sender, e) => (sender as SimpleCommand)?.OnInvoked(e), new CommandID(typeof(PackageCommandSet).GUID, (int)a))
+	public SimpleCommand(ItemSource itemSource, PackageCommandSet commandId)
+		: base((sender, e) => (sender as SimpleCommand)?.OnInvoked(e), new CommandID(typeof(PackageCommandSet).GUID, (int)commandId))
 	{
-		this.itemSource = b;
-		this.baseCommandId = (int)a;
+		this.itemSource = itemSource;
+		this.baseCommandId = (int)commandId;
 		// Number of dynamic command ids starting at baseCommandId; 0 means no id matches.
-		this.commandCount = NullableHelper.b<PackageCommandSet>(a) ?? 0;
+		this.commandCount = NullableHelper.b<PackageCommandSet>(commandId) ?? 0;
 	}
 
 	private void OnInvoked(EventArgs e)
@@ -86,9 +86,9 @@ internal class SimpleCommand : OleMenuCommand
 	public override bool DynamicItemMatch(int commandId)
 	{
 		ICommandItem item = this.FindItem(commandId);
-		bool flag = item != null;
-		base.MatchedCommandId = (flag ? commandId : 0);
-		return flag;
+		bool matched = item != null;
+		base.MatchedCommandId = (matched ? commandId : 0);
+		return matched;
 	}
 
 	private readonly ItemSource itemSource;
