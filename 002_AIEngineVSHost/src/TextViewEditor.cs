@@ -12,7 +12,7 @@ class TextViewEditor : TextLinesEditor, ISourceFileEditorWithSnippets, SourceVie
 {
 	public readonly IVsTextView textView;
 	bool m_IsTemporary;
-	int m_formadDisabledCounter;
+	int m_compoundDepth;
 	CompoundActionHolder m_formatterScope;
 
 	public event Action<SourceCoordinates> CaretMoved;
@@ -27,7 +27,7 @@ class TextViewEditor : TextLinesEditor, ISourceFileEditorWithSnippets, SourceVie
 	/// A null source means there is no parser, so snippet insertion and parser-based lookups do
 	/// nothing or fall back.
 	/// </summary>
-	public TextViewEditor(CompletionHost p, IVsTextLines l, IVsTextView view, CodeWindowSource source) : base(p, l, source)
+	public TextViewEditor(CompletionHost completionHost, IVsTextLines lines, IVsTextView view, CodeWindowSource source) : base(completionHost, lines, source)
 	{
 		textView = view;
 	}
@@ -49,7 +49,7 @@ class TextViewEditor : TextLinesEditor, ISourceFileEditorWithSnippets, SourceVie
 		}
 		set
 		{
-			ErrorHandler.ThrowOnFailure(textView?.SetCaretPos(value.Line, value.CharOffset) ?? 0);
+			ErrorHandler.ThrowOnFailure(textView?.SetCaretPos(value.Line, value.CharOffset) ?? VSConstants.S_OK);
 			CaretMoved?.Invoke(value);
 		}
 	}
@@ -150,18 +150,18 @@ class TextViewEditor : TextLinesEditor, ISourceFileEditorWithSnippets, SourceVie
 			return null;
 	}
 
-	public void SetCompoundDepth(bool b)
+	public void SetCompoundDepth(bool enter)
 	{
 		// Calls must be paired: a count above zero turns on the shared formatting scope.
-		if (b)
-			m_formadDisabledCounter++;
+		if (enter)
+			m_compoundDepth++;
 		else
-			m_formadDisabledCounter--;
+			m_compoundDepth--;
 	}
 
 	public IFormattingScope GetCompoundActions()
 	{
-		if (m_formadDisabledCounter == 0)
+		if (m_compoundDepth == 0)
 			return null;
 		// One scope is created lazily and kept for every later call.
 		return m_formatterScope ?? (m_formatterScope = new CompoundActionHolder());
