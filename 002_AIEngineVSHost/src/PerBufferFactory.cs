@@ -44,20 +44,19 @@ internal abstract class PerBufferFactory<Interface> where Interface : class
                 if (source != null)
                 {
                     Diagnostics2.t1.m($"Creating {typeof(Interface)} for {textBuffer}...");
-                    Interface val = CreateInstance2(textView, textBuffer, source);
-                    if (val == null)
+                    Interface instance = CreateInstance(textView, textBuffer, source);
+                    if (instance == null)
                     {
                         // A null result is treated as failure, logged below, and not cached.
                         throw new Exception("CreateInstance() returned null");
                     }
-                    Interface result = val;
                     if (propertyKey != null)
                     {
                         // The instance is cached only after successful creation, so failed
                         // attempts are retried on the next call.
-                        textBuffer.Properties[propertyKey] = result;
+                        textBuffer.Properties[propertyKey] = instance;
                     }
-                    return result;
+                    return instance;
                 }
                 Diagnostics2.t1.m($"No source associated with {textBuffer}. Cannot create a {typeof(Interface)}.");
             }
@@ -69,5 +68,5 @@ internal abstract class PerBufferFactory<Interface> where Interface : class
         return default(Interface);
     }
 
-    protected abstract Interface CreateInstance2(ITextView textView, ITextBuffer buffer, CodeWindowSource source);
+    protected abstract Interface CreateInstance(ITextView textView, ITextBuffer buffer, CodeWindowSource source);
 }
