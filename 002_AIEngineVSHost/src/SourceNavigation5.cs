@@ -26,33 +26,33 @@ public class FileSymbolIndex
 					// The blob holds a symbol count and the offset of a file-name table; symbol
 					// records follow directly, and the table is read by a second reader that
 					// starts at that offset.
-					var tmp = new BinaryDataReader(info.GetResult().GetRawData() ?? throw new Exception("Could not query the global symbol list from the current file"), 0, -1);
+					var reader = new BinaryDataReader(info.GetResult().GetRawData() ?? throw new Exception("Could not query the global symbol list from the current file"), 0, -1);
 
-					int n1 = tmp.ReadInt();
+					int symbolCount = reader.ReadInt();
 
-					int n1_ = tmp.ReadInt();
+					int fileTableOffset = reader.ReadInt();
 
-					var tmp2 = new BinaryDataReader(tmp.Data, n1_, -1);
-					int n = tmp2.ReadInt();
-					// The table holds n entries, each with its own slot index, so the array size
+					var fileTableReader = new BinaryDataReader(reader.Data, fileTableOffset, -1);
+					int fileEntryCount = fileTableReader.ReadInt();
+					// The table holds fileEntryCount entries, each with its own slot index, so the array size
 					// is read separately and slots that are never listed stay null.
-					string[] files = new string[tmp2.ReadInt()];
-					for (int i2 = 0; i2 < n; i2++)
+					string[] files = new string[fileTableReader.ReadInt()];
+					for (int i2 = 0; i2 < fileEntryCount; i2++)
 					{
-						int fnOff = tmp2.ReadInt();
-						string path = tmp2.ReadString();
-						files[fnOff] = path;
+						int slot = fileTableReader.ReadInt();
+						string path = fileTableReader.ReadString();
+						files[slot] = path;
 					}
 
 
 					var ret = new List<SearchResult.SymbolMatch>();
-					for (int i = 0; i < n1; i++)
+					for (int i = 0; i < symbolCount; i++)
 					{
-						int n3 = tmp.ReadInt();
-						SourceSymbolTypes k = (SourceSymbolTypes)tmp.ReadObject();
+						int flags = reader.ReadInt();
+						SourceSymbolTypes k = (SourceSymbolTypes)reader.ReadObject();
 						// TryGet is used so that a file index outside the table does not throw.
-						string fns = files.TryGet(tmp.ReadInt());
-						string path = tmp.ReadString();
+						string fns = files.TryGet(reader.ReadInt());
+						string path = reader.ReadString();
 
 						string qn = null, ns = null;
 						bool isBest = false;
@@ -60,7 +60,7 @@ public class FileSymbolIndex
 						// Both of the two top bits set marks a name that is already a symbol ID,
 						// so it is parsed as an ID and shown unchanged; otherwise it is a
 						// qualified name split into a short name and a parent.
-						if ((n3 & -1073741824) == -1073741824)
+						if ((flags & -1073741824) == -1073741824)
 						{
 							resolvedId = QualifiedSymbolName.ParseSymbolID(path);
 							qn = path;
@@ -157,7 +157,7 @@ public class SymbolSearchProvider : IChangesetSource, IDisposable
 				}
 			}
 		}
-		bool isComplete = false;
+		bool isIncomplete = false;
 
 		if (m_Metadata != null)
 		{
@@ -184,11 +184,11 @@ public class SymbolSearchProvider : IChangesetSource, IDisposable
 				if (++i > HitLimitForFileCompletion &&
 				    string.IsNullOrEmpty(token))
 				{
-					isComplete = true;
+					isIncomplete = true;
 					break;
 				}
 			}
 		}
-		return new SemanticCompletionResult() { FileCompletionIsIncomplete = isComplete, BestMatch = bestMatch };
+		return new SemanticCompletionResult() { FileCompletionIsIncomplete = isIncomplete, BestMatch = bestMatch };
 	}
 }
