@@ -77,20 +77,20 @@ public class ClangLanguageProvider : LanguageProviderBase
 			?? throw new Exception("Failed to query IVsEditorAdaptersFactoryService");
 		UndoHistoryRegistry = ComponentModel.GetService<ITextUndoHistoryRegistry>();
 
-		var tW = ComponentModel.GetService<TextViewListener>();
-		if (tW == null)
+		var listener = ComponentModel.GetService<TextViewListener>();
+		if (listener == null)
 			throw new Exception("Missing TextView listener");
 		ChangesetAdornment = ComponentModel.GetService<ChangesetAdornmentTagger>() ?? throw new Exception("Missing changeset adorner");
 		// Runs only after ChangesetAdornment is resolved, so the listener always sees a fully set
 		// up provider.
-		tW.SetHost(this);
+		listener.SetHost(this);
 		ChangesetAdornment.ReviewPreferences = ((ServiceLocator)PopupServices.GetServiceLocator()).GetPreferences<ChangeReviewPreferences>();
 
 		// Insert in the C++ editor opens the chat window on the active document.
 		CppService.ServiceWrapper.KeyPress += CppService_KeyPress;
 		// Both project save and reload raise Changed, so consumers refresh after either.
-		aPackage.ProjectLoadMonitor.OnSaved += ProjectLoadMonitor_OnOpened;
-		aPackage.ProjectLoadMonitor.OnReloaded += ProjectLoadMonitor_OnOpenedAfterConfigChanged;
+		aPackage.ProjectLoadMonitor.OnSaved += ProjectLoadMonitor_OnSaved;
+		aPackage.ProjectLoadMonitor.OnReloaded += ProjectLoadMonitor_OnReloaded;
 	}
 
 	private void CppService_KeyPress(object aSender, KeyPressEventArgs aArgs)
@@ -253,7 +253,7 @@ public class ClangLanguageProvider : LanguageProviderBase
 		{
 			SnippetSizeLimit = vs.AI.CodeSizeLimitPerRequest,
 			IgnoredSymbolSpecifiers = vs.AI.ExcludedSymbols?.Split(new char[] { ';' }),
-			IgnoreSymbolsFromSystemDirectories = ((PreferenceReader<AIEditingPreferences>)anEditingSettings).GetValue().SkipWellKnownFiles,
+			IgnoreSymbolsFromSystemDirectories = anEditingSettings.GetValue().SkipWellKnownFiles,
 		};
 	}
 
@@ -273,9 +273,9 @@ public class ClangLanguageProvider : LanguageProviderBase
 		// Historical requests skip the last-build item, since it shows the current build log.
 		if (!aRequest.IsHistorical)
 		{
-			var e = GetBuildErrorsItem();
-			if (e != null)
-				rt.Add(e);
+			var buildErrors = GetBuildErrorsItem();
+			if (buildErrors != null)
+				rt.Add(buildErrors);
 		}
 		try
 		{
@@ -319,12 +319,12 @@ public class ClangLanguageProvider : LanguageProviderBase
 				_LastBuild = aEntry.Build;
 	}
 
-	private void ProjectLoadMonitor_OnOpened()
+	private void ProjectLoadMonitor_OnSaved()
 	{
 		Changed?.Invoke(this, EventArgs.Empty);
 	}
 
-	private void ProjectLoadMonitor_OnOpenedAfterConfigChanged()
+	private void ProjectLoadMonitor_OnReloaded()
 	{
 		Changed?.Invoke(this, EventArgs.Empty);
 	}
@@ -370,8 +370,7 @@ public class ClangLanguageProvider : LanguageProviderBase
 				{
 					try
 					{
-						var add = GetActionableReferences(file);
-						rt.AddRange(add);
+						rt.AddRange(GetActionableReferences(file));
 					}
 					catch { }
 				}
