@@ -43,11 +43,10 @@ internal class SuggestedAction : ISuggestedAction, IDisposable, ITelemetryIdProv
         RefactoringItem[] nestedActions = this.action.h();
         // Nested actions become one submenu set titled with this action's text; with none, an
         // empty array is returned rather than null.
-        var val = ((!nestedActions.IsNullOrEmpty()) ? new SuggestedActionSet[1]
+        return ((!nestedActions.IsNullOrEmpty()) ? new SuggestedActionSet[1]
         {
             new SuggestedActionSet(nestedActions.Select((RefactoringItem item) => new SuggestedAction(item)), this.action.b_2())
         } : new SuggestedActionSet[0]);
-        return val;
     }
 
     public async Task<object> GetPreviewAsync(CancellationToken cancellationToken)

@@ -59,10 +59,10 @@ class SuggestedActionsFactory
 	public static object CreateSuggestedActions(ITextView textView, ITextBuffer buffer)
 	{
 		// A buffer without a tracker gets a new one attached, so every buffer gets a source.
-		var rsFinder = SpanTracker.ForBuffer(textView, buffer);
+		var tracker = SpanTracker.ForBuffer(textView, buffer);
 
 		Diagnostics2.Debug.Log("Creating a SuggestedActionsProvider for " + GetFileName(buffer) + "...");
-		var result = new SuggestedActionsSource(rsFinder);
+		var result = new SuggestedActionsSource(tracker);
 
 		try
 		{
@@ -72,7 +72,7 @@ class SuggestedActionsFactory
 			{
 				var backend = buffer.Properties.GetProperty<ServiceProxyBackend>(typeof(ServiceProxyBackend));
 				Diagnostics2.Debug.Log("Backend client " + (backend == null ? "missing" : "found"));
-				backend?.RaiseDocumentChanged(rsFinder);
+				backend?.RaiseDocumentChanged(tracker);
 			}
 			else
 			{
@@ -94,14 +94,14 @@ class SuggestedActionsSource : ISuggestedActionsSource, IDisposable, ITelemetryI
 	public SuggestedActionsSource(SpanTracker service)
 	{
 		_Service = service;
-		service.SpansChanged += Service_TagsChanged;
+		service.SpansChanged += Service_SpansChanged;
 	}
-	private void Service_TagsChanged(object sender, EventArgs e) => SuggestedActionsChanged?.Invoke(sender, e);
+	private void Service_SpansChanged(object sender, EventArgs e) => SuggestedActionsChanged?.Invoke(sender, e);
 	public event EventHandler<EventArgs> SuggestedActionsChanged;
 
 	public void Dispose()
 	{
-		_Service.SpansChanged -= Service_TagsChanged;
+		_Service.SpansChanged -= Service_SpansChanged;
 	}
 	public IEnumerable<SuggestedActionSet> GetSuggestedActions(ISuggestedActionCategorySet requestedActionCategories, SnapshotSpan range, CancellationToken cancellationToken)
 	{

@@ -26,7 +26,7 @@ using VisualGDBExtensibility;
 [Name("VisualGDB Adornment Tagger")]
 public class AdornmentTaggerProvider : IViewTaggerProvider, IVsTrackProjectDocumentsEvents2, CodeAnnotationManager
 {
-    private bool _reportedClassification;
+    private bool _cppAdornmentsEnabled;
     Dictionary<string, CoordinateConverter> _Managers = new Dictionary<string, CoordinateConverter>(StringComparer.InvariantCultureIgnoreCase);
     HashSet<IAnnotatedDocument> _Connections = new HashSet<IAnnotatedDocument>();
     [ImportingConstructor]
@@ -47,7 +47,7 @@ public class AdornmentTaggerProvider : IViewTaggerProvider, IVsTrackProjectDocum
             // type yields no tagger.
             if (cType != "C/C++ (VisualGDB)" && cType != "Raspberry Pi PIO" && cType != CoordinateConverter.ContentTypeName)
             {
-                if (cType != "C/C++" || !_reportedClassification)
+                if (cType != "C/C++" || !_cppAdornmentsEnabled)
                     return null;
             }
 
@@ -184,7 +184,7 @@ public class AdornmentTaggerProvider : IViewTaggerProvider, IVsTrackProjectDocum
 
     public void EnableCppAdornments()
     {
-        _reportedClassification = true;
+        _cppAdornmentsEnabled = true;
     }
 
     #endregion
@@ -349,11 +349,11 @@ class CoordinateConverter : ITagger<InterLineAdornmentTag>
             SourceCoordinates oldStart = new SourceCoordinates(), oldEnd = new SourceCoordinates(), newEnd = new SourceCoordinates();
             bool success = false;
 
-            foreach (var sm in _ServerConnections.Values)
+            foreach (var entry in _ServerConnections.Values)
             {
                 // Entries without an element (modes other than AdornmentsSeparatedByPanel) do not
                 // track edits.
-                if (sm.adornment == null)
+                if (entry.adornment == null)
                     continue;
                 // The three conversions depend only on the change and the snapshots, so they run
                 // once per change and are reused for every later entry. If a conversion fails, the
@@ -371,7 +371,7 @@ class CoordinateConverter : ITagger<InterLineAdornmentTag>
                     success = true;      //Conversions will be the same for all servers, so we only need to run them once!
                 }
 
-                sm.adornment.TrackEdits(oldStart, oldEnd, newEnd);
+                entry.adornment.TrackEdits(oldStart, oldEnd, newEnd);
             }
         }
     }
@@ -454,13 +454,13 @@ class CoordinateConverter : ITagger<InterLineAdornmentTag>
 }
 class AdornmentTagSpan : ITagSpan<InterLineAdornmentTag>
 {
-    public AdornmentTagSpan(SnapshotSpan span, ILineAdornment _Data)
+    public AdornmentTagSpan(SnapshotSpan span, ILineAdornment data)
     {
         // The adornment height is fixed when the tag is created; a later height change needs new
         // tags.
-        Tag = new InterLineAdornmentTag(CreateCaption, true, _Data.GetHeight(), HorizontalPositioningMode.ViewRelative, 0, _OnRemoved);
+        Tag = new InterLineAdornmentTag(CreateCaption, true, data.GetHeight(), HorizontalPositioningMode.ViewRelative, 0, _OnRemoved);
         Span = span;
-        this._Data = _Data;
+        this._Data = data;
     }
 
     private void _OnRemoved(object sender, UIElement removedAdornment)
@@ -479,8 +479,7 @@ class AdornmentTagSpan : ITagSpan<InterLineAdornmentTag>
         var res = ((IAdornmentElementHost)_Data).BuildAdornmentUI();
         if (res != null)
         {
-            var fe = res;
-            fe.SizeChanged += Caption_SizeChanged;
+            res.SizeChanged += Caption_SizeChanged;
         }
 
         return res;
