@@ -62,31 +62,31 @@ public class VisualGdbTestContainerDiscoverer : ITestContainerDiscoverer
         /// </summary>
         public int CompareTo(ITestContainer other)
         {
-            int num = Source.CompareTo(other.Source);
-            if (num != 0)
+            int sourceOrder = Source.CompareTo(other.Source);
+            if (sourceOrder != 0)
             {
-                return num;
+                return sourceOrder;
             }
             // Foreign container types with the same source sort before this one.
             if (!(other is VisualGdbTestContainer testContainer))
             {
                 return -1;
             }
-            int num2 = timestamp.CompareTo(testContainer.timestamp);
-            if (num2 != 0)
+            int timestampOrder = timestamp.CompareTo(testContainer.timestamp);
+            if (timestampOrder != 0)
             {
-                return num2;
+                return timestampOrder;
             }
-            bool flag;
+            bool testSetsDiffer;
             if (testContainer.testSetTimestamps == null || testSetTimestamps == null)
             {
-                flag = testContainer.testSetTimestamps != testSetTimestamps;
+                testSetsDiffer = testContainer.testSetTimestamps != testSetTimestamps;
             }
             else
             {
-                flag = !testSetTimestamps.SequenceEqual(testContainer.testSetTimestamps);
+                testSetsDiffer = !testSetTimestamps.SequenceEqual(testContainer.testSetTimestamps);
             }
-            return flag ? 1 : 0;
+            return testSetsDiffer ? 1 : 0;
         }
 
         public Microsoft.VisualStudio.TestWindow.Extensibility.Model.IDeploymentData DeployAppContainer()
@@ -111,8 +111,7 @@ public class VisualGdbTestContainerDiscoverer : ITestContainerDiscoverer
         // Assumes DTE is available; a null here fails on the next line.
         dte = serviceProvider.GetService(typeof(DTE)) as DTE;
         this.buildEvents = this.dte.Events.BuildEvents;
-        BuildEvents buildEvents = this.buildEvents;
-        buildEvents.OnBuildDone += new _dispBuildEvents_OnBuildDoneEventHandler(OnBuildDone);
+        this.buildEvents.OnBuildDone += new _dispBuildEvents_OnBuildDoneEventHandler(OnBuildDone);
         PopupServices.x.e(OnProjectsChanged);
     }
 
@@ -138,59 +137,59 @@ public class VisualGdbTestContainerDiscoverer : ITestContainerDiscoverer
             try
             {
                 var now = DateTime.Now;
-                foreach (q11 project2 in PopupServices.p2.i1().m3().a_2(true))
+                foreach (q11 project in PopupServices.p2.i1().m3().a_2(true))
                 {
                     // Test set files that no longer exist on disk are dropped before use.
-                    string[] array = project2.j_2(".vgdbtests").EnsureNotNull()
+                    string[] testSetFiles = project.j_2(".vgdbtests").EnsureNotNull()
                         .Where((string a) => File.Exists(a))
                         .ToArray();
                     try
                     {
-                        var result = project2.i_2(null);
-                        bool flag = array.Length != 0;
-                        VisualGDBProjectSettings2 settings = wu3.d1(result, flag);
+                        var settingsFileInfo = project.i_2(null);
+                        bool hasTestSets = testSetFiles.Length != 0;
+                        VisualGDBProjectSettings2 settings = wu3.d1(settingsFileInfo, hasTestSets);
                         if (settings == null)
                         {
                             continue;
                         }
-                        IDELevelProjectInfoForDebugging val = fx4.c(project2, settings);
+                        IDELevelProjectInfoForDebugging debugInfo = fx4.c(project, settings);
                         VisualGDBTestContainer testContainer = new VisualGDBTestContainer
                         {
-                            SettingsFile = result.SettingsFile,
-                            ExtendedInfo = val,
-                            TestSetFiles = array
+                            SettingsFile = settingsFileInfo.SettingsFile,
+                            ExtendedInfo = debugInfo,
+                            TestSetFiles = testSetFiles
                         };
                         // With test sets, an extra integration container is emitted first; test
                         // sets are then cleared so the per-target containers below stay plain.
-                        if (flag)
+                        if (hasTestSets)
                         {
-                            TestContainerAdditem(list, project2, settings, testContainer, null);
+                            AddTestContainer(list, project, settings, testContainer, null);
                             testContainer.TestSetFiles = null;
                         }
-                        var tB = project2.l_2() as mw3;
-                        if (tB != null)
+                        var buildModel = project.l_2() as mw3;
+                        if (buildModel != null)
                         {
-                            var targets = tB.j3();
+                            var targets = buildModel.j3();
                             if (targets != null && targets.Length != 0)
                             {
                                 foreach (UnitTestTargetInfo test in targets)
                                 {
-                                    TestContainerAdditem(list, project2, settings, testContainer, test);
+                                    AddTestContainer(list, project, settings, testContainer, test);
                                 }
                             }
                             else
                             {
-                                TestContainerAdditem(list, project2, settings, testContainer, null);
+                                AddTestContainer(list, project, settings, testContainer, null);
                             }
                         }
                         else
                         {
-                            TestContainerAdditem(list, project2, settings, testContainer, null);
+                            AddTestContainer(list, project, settings, testContainer, null);
                         }
                     }
-                    catch (Exception ex4)
+                    catch (Exception ex)
                     {
-                        Diagnostics2.f.c(ex4, "Test dicovery for " + GetProjectName(project2) + " failed");
+                        Diagnostics2.f.c(ex, "Test dicovery for " + GetProjectName(project) + " failed");
                     }
                 }
                 var timeSpan = DateTime.Now - now;
@@ -200,15 +199,15 @@ public class VisualGdbTestContainerDiscoverer : ITestContainerDiscoverer
                     Diagnostics2.f.m(string.Format("Warning: test discovery took {0:F0} msec", timeSpan.TotalMilliseconds));
                 }
             }
-            catch (Exception ex5)
+            catch (Exception ex)
             {
-                Diagnostics2.f.c(ex5, "Project enumeration for test discovery failed");
+                Diagnostics2.f.c(ex, "Project enumeration for test discovery failed");
             }
             return list;
         }
     }
 
-    private void TestContainerAdditem(List<ITestContainer> containers, q11 project, VisualGDBProjectSettings2 settings, VisualGDBTestContainer container, UnitTestTargetInfo target)
+    private void AddTestContainer(List<ITestContainer> containers, q11 project, VisualGDBProjectSettings2 settings, VisualGDBTestContainer container, UnitTestTargetInfo target)
     {
         container.Target = target;
         using (wu3 projectContext = wu3.t1(settings, container, true, null))
@@ -217,23 +216,23 @@ public class VisualGdbTestContainerDiscoverer : ITestContainerDiscoverer
             {
                 return;
             }
-            string text = null;
+            string integrationSuffix = null;
             if (!container.TestSetFiles.IsNullOrEmpty())
             {
-                text = "_integration";
+                integrationSuffix = "_integration";
             }
-            byte[] array = BSPEngine.XmlTools.SaveObjectToByteArray(container);
+            byte[] content = BSPEngine.XmlTools.SaveObjectToByteArray(container);
             // File name is project name plus optional target suffix plus "_integration" for
             // test-set containers.
-            string text2 = Path.Combine(projectContext.c1(), project.g_2() + target?.Suffix + text + ".vgdbtestcontainer");
+            string containerPath = Path.Combine(projectContext.c1(), project.g_2() + target?.Suffix + integrationSuffix + ".vgdbtestcontainer");
             // Rewritten only when content differs, keeping the file's write time stable for
             // unchanged settings.
-            if (!File.Exists(text2) || !File.ReadAllBytes(text2).SequenceEqual(array))
+            if (!File.Exists(containerPath) || !File.ReadAllBytes(containerPath).SequenceEqual(content))
             {
-                Directory.CreateDirectory(Path.GetDirectoryName(text2));
-                File.WriteAllBytes(text2, array);
+                Directory.CreateDirectory(Path.GetDirectoryName(containerPath));
+                File.WriteAllBytes(containerPath, content);
             }
-            containers.Add(new VisualGdbTestContainer(this, projectContext.s, text2, container.TestSetFiles));
+            containers.Add(new VisualGdbTestContainer(this, projectContext.s, containerPath, container.TestSetFiles));
         }
     }
 
@@ -266,27 +265,27 @@ public class VisualGdbTestContainerDiscoverer : ITestContainerDiscoverer
     {
         add
         {
-            EventHandler eventHandler = testContainersUpdated;
-            EventHandler eventHandler2;
+            EventHandler current = testContainersUpdated;
+            EventHandler expected;
             do
             {
-                eventHandler2 = eventHandler;
-                EventHandler value2 = (EventHandler)Delegate.Combine(eventHandler2, value);
-                eventHandler = Interlocked.CompareExchange(ref testContainersUpdated, value2, eventHandler2);
+                expected = current;
+                EventHandler combined = (EventHandler)Delegate.Combine(expected, value);
+                current = Interlocked.CompareExchange(ref testContainersUpdated, combined, expected);
             }
-            while (eventHandler != eventHandler2);
+            while (current != expected);
         }
         remove
         {
-            EventHandler eventHandler = testContainersUpdated;
-            EventHandler eventHandler2;
+            EventHandler current = testContainersUpdated;
+            EventHandler expected;
             do
             {
-                eventHandler2 = eventHandler;
-                EventHandler value2 = (EventHandler)Delegate.Remove(eventHandler2, value);
-                eventHandler = Interlocked.CompareExchange(ref testContainersUpdated, value2, eventHandler2);
+                expected = current;
+                EventHandler remaining = (EventHandler)Delegate.Remove(expected, value);
+                current = Interlocked.CompareExchange(ref testContainersUpdated, remaining, expected);
             }
-            while (eventHandler != eventHandler2);
+            while (current != expected);
         }
     }
 
