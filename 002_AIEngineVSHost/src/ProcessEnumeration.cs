@@ -1,4 +1,5 @@
 using System.Linq;
+using Microsoft.VisualStudio;
 using Microsoft.VisualStudio.Debugger.Interop;
 using VisualGDB;
 
@@ -11,7 +12,7 @@ class LocalProcessEnumHost : ProcessHostBase
 	public override int EnumProcesses(out IEnumDebugProcesses2 ppEnum)
 	{
 		ppEnum = new LocalProcessEnumerator().Initialize(m_Processes);
-		return 0;
+		return VSConstants.S_OK;
 	}
 
 	/// <summary>
@@ -20,14 +21,14 @@ class LocalProcessEnumHost : ProcessHostBase
 	/// </summary>
 	private class LocalProcessEnumerator : ComHelperBase.EnumeratorCOM<IDebugProcess2, DebugProcessCollection, IEnumDebugProcesses2>, IEnumDebugProcesses2
 	{
-		int IEnumDebugProcesses2.Next(uint a, IDebugProcess2[] b, ref uint c)
+		int IEnumDebugProcesses2.Next(uint count, IDebugProcess2[] items, ref uint fetched)
 		{
-			return Next(a, b, ref c);
+			return Next(count, items, ref fetched);
 		}
 
-		int IEnumDebugProcesses2.Skip(uint a)
+		int IEnumDebugProcesses2.Skip(uint count)
 		{
-			return Skip(a);
+			return Skip(count);
 		}
 
 		int IEnumDebugProcesses2.Reset()
@@ -35,17 +36,17 @@ class LocalProcessEnumHost : ProcessHostBase
 			return Reset();
 		}
 
-		int IEnumDebugProcesses2.Clone(out IEnumDebugProcesses2 a)
+		int IEnumDebugProcesses2.Clone(out IEnumDebugProcesses2 clone)
 		{
-			return Clone(out a);
+			return Clone(out clone);
 		}
 
 		/// <summary>
 		/// GetCount reports the total number of processes in the collection through the out value.
 		/// </summary>
-		int IEnumDebugProcesses2.GetCount(out uint a)
+		int IEnumDebugProcesses2.GetCount(out uint count)
 		{
-			return GetCount(out a);
+			return GetCount(out count);
 		}
 	}
 }
@@ -59,7 +60,7 @@ class AttachProcessEnumHost : ProcessHostBase
 	public override int EnumProcesses(out IEnumDebugProcesses2 ppEnum)
 	{
 		ppEnum = new AttachProcessEnumerator().Initialize(m_Processes);
-		return 0;
+		return VSConstants.S_OK;
 	}
 
 	/// <summary>
@@ -67,14 +68,14 @@ class AttachProcessEnumHost : ProcessHostBase
 	/// </summary>
 	private class AttachProcessEnumerator : ComHelperBase.EnumeratorCOM<IDebugProcess2, AttachedProcessCollection, IEnumDebugProcesses2>, IEnumDebugProcesses2
 	{
-		int IEnumDebugProcesses2.Next(uint a, IDebugProcess2[] b, ref uint c)
+		int IEnumDebugProcesses2.Next(uint count, IDebugProcess2[] items, ref uint fetched)
 		{
-			return Next(a, b, ref c);
+			return Next(count, items, ref fetched);
 		}
 
-		int IEnumDebugProcesses2.Skip(uint a)
+		int IEnumDebugProcesses2.Skip(uint count)
 		{
-			return Skip(a);
+			return Skip(count);
 		}
 
 		int IEnumDebugProcesses2.Reset()
@@ -82,14 +83,14 @@ class AttachProcessEnumHost : ProcessHostBase
 			return Reset();
 		}
 
-		int IEnumDebugProcesses2.Clone(out IEnumDebugProcesses2 a)
+		int IEnumDebugProcesses2.Clone(out IEnumDebugProcesses2 clone)
 		{
-			return Clone(out a);
+			return Clone(out clone);
 		}
 
-		int IEnumDebugProcesses2.GetCount(out uint a)
+		int IEnumDebugProcesses2.GetCount(out uint count)
 		{
-			return GetCount(out a);
+			return GetCount(out count);
 		}
 	}
 }
