@@ -391,8 +391,8 @@ internal partial class IdePackageHost : PackageBase, IDisposable
 
 	public IGenericIDEWithGUI Ide => shellHost;
 
-	public IdePackageHost(DTE b, VisualGDBPackageCommon a, sx3 c)
-		: base(b, a)
+	public IdePackageHost(DTE dte, VisualGDBPackageCommon package, sx3 services)
+		: base(dte, package)
 	{
 		registeredItems = new List<RegisteredItem>();
 		Log = new BuildLog();
@@ -403,13 +403,13 @@ internal partial class IdePackageHost : PackageBase, IDisposable
 		ll2.j();
 		// If parsing fails, result stays 0, and the Android tool detection further down is skipped
 		// because it requires 14 or more.
-		int.TryParse(xt3.v1(m_DTE.Version, '.', null), out var result);
+		int.TryParse(xt3.v1(m_DTE.Version, '.', null), out var majorVersion);
 		// The build manager service is required. Without it the constructor throws before any
 		// other setup is done.
-		IVsSolutionBuildManager vsSolutionBuildManager = a.GetService<SVsSolutionBuildManager, IVsSolutionBuildManager>() ?? throw new Exception("Could not get solution build manager");
+		IVsSolutionBuildManager vsSolutionBuildManager = package.GetService<SVsSolutionBuildManager, IVsSolutionBuildManager>() ?? throw new Exception("Could not get solution build manager");
 		this.buildManagerWatcher = new BuildManagerWatcher(vsSolutionBuildManager, this);
 		base.m_Package.ProjectLoadMonitor.b_2 += new Action(Log.k);
-		this.Debugger = new DebuggerIntegration(a, this, c);
+		this.Debugger = new DebuggerIntegration(package, this, services);
 		this.EditorEvents = new EditorEventHandler(this);
 		this.shortcutProvider = new CustomShortcutProvider(this.EditorEvents, this);
 		g85.z2 = "VisualGDB";
@@ -448,13 +448,13 @@ internal partial class IdePackageHost : PackageBase, IDisposable
 			PopupServices.g4(null, true)?.SetValue("Loaded", 1);
 			// The workaround is skipped only when DisableVAXWorkarounds is a non-zero integer. A
 			// missing key or a value of another type leaves it enabled.
-			bool workaroundsDisabled = registryKey != null && registryKey.GetValue("DisableVAXWorkarounds") is int num && num != 0;
+			bool workaroundsDisabled = registryKey != null && registryKey.GetValue("DisableVAXWorkarounds") is int disableValue && disableValue != 0;
 			if (!workaroundsDisabled)
 			{
-				string text2 = nt2.e().d(m_DTE, m_DTE.MainWindow.HWnd);
-				if (text2 != null)
+				string workaroundError = nt2.e().d(m_DTE, m_DTE.MainWindow.HWnd);
+				if (workaroundError != null)
 				{
-					ErrorReporter.b("Failed to install a workaround for VAX compatibility issues: " + text2);
+					ErrorReporter.b("Failed to install a workaround for VAX compatibility issues: " + workaroundError);
 				}
 			}
 		}
@@ -476,7 +476,7 @@ internal partial class IdePackageHost : PackageBase, IDisposable
 		}
 		projectWatcher = new ProjectWatcher(this);
 		base.m_Package.DocumentManager.p();
-		base.m_Package.RegisterLanguageServices(b);
+		base.m_Package.RegisterLanguageServices(dte);
 		base.m_Package.CheckoutFeaturesAndShowWelcomeMessages();
 		using (Diagnostics2.u.d("Checking fonts/colors", -1))
 		{
@@ -518,7 +518,7 @@ internal partial class IdePackageHost : PackageBase, IDisposable
 		{
 			f32.i(false, true);
 		}
-		if (IsAndroidEnabled && result >= 14)
+		if (IsAndroidEnabled && majorVersion >= 14)
 		{
 			DetectAndroidTools(settings);
 		}
@@ -534,13 +534,13 @@ internal partial class IdePackageHost : PackageBase, IDisposable
 		// tolerate null.
 		try
 		{
-			languageProvider = new ClangLanguageProvider(a, this);
-			CodingEngine = new AiEngine((hg5)PopupServices.e.l(), Ide, (y61)null, PopupServices.f4("AIEngine"), (LanguageProviderBase)languageProvider, jr5.VisualStudio);
+			languageProvider = new ClangLanguageProvider(package, this);
+			CodingEngine = new AiEngine(PopupServices.e.l(), Ide, (y61)null, PopupServices.f4("AIEngine"), languageProvider, jr5.VisualStudio);
 			// The built-in client is added before the profiles loaded from disk.
 			CodingEngine.j.l(new EvaluationModelProvider());
 			LoadServiceProfiles(CodingEngine.j, PopupServices.f4("AIEngine"));
 			// The engine is subscribed to the same project-load event as the build log, which was
-			// hooked earlier at line 396.
+			// hooked earlier in this constructor.
 			base.m_Package.ProjectLoadMonitor.b_2 += this.CodingEngine.o1;
 		}
 		catch (Exception ex)
@@ -549,27 +549,27 @@ internal partial class IdePackageHost : PackageBase, IDisposable
 		}
 	}
 
-	private static void LoadServiceProfiles(iq4 a, string b)
+	private static void LoadServiceProfiles(iq4 services, string engineDirectory)
 	{
 		// A missing ServiceProfiles folder gives no profiles.
-		string folder = Path.Combine(b, "ServiceProfiles");
+		string folder = Path.Combine(engineDirectory, "ServiceProfiles");
 		string[] files = Directory.Exists(folder) ? Directory.GetFiles(folder, "*.aiservice") : new string[0];
-		foreach (string text in files)
+		foreach (string profileFile in files)
 		{
 			// A profile that fails to load is skipped silently, and the remaining files are still
 			// processed.
 			try
 			{
-				AIServiceClientProfile aIServiceClientProfile = XmlTools.LoadObject<AIServiceClientProfile>(text);
-				if (aIServiceClientProfile.Inherit != null)
+				AIServiceClientProfile profile = XmlTools.LoadObject<AIServiceClientProfile>(profileFile);
+				if (profile.Inherit != null)
 				{
 					// The base profile is resolved as a sibling file named after Inherit plus
 					// ".aiservice". Only one level is imported here, because the base's own
 					// Inherit is not followed.
-					AIServiceClientProfile baseProfile = XmlTools.LoadObject<AIServiceClientProfile>(Path.Combine(Path.GetDirectoryName(text), aIServiceClientProfile.Inherit + ".aiservice"));
-					aIServiceClientProfile.ImportBaseProfile(baseProfile);
+					AIServiceClientProfile baseProfile = XmlTools.LoadObject<AIServiceClientProfile>(Path.Combine(Path.GetDirectoryName(profileFile), profile.Inherit + ".aiservice"));
+					profile.ImportBaseProfile(baseProfile);
 				}
-				a.l(new a84(aIServiceClientProfile));
+				services.l(new a84(profile));
 			}
 			catch
 			{
@@ -588,12 +588,12 @@ internal partial class IdePackageHost : PackageBase, IDisposable
 		HandleActiveProjectChange(base.m_Package.CommandManager.CurrentStartupProject);
 	}
 
-	private Assembly ResolveAssembly(object b, ResolveEventArgs a)
+	private Assembly ResolveAssembly(object sender, ResolveEventArgs args)
 	{
 		// The comma in each prefix matches only the full display name, such as "Name,
 		// Version=...". It does not match other assemblies whose names merely start with the same
 		// text.
-		if (a.Name?.StartsWith("DravidorProfiler,") == true || a.Name?.StartsWith("VisualGDBProjectHelpers,") == true)
+		if (args.Name?.StartsWith("DravidorProfiler,") == true || args.Name?.StartsWith("VisualGDBProjectHelpers,") == true)
 		{
 			return typeof(AboutWindow).Assembly;
 		}
