@@ -52,38 +52,38 @@ internal partial class IdePackageHost : PackageBase, System.IDisposable {
         CppProjectEngine.GUI.Legacy.PreprocessorLensControl.ActivateControl = new CppProjectEngine.GUI.Legacy.PreprocessorLensControl.ActivateControlHandler(wiring.ActivatePreprocessorLens);
         gdbSessionWindow.ControlCreated += new ToolWindowControl<ToolWindowHost<VisualGDB.GUI.Portable.Debugging.GDBSessionToolControl.ModelImpl>, VisualGDB.VSPackage.GDBSessionToolWindow, VisualGDB.GUI.Portable.Debugging.GDBSessionActivationReason>.ControlCreatedHandler(wiring.OnGdbSessionCreated);
         // Each window is added to registeredItems right after its handler is attached.
-        this.registeredItems.Add((RegisteredItem)gdbSessionWindow);
+        this.registeredItems.Add(gdbSessionWindow);
         this.logCatWindow.ControlCreated += new ToolWindowControl<LogCatControl, VisualGDB.VSPackage.LogCatToolWindow, ToolWindowActivationReason>.ControlCreatedHandler(wiring.OnLogCatCreated);
-        this.registeredItems.Add((RegisteredItem)this.logCatWindow);
+        this.registeredItems.Add(this.logCatWindow);
         hardwareRegistersWindow.ControlCreated += new ToolWindowControl<VisualGDB.Add_In.Tool_Windows.WPF.HardwareRegisters.HardwareRegistersToolControl, VisualGDB.VSPackage.EmbeddedRegistersToolWindow, VisualGDB.Add_In.Tool_Windows.WPF.HardwareRegisters.HardwareRegistersActivationReason>.ControlCreatedHandler(wiring.OnHardwareRegistersCreated);
-        this.registeredItems.Add((RegisteredItem)hardwareRegistersWindow);
+        this.registeredItems.Add(hardwareRegistersWindow);
         this.realTimeWatchWindow.ControlCreated += new ToolWindowControl<VisualGDB.GUI.AdvancedAnalysis.GUI.AdvancedAnalysis.RealTimeWatch.RealTimeWatchToolControl, VisualGDB.VSPackage.RealTimeWatchToolWindow, VisualGDB.GUI.AdvancedAnalysis.GUI.RealTimeWatchActivationReason>.ControlCreatedHandler(wiring.OnRealTimeWatchCreated);
-        this.registeredItems.Add((RegisteredItem)this.realTimeWatchWindow);
+        this.registeredItems.Add(this.realTimeWatchWindow);
         integrationTestWindow.ControlCreated += new ToolWindowControl<VisualGDB.WPF.IntegrationTests.IntegrationTestStatusToolControl, VisualGDB.VSPackage.EmbeddedIntegrationTestToolWindow, VisualGDB.WPF.IntegrationTests.IntegrationTestActivationReason>.ControlCreatedHandler(wiring.OnIntegrationTestsCreated);
-        this.registeredItems.Add((RegisteredItem)integrationTestWindow);
+        this.registeredItems.Add(integrationTestWindow);
         chronometerWindow.ControlCreated += new ToolWindowControl<VisualGDB.Add_In.Tool_Windows.WPF.ChronometerToolControl, VisualGDB.VSPackage.ChronometerToolWindow, VisualGDB.Add_In.Tool_Windows.WPF.ChronometerActivationReason>.ControlCreatedHandler(wiring.OnChronometerCreated);
-        this.registeredItems.Add((RegisteredItem)chronometerWindow);
+        this.registeredItems.Add(chronometerWindow);
         liveTracingWindow.ControlCreated += new ToolWindowControl<VisualGDB.Add_In.Tool_Windows.WPF.LiveTracingToolControl, VisualGDB.VSPackage.LiveTracingToolWindow, VisualGDB.GUI.Portable.Analysis.HardwareTracingActivationReason>.ControlCreatedHandler(wiring.OnLiveTracingCreated);
-        this.registeredItems.Add((RegisteredItem)liveTracingWindow);
+        this.registeredItems.Add(liveTracingWindow);
         this.rawTerminalWindow.ControlCreated += new ToolWindowControl<ToolWindowHost<DravidorDevGUI.Terminal.LowLevel.LowLevelTerminalToolControl.ModelImpl>, VisualGDB.VSPackage.RawTerminalToolWindow, DravidorDevGUI.Terminal.LowLevel.RawTerminalActivationReason>.ControlCreatedHandler(wiring.OnRawTerminalCreated);
-        this.registeredItems.Add((RegisteredItem)this.rawTerminalWindow);
+        this.registeredItems.Add(this.rawTerminalWindow);
         profilerWindow.ControlCreated += new ToolWindowControl<ProfilerControl, VisualGDB.VSPackage.ProfilerToolWindow, VisualGDB.Add_In.Tool_Windows.ProfilerActivationReason>.ControlCreatedHandler(wiring.OnProfilerCreated);
-        this.registeredItems.Add((RegisteredItem)profilerWindow);
+        this.registeredItems.Add(profilerWindow);
         this.liveWatchWindow.ControlCreated += new ToolWindowControl<VisualGDB.GUI.AdvancedAnalysis.GUI.LiveWatch.LiveWatchToolControl, VisualGDB.VSPackage.LiveWatchToolWindow, VisualGDB.GUI.AdvancedAnalysis.LiveWatch.LiveWatchActivationReason>.ControlCreatedHandler(wiring.OnLiveWatchCreated);
-        this.registeredItems.Add((RegisteredItem)this.liveWatchWindow);
+        this.registeredItems.Add(this.liveWatchWindow);
         visualWatchWindow.ControlCreated += new ToolWindowControl<VisualGDB.GUI.AdvancedAnalysis.GUI.AdvancedAnalysis.VisualWatch.VisualWatchToolControl, VisualGDB.VSPackage.VisualWatchToolWindow, VisualGDB.GUI.AdvancedAnalysis.GUI.AdvancedAnalysis.VisualWatch.VisualWatchActivationReason>.ControlCreatedHandler(wiring.OnVisualWatchCreated);
-        this.registeredItems.Add((RegisteredItem)visualWatchWindow);
+        this.registeredItems.Add(visualWatchWindow);
         sshConsoleWindow.ControlCreated += new ToolWindowControl<SshConsoleControl, VisualGDB.VSPackage.SSHChannelToolWindow, VisualGDB.Add_In.SSHConsoleActivationReason>.ControlCreatedHandler(wiring.OnSshChannelCreated);
-        this.registeredItems.Add((RegisteredItem)sshConsoleWindow);
+        this.registeredItems.Add(sshConsoleWindow);
         Log.AddEntryListener(new System.EventHandler<BuildLog.BuildLogEntry>(wiring.OnBuildLogEntry));
         // RegisterAll adds the console registrations to the same list.
         ConsoleWindows.RegisterAll(this.registeredItems);
         // The combined console is wired after RegisterAll, so it is added to registeredItems after
         // the console windows.
         this.combinedConsoleWindow.ControlCreated += new ToolWindowControl<ToolWindowHost<VisualGDB.GUI.Portable.ToolWindows.CombinedOutputToolControl.ControllerImpl>, VisualGDB.VSPackage.CombinedConsoleToolWindow, VisualGDB.GUI.Portable.ToolWindows.ConsoleActivationReason>.ControlCreatedHandler(wiring.OnCombinedConsoleCreated);
-        this.registeredItems.Add((RegisteredItem)this.combinedConsoleWindow);
+        this.registeredItems.Add(this.combinedConsoleWindow);
         pioDebuggerWindow.ControlCreated += new ToolWindowControl<VisualGDB.Integration.RaspberryPi.GUI.RaspberryPi.PIO.PIODebuggerToolControl, VisualGDB.VSPackage.PIODebuggerToolWindow, VisualGDB.Integration.RaspberryPi.GUI.RaspberryPi.PIO.PIODebuggerActivationReason>.ControlCreatedHandler(wiring.OnPioDebuggerCreated);
-        this.registeredItems.Add((RegisteredItem)pioDebuggerWindow);
+        this.registeredItems.Add(pioDebuggerWindow);
         // Commands, editor services and debugger services are initialized only after all tool
         // windows exist, so they can refer to these fields.
         InitializeCommands(common);
@@ -385,7 +385,7 @@ internal partial class IdePackageHost : PackageBase, System.IDisposable {
                 if (marshalled) {
                     System.Runtime.InteropServices.Marshal.DestroyStructure(buffer, typeof(Microsoft.VisualStudio.Shell.Interop.VsDebugTargetInfo));
                 }
-                if (buffer != (nint)System.IntPtr.Zero) {
+                if (buffer != System.IntPtr.Zero) {
                     System.Runtime.InteropServices.Marshal.FreeCoTaskMem(buffer);
                 }
             }
@@ -400,7 +400,7 @@ internal partial class IdePackageHost : PackageBase, System.IDisposable {
         // The command may not exist yet. The value must be a boxed bool, otherwise the cast
         // throws.
         if (this.debugFlagCommand != null) {
-            ((CommandItem)this.debugFlagCommand).Checked = (bool)value;
+            this.debugFlagCommand.Checked = (bool)value;
         }
     }
 }
