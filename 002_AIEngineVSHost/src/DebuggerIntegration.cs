@@ -322,12 +322,12 @@ internal class DebuggerIntegration : PackageServiceBase, IDisposable
 
 	public VisualGDBProjectSettings2 GetProjectSettings()
 	{
-		EnvDTE.Project p = m_Core.Project;
+		EnvDTE.Project project = m_Core.Project;
 
-		if (p == null)
+		if (project == null)
 			return null;
 
-		ProjectConfigHelper.TryLoadSettings(m_Core.Dte, p, out VisualGDBProjectSettings2 Settings);
+		ProjectConfigHelper.TryLoadSettings(m_Core.Dte, project, out VisualGDBProjectSettings2 Settings);
 		return Settings;
 	}
 
@@ -526,11 +526,11 @@ internal class DebuggerIntegration : PackageServiceBase, IDisposable
 
 				// The expression is expected to return "thread:frame". For example, "3:0" gives
 				// ThreadID 3 and FrameID 0. Any missing part or parse failure gives -1 for both.
-				var strs = m_Core.Dte.Debugger.GetExpression("$FRAMEANDTHREAD", false, -1)?.Value?.Split(':');
-				if (strs == null || strs.Length < 2)
+				var parts = m_Core.Dte.Debugger.GetExpression("$FRAMEANDTHREAD", false, -1)?.Value?.Split(':');
+				if (parts == null || parts.Length < 2)
 					return new FrameAndThreadIDs { ThreadID = -1, FrameID = -1 };
 
-				return new FrameAndThreadIDs { ThreadID = int.Parse(strs[0]), FrameID = int.Parse(strs[1]) };
+				return new FrameAndThreadIDs { ThreadID = int.Parse(parts[0]), FrameID = int.Parse(parts[1]) };
 			}
 			catch
 			{
@@ -666,10 +666,10 @@ internal class DebuggerIntegration : PackageServiceBase, IDisposable
 		return new BreakpointSuspension(m_Core);
 	}
 
-	public object OpenToolWindow(ToolWindowKind wnd)
+	public object OpenToolWindow(ToolWindowKind kind)
 	{
 		object ret = null;
-		switch (wnd)
+		switch (kind)
 		{
 			case ToolWindowKind.MemoryExplorer:
 				m_Core.memoryExplorerWindow.Invoke((MemoryExplorerToolControl c) => ret = c.Controller, ToolWindowActivationMode.Activate);
@@ -691,13 +691,13 @@ internal class DebuggerIntegration : PackageServiceBase, IDisposable
 					// The disassembly window is created through reflection on a service located by
 					// GUID. CreateDisassemblyWindow returns its window through the single out
 					// argument in args[0].
-					var obj = new Microsoft.VisualStudio.Shell.ServiceProvider((Microsoft.VisualStudio.OLE.Interop.IServiceProvider)m_Core.Dte).GetService(new Guid("C237820F-D3E3-41E5-836B-AD3E964E23AB")) ?? throw new Exception("Failed to locate the disassembly window provider");
-					var method = obj.GetType().GetMethod("CreateDisassemblyWindow");
+					var provider = new Microsoft.VisualStudio.Shell.ServiceProvider((Microsoft.VisualStudio.OLE.Interop.IServiceProvider)m_Core.Dte).GetService(new Guid("C237820F-D3E3-41E5-836B-AD3E964E23AB")) ?? throw new Exception("Failed to locate the disassembly window provider");
+					var method = provider.GetType().GetMethod("CreateDisassemblyWindow");
 					if (method == null)
 						throw new Exception("Failed to locate the CreateDisassemblyWindow() method");
 
 					object[] args = { null };
-					method.Invoke(obj, args);
+					method.Invoke(provider, args);
 					var disassembly = new DisassemblyWindowHost(args[0] ?? throw new Exception("Failed to create the disassembly window"), this);
 					disassembly.Show2();
 					return disassembly;
@@ -712,8 +712,8 @@ internal class DebuggerIntegration : PackageServiceBase, IDisposable
 
 		// Factories may hand back a host wrapper. Callers always receive the inner control
 		// instead.
-		if (ret is IToolWindowLifecycle wr)
-			ret = wr.GetInnerControlObject();
+		if (ret is IToolWindowLifecycle lifecycle)
+			ret = lifecycle.GetInnerControlObject();
 
 		return ret;
 	}
@@ -806,9 +806,9 @@ internal class DebuggerIntegration : PackageServiceBase, IDisposable
 		return null;
 	}
 
-	public void ApplyDocumentFilter(Predicate<string> done)
+	public void ApplyDocumentFilter(Predicate<string> keep)
 	{
-		DteHelpers.ApplyDocumentFilter(m_Core.Dte, done);
+		DteHelpers.ApplyDocumentFilter(m_Core.Dte, keep);
 	}
 
 	public ICompletionCache CacheStore => m_CompletionCache;
@@ -877,9 +877,9 @@ internal class DebuggerIntegration : PackageServiceBase, IDisposable
 	public IMemoryView ShowAdvancedMemory(int resourceId)
 	{
 		var view = m_Package.ShowAdvancedToolWindow<AdvancedMemoryToolControl, AdvancedMemoryToolWindow>(resourceId);
-		var ls = sessionManager?.ActiveSession;
-		if (ls != null)
-			ls.IsMemoryViewOpened = true;
+		var activeSession = sessionManager?.ActiveSession;
+		if (activeSession != null)
+			activeSession.IsMemoryViewOpened = true;
 
 		// The accessor is null when no session is active. The view is then attached without memory
 		// access.
@@ -912,8 +912,8 @@ internal class DebuggerIntegration : PackageServiceBase, IDisposable
 
 	public bool RunWithWaitDialog(ThreadStart routine, string title, string message, bool allowCancel, ThreadStart cancel)
 	{
-		Exception atf = null;
-		IVsThreadedWaitDialog2 wd = null;
+		Exception routineError = null;
+		IVsThreadedWaitDialog2 waitDialog = null;
 		try
 		{
 			// This runs only on the main thread, which owns the wait dialog. From any other thread
@@ -921,35 +921,35 @@ internal class DebuggerIntegration : PackageServiceBase, IDisposable
 			if (!IsMainThread)
 				return false;
 
-			m_Package.GetService<SVsThreadedWaitDialogFactory, IVsThreadedWaitDialogFactory>().CreateInstance(out wd);
-			wd.StartWaitDialog(title, message, null, null, null, 0, allowCancel, true);
+			m_Package.GetService<SVsThreadedWaitDialogFactory, IVsThreadedWaitDialogFactory>().CreateInstance(out waitDialog);
+			waitDialog.StartWaitDialog(title, message, null, null, null, 0, allowCancel, true);
 
-			System.Threading.Thread th = new System.Threading.Thread(() =>
+			System.Threading.Thread worker = new System.Threading.Thread(() =>
 			{
 				try
 				{
 					routine();
 				}
-				catch (Exception x) { atf = x; }
+				catch (Exception x) { routineError = x; }
 			});
 
 			// The routine runs on its own STA thread while this thread polls every 100 ms for
 			// cancellation.
-			th.SetApartmentState(ApartmentState.STA);
+			worker.SetApartmentState(ApartmentState.STA);
 
-			th.Start();
+			worker.Start();
 
-			while (!th.Join(100))
+			while (!worker.Join(100))
 			{
-				wd.HasCanceled(out var rq);
-				if (rq)
+				waitDialog.HasCanceled(out var canceled);
+				if (canceled)
 				{
 					// A supplied cancel callback takes precedence. Otherwise the worker thread is
 					// aborted. The loop then stops waiting whether or not the worker has ended.
 					if (cancel != null)
 						cancel();
 					else
-						th.Abort();
+						worker.Abort();
 
 					break;
 				}
@@ -957,8 +957,8 @@ internal class DebuggerIntegration : PackageServiceBase, IDisposable
 
 			// An exception from the routine is rethrown here, wrapped, so the caller sees it on
 			// the main thread.
-			if (atf != null)
-				throw new TargetInvocationException(atf);
+			if (routineError != null)
+				throw new TargetInvocationException(routineError);
 
 			return true;
 		}
@@ -966,8 +966,8 @@ internal class DebuggerIntegration : PackageServiceBase, IDisposable
 		{
 			// Any other failure returns false, unless the routine had already failed; that failure
 			// still propagates.
-			if (atf != null)
-				throw new TargetInvocationException(atf);
+			if (routineError != null)
+				throw new TargetInvocationException(routineError);
 
 			return false;
 		}
@@ -977,8 +977,8 @@ internal class DebuggerIntegration : PackageServiceBase, IDisposable
 			// hide the real outcome.
 			try
 			{
-				if (wd != null)
-					wd.EndWaitDialog(out var rq);
+				if (waitDialog != null)
+					waitDialog.EndWaitDialog(out var canceled);
 			}
 			catch { }
 		}
@@ -1611,7 +1611,7 @@ internal class DebuggerIntegration : PackageServiceBase, IDisposable
 		List<EnvDTE.Breakpoint> Disabled;
 		bool isDisposed;
 
-		public BreakpointSuspension(IdePackageHost c)
+		public BreakpointSuspension(IdePackageHost core)
 		{
 			Disabled = new List<EnvDTE.Breakpoint>();
 			// Breakpoints are disabled on the main thread. If Dispose runs first, the flag
@@ -1623,7 +1623,7 @@ internal class DebuggerIntegration : PackageServiceBase, IDisposable
 
 				try
 				{
-					foreach (EnvDTE.Breakpoint b in c.Dte.Debugger.Breakpoints)
+					foreach (EnvDTE.Breakpoint b in core.Dte.Debugger.Breakpoints)
 						if (b.Enabled)
 						{
 							Disabled.Add(b);
@@ -1692,9 +1692,9 @@ internal class DebuggerIntegration : PackageServiceBase, IDisposable
 				?? throw new Exception("Failed to find the FindCodeContext() method");
 			// The code-context array is built with the element type reflected from
 			// FindCodeContext's second parameter, since that type is known only at run time.
-			var pc = Array.CreateInstance(findCodeContextMethod.GetParameters()[1].ParameterType.GetElementType(), 1);
+			var codeContexts = Array.CreateInstance(findCodeContextMethod.GetParameters()[1].ParameterType.GetElementType(), 1);
 
-			object[] args = { ctx, pc, 1, 0 };
+			object[] args = { ctx, codeContexts, 1, 0 };
 			// A zero result means no code context was found for the address, and nothing is shown.
 			if ((int)findCodeContextMethod.Invoke(m_WrappedObject, args) == 0)
 				return;
