@@ -835,7 +835,7 @@ internal class DebuggerIntegration : PackageServiceBase, IDisposable
 	{
 		// 0x108 is the standard Tools.Options command. The options-page GUID is passed as its
 		// argument.
-		CommandID CmdOptionsPage = new CommandID(VSConstants.GUID_VSStandardCommandSet97, 0x108);
+		CommandID CmdOptionsPage = new CommandID(VSConstants.GUID_VSStandardCommandSet97, VSConstants.cmdidToolsOptions);
 		var mcs = m_Package.GetService<IMenuCommandService, MenuCommandService>();
 		string toInvoke;
 		switch (page)
@@ -1751,7 +1751,7 @@ internal class DebuggerIntegration : PackageServiceBase, IDisposable
 			const int FALSE = 0;
 			// This shell property reports whether the IDE is in a modal state. Any non-zero value
 			// counts as modal.
-			const int ShellModalStatePropertyId = -9058;
+			const int ShellModalStatePropertyId = (int)__VSSPROPID4.VSSPROPID_IsModal;
 
 			return ErrorHandler.Succeeded(m_Shell.GetProperty(ShellModalStatePropertyId, out state)) && Convert.ToInt32(state) != FALSE;
 		}
