@@ -22,9 +22,9 @@ public class ServiceRegistry
     public void Publish<PropType>(PropType service) where PropType : class
     {
         _properties[typeof(PropType)] = service;
-        foreach (Delegate a in _dels_action_PropType.GetOrDefault(typeof(PropType)).EnsureNotNull())
+        foreach (Delegate subscriber in _subscribers.GetOrDefault(typeof(PropType)).EnsureNotNull())
         {
-            a.DynamicInvoke(new object[] { service });
+            subscriber.DynamicInvoke(new object[] { service });
         }
     }
 
@@ -39,7 +39,7 @@ public class ServiceRegistry
     /// </summary>
     public void Subscribe<PropType>(ServiceCallback<PropType> callback, bool Now = true) where PropType : class
     {
-        _dels_action_PropType.GetOrInsertNew(typeof(PropType)).Add(callback);
+        _subscribers.GetOrInsertNew(typeof(PropType)).Add(callback);
         if (Now)
             callback(Get<PropType>());
     }
@@ -98,7 +98,7 @@ public class ServiceRegistry
         return tp;
     }
 
-    private readonly Dictionary<Type, List<Delegate>> _dels_action_PropType = new Dictionary<Type, List<Delegate>>();
+    private readonly Dictionary<Type, List<Delegate>> _subscribers = new Dictionary<Type, List<Delegate>>();
     private readonly Dictionary<Type, object> _properties = new Dictionary<Type, object>();
 
     /// <summary>
@@ -109,16 +109,16 @@ public class ServiceRegistry
     {
         if (tb.Properties.ContainsProperty(typeof(ServiceRegistry)))
         {
-            var tp = tb.Properties.GetProperty(typeof(ServiceRegistry)) as ServiceRegistry;
-            if (tp != null)
-                return tp;
+            var existing = tb.Properties.GetProperty(typeof(ServiceRegistry)) as ServiceRegistry;
+            if (existing != null)
+                return existing;
 
             tb.Properties.RemoveProperty(typeof(ServiceRegistry));
         }
 
-        var tp2 = new ServiceRegistry();
-        tb.Properties.AddProperty(typeof(ServiceRegistry), tp2);
-        return tp2;
+        var registry = new ServiceRegistry();
+        tb.Properties.AddProperty(typeof(ServiceRegistry), registry);
+        return registry;
     }
 
     public delegate void ServiceCallback<TService>(TService service);
@@ -211,9 +211,9 @@ class ViewHostElementManager : ObservableChildContainer
 
             // Containers that show per-line content get a tracker that keeps their rows aligned
             // with the visible text lines.
-            var tlc = el as ITextLineContainer;
-            if (tlc != null)
-                new LineLayoutTracker(Host.TextView, tlc);
+            var lineContainer = el as ITextLineContainer;
+            if (lineContainer != null)
+                new LineLayoutTracker(Host.TextView, lineContainer);
         }
 
         return new ElementRegistration(this, el);
@@ -290,23 +290,23 @@ class ViewHostElementManager : ObservableChildContainer
 
         void TextBuffer_Changed(object sender, TextContentChangedEventArgs e)
         {
-            List<LineCountChange> d = null;
+            List<LineCountChange> lineCountChanges = null;
 
             foreach (var x in e.Changes)
                 if (x.LineCountDelta != 0)
                 {
-                    if (d == null)
-                        d = new List<LineCountChange>();
+                    if (lineCountChanges == null)
+                        lineCountChanges = new List<LineCountChange>();
                     // StartsOutside is true when the change begins at column 0 of its old line,
                     // e.g. a line inserted above line 10 rather than split inside it.
-                    var l = e.Before.GetLineFromPosition(x.OldSpan.Start);
-                    if (l != null)
-                        d.Add(new LineCountChange { FirstLine = l.LineNumber, AddedLines = x.LineCountDelta, StartsOutside = (x.OldSpan.Start - (int)l.Start == 0) });
+                    var oldLine = e.Before.GetLineFromPosition(x.OldSpan.Start);
+                    if (oldLine != null)
+                        lineCountChanges.Add(new LineCountChange { FirstLine = oldLine.LineNumber, AddedLines = x.LineCountDelta, StartsOutside = (x.OldSpan.Start - (int)oldLine.Start == 0) });
                 }
 
-            if (d != null)
+            if (lineCountChanges != null)
             {
-                CacheLayout(d.ToArray());
+                CacheLayout(lineCountChanges.ToArray());
                 // Forces the next layout event to recompute even if the viewport has not moved.
                 _LastViewportTop = -1;
             }
@@ -326,7 +326,7 @@ class ViewHostElementManager : ObservableChildContainer
         /// Maps each visible line to the container's coordinates and reports only when the list
         /// changed or line-count changes are passed in.
         /// </summary>
-        void CacheLayout(params LineCountChange[] d)
+        void CacheLayout(params LineCountChange[] lineCountChanges)
         {
             if (_Disposed)
                 return;
@@ -392,8 +392,8 @@ class ViewHostElementManager : ObservableChildContainer
                     Updated = true;
                 }
 
-                if (Updated || d != null)
-                    _translator.OnDocumentLayoutChanged(d, _CachedLines.ToArray());
+                if (Updated || lineCountChanges != null)
+                    _translator.OnDocumentLayoutChanged(lineCountChanges, _CachedLines.ToArray());
             }
             catch (Exception ex)
             {
