@@ -135,19 +135,19 @@ class ProfilerReportPane : ProfilerReportViewerBase<VisualGDB.WPF.Profiler.Profi
     public ProfilerReportPane(System.IServiceProvider serviceProvider)
         : base(serviceProvider, typeof(ProfilerReportToolWindow), ReportFileExtension)
     {
-        ProfilerReportService.GoToLocation += FunctionTreeViewer_DoubleClicked;
+        ProfilerReportService.GoToLocation += OnGoToLocation;
     }
 
-    private void FunctionTreeViewer_DoubleClicked(FunctionTreeViewer sender, AddressInfo action)
+    private void OnGoToLocation(FunctionTreeViewer sender, AddressInfo location)
     {
-        if (!string.IsNullOrEmpty(action.SourceFile))
+        if (!string.IsNullOrEmpty(location.SourceFile))
         {
             try
             {
                 // The source line is zero-based here and the editor's is one-based, so 0 opens
                 // line 1. Failures to open the file are swallowed so that a double-click never
                 // raises.
-                PopupServices.VisualGDBPackageImpl.DTE_TryGetOrAttachIfNeeded()?.OpenFileAndGoToLine(action.SourceFile, action.LineNumber + 1, -1, VisualGDB.SourceOpenMode.Default);
+                PopupServices.VisualGDBPackageImpl.DTE_TryGetOrAttachIfNeeded()?.OpenFileAndGoToLine(location.SourceFile, location.LineNumber + 1, -1, VisualGDB.SourceOpenMode.Default);
             }
             catch
             {
