@@ -53,10 +53,10 @@ class PackageBase
 		return settings;
 	}
 
-	protected void HandleActiveProjectChange(ProjectCommandRouter.StartupProjectInfo apc)
+	protected void HandleActiveProjectChange(ProjectCommandRouter.StartupProjectInfo startupProject)
 	{
-		Project = apc.Project;
-		m_Hierarchy = apc.Hierarchy;
+		Project = startupProject.Project;
+		m_Hierarchy = startupProject.Hierarchy;
 		HandleActiveProjectChange();
 	}
 
@@ -91,11 +91,11 @@ class PackageBase
 		}
 	}
 
-	protected void RaiseOnHierarchyChanged(IVsHierarchy ip)
+	protected void RaiseOnHierarchyChanged(IVsHierarchy hierarchy)
 	{
 		// Subscribers are notified on every call; the reload below runs only when the solution
 		// configuration name changes.
-		OnHierarchyChanged?.Invoke(ip);
+		OnHierarchyChanged?.Invoke(hierarchy);
 		var sln = m_DTE.Solution;
 		if (sln == null)
 			return;
