@@ -67,18 +67,18 @@ class DeadlockDetector : IDisposable, IDeadlockInfoProvider
 
 	void ThreadMethod()
 	{
-		int iterations = 0;
+		int overdueChecks = 0;
 		while (!m_Exit.WaitOne(GetCheckInterval()))
 		{
 			if (PopupServices.Preferences.Get().Common.Other.DeadlockCheckTimeout == 0)
 				continue;
 			if (LastActivityTime.GetElapsedMilliseconds() > PopupServices.Preferences.Get().Common.Other.DeadlockCheckTimeout)
-				iterations++;
+				overdueChecks++;
 			else
-				iterations = 0;
+				overdueChecks = 0;
 			// Two consecutive overdue checks are needed, so a single slow check does not trigger a
 			// report.
-			if (iterations < 2)
+			if (overdueChecks < 2)
 				continue;
 			var st = GetUpdatedStackTrace();
 			if (st == null)
