@@ -64,14 +64,14 @@ class TestHostTitleUpdater : IDisposable
 
 			if (dte.Debugger.CurrentMode == dbgDebugMode.dbgDesignMode)
 			{
-				var gdbToolWindowInstance = VisualGDBPackageCommon.ProvideActiveInstance(true)?.Initialized ?? false;
-				if (gdbToolWindowInstance)
+				var packageInitialized = VisualGDBPackageCommon.ProvideActiveInstance(true)?.Initialized ?? false;
+				if (packageInitialized)
 				{
 					// The tool window is looked up by its GUID in braces and hidden only while in
 					// design mode.
-					var w = dte.Windows.Item("{" + typeof(GDBSessionToolWindow).GUID.ToString() + "}");
-					if (w != null && w.Visible)
-						w.Visible = false;
+					var sessionWindow = dte.Windows.Item("{" + typeof(GDBSessionToolWindow).GUID.ToString() + "}");
+					if (sessionWindow != null && sessionWindow.Visible)
+						sessionWindow.Visible = false;
 				}
 			}
 		}
