@@ -563,13 +563,13 @@ internal interface IComPersistence
     /// HRESULT.
     /// </summary>
     [PreserveSig]
-    int Read(int callType, IntPtr taskCaller, int tickCount, IntPtr interfaceInfo);
+    int HandleInComingCall(int callType, IntPtr taskCaller, int tickCount, IntPtr interfaceInfo);
 
     [PreserveSig]
-    int Write(IntPtr taskCallee, int tickCount, int rejectType);
+    int RetryRejectedCall(IntPtr taskCallee, int tickCount, int rejectType);
 
     [PreserveSig]
-    int Seek(IntPtr taskCallee, int tickCount, int pendingType);
+    int MessagePending(IntPtr taskCallee, int tickCount, int pendingType);
 }
 
 public interface StartupProjectListener
