@@ -526,25 +526,25 @@ class ProjectTracker : IDisposable, IVsUpdateSolutionEvents, IMultiProjectInform
     {
         add
         {
-            var n = solutionClosed;
+            var current = solutionClosed;
             while (true)
             {
-                var n2 = n;
-                var n3 = (EventHandler)Delegate.Combine(n2, value);
-                n = Interlocked.CompareExchange(ref solutionClosed, n3, n2);
-                if (n == n2)
+                var expected = current;
+                var updated = (EventHandler)Delegate.Combine(expected, value);
+                current = Interlocked.CompareExchange(ref solutionClosed, updated, expected);
+                if (current == expected)
                     break;
             }
         }
         remove
         {
-            var n = solutionClosed;
+            var current = solutionClosed;
             while (true)
             {
-                var n2 = n;
-                var n3 = (EventHandler)Delegate.Remove(n2, value);
-                n = Interlocked.CompareExchange(ref solutionClosed, n3, n2);
-                if (n == n2)
+                var expected = current;
+                var updated = (EventHandler)Delegate.Remove(expected, value);
+                current = Interlocked.CompareExchange(ref solutionClosed, updated, expected);
+                if (current == expected)
                     break;
             }
         }
@@ -753,26 +753,26 @@ class ProjectTracker : IDisposable, IVsUpdateSolutionEvents, IMultiProjectInform
     {
         add
         {
-            var n = projectStateChanged;
+            var current = projectStateChanged;
             while (true)
             {
-                var n2 = n;
-                var n3 = (EventHandler)Delegate.Combine(n2, value);
-                n = Interlocked.CompareExchange(ref projectStateChanged, n3, n2);
-                if (n == n2)
+                var expected = current;
+                var updated = (EventHandler)Delegate.Combine(expected, value);
+                current = Interlocked.CompareExchange(ref projectStateChanged, updated, expected);
+                if (current == expected)
                     break;
             }
         }
 
         remove
         {
-            var n = projectStateChanged;
+            var current = projectStateChanged;
             while (true)
             {
-                var n2 = n;
-                var n3 = (EventHandler)Delegate.Remove(n2, value);
-                n = Interlocked.CompareExchange(ref projectStateChanged, n3, n2);
-                if (n == n2)
+                var expected = current;
+                var updated = (EventHandler)Delegate.Remove(expected, value);
+                current = Interlocked.CompareExchange(ref projectStateChanged, updated, expected);
+                if (current == expected)
                     break;
             }
         }
