@@ -112,11 +112,11 @@ class ProjectTracker : IDisposable, IVsUpdateSolutionEvents, IMultiProjectInform
         var type = VS_CPP_PROJECT_GUID;
         if (ErrorHandler.Succeeded(solution.GetProjectEnum((uint)__VSENUMPROJFLAGS.EPF_LOADEDINSOLUTION, ref type, out IEnumHierarchies hierarchies)) && hierarchies != null)
         {
-            var array = new IVsHierarchy[1];
+            var hierarchyBuffer = new IVsHierarchy[1];
             // Stops on the first failed call, an empty batch or a null element, so a broken
             // enumerator ends the walk instead of looping.
-            while (ErrorHandler.Succeeded(hierarchies.Next(1, array, out uint count)) && count == 1 && array[0] != null)
-                OnProjectLoaded(array[0], false);
+            while (ErrorHandler.Succeeded(hierarchies.Next(1, hierarchyBuffer, out uint count)) && count == 1 && hierarchyBuffer[0] != null)
+                OnProjectLoaded(hierarchyBuffer[0], false);
         }
     }
 
@@ -150,9 +150,9 @@ class ProjectTracker : IDisposable, IVsUpdateSolutionEvents, IMultiProjectInform
 
                 // Only wrappers that raised a reattach request during this pass go to
                 // NotifyChanged, which posts the reattach to the message queue.
-                var result = wrappers.Select(p => new PendingEntry(p)).Where(p => p.Request != null).ToList();
-                if (result.Count > 0)
-                    NotifyChanged(result);
+                var pending = wrappers.Select(p => new PendingEntry(p)).Where(p => p.Request != null).ToList();
+                if (pending.Count > 0)
+                    NotifyChanged(pending);
             }
             catch (Exception ex)
             {
@@ -226,10 +226,10 @@ class ProjectTracker : IDisposable, IVsUpdateSolutionEvents, IMultiProjectInform
             return null;
 
         hierarchy.GetProperty(VSConstants.VSITEMID_ROOT, -2027, out var project);
-        if (!(project is EnvDTE.Project ep))
+        if (!(project is EnvDTE.Project dteProject))
             throw new Exception("Automation object for " + projectPath + " is of an unexpected type");
 
-        var ivcproj = projectFactory.ResolveProject(dte.Solution, ep);
+        var ivcproj = projectFactory.ResolveProject(dte.Solution, dteProject);
         var ivcconfig = ivcproj.Configurations.FirstOrDefault(filter.MatchesConfigName);
         if (ivcconfig == null)
             return null;
@@ -245,7 +245,7 @@ class ProjectTracker : IDisposable, IVsUpdateSolutionEvents, IMultiProjectInform
 
         logger.c_2(string.Format("{0}: found {1} source files", projectPath, sources.Count), LogLevel.Normal);
 
-        var pr = new j93(this.projectFactory, solution, ep);
+        var projectHelper = new j93(this.projectFactory, solution, dteProject);
         var profile = initialProfile;
         var eligible = false;
         // An explicit profile, such as one carried by a reattach request, skips detection.
@@ -253,7 +253,7 @@ class ProjectTracker : IDisposable, IVsUpdateSolutionEvents, IMultiProjectInform
         // profile yet, and any other state is turned into a profile, which may be null.
         if (profile == null)
         {
-            var detected = profileProvider.f(ep, ivcconfig.NameIncludingPlatform, languageService);
+            var detected = profileProvider.f(dteProject, ivcconfig.NameIncludingPlatform, languageService);
             if (detected.akt == zb2.g.c)
                 eligible = true;
             else
@@ -295,7 +295,7 @@ class ProjectTracker : IDisposable, IVsUpdateSolutionEvents, IMultiProjectInform
                 var backEnd = backEndFactory.a(environment, sources, profile);
                 if (backEnd != null)
                 {
-                    return new HierarchyProject(this, hierarchy, pr, ivcconfig, backEnd, sources, profile, false);
+                    return new HierarchyProject(this, hierarchy, projectHelper, ivcconfig, backEnd, sources, profile, false);
                 }
             }
             catch (Exception ex)
@@ -311,7 +311,7 @@ class ProjectTracker : IDisposable, IVsUpdateSolutionEvents, IMultiProjectInform
         if (eligible)
             logger.c_2("Clang IntelliSense will do background initialization for " + projectPath, LogLevel.Normal);
 
-        return new HierarchyProject(this, hierarchy, pr, ivcconfig, null, sources, null, eligible);
+        return new HierarchyProject(this, hierarchy, projectHelper, ivcconfig, null, sources, null, eligible);
     }
 
     /// <summary>
@@ -353,9 +353,9 @@ class ProjectTracker : IDisposable, IVsUpdateSolutionEvents, IMultiProjectInform
             {
                 if (customProjectGuid == VS_CPP_PROJECT_GUID)
                     newProject = CreateCppProjectWrapper(hierarchy, path, request?.Profile);
-                else if (hierarchy is IClangCodeSenseCompatibleProjectHost ech)
+                else if (hierarchy is IClangCodeSenseCompatibleProjectHost projectHost)
                 {
-                    var project = ech.Project;
+                    var project = projectHost.Project;
                     if (project != null)
                     {
                         project.Initialize(languageService.GetCFLAGSFilters(), languageService.InnerService.p4);
@@ -567,7 +567,7 @@ class ProjectTracker : IDisposable, IVsUpdateSolutionEvents, IMultiProjectInform
         }
 
         solutionClosed?.Invoke(this, EventArgs.Empty);
-        _loadedSolutionKey = null;
+        _solutionFilePath = null;
     }
 
     private void DetachAllProjects()
@@ -608,7 +608,7 @@ class ProjectTracker : IDisposable, IVsUpdateSolutionEvents, IMultiProjectInform
         solution.GetSolutionInfo(out _, out string localPath, out _);
 
         //Keep the solution file name since it is no longer available after the solution closes
-        _loadedSolutionKey = localPath;
+        _solutionFilePath = localPath;
     }
 
     void OnProjectClosing(IVsHierarchy hierarchy, bool isStartupChange)
@@ -630,22 +630,22 @@ class ProjectTracker : IDisposable, IVsUpdateSolutionEvents, IMultiProjectInform
                 q63.a(logger, "A project closed while still pending active configuration determination");
         }
 
-        List<string> result = null;
+        List<string> changedFiles = null;
         hierarchy.GetGuidProperty(VSConstants.VSITEMID_ROOT, -1004, out var customProjectGuid);
 
         string path = null;
         if (customProjectGuid == VS_CPP_PROJECT_GUID)
         {
-            hierarchy.GetProperty(VSConstants.VSITEMID_ROOT, -2027, out var pr);
-            if (pr is EnvDTE.Project ecp)
-                path = ecp.FullName;
+            hierarchy.GetProperty(VSConstants.VSITEMID_ROOT, -2027, out var automationObject);
+            if (automationObject is EnvDTE.Project dteProject)
+                path = dteProject.FullName;
             else
                 q63.a(logger, "Unsupported project object in OnBeforeCloseProject");
         }
         else if ((hierarchy as IClangCodeSenseCompatibleProjectHost) != null)
         {
-            var ip = hierarchy as IVsProject;
-            if (ip != null && ErrorHandler.Failed(ip.GetMkDocument(VSConstants.VSITEMID_ROOT, out path)))
+            var vsProject = hierarchy as IVsProject;
+            if (vsProject != null && ErrorHandler.Failed(vsProject.GetMkDocument(VSConstants.VSITEMID_ROOT, out path)))
                 q63.a(logger, "Failed to extract project name from custom project object in OnBeforeCloseProject");
         }
 
@@ -666,7 +666,7 @@ class ProjectTracker : IDisposable, IVsUpdateSolutionEvents, IMultiProjectInform
 
             if (proj != null)
             {
-                result = proj.CompilerArgs?.f_2();
+                changedFiles = proj.CompilerArgs?.f_2();
                 // If a request is supplied and the old arguments report this state as false, the
                 // following attach will reload the inner service.
                 if (proj.CompilerArgs?.q == false && request != null)
@@ -675,7 +675,7 @@ class ProjectTracker : IDisposable, IVsUpdateSolutionEvents, IMultiProjectInform
             }
         }
         this.NotifyChanged(null);
-        return result;
+        return changedFiles;
     }
 
     /// <summary>
@@ -726,8 +726,8 @@ class ProjectTracker : IDisposable, IVsUpdateSolutionEvents, IMultiProjectInform
     /// </summary>
     private void ReattachProject(IVsHierarchy hierarchy, ReattachRequest request)
     {
-        var result = DetachProject(hierarchy, request, true);
-        AttachProject(hierarchy, result, request);
+        var changedFiles = DetachProject(hierarchy, request, true);
+        AttachProject(hierarchy, changedFiles, request);
 
         projectStateChanged?.Invoke(this, EventArgs.Empty);
     }
@@ -803,25 +803,25 @@ class ProjectTracker : IDisposable, IVsUpdateSolutionEvents, IMultiProjectInform
     {
         get
         {
-            if (_loadedSolutionKey == null)
+            if (_solutionFilePath == null)
             {
                 if (this.solution != null)
                 {
                     try
                     {
-                        this.solution.GetSolutionInfo(out _, out _loadedSolutionKey, out _);
+                        this.solution.GetSolutionInfo(out _, out _solutionFilePath, out _);
                     }
                     catch
                     {
                     }
                 }
             }
-            return _loadedSolutionKey;
+            return _solutionFilePath;
         }
 
         private set
         {
-            _loadedSolutionKey = value;
+            _solutionFilePath = value;
         }
     }
 
@@ -864,7 +864,7 @@ class ProjectTracker : IDisposable, IVsUpdateSolutionEvents, IMultiProjectInform
         return wrappers;
     }
 
-    private string _loadedSolutionKey;
+    private string _solutionFilePath;
 
     enum ReattachReason
     {
@@ -884,11 +884,11 @@ class ProjectTracker : IDisposable, IVsUpdateSolutionEvents, IMultiProjectInform
         /// Profile and SourceFiles are null when the new state has to be worked out again during
         /// attach.
         /// </summary>
-        public ReattachRequest(ReattachReason reason, CodeSenseProfile newProfile = null, uv4 ls = null)
+        public ReattachRequest(ReattachReason reason, CodeSenseProfile newProfile = null, uv4 sourceFiles = null)
         {
             Reason = reason;
             Profile = newProfile;
-            SourceFiles = ls;
+            SourceFiles = sourceFiles;
         }
 
         public uv4 SourceFiles;
@@ -941,13 +941,13 @@ class ProjectTracker : IDisposable, IVsUpdateSolutionEvents, IMultiProjectInform
         /// </summary>
         public IEditableCodeSenseProjectSettings GetEditableProjectSettings(bool createIfMissing)
         {
-            var pr = PopupServices.p2.i1().c2_2(DocumentPath.FullPath);
-            if (pr == null)
+            var backEndProject = PopupServices.p2.i1().c2_2(DocumentPath.FullPath);
+            if (backEndProject == null)
                 throw new Exception("Could not find " + DocumentPath);
-            var obj = pr.e_2(createIfMissing);
-            if (obj == null)
+            var editor = backEndProject.e_2(createIfMissing);
+            if (editor == null)
                 throw new Exception("Failed to start editing " + DocumentPath);
-            return new EditableSettings(obj);
+            return new EditableSettings(editor);
         }
         /// <summary>
         /// Finds the DTE project whose full name equals this path exactly. Returns null if none
@@ -955,13 +955,13 @@ class ProjectTracker : IDisposable, IVsUpdateSolutionEvents, IMultiProjectInform
         /// </summary>
         public string[] GetReferencedProjectPaths()
         {
-            foreach(EnvDTE.Project pr in owner.languageService.DTE.Solution.Projects)
+            foreach(EnvDTE.Project dteProject in owner.languageService.DTE.Solution.Projects)
             {
-                if(pr.FullName==DocumentPath.FullPath)
+                if(dteProject.FullName==DocumentPath.FullPath)
                 {
                     try
                     {
-                        return this.owner.projectFactory.ResolveProject(owner.languageService.DTE.Solution, pr).ReferencedProjectFullPaths;
+                        return this.owner.projectFactory.ResolveProject(owner.languageService.DTE.Solution, dteProject).ReferencedProjectFullPaths;
                     }
                     catch
                     {
@@ -989,18 +989,18 @@ class ProjectTracker : IDisposable, IVsUpdateSolutionEvents, IMultiProjectInform
             /// </summary>
             public void AddCodingAssistanceOnlyFlags(string flags)
             {
-                var s = this.editor.b_2().CodeSense;
-                if (string.IsNullOrEmpty(s.CFLAGS))
-                    s.CFLAGS = flags;
-                else if (!s.CFLAGS.Contains(flags))
-                    s.CFLAGS += " " + flags;
+                var settings = this.editor.b_2().CodeSense;
+                if (string.IsNullOrEmpty(settings.CFLAGS))
+                    settings.CFLAGS = flags;
+                else if (!settings.CFLAGS.Contains(flags))
+                    settings.CFLAGS += " " + flags;
 
-                if (string.IsNullOrEmpty(s.CXXFLAGS))
-                    s.CXXFLAGS = flags;
-                else if (!s.CXXFLAGS.Contains(flags))
-                    s.CXXFLAGS += " " + flags;
+                if (string.IsNullOrEmpty(settings.CXXFLAGS))
+                    settings.CXXFLAGS = flags;
+                else if (!settings.CXXFLAGS.Contains(flags))
+                    settings.CXXFLAGS += " " + flags;
 
-                this.editor.b_2().CodeSense = s;
+                this.editor.b_2().CodeSense = settings;
             }
 
             public void Dispose()
@@ -1353,20 +1353,20 @@ class ProjectTracker : IDisposable, IVsUpdateSolutionEvents, IMultiProjectInform
         private string GetFilePath(uint itemId)
         {
             Guid guidProperty = Guid.Empty;
-            int num = 0;
+            int hr = 0;
             try
             {
-                num = this.hierarchy.GetGuidProperty(itemId, -1004, out guidProperty);
+                hr = this.hierarchy.GetGuidProperty(itemId, -1004, out guidProperty);
             }
             catch (COMException)
             {
             }
-            if (ErrorHandler.Failed(num) || VSConstants.GUID_ItemType_PhysicalFile != guidProperty)
+            if (ErrorHandler.Failed(hr) || VSConstants.GUID_ItemType_PhysicalFile != guidProperty)
             {
                 return null;
             }
-            num = this.hierarchy.GetCanonicalName(itemId, out string result);
-            if (!ErrorHandler.Failed(num))
+            hr = this.hierarchy.GetCanonicalName(itemId, out string result);
+            if (!ErrorHandler.Failed(hr))
             {
                 return result;
             }
@@ -1699,7 +1699,7 @@ class ProjectTracker : IDisposable, IVsUpdateSolutionEvents, IMultiProjectInform
             if (!projects.TryGetValue(projectPath, out p))
                 return null;
 
-            var rc = new ProjectSnapshot(status, languageService);
+            var snapshot = new ProjectSnapshot(status, languageService);
             var profile = p.Profile;
             if (profile == null)
                 return null;
@@ -1732,14 +1732,14 @@ class ProjectTracker : IDisposable, IVsUpdateSolutionEvents, IMultiProjectInform
                 };
 
                 entry.ArgsOverride = overrides.GetOrDefault(entry.FullPath);
-                rc.AllFiles.Add(entry);
+                snapshot.AllFiles.Add(entry);
             }
 
-            rc.CFLAGS = profile.DefaultCFLAGS?.Flags;
-            rc.CXXFLAGS = profile.DefaultCXXFLAGS?.Flags;
-            rc.ConfigurationAndPlatform = profile.ConfigurationAndPlatform;
-            rc.FullPath = p.ProjectPath;
-            return rc;
+            snapshot.CFLAGS = profile.DefaultCFLAGS?.Flags;
+            snapshot.CXXFLAGS = profile.DefaultCXXFLAGS?.Flags;
+            snapshot.ConfigurationAndPlatform = profile.ConfigurationAndPlatform;
+            snapshot.FullPath = p.ProjectPath;
+            return snapshot;
         }
     }
 
@@ -1750,8 +1750,8 @@ class ProjectTracker : IDisposable, IVsUpdateSolutionEvents, IMultiProjectInform
             if (projectPath == null)
             {
                 //Called when user manually clears the database
-                foreach (var pp in projects)
-                    pp.Value.RequestConfigRefresh();
+                foreach (var entry in projects)
+                    entry.Value.RequestConfigRefresh();
             }
             else
             {
