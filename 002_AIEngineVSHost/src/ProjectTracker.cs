@@ -225,7 +225,7 @@ class ProjectTracker : IDisposable, IVsUpdateSolutionEvents, IMultiProjectInform
         if (ErrorHandler.Failed(activeCfgs[0].get_CanonicalName(out filter.ConfigName)) || string.IsNullOrEmpty(filter.ConfigName))
             return null;
 
-        hierarchy.GetProperty(VSConstants.VSITEMID_ROOT, -2027, out var project);
+        hierarchy.GetProperty(VSConstants.VSITEMID_ROOT, (int)__VSHPROPID.VSHPROPID_ExtObject, out var project);
         if (!(project is EnvDTE.Project dteProject))
             throw new Exception("Automation object for " + projectPath + " is of an unexpected type");
 
@@ -324,7 +324,7 @@ class ProjectTracker : IDisposable, IVsUpdateSolutionEvents, IMultiProjectInform
     {
         try
         {
-            hierarchy.GetGuidProperty(VSConstants.VSITEMID_ROOT, -1004, out var customProjectGuid);
+            hierarchy.GetGuidProperty(VSConstants.VSITEMID_ROOT, (int)__VSHPROPID.VSHPROPID_TypeGuid, out var customProjectGuid);
             if (customProjectGuid != VS_CPP_PROJECT_GUID && !(hierarchy is IClangCodeSenseCompatibleProjectHost))
                 return false;
 
@@ -631,12 +631,12 @@ class ProjectTracker : IDisposable, IVsUpdateSolutionEvents, IMultiProjectInform
         }
 
         List<string> changedFiles = null;
-        hierarchy.GetGuidProperty(VSConstants.VSITEMID_ROOT, -1004, out var customProjectGuid);
+        hierarchy.GetGuidProperty(VSConstants.VSITEMID_ROOT, (int)__VSHPROPID.VSHPROPID_TypeGuid, out var customProjectGuid);
 
         string path = null;
         if (customProjectGuid == VS_CPP_PROJECT_GUID)
         {
-            hierarchy.GetProperty(VSConstants.VSITEMID_ROOT, -2027, out var automationObject);
+            hierarchy.GetProperty(VSConstants.VSITEMID_ROOT, (int)__VSHPROPID.VSHPROPID_ExtObject, out var automationObject);
             if (automationObject is EnvDTE.Project dteProject)
                 path = dteProject.FullName;
             else
@@ -745,8 +745,7 @@ class ProjectTracker : IDisposable, IVsUpdateSolutionEvents, IMultiProjectInform
 
     void ReattachWrapper(ProjectWrapper wrapper)
     {
-        IVsHierarchy hierarchy = wrapper.Hierarchy;
-        ReattachHierarchy(hierarchy);
+        ReattachHierarchy(wrapper.Hierarchy);
     }
 
     public event EventHandler ProjectStateChanged
@@ -843,8 +842,7 @@ class ProjectTracker : IDisposable, IVsUpdateSolutionEvents, IMultiProjectInform
                     if (!entry.Project.needsInitialization)
                     {
                         entry.Project.needsInitialization = true;
-                        var hierarchy = entry.Project.Hierarchy;
-                        closure.Owner.ReattachProject(hierarchy, entry.Request);
+                        closure.Owner.ReattachProject(entry.Project.Hierarchy, entry.Request);
                     }
             }); //Post this to the message queue, as we may be holding a global lock
 
@@ -1321,13 +1319,13 @@ class ProjectTracker : IDisposable, IVsUpdateSolutionEvents, IMultiProjectInform
 
         public int OnInvalidateIcon(IntPtr hicon)
         {
-            return 0;
+            return VSConstants.S_OK;
         }
 
         public int OnInvalidateItems(uint itemidParent)
         {
             OnConfigurationChanged();
-            return 0;
+            return VSConstants.S_OK;
         }
 
         /// <summary>
@@ -1356,7 +1354,7 @@ class ProjectTracker : IDisposable, IVsUpdateSolutionEvents, IMultiProjectInform
             int hr = 0;
             try
             {
-                hr = this.hierarchy.GetGuidProperty(itemId, -1004, out guidProperty);
+                hr = this.hierarchy.GetGuidProperty(itemId, (int)__VSHPROPID.VSHPROPID_TypeGuid, out guidProperty);
             }
             catch (COMException)
             {
@@ -1376,20 +1374,20 @@ class ProjectTracker : IDisposable, IVsUpdateSolutionEvents, IMultiProjectInform
         {
             var fn = GetFilePath(itemidAdded);
             if (fn == null || !owner.languageService.IsSourceFileExtension(System.IO.Path.GetExtension(fn)))
-                return 0;
+                return VSConstants.S_OK;
 
             AddSourceFile(fn);
-            return 0;
+            return VSConstants.S_OK;
         }
 
         public int OnItemDeleted(uint itemid)
         {
             var fn = GetFilePath(itemid);
             if (fn == null || !owner.languageService.IsSourceFileExtension(System.IO.Path.GetExtension(fn)))
-                return 0;
+                return VSConstants.S_OK;
 
             RemoveSourceFile(fn);
-            return 0;
+            return VSConstants.S_OK;
         }
 
         static string DescribeInclusion(bool included)
@@ -1402,14 +1400,14 @@ class ProjectTracker : IDisposable, IVsUpdateSolutionEvents, IMultiProjectInform
 
         public int OnItemsAppended(uint itemidParent)
         {
-            return 0;
+            return VSConstants.S_OK;
         }
 
         public int OnPropertyChanged(uint itemid, int propid, uint flags)
         {
             // Only this property id is handled: the file's build-exclusion state is read again
             // from the project.
-            if (propid == -2048)
+            if (propid == (int)__VSHPROPID.VSHPROPID_OverlayIconIndex)
             {
                 var fn = GetFilePath(itemid);
                 if (fn != null && owner.languageService.IsSourceFileExtension(System.IO.Path.GetExtension(fn)))
@@ -1421,7 +1419,7 @@ class ProjectTracker : IDisposable, IVsUpdateSolutionEvents, IMultiProjectInform
                         if (!sourceFiles.ContainsFile(new DocumentPath(fn), out bool wasIncluded))
                             q63.a(owner.logger, "OnPropertyChanged(): " + fn + " does not belong to " + ProjectPath);
                         else if (wasIncluded == include)
-                            return 0;
+                            return VSConstants.S_OK;
 
                         sourceFiles.AddFile(new DocumentPath(fn), include);
                         CompilerArgs?.l(fn, include);
@@ -1430,7 +1428,7 @@ class ProjectTracker : IDisposable, IVsUpdateSolutionEvents, IMultiProjectInform
                     owner.NotifyChanged(null);
                 }
             }
-            return 0;
+            return VSConstants.S_OK;
         }
 
         #endregion
@@ -1721,9 +1719,8 @@ class ProjectTracker : IDisposable, IVsUpdateSolutionEvents, IMultiProjectInform
                 }
             }
 
-            foreach (var f in p.SourceFiles)
+            foreach (var file in p.SourceFiles)
             {
-                var file = f;
                 var entry = new ProjectSnapshot.FileSnapshot
                 {
                     FullPath = file.b.FullPath,
@@ -1763,8 +1760,7 @@ class ProjectTracker : IDisposable, IVsUpdateSolutionEvents, IMultiProjectInform
 
     internal x GetCompilerArgsByPath(string projectPath, bool remember = true)
     {
-        var project = this.GetProjectByPath(projectPath, remember);
-        return project?.CompilerArgs;
+        return this.GetProjectByPath(projectPath, remember)?.CompilerArgs;
     }
 
     internal ITrackedProject GetProjectByPath(string projectPath, bool remember = true)
@@ -1814,27 +1810,27 @@ class ProjectTracker : IDisposable, IVsUpdateSolutionEvents, IMultiProjectInform
             foreach (var wrapper in wrappers)
                 wrapper.OnConfigurationChanged();
         }
-        return 0;
+        return VSConstants.S_OK;
     }
 
     public int UpdateSolution_Begin(ref Int32 pfCancelUpdate)
     {
-        return 0;
+        return VSConstants.S_OK;
     }
 
     public int UpdateSolution_Cancel()
     {
-        return 0;
+        return VSConstants.S_OK;
     }
 
     public int UpdateSolution_Done(Int32 fSucceeded, Int32 fModified, Int32 fCancelCommand)
     {
-        return 0;
+        return VSConstants.S_OK;
     }
 
     public int UpdateSolution_StartUpdate(ref Int32 pfCancelUpdate)
     {
-        return 0;
+        return VSConstants.S_OK;
     }
 
     #endregion
