@@ -64,11 +64,11 @@ public class VcxprojProjectWizard : genericVCProject, IProjectResolver
 
             if (!File.Exists(actualProjectFile))
             {
-                foreach (var f in new[] { ideDirectory + @"VC\VCWizards\default." + Extension, 
+                foreach (var candidate in new[] { ideDirectory + @"VC\VCWizards\default." + Extension, 
                     Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "default.vcxproj") })
-                    if (File.Exists(f))
+                    if (File.Exists(candidate))
                     {
-                        actualProjectFile = f;
+                        actualProjectFile = candidate;
                         break;
                     }
 
@@ -111,30 +111,30 @@ public class VcxprojProjectWizard : genericVCProject, IProjectResolver
         if (project == null)
             return null;
 
-        var p2 = (VCProject)project.Object;
-        if (p2 == null)
+        var vcProject = (VCProject)project.Object;
+        if (vcProject == null)
             return null;
 
-        AddFilter(p2, @"Source files", @"cpp;c;cc;cxx;def;odl;idl;hpj;bat;asm;asmx");
-        AddFilter(p2, @"Header files", @"h;hpp;hxx;hm;inl;inc;xsd");
-        AddFilter(p2, @"Resource files", @"rc;ico;cur;bmp;dlg;rc2;rct;bin;rgs;gif;jpg;jpeg;jpe;resx;tiff;tif;png;wav");
+        AddFilter(vcProject, @"Source files", @"cpp;c;cc;cxx;def;odl;idl;hpj;bat;asm;asmx");
+        AddFilter(vcProject, @"Header files", @"h;hpp;hxx;hm;inl;inc;xsd");
+        AddFilter(vcProject, @"Resource files", @"rc;ico;cur;bmp;dlg;rc2;rct;bin;rgs;gif;jpg;jpeg;jpe;resx;tiff;tif;png;wav");
 
         // Only a plain default template gets its configuration type cleared; imported and NMake
         // projects keep the type their template sets.
         if (importReport == null && !isNmake)   //When importing a project, we cannot reset the project type!
-            foreach (VCConfiguration config in (IVCCollection)p2.Configurations)
+            foreach (VCConfiguration config in (IVCCollection)vcProject.Configurations)
                 config.ConfigurationType = ConfigurationTypes.typeUnknown;
-        return new vcxproj2_2(solution, p2, project.FullName);
+        return new vcxproj2_2(solution, vcProject, project.FullName);
     }
 
     internal static vcxproj2_2 WrapProject(Solution solution, Project project)
     {
         // Returns null for projects whose automation object is not a VCProject, e.g. non-C++
         // projects.
-        VCProject p = project.Object as VCProject;
-        if (p == null)
+        VCProject vcProject = project.Object as VCProject;
+        if (vcProject == null)
             return null;
-        return new vcxproj2_2(solution, p, project.FullName);
+        return new vcxproj2_2(solution, vcProject, project.FullName);
     }
 
     public IVCProject ResolveProject(Solution solution, Project project)
