@@ -159,10 +159,10 @@ class VCConfigurationWrapper : IVCConfiguration
 
         private class TargetOutput : IMSBuildTargetOutput
         {
-            Microsoft.Build.Execution.TargetResult m_t;
-            public TargetOutput(Microsoft.Build.Execution.TargetResult t) { m_t = t; }
+            Microsoft.Build.Execution.TargetResult m_Result;
+            public TargetOutput(Microsoft.Build.Execution.TargetResult result) { m_Result = result; }
 
-            public IEnumerable<IMSBuildTargetItem> Items => m_t.Items.Select(i => new TargetItem(i));
+            public IEnumerable<IMSBuildTargetItem> Items => m_Result.Items.Select(i => new TargetItem(i));
         }
     };
 
@@ -208,8 +208,8 @@ class VCConfigurationWrapper : IVCConfiguration
         {
             // ProjectPropertiesProvider is non-public and is reached through reflection. If it is
             // missing, the catch below returns false instead of throwing.
-            var procPropertiesProv = (Microsoft.VisualStudio.ProjectSystem.Properties.IProjectPropertiesProvider)m_Config.GetType().GetProperty("ProjectPropertiesProvider", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(m_Config, new object[0]);
-            procPropertiesProv.ProjectPropertyChanged += new Microsoft.VisualStudio.Threading.AsyncEventHandler<Microsoft.VisualStudio.ProjectSystem.Properties.ProjectPropertyChangedEventArgs>(eventWrapper);
+            var propertiesProvider = (Microsoft.VisualStudio.ProjectSystem.Properties.IProjectPropertiesProvider)m_Config.GetType().GetProperty("ProjectPropertiesProvider", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(m_Config, new object[0]);
+            propertiesProvider.ProjectPropertyChanged += new Microsoft.VisualStudio.Threading.AsyncEventHandler<Microsoft.VisualStudio.ProjectSystem.Properties.ProjectPropertyChangedEventArgs>(eventWrapper);
             return true;
         }
         catch
