@@ -31,14 +31,14 @@ internal static class DocumentNavigator
         // The cast assumes the service also implements IVsUIShellOpenDocument3; a null service
         // simply skips the provisional state below.
         IVsUIShellOpenDocument3 uiOpenDoc = (IVsUIShellOpenDocument3)provider.GetService(typeof(SVsUIShellOpenDocument));
-        IVsNewDocumentStateContext doc = null;
+        IVsNewDocumentStateContext previousState = null;
         
         if (uiOpenDoc != null)
         {
             var guidLogical = typeof(DocumentNavigator).GUID;
             // The document opens in the provisional (preview) state; the returned context must be
             // restored afterwards or later opens would stay provisional too.
-            doc = uiOpenDoc.SetNewDocumentState((uint)__VSNEWDOCUMENTSTATE.NDS_Provisional, ref guidLogical);
+            previousState = uiOpenDoc.SetNewDocumentState((uint)__VSNEWDOCUMENTSTATE.NDS_Provisional, ref guidLogical);
         }
         try
         {
@@ -46,8 +46,8 @@ internal static class DocumentNavigator
         }
         finally
         {
-            if (doc != null)
-                doc.Restore();
+            if (previousState != null)
+                previousState.Restore();
         }
 
         // View can be null when the file opened in a non-text editor, in which case no span is
@@ -79,7 +79,7 @@ public class ManagedPropertyPage : IPropertyPage, IVsPropertyPage
     IPropertyPageSite Site;
 
     readonly string primaryTitle;    
-    Microsoft.VisualStudio.OLE.Interop.IServiceProvider sp;
+    Microsoft.VisualStudio.OLE.Interop.IServiceProvider serviceProvider;
 
     IVSMDPropertyGrid _propertyGrid;
     Control _window;
@@ -108,14 +108,14 @@ public class ManagedPropertyPage : IPropertyPage, IVsPropertyPage
     /// </summary>
     public void Activate(IntPtr hWndParent, RECT[] pRect, int bModal)
     {
-        if (sp == null)
+        if (serviceProvider == null)
             return;
 
         // The grid is created once and reused across activations until Deactivate disposes it.
         if (_propertyGrid == null)
         {
-            IVSMDPropertyBrowser spBrowser = new Microsoft.VisualStudio.Shell.ServiceProvider(sp).GetService(typeof(IVSMDPropertyBrowser)) as IVSMDPropertyBrowser;
-            _propertyGrid = spBrowser.CreatePropertyGrid();
+            IVSMDPropertyBrowser propertyBrowser = new Microsoft.VisualStudio.Shell.ServiceProvider(serviceProvider).GetService(typeof(IVSMDPropertyBrowser)) as IVSMDPropertyBrowser;
+            _propertyGrid = propertyBrowser.CreatePropertyGrid();
             _window = Control.FromHandle(_propertyGrid.Handle);
             if (_window == null)
                 throw new Exception("Failed to get a WinFOrms control from a control handle returned by IVSMDPropertyBrowser");
@@ -192,8 +192,8 @@ public class ManagedPropertyPage : IPropertyPage, IVsPropertyPage
     /// </summary>
     public void SetObjects(uint cObjects, object[] ppunk)
     {
-        sp = ppunk?.OfType<IBrowseObjectHost>().FirstOrDefault()?.ServiceProvider;
-        if (sp == null && ppunk != null)
+        serviceProvider = ppunk?.OfType<IBrowseObjectHost>().FirstOrDefault()?.ServiceProvider;
+        if (serviceProvider == null && ppunk != null)
             throw new Exception("Object editable with ManagedPropertyPage should implement IManagedBrowseObjectHost");
         if (ppunk == null)
             objects = null;
@@ -255,7 +255,7 @@ public class ManagedPropertyPage : IPropertyPage, IVsPropertyPage
     /// </summary>
     public int IsPageDirty()
     {
-        return IsDirty ? 0 : 1;
+        return IsDirty ? VSConstants.S_OK : VSConstants.S_FALSE;
     }
 
     /// <summary>
@@ -274,7 +274,7 @@ public class ManagedPropertyPage : IPropertyPage, IVsPropertyPage
         }
         // Clean after applying; the site is told through the IsDirty setter.
         IsDirty = false;
-        return 0;
+        return VSConstants.S_OK;
     }
 
     public void Help(string pszHelpDir)
@@ -299,13 +299,13 @@ public class ManagedPropertyPage : IPropertyPage, IVsPropertyPage
         MSG msg = pMsg[0];
         if ((msg.message < WM_KEYFIRST || msg.message > WM_KEYLAST) && (msg.message < WM_MOUSEFIRST || msg.message > WM_MOUSELAST))
         {
-            return 1;
+            return VSConstants.S_FALSE;
         }
         if (!IsDialogMessageA(_window.Handle, ref msg))
         {
-            return 1;
+            return VSConstants.S_FALSE;
         }
-        return 0;
+        return VSConstants.S_OK;
     }
 
     /// <summary>
@@ -395,9 +395,7 @@ public partial class CustomTypeDescriptor : ICustomTypeDescriptor
                 _props = data.GetType().GetProperties().Select(p => ReflectedPropertyDescriptor.CreateDescriptor(this, p, data, _priv)).WhereNotNullArray();
         }
 
-        PropertyDescriptor[] result = _props;
-
-        return new PropertyDescriptorCollection(result);
+        return new PropertyDescriptorCollection(_props);
     }
 
     public PropertyDescriptorCollection GetProperties(Attribute[] attributes) { return GetProperties(); }
@@ -519,7 +517,7 @@ public partial class CustomTypeDescriptor : ICustomTypeDescriptor
     {
         protected readonly CustomTypeDescriptor owner;
         protected readonly object component;
-        object _tempValue;
+        object _pendingValue;
 
         bool _isPending;
         protected abstract object GetRawValue();
@@ -555,7 +553,7 @@ public partial class CustomTypeDescriptor : ICustomTypeDescriptor
             try
             {
                 if (_isPending)
-                    return _tempValue;
+                    return _pendingValue;
                 return GetRawValue();
             }
             catch (Exception ex)
@@ -579,7 +577,7 @@ public partial class CustomTypeDescriptor : ICustomTypeDescriptor
             if (owner._deferEvaluation && !RequiresExplicitCommit)
             {
                 _isPending = true;
-                _tempValue = value;
+                _pendingValue = value;
             }
             else
             {
@@ -594,7 +592,7 @@ public partial class CustomTypeDescriptor : ICustomTypeDescriptor
         {
             if (_isPending)
             {
-                SetRawValue(_tempValue);
+                SetRawValue(_pendingValue);
                 _isPending = false;
             }
         }
@@ -655,9 +653,9 @@ public partial class CustomTypeDescriptor : ICustomTypeDescriptor
         {
             if (value != null)
             {
-                var w = value as SuggestedItem ?? _customConverter.FindItem(value.ToString());
-                if (w != null)
-                    value = w.Resolve(GetValue(component)?.ToString());
+                var suggestion = value as SuggestedItem ?? _customConverter.FindItem(value.ToString());
+                if (suggestion != null)
+                    value = suggestion.Resolve(GetValue(component)?.ToString());
             }
             base.SetValue(component, value);
         }
