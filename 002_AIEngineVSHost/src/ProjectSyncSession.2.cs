@@ -14,7 +14,7 @@ partial class ProjectSyncSession : IProjectEditContext, IDisposable
 			public partial class VcProjectItemContainer : FilterNode
 			{
 				private readonly VCProject _Project;
-				private Dictionary<string, FilterNode> _Directories;
+				private Dictionary<string, FilterNode> _ChildFilters;
 
 				public VcProjectItemContainer(VCProject project)
 				{
@@ -27,16 +27,16 @@ partial class ProjectSyncSession : IProjectEditContext, IDisposable
 					{
 						// Built once and cached; if building throws, the field stays null, so the
 						// next read tries again and may return null.
-						if (_Directories == null)
+						if (_ChildFilters == null)
 						{
 							try
 							{
 								// Filters with the same name collapse to one entry, keyed by name.
-								this._Directories = ((IVCCollection)_Project.Filters).OfType<VCFilter>().ToOverridingDictionary(c => c.Name, c => (FilterNode)new VcFilterNode(c));
+								this._ChildFilters = ((IVCCollection)_Project.Filters).OfType<VCFilter>().ToOverridingDictionary(c => c.Name, c => (FilterNode)new VcFilterNode(c));
 							}
 							catch { }
 						}
-						return _Directories;
+						return _ChildFilters;
 					}
 				}
 

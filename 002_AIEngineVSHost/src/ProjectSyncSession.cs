@@ -148,7 +148,7 @@ internal partial class ProjectSyncSession : IProjectEditContext, IDisposable {
                 // checks all five values. Any mismatch, or any exception while reading the current
                 // values, forces a direct rewrite.
                 string requested = string.Join("|", new string[] { information.ToolchainID, information.ToolchainVersion, information.BSP_ID, information.BSP_VERSION, information.RelativeBSPPath });
-                string current = Enumerable.FirstOrDefault<h81>((IEnumerable<h81>)((q11)project).y())?.c_2()?.ExpandMacros("$(ToolchainID)|$(ToolchainVersion)|$(BSP_ID)|$(BSP_VERSION)|$(RelativeBSPPath)");
+                string current = Enumerable.FirstOrDefault<h81>(((q11)project).y())?.c_2()?.ExpandMacros("$(ToolchainID)|$(ToolchainVersion)|$(BSP_ID)|$(BSP_VERSION)|$(RelativeBSPPath)");
                 if (requested != current) {
                     rewriteProjectFile = true;
                 }
@@ -453,7 +453,7 @@ internal partial class ProjectSyncSession : IProjectEditContext, IDisposable {
                                 // Child filters are built once and cached. If enumeration fails
                                 // the result stays null and is retried on the next access. Callers
                                 // treat null as "no children".
-                                childFilters = DataExtensions.ToOverridingDictionary<string, FilterNode, VCFilter>(((System.Collections.IEnumerable)(IVCCollection)filter.Filters).OfType<VCFilter>(), f => f.Name, f => new VcFilterNode(f), (IEqualityComparer<string>)null);
+                                childFilters = DataExtensions.ToOverridingDictionary<string, FilterNode, VCFilter>(((IVCCollection)filter.Filters).OfType<VCFilter>(), f => f.Name, f => new VcFilterNode(f), null);
                             } catch {
                             }
                         }
@@ -462,7 +462,7 @@ internal partial class ProjectSyncSession : IProjectEditContext, IDisposable {
                 }
 
                 public override Dictionary<string, VCFile> GetFiles() {
-                    return DataExtensions.ToOverridingDictionary<string, VCFile>(((System.Collections.IEnumerable)(IVCCollection)filter.Files).OfType<VCFile>(), f => f.Name, (IEqualityComparer<string>)null);
+                    return DataExtensions.ToOverridingDictionary<string, VCFile>(((IVCCollection)filter.Files).OfType<VCFile>(), f => f.Name, null);
                 }
             }
         }
@@ -487,14 +487,14 @@ internal partial class ProjectSyncSession : IProjectEditContext, IDisposable {
             this.project = project;
             projectDirectory = Path.GetDirectoryName(projectPath);
             this.dryRun = dryRun;
-            VCFilter[] filters = ((System.Collections.IEnumerable)(IVCCollection)project.Filters).OfType<VCFilter>().ToArray();
+            VCFilter[] filters = ((IVCCollection)project.Filters).OfType<VCFilter>().ToArray();
             sourcesFilter = FindSourcesFilter(project, filters);
             headersFilter = FindHeadersFilter(project, filters);
         }
 
         public static VCFilter FindSourcesFilter(VCProject project, VCFilter[] filters = null) {
             if (filters == null) {
-                filters = ((System.Collections.IEnumerable)(IVCCollection)project.Filters).OfType<VCFilter>().ToArray();
+                filters = ((IVCCollection)project.Filters).OfType<VCFilter>().ToArray();
             }
             // The sources filter is the first whose extension list contains "cpp", found by
             // substring, so "cpp;c;cc" matches. Otherwise it is the first whose name contains
@@ -508,7 +508,7 @@ internal partial class ProjectSyncSession : IProjectEditContext, IDisposable {
 
         public static VCFilter FindHeadersFilter(VCProject project, VCFilter[] filters = null) {
             if (filters == null) {
-                filters = ((System.Collections.IEnumerable)(IVCCollection)project.Filters).OfType<VCFilter>().ToArray();
+                filters = ((IVCCollection)project.Filters).OfType<VCFilter>().ToArray();
             }
             VCFilter result = filters.FirstOrDefault(f => f.Filter.Contains("hpp"));
             if (result == null) {
@@ -530,7 +530,7 @@ internal partial class ProjectSyncSession : IProjectEditContext, IDisposable {
                 ExistingFile existing;
                 Dictionary<string, ExistingFile> existingFiles = new Dictionary<string, ExistingFile>(StringComparer.InvariantCultureIgnoreCase);
                 if (filter != null) {
-                    foreach (VCFile file in ((System.Collections.IEnumerable)(IVCCollection)filter.Files).OfType<VCFile>()) {
+                    foreach (VCFile file in ((IVCCollection)filter.Files).OfType<VCFile>()) {
                         // Both sides are normalized through GetFullPath, and the dictionary
                         // ignores case, so "a\\b.c" and "a/B.c" count as the same file. Existing
                         // files are matched on this key, not on file name.
@@ -601,12 +601,12 @@ internal partial class ProjectSyncSession : IProjectEditContext, IDisposable {
                         } else {
                             filters = (IVCCollection)project.Filters;
                         }
-                        ((System.Collections.IEnumerable)filters).OfType<VCFilter>().FirstOrDefault(f => f.Name == subfolder.Key)?.Remove();
+                        filters.OfType<VCFilter>().FirstOrDefault(f => f.Name == subfolder.Key)?.Remove();
                     }
                 } else {
                     VCFilter subfilter;
                     if (filter != null) {
-                        subfilter = ((System.Collections.IEnumerable)(IVCCollection)filter.Filters).OfType<VCFilter>().FirstOrDefault(f => f.Name == subfolder.Key);
+                        subfilter = ((IVCCollection)filter.Filters).OfType<VCFilter>().FirstOrDefault(f => f.Name == subfolder.Key);
                         // In a dry run a missing filter is not created, so the recursion continues
                         // with a null filter and counts steps as if files would go to the project
                         // root.
@@ -617,7 +617,7 @@ internal partial class ProjectSyncSession : IProjectEditContext, IDisposable {
                             }
                         }
                     } else {
-                        subfilter = ((System.Collections.IEnumerable)(IVCCollection)project.Filters).OfType<VCFilter>().FirstOrDefault(f => f.Name == subfolder.Key);
+                        subfilter = ((IVCCollection)project.Filters).OfType<VCFilter>().FirstOrDefault(f => f.Name == subfolder.Key);
                         if (subfilter == null && !dryRun) {
                             subfilter = (VCFilter)project.AddFilter(subfolder.Key);
                             if (subfolder.Value.FilterName != null) {
