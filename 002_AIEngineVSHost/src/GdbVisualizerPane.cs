@@ -549,13 +549,12 @@ internal interface PresenterFactory
 
 /// <summary>
 /// ComImport ties this declaration to an existing COM interface by its IID. The Guid, the method
-/// order and each parameter's size must match the native definition. The runtime calls methods by
-/// vtable slot, so the method names here carry no meaning.
+/// order and each parameter's size must match the native definition: COM's message filter.
 /// </summary>
 [ComImport]
 [Guid("00000016-0000-0000-C000-000000000046")]
 [InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
-internal interface IComPersistence
+internal interface IMessageFilter
 {
     /// <summary>
     /// The slots follow IUnknown's three methods in declaration order, so swapping these

@@ -1405,8 +1405,8 @@ class ProjectTracker : IDisposable, IVsUpdateSolutionEvents, IMultiProjectInform
 
         public int OnPropertyChanged(uint itemid, int propid, uint flags)
         {
-            // Only this property id is handled: the file's build-exclusion state is read again
-            // from the project.
+            // Only the overlay icon's property is handled: the file's build-exclusion state is read
+            // again from the project.
             if (propid == (int)__VSHPROPID.VSHPROPID_OverlayIconIndex)
             {
                 var fn = GetFilePath(itemid);
