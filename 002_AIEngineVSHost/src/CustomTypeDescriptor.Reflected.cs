@@ -24,7 +24,7 @@ public partial class CustomTypeDescriptor
 		/// </summary>
 		public override bool CanResetValue(object component)
 		{
-			return owner._priv != null && !IsReadOnly;
+			return owner._defaultInstance != null && !IsReadOnly;
 		}
 
 		public override void ResetValue(object component)

@@ -430,7 +430,7 @@ class ProjectTracker : IDisposable, IVsUpdateSolutionEvents, IMultiProjectInform
 
             foreach (var entry in projects)
             {
-                if (entry.Value.ContainsFile2(path))
+                if (entry.Value.ContainsFile(path))
                 {
                     matches.Add(entry.Value);
                     matchedArgs?.Add(new KeyValuePair<string, x>(entry.Key, entry.Value.CompilerArgs));
@@ -897,7 +897,7 @@ class ProjectTracker : IDisposable, IVsUpdateSolutionEvents, IMultiProjectInform
     public interface ITrackedProject
     {
         x CompilerArgs { get; }
-        bool ContainsFile2(string path);
+        bool ContainsFile(string path);
         void CollectSourceFiles(HashSet<DocumentPath> files);
     }
 
@@ -1050,7 +1050,7 @@ class ProjectTracker : IDisposable, IVsUpdateSolutionEvents, IMultiProjectInform
 
         protected readonly uv4 sourceFiles = new LocalSourceFileCollection();
 
-        public bool ContainsFile2(string path)
+        public bool ContainsFile(string path)
         {
             bool contained;
             lock (sourceFiles)

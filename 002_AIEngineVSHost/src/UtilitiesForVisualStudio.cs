@@ -328,7 +328,7 @@ public class ManagedPropertyPage : IPropertyPage, IVsPropertyPage
 [ComVisible(true)]
 public partial class CustomTypeDescriptor : ICustomTypeDescriptor
 {
-    object _priv;
+    object _defaultInstance;
     readonly object data;
     protected readonly ObjectHolder holder;
     readonly bool _deferEvaluation;
@@ -344,7 +344,7 @@ public partial class CustomTypeDescriptor : ICustomTypeDescriptor
         data = holder.Instance;
         // A fresh instance from the parameterless constructor, when there is one, is passed to
         // reflected descriptors; it stays null otherwise.
-        _priv = data.GetType().GetConstructor(new Type[0])?.Invoke(new object[0]);
+        _defaultInstance = data.GetType().GetConstructor(new Type[0])?.Invoke(new object[0]);
     }
 
     public CustomTypeDescriptor(ObjectHolder holder, bool deferEvaluation, EventHandler<ValueChangedEventArgs> handler)
@@ -392,7 +392,7 @@ public partial class CustomTypeDescriptor : ICustomTypeDescriptor
                 _props = provider.GetProperties().EnsureNotNull().Select(m => BindingPropertyBase.Create(this, m, provider)).WhereNotNullArray();
             }
             else
-                _props = data.GetType().GetProperties().Select(p => ReflectedPropertyDescriptor.CreateDescriptor(this, p, data, _priv)).WhereNotNullArray();
+                _props = data.GetType().GetProperties().Select(p => ReflectedPropertyDescriptor.CreateDescriptor(this, p, data, _defaultInstance)).WhereNotNullArray();
         }
 
         return new PropertyDescriptorCollection(_props);

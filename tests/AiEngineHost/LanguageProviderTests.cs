@@ -41,7 +41,7 @@ namespace Tests.AiEngineHost
 
             public x CompilerArgs => null;
 
-            public bool ContainsFile2(string path) => false;
+            public bool ContainsFile(string path) => false;
 
             public void CollectSourceFiles(HashSet<DocumentPath> files)
             {
