@@ -27,7 +27,7 @@ internal abstract class ProjectSpecificCommand : CommandItem
     public readonly bool IsPreview;
 
     private ProjectSpecificCommand(IdePackageHost package, VisibilityMode visibilityMode, bool isPreview, CommandID id, string br)
-    : base(((PackageBase)package).m_Package, id, br)
+    : base(package.m_Package, id, br)
     {
         this.Project = package;
         this.Visibility = visibilityMode;
@@ -58,8 +58,8 @@ internal abstract class ProjectSpecificCommand : CommandItem
         switch (Visibility)
         {
             case ProjectSpecificCommand.VisibilityMode.Enabled:
-                // True for every state except 0 and NOT_GDB.
-                d = (kind != 0 && kind != SettingsState.NOT_GDB);
+                // True for every state except Unknown and NOT_GDB.
+                d = (kind != SettingsState.Unknown && kind != SettingsState.NOT_GDB);
                 break;
             case ProjectSpecificCommand.VisibilityMode.Active:
                 d = (kind == SettingsState.XC_BSP_OTHER || kind == SettingsState.NOT_GDB || kind == SettingsState.OTHER);
@@ -211,7 +211,7 @@ class ProjectCommandRouter : IVsSelectionEvents, IDisposable
         // constructor, not from SetCommandVisibilityForUiCookie.
         if (dwCmdUICookie == uiContextCookie)
             IsStartupContextActive = fActive != 0;
-        return 0;
+        return VSConstants.S_OK;
     }
 
     public int OnElementValueChanged(uint elementid, object varValueOld, object varValueNew)
@@ -222,10 +222,10 @@ class ProjectCommandRouter : IVsSelectionEvents, IDisposable
             IVsHierarchy vsHierarchy = varValueNew as IVsHierarchy;
             // The hierarchy may be null when the solution has no startup project. Listeners are
             // then still told, with a null hierarchy and a null project.
-            vsHierarchy?.GetProperty(VSConstants.VSITEMID_ROOT, -2027, out obj);
+            vsHierarchy?.GetProperty(VSConstants.VSITEMID_ROOT, (int)__VSHPROPID.VSHPROPID_ExtObject, out obj);
             InformStartupProjectChanged(vsHierarchy, obj as EnvDTE.Project);
         }
-        return 0;
+        return VSConstants.S_OK;
     }
 
     void InformStartupProjectChanged(IVsHierarchy vsHierarchy, EnvDTE.Project project)
@@ -252,7 +252,7 @@ class ProjectCommandRouter : IVsSelectionEvents, IDisposable
               ISelectionContainer pSCNew)
     {
         SelectedHierarchy = pHierNew;
-        return 0;
+        return VSConstants.S_OK;
     }
 
     public object GetSelectedItem()
@@ -268,7 +268,7 @@ class ProjectCommandRouter : IVsSelectionEvents, IDisposable
             {
                 IVsHierarchy vsHierarchy = Marshal.GetTypedObjectForIUnknown(ppHier, typeof(IVsHierarchy)) as IVsHierarchy;
                 Marshal.Release(ppHier);
-                vsHierarchy?.GetProperty(pitemid, -2027, out project);
+                vsHierarchy?.GetProperty(pitemid, (int)__VSHPROPID.VSHPROPID_ExtObject, out project);
                 // When the selected hierarchy gives no project object but is a HierarchyItem, a
                 // wrapper for that item is returned instead.
                 if (project == null && vsHierarchy is HierarchyItem item) 
@@ -395,7 +395,7 @@ class ProjectCommandRouter : IVsSelectionEvents, IDisposable
 
     public void AddSolutionMenuCommand()
     {
-        CommandID id = new CommandID(typeof(PackageCommandSet).GUID, 4168);
+        CommandID id = new CommandID(typeof(PackageCommandSet).GUID, (int)PackageCommandSet.SolutionMenu);
         mcs.AddCommand(new MenuCommand(OnSolutionMenuCommand, id));
     }
 
@@ -406,10 +406,10 @@ class ProjectCommandRouter : IVsSelectionEvents, IDisposable
             object varValue;
             // Listeners are notified only when the project object differs by reference from the
             // current one, so repeated calls with no change raise no event.
-            if (ErrorHandler.Succeeded(sel.GetCurrentElementValue(3U, out varValue)))
+            if (ErrorHandler.Succeeded(sel.GetCurrentElementValue((uint)VSConstants.VSSELELEMID.SEID_StartupProject, out varValue)))
             {
                 IVsHierarchy vsHierarchy = varValue as IVsHierarchy;
-                if (vsHierarchy != null && ErrorHandler.Succeeded(vsHierarchy.GetProperty(VSConstants.VSITEMID_ROOT, -2027, out var obj)))
+                if (vsHierarchy != null && ErrorHandler.Succeeded(vsHierarchy.GetProperty(VSConstants.VSITEMID_ROOT, (int)__VSHPROPID.VSHPROPID_ExtObject, out var obj)))
                 {
                     EnvDTE.Project project = obj as EnvDTE.Project;
                     if (project != CurrentStartupProject.Project)
@@ -439,7 +439,7 @@ class ProjectCommandRouter : IVsSelectionEvents, IDisposable
         private readonly Action<IdePackageHost> action;
 
         public ActionCommand(IdePackageHost host, PackageCommandSet id, Action<IdePackageHost> action)
-            : base(host, ProjectSpecificCommand.VisibilityMode.None, false, id, (string)null)
+            : base(host, ProjectSpecificCommand.VisibilityMode.None, false, id, null)
         {
             this.action = action;
         }
