@@ -26,26 +26,26 @@ internal abstract class ProjectSpecificCommand : CommandItem
     public readonly VisibilityMode Visibility;
     public readonly bool IsPreview;
 
-    private ProjectSpecificCommand(IdePackageHost package, VisibilityMode visibilityMode, bool isPreview, CommandID id, string br)
-    : base(package.m_Package, id, br)
+    private ProjectSpecificCommand(IdePackageHost package, VisibilityMode visibilityMode, bool isPreview, CommandID id, string uiContext)
+    : base(package.m_Package, id, uiContext)
     {
         this.Project = package;
         this.Visibility = visibilityMode;
         this.IsPreview = isPreview;
     }
 
-    protected ProjectSpecificCommand(IdePackageHost package, VisibilityMode visibilityMode, bool isPreview, CommandSetKind q, string br)
-    : this(package, visibilityMode, isPreview, new CommandID(CommandSetGuids.a, (int)q), br)
+    protected ProjectSpecificCommand(IdePackageHost package, VisibilityMode visibilityMode, bool isPreview, CommandSetKind command, string uiContext)
+    : this(package, visibilityMode, isPreview, new CommandID(CommandSetGuids.a, (int)command), uiContext)
     {
     }
 
-    protected ProjectSpecificCommand(IdePackageHost package, VisibilityMode visibilityMode, bool isPreview, PackageCommandSet q, string br)
-    : this(package, visibilityMode, isPreview, new CommandID(typeof(PackageCommandSet).GUID, (int)q), br)
+    protected ProjectSpecificCommand(IdePackageHost package, VisibilityMode visibilityMode, bool isPreview, PackageCommandSet command, string uiContext)
+    : this(package, visibilityMode, isPreview, new CommandID(typeof(PackageCommandSet).GUID, (int)command), uiContext)
     {
     }
 
-    protected ProjectSpecificCommand(IdePackageHost package, VisibilityMode visibilityMode, bool isPreview, ToolCommandSet q, string br)
-        : this(package, visibilityMode, isPreview, new CommandID(typeof(ToolCommandSet).GUID, (int)q), br)
+    protected ProjectSpecificCommand(IdePackageHost package, VisibilityMode visibilityMode, bool isPreview, ToolCommandSet command, string uiContext)
+        : this(package, visibilityMode, isPreview, new CommandID(typeof(ToolCommandSet).GUID, (int)command), uiContext)
     {
     }
 
@@ -88,7 +88,7 @@ class ProjectCommandRouter : IVsSelectionEvents, IDisposable
     readonly OleMenuCommandService mcs;
 
     uint sepCookie;
-    uint uiContextCookie;
+    uint solutionBuildingCookie;
 	readonly bool registerExpertMenus, registerAndroidMenus, androidEnabled;
 
     readonly IVsMonitorSelection sel;
@@ -108,18 +108,18 @@ class ProjectCommandRouter : IVsSelectionEvents, IDisposable
         }
     }
 
-    StartupProjectInfo m_StartupProjectVSHierarchy;
+    StartupProjectInfo m_StartupProject;
     public event Action<StartupProjectInfo> StartupProjectChanged;
 
     public StartupProjectInfo CurrentStartupProject
     {
-        get { return m_StartupProjectVSHierarchy; }
-        private set { m_StartupProjectVSHierarchy = value; }
+        get { return m_StartupProject; }
+        private set { m_StartupProject = value; }
     }
 
-    bool m_IsStartupContextActive;
+    bool m_IsSolutionBuilding;
     IVsHierarchy m_SelectedVsHierarchy;
-    Dictionary<uint, List<UIContextListener>> hierarchyToCmd = new Dictionary<uint, List<UIContextListener>>();
+    Dictionary<uint, List<UIContextListener>> listenersByCookie = new Dictionary<uint, List<UIContextListener>>();
 	Dictionary<CommandID, MenuCommand> placeholderCommands = new Dictionary<CommandID, MenuCommand>();
 
 	public ProjectCommandRouter(OleMenuCommandService ms, IVsMonitorSelection iVsMonitorSelection, CommandEntry[] commands)
@@ -128,9 +128,9 @@ class ProjectCommandRouter : IVsSelectionEvents, IDisposable
         sel = iVsMonitorSelection;
         sel.AdviseSelectionEvents(this, out sepCookie);
 
-        Guid cCmdUiGuid = new Guid("{ADFC4E60-0397-11D1-9F4E-00A0C911004F}");
+        Guid solutionBuildingGuid = new Guid("{ADFC4E60-0397-11D1-9F4E-00A0C911004F}");
 
-        sel.GetCmdUIContextCookie(ref cCmdUiGuid, out uiContextCookie);
+        sel.GetCmdUIContextCookie(ref solutionBuildingGuid, out solutionBuildingCookie);
 
         SettingsFlags.SettingsFlag flags = SettingsFlags.SettingsFlag.Unknown;
 
@@ -196,10 +196,10 @@ class ProjectCommandRouter : IVsSelectionEvents, IDisposable
         try
         {
             // A cookie that no command was bound to is ignored. Exceptions are swallowed so the
-            // startup-context tracking below still runs.
-            if (hierarchyToCmd.TryGetValue(dwCmdUICookie, out var plist) && plist != null)
+            // solution-building tracking below still runs.
+            if (listenersByCookie.TryGetValue(dwCmdUICookie, out var listeners) && listeners != null)
             {
-                foreach (var cmd in plist)
+                foreach (var cmd in listeners)
                     cmd.IsEnabled = fActive != 0;
             }
         }
@@ -209,8 +209,8 @@ class ProjectCommandRouter : IVsSelectionEvents, IDisposable
 
         // Tracked separately from the per-command lists because this cookie comes from the
         // constructor, not from SetCommandVisibilityForUiCookie.
-        if (dwCmdUICookie == uiContextCookie)
-            IsStartupContextActive = fActive != 0;
+        if (dwCmdUICookie == solutionBuildingCookie)
+            IsSolutionBuilding = fActive != 0;
         return VSConstants.S_OK;
     }
 
@@ -218,12 +218,12 @@ class ProjectCommandRouter : IVsSelectionEvents, IDisposable
     {
         if (elementid == (uint)VSConstants.VSSELELEMID.SEID_StartupProject)
         {
-            object obj = null;
+            object extObject = null;
             IVsHierarchy vsHierarchy = varValueNew as IVsHierarchy;
             // The hierarchy may be null when the solution has no startup project. Listeners are
             // then still told, with a null hierarchy and a null project.
-            vsHierarchy?.GetProperty(VSConstants.VSITEMID_ROOT, (int)__VSHPROPID.VSHPROPID_ExtObject, out obj);
-            InformStartupProjectChanged(vsHierarchy, obj as EnvDTE.Project);
+            vsHierarchy?.GetProperty(VSConstants.VSITEMID_ROOT, (int)__VSHPROPID.VSHPROPID_ExtObject, out extObject);
+            InformStartupProjectChanged(vsHierarchy, extObject as EnvDTE.Project);
         }
         return VSConstants.S_OK;
     }
@@ -241,10 +241,10 @@ class ProjectCommandRouter : IVsSelectionEvents, IDisposable
         private set { m_SelectedVsHierarchy = value; }
     }
 
-    public bool IsStartupContextActive
+    public bool IsSolutionBuilding
     {
-        get { return m_IsStartupContextActive; }
-        private set { m_IsStartupContextActive = value; }
+        get { return m_IsSolutionBuilding; }
+        private set { m_IsSolutionBuilding = value; }
     }
 
     public int OnSelectionChanged(IVsHierarchy pHierOld, uint itemidOld, IVsMultiItemSelect pMISOld,
@@ -282,16 +282,16 @@ class ProjectCommandRouter : IVsSelectionEvents, IDisposable
         }
     }
 
-    void ReplaceCommand(MenuCommand _)
+    void ReplaceCommand(MenuCommand command)
     {
         // A placeholder is removed only once. A later registration for the same ID finds nothing
         // here and is just added to the service alongside the existing one.
-        if (placeholderCommands.TryGetValue(_.CommandID, out var old))
+        if (placeholderCommands.TryGetValue(command.CommandID, out var old))
         {
-            placeholderCommands.Remove(_.CommandID);
+            placeholderCommands.Remove(command.CommandID);
             mcs.RemoveCommand(old);
         }
-        mcs.AddCommand(_);
+        mcs.AddCommand(command);
     }
 
     void SetCommandVisibilityForUiCookie(Guid uiContext, UIContextListener cmd)
@@ -306,10 +306,10 @@ class ProjectCommandRouter : IVsSelectionEvents, IDisposable
         if (sel.GetCmdUIContextCookie(ref uiContext, out cookie) < 0)
             return;
         // Several commands may share one cookie, so the listeners are kept in a list per cookie.
-        if (hierarchyToCmd.ContainsKey(cookie))
-            hierarchyToCmd[cookie].Add(cmd);
+        if (listenersByCookie.ContainsKey(cookie))
+            listenersByCookie[cookie].Add(cmd);
         else
-            hierarchyToCmd[cookie] = new List<UIContextListener>() { cmd };
+            listenersByCookie[cookie] = new List<UIContextListener>() { cmd };
         int activeRaw;
         // The current state is applied immediately, because OnCmdUIContextChanged fires only on
         // later changes.
@@ -319,19 +319,19 @@ class ProjectCommandRouter : IVsSelectionEvents, IDisposable
 
     public void RegisterCommand(CommandItem cmd)
     {
-        if (cmd is ProjectSpecificCommand v)
+        if (cmd is ProjectSpecificCommand projectCommand)
         {
             // The checks run in order and the first match wins. A command filtered out here stays
             // permanently hidden (d = false) and never joins projectCommands, so later
             // startup-project changes cannot make it visible again.
-            if (v.IsPreview && !androidEnabled)
-                v.d = false;
-            else if (v.Visibility == ProjectSpecificCommand.VisibilityMode.Hidden && !registerExpertMenus)
-                v.d = false;
-            else if (v.Visibility == ProjectSpecificCommand.VisibilityMode.Always && !registerAndroidMenus)
-                v.d = false;
+            if (projectCommand.IsPreview && !androidEnabled)
+                projectCommand.d = false;
+            else if (projectCommand.Visibility == ProjectSpecificCommand.VisibilityMode.Hidden && !registerExpertMenus)
+                projectCommand.d = false;
+            else if (projectCommand.Visibility == ProjectSpecificCommand.VisibilityMode.Always && !registerAndroidMenus)
+                projectCommand.d = false;
             else
-                projectCommands.Add(v);
+                projectCommands.Add(projectCommand);
         }
         // Replacement and UI-context binding happen for every command, filtered or not. Only the
         // project-type visibility updates are withheld.
@@ -344,10 +344,10 @@ class ProjectCommandRouter : IVsSelectionEvents, IDisposable
         RegisterCommand(new ActionCommand(host, id, action));
     }
 
-    public void RegisterNodeCommand(ProjectNodeCommand npmc)
+    public void RegisterNodeCommand(ProjectNodeCommand command)
     {
-        ReplaceCommand(npmc);
-        SetCommandVisibilityForUiCookie(npmc.f, npmc);
+        ReplaceCommand(command);
+        SetCommandVisibilityForUiCookie(command.f, command);
     }
 
     public void RegisterSimpleCommand(SimpleCommand cmd)
@@ -355,9 +355,9 @@ class ProjectCommandRouter : IVsSelectionEvents, IDisposable
         ReplaceCommand(cmd);
     }
 
-    public void RegisterCommandBatch(CommandBatch dg)
+    public void RegisterCommandBatch(CommandBatch batch)
     {
-        foreach (MenuCommand mc in dg.Commands)
+        foreach (MenuCommand mc in batch.Commands)
             ReplaceCommand(mc);
     }
 
@@ -372,20 +372,20 @@ class ProjectCommandRouter : IVsSelectionEvents, IDisposable
             }
     }
 
-    public void ApplyStartupProjectChange(SettingsState kind, VisualGDB.VisualGDBProjectSettings2 ps)
+    public void ApplyStartupProjectChange(SettingsState kind, VisualGDB.VisualGDBProjectSettings2 projectSettings)
     {
         try
         {
             // Each listener is isolated only as a group. The first exception stops the rest of
             // both loops and is logged.
             foreach (ProjectSpecificCommand cmd in projectCommands)
-                cmd.ApplyProjectSpecificVisibility(kind, ps, androidEnabled);
+                cmd.ApplyProjectSpecificVisibility(kind, projectSettings, androidEnabled);
             foreach (var listener in startupListeners)
-                listener.Write(ps);
+                listener.Write(projectSettings);
         }
-        catch (Exception _)
+        catch (Exception ex)
         {
-            Diagnostics2.Default2.c(_, "failed to handle startup project change");
+            Diagnostics2.Default2.c(ex, "failed to handle startup project change");
         }
     }
 
@@ -409,9 +409,9 @@ class ProjectCommandRouter : IVsSelectionEvents, IDisposable
             if (ErrorHandler.Succeeded(sel.GetCurrentElementValue((uint)VSConstants.VSSELELEMID.SEID_StartupProject, out varValue)))
             {
                 IVsHierarchy vsHierarchy = varValue as IVsHierarchy;
-                if (vsHierarchy != null && ErrorHandler.Succeeded(vsHierarchy.GetProperty(VSConstants.VSITEMID_ROOT, (int)__VSHPROPID.VSHPROPID_ExtObject, out var obj)))
+                if (vsHierarchy != null && ErrorHandler.Succeeded(vsHierarchy.GetProperty(VSConstants.VSITEMID_ROOT, (int)__VSHPROPID.VSHPROPID_ExtObject, out var extObject)))
                 {
-                    EnvDTE.Project project = obj as EnvDTE.Project;
+                    EnvDTE.Project project = extObject as EnvDTE.Project;
                     if (project != CurrentStartupProject.Project)
                         InformStartupProjectChanged(vsHierarchy, project);
                 }
