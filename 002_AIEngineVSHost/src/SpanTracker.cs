@@ -126,26 +126,26 @@ internal class SpanTracker : x02
                 {
                     foreach (om3 item in spans)
                     {
-                        int num = item.m();
+                        int length = item.m();
                         // Ranges running past the end are clipped; e.g. start 90, length 20 in a
                         // 100-char snapshot becomes length 10.
                         if (item.e_2() + item.m() > textSnapshot.Length)
                         {
-                            num = textSnapshot.Length - item.e_2();
+                            length = textSnapshot.Length - item.e_2();
                         }
-                        TrackedSpan s2 = new TrackedSpan(item, textSnapshot.CreateTrackingSpan(new SnapshotSpan(textSnapshot, item.e_2(), num).Span, SpanTrackingMode.EdgeInclusive), false);
-                        item.c_2(s2.MarkStale);
+                        TrackedSpan trackedSpan = new TrackedSpan(item, textSnapshot.CreateTrackingSpan(new SnapshotSpan(textSnapshot, item.e_2(), length).Span, SpanTrackingMode.EdgeInclusive), false);
+                        item.c_2(trackedSpan.MarkStale);
                         item.c_2(OnSpanChanged);
-                        list.Add(s2);
+                        list.Add(trackedSpan);
                     }
                 }
                 // The whole initial set is replaced atomically; the keys of previous spans that
                 // are not handed again are disposed.
-                foreach (TrackedSpan item2 in Interlocked.Exchange(ref initialSpans, list))
+                foreach (TrackedSpan previous in Interlocked.Exchange(ref initialSpans, list))
                 {
-                    if (!list.Exists(s => s.Key == item2.Key))
+                    if (!list.Exists(s => s.Key == previous.Key))
                     {
-                        item2.Dispose();
+                        previous.Dispose();
                     }
                 }
                 RaiseSpansChanged();
@@ -227,25 +227,25 @@ internal class SpanTracker : x02
         {
             try
             {
-                bool flag = false;
+                bool wasActive = false;
                 // Only replaces spans already tracked; unknown keys are ignored.
                 if (trackedSpans.TryGetValue(key, out var value))
                 {
                     if (value == activeSpan)
                     {
                         activeSpan = null;
-                        flag = true;
+                        wasActive = true;
                     }
-                    bool b2 = value.IsDisabled;
+                    bool wasDisabled = value.IsDisabled;
                     value?.Dispose();
                     ITextSnapshot textSnapshot = view.TextSnapshot;
-                    var value2 = new TrackedSpan(key, textSnapshot.CreateTrackingSpan(new SnapshotSpan(textSnapshot, range.b, range.a), SpanTrackingMode.EdgeInclusive), disabled);
-                    trackedSpans[key] = value2;
+                    var replacement = new TrackedSpan(key, textSnapshot.CreateTrackingSpan(new SnapshotSpan(textSnapshot, range.b, range.a), SpanTrackingMode.EdgeInclusive), disabled);
+                    trackedSpans[key] = replacement;
                     // The new span becomes active if the old one was active, was disabled, or
                     // nothing is active, but never when it is itself disabled.
-                    if (!disabled && ((flag || b2) || activeSpan == null))
+                    if (!disabled && ((wasActive || wasDisabled) || activeSpan == null))
                     {
-                        activeSpan = value2;
+                        activeSpan = replacement;
                     }
                     RaiseSpansChanged();
                 }
@@ -296,10 +296,10 @@ internal class SpanTracker : x02
         // then tracked spans.
         if (activeOnly)
         {
-            TrackedSpan a2 = activeSpan;
-            if (a2?.Intersects(spans) == true)
+            TrackedSpan active = activeSpan;
+            if (active?.Intersects(spans) == true)
             {
-                list.Add(a2);
+                list.Add(active);
             }
         }
         else
