@@ -24,11 +24,11 @@ internal class UndoableDocument : ChangesetView, IDisposable
 	IOleUndoManager undoManager;
 	readonly bool isReadOnly;
 
-	public UndoableDocument(ClangLanguageProvider a_Provider, DocumentPath a_Path, ChangeReviewContext issues, AnnotationSettings a_Settings, IWpfTextView textView)
+	public UndoableDocument(ClangLanguageProvider a_Provider, DocumentPath a_Path, ChangeReviewContext a_ReviewContext, AnnotationSettings a_Settings, IWpfTextView textView)
 	{
 		this.provider = a_Provider;
 		this.documentPath = a_Path;
-		this.reviewContext = issues;
+		this.reviewContext = a_ReviewContext;
 		this.settings = a_Settings;
 		isReadOnly = (a_Settings & AnnotationSettings.ReadOnly) != 0;
 
@@ -288,7 +288,7 @@ internal class UndoableDocument : ChangesetView, IDisposable
 		UndoableDocument parent;
 
 		readonly IWpfTextView editor;
-		private bool isTop = false;
+		private bool isAtBottom = false;
 		public UndoStateCheckpoint(UndoableDocument a_Parent)
 		{
 			// Capturing the undo stack here: with an empty stack the checkpoint marks the bottom;
@@ -296,12 +296,12 @@ internal class UndoableDocument : ChangesetView, IDisposable
 			// found later.
 			parent = a_Parent;
 			editor = parent.editor;
-			var el = parent.GetUndoUnits();
-			IOleUndoUnit cur = null;
-			if (el != null)
-				cur = el.LastOrDefault();
-			isTop = cur == null;
-			if (cur is IOleParentUndoUnit parentUnit)
+			var units = parent.GetUndoUnits();
+			IOleUndoUnit newestUnit = null;
+			if (units != null)
+				newestUnit = units.LastOrDefault();
+			isAtBottom = newestUnit == null;
+			if (newestUnit is IOleParentUndoUnit parentUnit)
 				parentUnit.Add(this);
 		}
 
@@ -309,23 +309,23 @@ internal class UndoableDocument : ChangesetView, IDisposable
 		{
 			get
 			{
-				var el = parent.GetUndoUnits();
-				IOleUndoUnit cur = null;
-				if (el != null)
-					cur = el.LastOrDefault();
-				if (this.isTop)
-					return cur != null;
-				int? ofs = (cur as IOleParentUndoUnit)?.FindUnit(this);
+				var units = parent.GetUndoUnits();
+				IOleUndoUnit newestUnit = null;
+				if (units != null)
+					newestUnit = units.LastOrDefault();
+				if (this.isAtBottom)
+					return newestUnit != null;
+				int? position = (newestUnit as IOleParentUndoUnit)?.FindUnit(this);
 				// FindUnit returns 0 when this checkpoint is inside the newest unit, so any other
 				// value, including null for a non-parent unit, means edits were added after it.
-				return ofs != 0;
+				return position != 0;
 			}
 		}
 
 		public void RevertToState()
 		{
-			int? prev = null;
-			if (isTop && parent.editor == null)
+			int? previousCount = null;
+			if (isAtBottom && parent.editor == null)
 				return;
 			if (editor != null && parent.editor != editor)
 				throw new Exception("The saved undo state was captured from a different editor");
@@ -333,25 +333,25 @@ internal class UndoableDocument : ChangesetView, IDisposable
 			// holding this checkpoint is on top, or the stack is empty for a bottom checkpoint.
 			for (; ; )
 			{
-				var el = parent.GetUndoUnits();
-				if (el == null)
+				var units = parent.GetUndoUnits();
+				if (units == null)
 					return;
 				// The stack must shrink on every pass; otherwise the loop would never end, so it
 				// throws.
-				if (prev != null && el.Length >= prev)
+				if (previousCount != null && units.Length >= previousCount)
 					throw new Exception("Undo operation did not undo anyhing");
-				prev = el.Length;
-				if (isTop)
+				previousCount = units.Length;
+				if (isAtBottom)
 				{
-					if (el.Length == 0)
+					if (units.Length == 0)
 						return;
 				}
 				else
 				{
-					var top = Enumerable.Reverse(el).OfType<IOleParentUndoUnit>().FirstOrDefault(i => this.IsPresent(i));
+					var top = Enumerable.Reverse(units).OfType<IOleParentUndoUnit>().FirstOrDefault(i => this.IsPresent(i));
 					if (top == null)
 						throw new Exception("Cannot locate the saved undo checkpoint in the undo stack");
-					if (top == el.LastOrDefault())
+					if (top == units.LastOrDefault())
 						break;
 				}
 				var cmd = (IOleCommandTarget)parent.undoManager;
@@ -359,7 +359,7 @@ internal class UndoableDocument : ChangesetView, IDisposable
 				Microsoft.VisualStudio.ErrorHandler.ThrowOnFailure(cmd.Exec(ref cmdGroup, (uint)VSConstants.VSStd97CmdID.Undo, 0, IntPtr.Zero, IntPtr.Zero));
 			}
 		}
-		bool IsPresent(IOleParentUndoUnit a) => a.FindUnit(this) == 0;
+		bool IsPresent(IOleParentUndoUnit unit) => unit.FindUnit(this) == 0;
 		public event EventHandler Applied;
 		/// <summary>
 		/// The undo manager calls Do when this unit is undone or redone; a cancelled confirmation
