@@ -88,7 +88,7 @@ internal class ChangesetAdornmentTagger2 : ITagger<InterLineAdornmentTag>, ITagg
 		}
 	}
 
-	private void OnTextBufferOptionChanged(object sender, TextViewLayoutChangedEventArgs e)
+	private void OnLayoutChanged(object sender, TextViewLayoutChangedEventArgs e)
 	{
 		foreach (ITextViewLine line in e.NewOrReformattedLines)
 		{
@@ -115,12 +115,12 @@ internal class ChangesetAdornmentTagger2 : ITagger<InterLineAdornmentTag>, ITagg
 			_isEventHandlerInstalled = value;
 			if (value)
 			{
-				_view.LayoutChanged += OnTextBufferOptionChanged;
+				_view.LayoutChanged += OnLayoutChanged;
 				_buff.Changed += _buff_Changed;
 			}
 			else
 			{
-				_view.LayoutChanged -= OnTextBufferOptionChanged;
+				_view.LayoutChanged -= OnLayoutChanged;
 				_buff.Changed -= _buff_Changed;
 			}
 		}
@@ -207,9 +207,9 @@ internal class ChangesetAdornmentTagger2 : ITagger<InterLineAdornmentTag>, ITagg
 		// again once the new session is stored.
 		CurrentAdornments?.Dispose();
 		IOutliningManager outliningManager = _mgr.OutliningManager?.GetOutliningManager(_view);
-		LineAdornmentSession newManager = CurrentAdornments = new LineAdornmentSession(this, changeset, context, outliningManager);
+		LineAdornmentSession session = CurrentAdornments = new LineAdornmentSession(this, changeset, context, outliningManager);
 		IsEventHandlerInstalled = true;
-		return newManager;
+		return session;
 	}
 
 
@@ -385,7 +385,7 @@ internal class ChangesetAdornmentTagger2 : ITagger<InterLineAdornmentTag>, ITagg
 					cachedCollapsedLineCount += collapsedLineLength;
 
 					var rec = (_linesTagged[sourceStart.Line] ?? (_linesTagged[sourceStart.Line] = new LineState()));
-					rec.SetVersion(_cachedCollapsedRegionGeneration, collapsedLineLength);
+					rec.SetCollapsedLineCount(_cachedCollapsedRegionGeneration, collapsedLineLength);
 				}
 
 				_cachedCollapsedLineCount = cachedCollapsedLineCount;
@@ -541,7 +541,7 @@ internal class ChangesetAdornmentTagger2 : ITagger<InterLineAdornmentTag>, ITagg
 				else if (block is ChangesetLine changesetLine)
 				{
 					LineState state = EnsureLineAdornments(changesetLine.m);
-					state.Block2 = changesetLine;
+					state.ChangedLine = changesetLine;
 					foreach (ChangesetLine.f change in changesetLine.e)
 					{
 						// Revisions are handed to AddRevision, which keeps nothing, so only the
@@ -584,21 +584,21 @@ internal class ChangesetAdornmentTagger2 : ITagger<InterLineAdornmentTag>, ITagg
 
 		public void AddLineAdornment(ITextViewLine line, int lineNumber)
 		{
-			LineState c = this._linesTagged.TryGet(lineNumber);
+			LineState state = this._linesTagged.TryGet(lineNumber);
 
 			// A line inside an unconfirmed whole-line block gets a single full-width rectangle,
 			// and its per-character edits are not drawn.
-			if (c != null && c.Block?.IsEnabled == false)
+			if (state != null && state.Block?.IsEnabled == false)
 			{
-				var RenderingElement = CreateRectangle(AdornmentKind.AddedLine, line.Left, line.Top, _owner._view.ViewportWidth, line.Height);
+				var renderingElement = CreateRectangle(AdornmentKind.AddedLine, line.Left, line.Top, _owner._view.ViewportWidth, line.Height);
 				SnapshotSpan span = new SnapshotSpan(line.Start, line.End);
-				_owner._adornmentLayer.AddAdornment(span, this._linesTagged[lineNumber], RenderingElement);
+				_owner._adornmentLayer.AddAdornment(span, this._linesTagged[lineNumber], renderingElement);
 				return;
 			}
 
-			if (c?.HasDeletions == true)
+			if (state?.HasDeletions == true)
 			{
-				foreach (EditBase.ReplacementEdit change in c.Deletions)
+				foreach (EditBase.ReplacementEdit change in state.Deletions)
 				{
 					// Zero-length edits have no text to highlight here; they appear as inline
 					// phantom text through GetIntraLineTags.
@@ -609,8 +609,8 @@ internal class ChangesetAdornmentTagger2 : ITagger<InterLineAdornmentTag>, ITagg
 					{
 						SnapshotSpan span = new SnapshotSpan(line.Start + change.Offset, line.Start + change.Offset + change.Length);
 						TextBounds bounds = line.GetNormalizedTextBounds(span).FirstOrDefault();
-						var RenderingElement = CreateRectangle(bounds, change.Kind > 0 ? AdornmentKind.ChangedText : AdornmentKind.AddedText);
-						this._owner._adornmentLayer.AddAdornment(span, change, RenderingElement);
+						var renderingElement = CreateRectangle(bounds, change.Kind > 0 ? AdornmentKind.ChangedText : AdornmentKind.AddedText);
+						this._owner._adornmentLayer.AddAdornment(span, change, renderingElement);
 					}
 					catch (Exception ex)
 					{
@@ -627,27 +627,27 @@ internal class ChangesetAdornmentTagger2 : ITagger<InterLineAdornmentTag>, ITagg
 
 		internal void GetInterLineTags(int lineNumber, List<ITagSpan<InterLineAdornmentTag>> lines)
 		{
-			LineState c = this._linesTagged.TryGet(lineNumber);
+			LineState state = this._linesTagged.TryGet(lineNumber);
 			// Lines with no state or no phantom insertions produce no tags.
-			if (c?.InsertionBefore == null && c?.InsertionAfter == null)
+			if (state?.InsertionBefore == null && state?.InsertionAfter == null)
 				return;
 
 			SnapshotPoint startLineSnapshotPoint = _owner._view.TextSnapshot.GetLineFromLineNumber(lineNumber).Start;
 			TextFormatOptions tabMath = new TextFormatOptions(_tabSize, false);
-			EditBase.InsertionEdit before = c?.InsertionBefore;
+			EditBase.InsertionEdit before = state?.InsertionBefore;
 			if (before != null && !before.IsEnabled)
 				lines.Add(new InterLineDiffTag(this._owner, startLineSnapshotPoint, before.Lines.ArraySelect(x => tabMath.g(x)), true));
 
-			EditBase.InsertionEdit after = c?.InsertionAfter;
+			EditBase.InsertionEdit after = state?.InsertionAfter;
 			if (after != null && !after.IsEnabled)
 				lines.Add(new InterLineDiffTag(this._owner, startLineSnapshotPoint, after.Lines.ArraySelect(x => tabMath.g(x)), false));
 		}
 
 		public void GetIntraLineTags(int lineNumber, List<ITagSpan<IntraTextAdornmentTag>> results)
 		{
-			LineState c = this._linesTagged.TryGet(lineNumber);
+			LineState state = this._linesTagged.TryGet(lineNumber);
 			SnapshotPoint? startLineSnapshotPoint = null;
-			foreach (EditBase.ReplacementEdit change in (c?.Deletions).EnsureNotNull())
+			foreach (EditBase.ReplacementEdit change in (state?.Deletions).EnsureNotNull())
 			{
 				string text = change.NewText;
 				if (text == null)
@@ -876,36 +876,36 @@ internal class ChangesetAdornmentTagger2 : ITagger<InterLineAdornmentTag>, ITagg
 		/// Writes an edit's text back into the buffer to undo it, using the line indices computed
 		/// by UpdateLineIndices.
 		/// </summary>
-		private static void UndoModificationEntrypoint(IWpfTextView vw, EditBase rec)
+		private static void UndoEdit(IWpfTextView view, EditBase edit)
 		{
-			ITextSnapshot snap = vw.TextBuffer.CurrentSnapshot;
-			if (rec is EditBase.DeletionEdit deletionRec)
+			ITextSnapshot snap = view.TextBuffer.CurrentSnapshot;
+			if (edit is EditBase.DeletionEdit deletionRec)
 			{
 				var firstLine = snap.GetLineFromLineNumber(deletionRec.StartLine.Index);
 				var lastLine = snap.GetLineFromLineNumber(deletionRec.EndLine.Index);
 				int start = firstLine.Start.Position;
 				// A deletion block removes its whole lines, including the last line break.
-				vw.TextBuffer.Replace(new Span(start, lastLine.EndIncludingLineBreak.Position - start), "");
+				view.TextBuffer.Replace(new Span(start, lastLine.EndIncludingLineBreak.Position - start), "");
 				return;
 			}
 
-			if (rec is EditBase.InsertionEdit insertionRec)
+			if (edit is EditBase.InsertionEdit insertionRec)
 			{
 				string appendedText = string.Join("", insertionRec.Lines);
 				int insertionOffset = -1;
-				if (insertionRec.Owner2?.InsertionBefore == insertionRec)
-					insertionOffset = snap.GetLineFromLineNumber(insertionRec.Owner2.Index).Start.Position;
-				else if (insertionRec.Owner2?.InsertionAfter == insertionRec)
-					insertionOffset = snap.GetLineFromLineNumber(insertionRec.Owner2.Index).EndIncludingLineBreak.Position;
+				if (insertionRec.OwnerLine?.InsertionBefore == insertionRec)
+					insertionOffset = snap.GetLineFromLineNumber(insertionRec.OwnerLine.Index).Start.Position;
+				else if (insertionRec.OwnerLine?.InsertionAfter == insertionRec)
+					insertionOffset = snap.GetLineFromLineNumber(insertionRec.OwnerLine.Index).EndIncludingLineBreak.Position;
 				// An insertion whose owning line no longer holds it has no anchor and is skipped.
 				if (insertionOffset >= 0)
-					vw.TextBuffer.Replace(new Span(insertionOffset, 0), appendedText);
+					view.TextBuffer.Replace(new Span(insertionOffset, 0), appendedText);
 			}
-			else if (rec is EditBase.ReplacementEdit replacementRec)
+			else if (edit is EditBase.ReplacementEdit replacementRec)
 			{
-				var lst = snap.GetLineFromLineNumber(replacementRec.Line.Index).Start;
-				int insertionOffset = lst.Position + replacementRec.Offset;
-				vw.TextBuffer.Replace(new Span(insertionOffset, replacementRec.Length), replacementRec.NewText ?? "");
+				var lineStart = snap.GetLineFromLineNumber(replacementRec.Line.Index).Start;
+				int insertionOffset = lineStart.Position + replacementRec.Offset;
+				view.TextBuffer.Replace(new Span(insertionOffset, replacementRec.Length), replacementRec.NewText ?? "");
 			}
 		}
 
@@ -940,7 +940,7 @@ internal class ChangesetAdornmentTagger2 : ITagger<InterLineAdornmentTag>, ITagg
 
 			for (int lineIndex = lineIndexInSourceSnapshot - appliedLinesToBefore + 1; lineIndex < lineIndexInSourceSnapshot + appliedLinesToAfter; lineIndex++)
 			{
-				var modification = _linesTagged.TryGet(lineIndex)?.Block2;
+				var modification = _linesTagged.TryGet(lineIndex)?.ChangedLine;
 				if (modification == null)
 					continue;
 
@@ -976,7 +976,7 @@ internal class ChangesetAdornmentTagger2 : ITagger<InterLineAdornmentTag>, ITagg
 			int count = 0;
 			while (count < maxLines)
 			{
-				if (_linesTagged.TryGet(line)?.Block2 == null)
+				if (_linesTagged.TryGet(line)?.ChangedLine == null)
 					return count;
 				line += step;
 				count++;
@@ -1007,11 +1007,11 @@ internal class ChangesetAdornmentTagger2 : ITagger<InterLineAdornmentTag>, ITagg
 
 			public int Index { get; set; } = -1;
 
-			public ChangesetLine Block2 { get; set; }
+			public ChangesetLine ChangedLine { get; set; }
 
 			public void AddEdit(EditBase.InsertionEdit edit, bool before)
 			{
-				LineState previousOwner = edit.Owner2;
+				LineState previousOwner = edit.OwnerLine;
 				if (previousOwner != null)
 				{
 					if (before)
@@ -1023,7 +1023,7 @@ internal class ChangesetAdornmentTagger2 : ITagger<InterLineAdornmentTag>, ITagg
 						previousOwner.InsertionAfter = null;
 				}
 
-				edit.Owner2 = this;
+				edit.OwnerLine = this;
 				if (before)
 					InsertionBefore = edit;
 				else
@@ -1113,7 +1113,7 @@ internal class ChangesetAdornmentTagger2 : ITagger<InterLineAdornmentTag>, ITagg
 					edit.Reject();
 			}
 
-			public void SetVersion(int generation, int collapsedLineCount)
+			public void SetCollapsedLineCount(int generation, int collapsedLineCount)
 			{
 				_collapsedGeneration = generation;
 				_collapsedLineCount = collapsedLineCount;
@@ -1123,7 +1123,7 @@ internal class ChangesetAdornmentTagger2 : ITagger<InterLineAdornmentTag>, ITagg
 			/// Returns the collapsed-line count only when it was written during the current
 			/// generation; older records count as zero.
 			/// </summary>
-			public int GetLineIndex(int generation)
+			public int GetCollapsedLineCount(int generation)
 			{
 				if (generation != _collapsedGeneration)
 					return 0;
@@ -1328,7 +1328,7 @@ internal class ChangesetAdornmentTagger2 : ITagger<InterLineAdornmentTag>, ITagg
 					EditBase edit = edits[index];
 					edit.Accept();
 					if (revert)
-						UndoModificationEntrypoint(_session._owner._view, edit);
+						UndoEdit(_session._owner._view, edit);
 					_cachedEditCount--;
 				}
 
@@ -1485,7 +1485,7 @@ internal class ChangesetAdornmentTagger2 : ITagger<InterLineAdornmentTag>, ITagg
 					OverlayBlockType type = state.GetOverlayType();
 					while (true)
 					{
-						int collapsedLines = state?.GetLineIndex(_session._cachedCollapsedRegionGeneration) ?? 0;
+						int collapsedLines = state?.GetCollapsedLineCount(_session._cachedCollapsedRegionGeneration) ?? 0;
 						// A collapsed region reaching past the last tracked line is not merged,
 						// which keeps the scan inside the list.
 						if (collapsedLines == 0 || collapsedLines >= lines.Count - line)
@@ -1599,7 +1599,7 @@ internal class ChangesetAdornmentTagger2 : ITagger<InterLineAdornmentTag>, ITagg
 			{
 				public readonly string[] Lines;
 
-				public LineState Owner2 { get; set; }
+				public LineState OwnerLine { get; set; }
 
 				public InsertionEdit(EditCollection owner, string[] lines, LineAdornmentSession session)
 					: base(owner, session)
@@ -1609,8 +1609,8 @@ internal class ChangesetAdornmentTagger2 : ITagger<InterLineAdornmentTag>, ITagg
 
 				public override EditRange GetEditRange()
 				{
-					if (Owner2 != null)
-						return new EditRange(Owner2, Owner2, 0, 0, true);
+					if (OwnerLine != null)
+						return new EditRange(OwnerLine, OwnerLine, 0, 0, true);
 					return default(EditRange);
 				}
 			}
@@ -1696,10 +1696,10 @@ internal class ChangesetAdornmentTagger2 : ITagger<InterLineAdornmentTag>, ITagg
 			// The height of each line is rounded up to a whole pixel, so the reserved space is
 			// never short of the text.
 			_singleLineHeightInPixels = Math.Ceiling(_defaultTextHeightInPixels * (_font?.FontFamily.LineSpacing ?? 1));
-			_tag = new InterLineAdornmentTag(Rend, isBeforeText, _singleLineHeightInPixels * linesToRender.Length, HorizontalPositioningMode.ViewRelative, 0, null);
+			_tag = new InterLineAdornmentTag(Render, isBeforeText, _singleLineHeightInPixels * linesToRender.Length, HorizontalPositioningMode.ViewRelative, 0, null);
 		}
 
-		private UIElement Rend(InterLineAdornmentTag tag, IWpfTextView view, SnapshotPoint point)
+		private UIElement Render(InterLineAdornmentTag tag, IWpfTextView view, SnapshotPoint point)
 		{
 			return new System.Windows.Controls.TextBlock
 			{
