@@ -964,10 +964,10 @@ internal class ChangesetAdornmentTagger2 : ITagger<InterLineAdornmentTag>, ITagg
 
 		private ColoredTextBlockBrushes CreateColoredTextBlockBrushes()
 		{
-			// The table has 1 + Max(1, 2) = 3 slots; slots 1 and 2 get the two diff colors.
-			ColoredTextBlockBrushes brushes = new ColoredTextBlockBrushes(typeof(DiffTextKind), 1 + Math.Max(1, 2));
-			brushes.BrushesByType[1] = new ColoredTextBlockBrushes.BrushPair(null, new SolidColorBrush(ox.d()));
-			brushes.BrushesByType[2] = new ColoredTextBlockBrushes.BrushPair(null, new SolidColorBrush(ox.o()));
+			// The table has 1 + Max(Removed, Added) = 3 slots; those two slots get the diff colors.
+			ColoredTextBlockBrushes brushes = new ColoredTextBlockBrushes(typeof(DiffTextKind), 1 + Math.Max((int)DiffTextKind.Removed, (int)DiffTextKind.Added));
+			brushes.BrushesByType[(int)DiffTextKind.Removed] = new ColoredTextBlockBrushes.BrushPair(null, new SolidColorBrush(ox.d()));
+			brushes.BrushesByType[(int)DiffTextKind.Added] = new ColoredTextBlockBrushes.BrushPair(null, new SolidColorBrush(ox.o()));
 			return brushes;
 		}
 
