@@ -9,17 +9,17 @@ using System.IO;
 
 internal class SemanticOutlineTagger : IOutlinePresenter, SourceFragmentsDiffGenerator.IDocumentLocationProvider
 {
-    public ClangLanguageProvider dte;
+    public ClangLanguageProvider provider;
     readonly OutlineOptions _Callbacks;
 
     public OutlineOptions Callbacks => _Callbacks;
 
     public SemanticOutlineTagger(ClangLanguageProvider provider, SourceCoordinates location, OutlineOptions callbacks)
     {
-        dte = provider; _Callbacks = callbacks;
+        this.provider = provider; _Callbacks = callbacks;
 
         // With no active document, Location keeps its default and the given location is ignored.
-        Document doc = dte.Dte.ActiveDocument;
+        Document doc = provider.Dte.ActiveDocument;
         if (doc != null)
         {
             // An invalid location falls back to the caret; EnvDTE lines and columns are 1-based,
@@ -39,7 +39,7 @@ internal class SemanticOutlineTagger : IOutlinePresenter, SourceFragmentsDiffGen
     /// default path when none is open.
     /// </summary>
     public DocumentPath CurrentDocumentPath { get {
-            string path = dte.Dte.ActiveDocument?.FullName;
+            string path = provider.Dte.ActiveDocument?.FullName;
             if (path == null)
                 return default;
 
@@ -60,9 +60,9 @@ internal class SemanticOutlineTagger : IOutlinePresenter, SourceFragmentsDiffGen
     public TextFormatOptions GetOpenDocumentInfo(DocumentPath path)
     {
         var vsPath = DocumentPaths.ToIDEPath(path);
-        if (Microsoft.VisualStudio.Shell.VsShellUtilities.IsDocumentOpen(new Microsoft.VisualStudio.Shell.ServiceProvider((Microsoft.VisualStudio.OLE.Interop.IServiceProvider)dte.Dte), vsPath, Guid.Empty, out var hierarchy, out _, out var fr) && hierarchy != null)
+        if (Microsoft.VisualStudio.Shell.VsShellUtilities.IsDocumentOpen(new Microsoft.VisualStudio.Shell.ServiceProvider((Microsoft.VisualStudio.OLE.Interop.IServiceProvider)provider.Dte), vsPath, Guid.Empty, out var hierarchy, out _, out var frame) && hierarchy != null)
         {
-            var view = Microsoft.VisualStudio.Shell.VsShellUtilities.GetTextView(fr);
+            var view = Microsoft.VisualStudio.Shell.VsShellUtilities.GetTextView(frame);
             // Stays null when the frame has no text view, so the property store lookup must cope
             // with a null buffer.
             Microsoft.VisualStudio.TextManager.Interop.IVsTextLines lines = null;
@@ -85,7 +85,7 @@ internal class SemanticOutlineTagger : IOutlinePresenter, SourceFragmentsDiffGen
         return default;
     }
 
-    public ChangesetView StartRefactoring(DocumentPath documentPath, ChangeReviewContext context, AnnotationSettings settings = default) => dte.GetDocumentBinding(documentPath, context, settings);
+    public ChangesetView StartRefactoring(DocumentPath documentPath, ChangeReviewContext context, AnnotationSettings settings = default) => provider.GetDocumentBinding(documentPath, context, settings);
 
     /// <summary>
     /// Path resolution is not supported here; every call yields the default path.
