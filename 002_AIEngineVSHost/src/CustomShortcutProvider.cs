@@ -12,9 +12,9 @@ using ProjectItem2 = EditorEventHandler.ProjectItem2;
 
 class CustomShortcutProvider
 {
-	private EditorEventHandler m_WS;
-	private IdePackageHost m_PW;
-	public CustomShortcutProvider(EditorEventHandler ws, IdePackageHost pw) { m_WS = ws; m_PW = pw; }
+	private EditorEventHandler m_EditorEvents;
+	private IdePackageHost m_Host;
+	public CustomShortcutProvider(EditorEventHandler editorEvents, IdePackageHost host) { m_EditorEvents = editorEvents; m_Host = host; }
 
 
 	/// <summary>
@@ -30,11 +30,11 @@ class CustomShortcutProvider
 		if (includeDisabled)
 			scopeFilter = VisualGDBSettings.CommonSettings.ProjectScopeFilter.GlobalOnly;
 
-		var projects = m_WS.GetProjectsInScope(scopeFilter);
+		var projects = m_EditorEvents.GetProjectsInScope(scopeFilter);
 		// With more than one project, each shortcut name gets a " (Project)" suffix so entries
 		// stay distinguishable.
 		bool multipleProjects = projects != null && projects.Length > 1;
-		int n = 0;
+		int createdCount = 0;
 
 		// A null project list behaves as empty, though the fallback below then also yields
 		// nothing.
@@ -66,9 +66,9 @@ class CustomShortcutProvider
 				try
 				{
 					cs = new CustomShortcutCommand(p, tmp, context, multipleProjects ? " (" + p.Name + ")" : null);
-					// n counts only successfully created commands, so a project whose shortcuts
+					// createdCount counts only successfully created commands, so a project whose shortcuts
 					// all failed still triggers the fallback list.
-					n++;
+					createdCount++;
 				}
 				catch (Exception ex)
 				{
@@ -80,14 +80,14 @@ class CustomShortcutProvider
 			}
 		}
 
-		if (n != 0)
+		if (createdCount != 0)
 			yield break;
 
 		foreach (var p in projects.EnsureNotNull())
-			yield return new ConfigureShortcutsCommand(m_PW, p);
+			yield return new ConfigureShortcutsCommand(m_Host, p);
 	}
 
-	public bool HasCustomShortcuts => !(m_WS.GetProjectsInScope(PopupServices.Preferences.Get().Common.GUI.CustomShortcutScope).IsNullOrEmpty());
+	public bool HasCustomShortcuts => !(m_EditorEvents.GetProjectsInScope(PopupServices.Preferences.Get().Common.GUI.CustomShortcutScope).IsNullOrEmpty());
 
 	public CommandItem2[] GetDebuggerSetupCommands(VisualGDBSettings.CommonSettings.ProjectScopeFilter scopeFilter, out ICommandItem selectedCommand)
 	{
@@ -96,11 +96,11 @@ class CustomShortcutProvider
 			return new CommandItem2[0];
 
 		// Clang-compatible hosts get no debugger setup commands under the global-only filter.
-		if (m_PW.m_Package.CommandManager.SelectedHierarchy is IClangCodeSenseCompatibleProjectHost && scopeFilter == VisualGDBSettings.CommonSettings.ProjectScopeFilter.GlobalOnly)
+		if (m_Host.m_Package.CommandManager.SelectedHierarchy is IClangCodeSenseCompatibleProjectHost && scopeFilter == VisualGDBSettings.CommonSettings.ProjectScopeFilter.GlobalOnly)
 			return new CommandItem2[0];
 
 		var result = new List<CommandItem2>();
-		foreach (var p in m_WS.GetProjectsInScope(scopeFilter).EnsureNotNull())
+		foreach (var p in m_EditorEvents.GetProjectsInScope(scopeFilter).EnsureNotNull())
 		{
 			var debuggerSetups = p.Settings?.DebuggerSetups;
 			if (debuggerSetups == null)
@@ -110,7 +110,7 @@ class CustomShortcutProvider
 
 			for (var tmp = 0; tmp < debuggerSetups.Length; tmp++)
 			{
-				var cs = new DebuggerSetupCommand(m_PW, p, debuggerSetups[tmp]);
+				var cs = new DebuggerSetupCommand(m_Host, p, debuggerSetups[tmp]);
 				result.Add(cs);
 				// The first setup whose name matches its project's selected name wins; later
 				// duplicates across projects are not chosen.
