@@ -5,14 +5,14 @@ using Dravidor.GUI.Portable.AdvancedEditor;
 
 internal class ScrollBarOverlayElement : FrameworkElement
 {
-	private readonly Func<int> getfTotalDocumentLines;
+	private readonly Func<int> getTotalDocumentLines;
 	private readonly IVisualScrollBarOverlayModel parent;
 	private ScrollBarTheme m_CurrentTheme = new ScrollBarTheme();
 
-	public ScrollBarOverlayElement(IVisualScrollBarOverlayModel parent, Func<int> getfTotalDocumentLines)
+	public ScrollBarOverlayElement(IVisualScrollBarOverlayModel parent, Func<int> getTotalDocumentLines)
 	{
 		this.parent = parent;
-		this.getfTotalDocumentLines = getfTotalDocumentLines;
+		this.getTotalDocumentLines = getTotalDocumentLines;
 		// A minimum width of 6 keeps the overlay visible when its container gives it no width.
 		MinWidth = 6;
 	}
@@ -21,12 +21,12 @@ internal class ScrollBarOverlayElement : FrameworkElement
 	{
 		// Highlight blocks are computed from the current pixel height and line count, so the block
 		// positions follow the element's size.
-		var r = parent.GetHighlightBlocks((int)ActualHeight, getfTotalDocumentLines(), m_CurrentTheme);
+		var blocks = parent.GetHighlightBlocks((int)ActualHeight, getTotalDocumentLines(), m_CurrentTheme);
 
-		int blw = (int)ActualWidth;
+		int blockWidth = (int)ActualWidth;
 
-		foreach (var block in r.EnsureNotNull())
-			AdvancedScrollBar.DrawOverlayBlock(drawingContext, new Rect(0, block.Start, blw, block.Length), block.Attributes);
+		foreach (var block in blocks.EnsureNotNull())
+			AdvancedScrollBar.DrawOverlayBlock(drawingContext, new Rect(0, block.Start, blockWidth, block.Length), block.Attributes);
 		base.OnRender(drawingContext);
 	}
 }
