@@ -75,11 +75,11 @@ class TextLinesEditor : IPositionMapper, ISourceNavigator, ISourceRangeProvider,
 	protected readonly CompletionHost languageService;
 	protected readonly IVsTextLines textLines;
 	protected readonly CodeWindowSource parser;
-	public TextLinesEditor(CompletionHost p, IVsTextLines l, CodeWindowSource f)
+	public TextLinesEditor(CompletionHost host, IVsTextLines textLines, CodeWindowSource parser)
 	{
-		languageService = p;
-		textLines = l;
-		parser = f;
+		languageService = host;
+		this.textLines = textLines;
+		this.parser = parser;
 	}
 
 	public int LineCount
