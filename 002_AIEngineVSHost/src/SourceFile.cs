@@ -252,13 +252,13 @@ class SourceFile : IDisposable, IOpenedSourceFile
 		}
 	}
 
-	internal void SetActive(bool v)
+	internal void SetActive(bool active)
 	{
-		if (v == IsActive)
+		if (active == IsActive)
 			return;
-		IsActive = v;
+		IsActive = active;
 		// Runs the parse that Reparse delayed while the file was inactive.
-		if (v && reparsePending)
+		if (active && reparsePending)
 		{
 			reparsePending = false;
 			parser?.BeginParse();
