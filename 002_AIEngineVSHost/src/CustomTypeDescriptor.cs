@@ -57,8 +57,8 @@ public partial class CustomTypeDescriptor : ICustomTypeDescriptor
 				&& !typeof(ValueEditor).IsAssignableFrom(property.PropertyType))
 				return null;
 
-			var ValueModifier = AttributeReflector.Get(property);
-			var attrs = ValueModifier.GetAttributes(property);
+			var reflector = AttributeReflector.Get(property);
+			var attrs = reflector.GetAttributes(property);
 			// The default shown in the grid is the same property read from the parent; with no
 			// parent there is no default.
 			var defaultValue = parent == null ? null : property.GetValue(parent, new object[0]);
