@@ -96,10 +96,10 @@ internal class SnippetViewFilter : ViewFilter
 	{
 		// During debugging, when an expression extent is found, this returns 0x00045001 with empty
 		// text rather than a tooltip.
-		if (EditorSource.CompletionHost.IsDebugging && span != null && span.Length >= 1 && ErrorHandler.Succeeded(GetWordExtent(span[0].iStartLine, span[0].iStartIndex, 8, span)))
+		if (EditorSource.CompletionHost.IsDebugging && span != null && span.Length >= 1 && ErrorHandler.Succeeded(GetWordExtent(span[0].iStartLine, span[0].iStartIndex, (uint)WORDEXTFLAGS.WORDEXT_FINDEXPRESSION, span)))
 		{
 			text = "";
-			return 0x00045001;
+			return (int)TipSuccesses2.TIP_S_NODEFAULTTIP;
 		}
 		if (EditorSource.m)
 		{
@@ -165,7 +165,7 @@ internal class SnippetViewFilter : ViewFilter
 		else if (guidCmdGroup == typeof(VSConstants.VSStd97CmdID).GUID || guidCmdGroup == PopupCommandSet)
 		{
 			bool isStd97 = guidCmdGroup == typeof(VSConstants.VSStd97CmdID).GUID;
-			if (isStd97 ? nCmdId == 655 : nCmdId == 1)
+			if (isStd97 ? nCmdId == (uint)VSConstants.VSStd97CmdID.PasteNextTBXCBItem : nCmdId == 1)
 			{
 				if (languageservice != null)
 				{
@@ -177,7 +177,7 @@ internal class SnippetViewFilter : ViewFilter
 							return true;
 				}
 			}
-			else if (isStd97 && nCmdId == 377)
+			else if (isStd97 && nCmdId == (uint)VSConstants.VSStd97CmdID.F1Help)
 			{
 				var args = new CommandEventArgs();
 				PreCommand?.Invoke(this, args);
@@ -273,22 +273,22 @@ internal class SnippetViewFilter : ViewFilter
 				languageservice.Execute(CommandKind.MetadataGoto, GetViewEditor(), null);
 				return VSConstants.S_OK;
 			}
-			if (guidCmdGroup == VSConstants.VSStd2K && nCmdId == 138 && languageservice != null)
+			if (guidCmdGroup == VSConstants.VSStd2K && nCmdId == (uint)VSConstants.VSStd2KCmdID.OPENFILE && languageservice != null)
 			{
 				languageservice.Execute(CommandKind.ContextAction, GetViewEditor(), null);
 				return VSConstants.S_OK;
 			}
-			if (guidCmdGroup == VSConstants.VSStd2K && nCmdId == 133 && languageservice != null)
+			if (guidCmdGroup == VSConstants.VSStd2K && nCmdId == (uint)VSConstants.VSStd2KCmdID.OUTLN_COLLAPSE_TO_DEF && languageservice != null)
 			{
 				EditorSource.f();
 				return VSConstants.S_OK;
 			}
-			if (guidCmdGroup == VSConstants.VSStd2K && nCmdId == 1550 && languageservice != null)
+			if (guidCmdGroup == VSConstants.VSStd2K && nCmdId == (uint)VSConstants.VSStd2KCmdID.RENAME && languageservice != null)
 			{
 				languageservice.Execute(CommandKind.Rename, GetViewEditor(), null);
 				return VSConstants.S_OK;
 			}
-			if (guidCmdGroup == VSConstants.VSStd2K && nCmdId == 350)
+			if (guidCmdGroup == VSConstants.VSStd2K && nCmdId == (uint)VSConstants.VSStd2KCmdID.COMPILE)
 			{
 				var path = EditorSource.GetFilePath();
 				if (EditorSource.CompletionHost.j_2(path) is SingleFileProject project)
@@ -298,7 +298,7 @@ internal class SnippetViewFilter : ViewFilter
 				}
 				return GetHierarchyTarget().Execute(ref guidCmdGroup, nCmdId);
 			}
-			if (guidCmdGroup == VSConstants.VSStd2K && (nCmdId == 323 || nCmdId == 1561))
+			if (guidCmdGroup == VSConstants.VSStd2K && (nCmdId == (uint)VSConstants.VSStd2KCmdID.INSERTSNIPPET || nCmdId == (uint)VSConstants.VSStd2KCmdID.SURROUNDWITH))
 			{
 				if (languageservice != null)
 				{
@@ -315,7 +315,7 @@ internal class SnippetViewFilter : ViewFilter
 								activeSession.Dispose();
 							// Command 1561 opens the Surround With picker; 323 opens Insert
 							// Snippet.
-							bool surroundWith = nCmdId == 1561;
+							bool surroundWith = nCmdId == (uint)VSConstants.VSStd2KCmdID.SURROUNDWITH;
 							activeSession = new ExpansionSession(EditorSource, TextView, expansion, languageGuid, selection[0], surroundWith);
 							ExpansionManager.InvokeInsertionUI(TextView, activeSession, languageGuid, null, 0, 0, null, 0, 0, surroundWith ? "Surround With" : "Insert Snippet", null);
 						}
@@ -350,7 +350,7 @@ internal class SnippetViewFilter : ViewFilter
 					if (languageservice != null)
 						return languageservice.ExecuteCommand(GetViewEditor(), viewCommand, nCmdexecopt, pvaIn, pvaOut);
 				}
-				else if (guidCmdGroup == typeof(VSConstants.VSStd97CmdID).GUID && nCmdId == 1915)
+				else if (guidCmdGroup == typeof(VSConstants.VSStd97CmdID).GUID && nCmdId == (uint)VSConstants.VSStd97CmdID.FindReferences)
 				{
 					HandleGoto((VSConstants.VSStd97CmdID)nCmdId);
 				}
@@ -445,7 +445,7 @@ internal class SnippetViewFilter : ViewFilter
 	{
 		// Flag 8 marks a debugger expression request. The language service's range is used only if
 		// it is valid and contains the queried point; otherwise the default word extent applies.
-		if ((flags & 8) != 0)
+		if ((flags & (uint)WORDEXTFLAGS.WORDEXT_FINDEXPRESSION) != 0)
 		{
 			var languageservice = EditorSource.File.Extension;
 
@@ -504,22 +504,22 @@ internal class SnippetViewFilter : ViewFilter
 
 		if (guidCmdGroup == VSConstants.VSStd2K)
 		{
-			if (nCmdId == 138)
+			if (nCmdId == (uint)VSConstants.VSStd2KCmdID.OPENFILE)
 				if (languageservice != null && languageservice.CanExecute(CommandKind.ContextAction, GetViewEditor()))
 					return (int)OLECMDF.OLECMDF_ENABLED | (int)OLECMDF.OLECMDF_SUPPORTED;
-			if (nCmdId == 150)
+			if (nCmdId == (uint)VSConstants.VSStd2KCmdID.ECMD_LEFTCLICK)
 				return (int)OLECMDF.OLECMDF_ENABLED | (int)OLECMDF.OLECMDF_SUPPORTED;
-			if (nCmdId == 323 || nCmdId == 1561)
+			if (nCmdId == (uint)VSConstants.VSStd2KCmdID.INSERTSNIPPET || nCmdId == (uint)VSConstants.VSStd2KCmdID.SURROUNDWITH)
 			{
 				if (languageservice != null)
 					if (languageservice.ExtensionId != Guid.Empty)
 						return (int)OLECMDF.OLECMDF_ENABLED | (int)OLECMDF.OLECMDF_SUPPORTED;
 			}
-			if (nCmdId == 1550 && languageservice != null && languageservice.CanExecute(CommandKind.Rename, GetViewEditor()))
+			if (nCmdId == (uint)VSConstants.VSStd2KCmdID.RENAME && languageservice != null && languageservice.CanExecute(CommandKind.Rename, GetViewEditor()))
 				return (int)OLECMDF.OLECMDF_ENABLED | (int)OLECMDF.OLECMDF_SUPPORTED;
-			if (nCmdId == 133)
+			if (nCmdId == (uint)VSConstants.VSStd2KCmdID.OUTLN_COLLAPSE_TO_DEF)
 				return (int)OLECMDF.OLECMDF_ENABLED | (int)OLECMDF.OLECMDF_SUPPORTED;
-			if (nCmdId == 350)
+			if (nCmdId == (uint)VSConstants.VSStd2KCmdID.COMPILE)
 			{
 				var path = EditorSource.GetFilePath();
 				if (EditorSource.CompletionHost.j_2(path) is SingleFileProject project)
@@ -565,13 +565,13 @@ internal class SnippetViewFilter : ViewFilter
 		}
 		else if (guidCmdGroup == typeof(VSConstants.VSStd97CmdID).GUID)
 		{
-			if (nCmdId == 1915)
+			if (nCmdId == (uint)VSConstants.VSStd97CmdID.FindReferences)
 				return (int)OLECMDF.OLECMDF_ENABLED | (int)OLECMDF.OLECMDF_SUPPORTED;
 			// Command 1107 reports E_FAIL rather than a status value.
-			if (nCmdId == 1107)
+			if (nCmdId == (uint)VSConstants.VSStd97CmdID.GotoRef)
 				return VSConstants.E_FAIL;
 		}
-		if (guidCmdGroup == typeof(VSConstants.VSStd97CmdID).GUID && nCmdId == 655 && languageservice != null)
+		if (guidCmdGroup == typeof(VSConstants.VSStd97CmdID).GUID && nCmdId == (uint)VSConstants.VSStd97CmdID.PasteNextTBXCBItem && languageservice != null)
 			return (int)OLECMDF.OLECMDF_ENABLED | (int)OLECMDF.OLECMDF_SUPPORTED;
 		return base.QueryCommandStatus(ref guidCmdGroup, nCmdId);
 	}
