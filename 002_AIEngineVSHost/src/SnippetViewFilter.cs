@@ -106,8 +106,8 @@ internal class SnippetViewFilter : ViewFilter
 			text = "";
 			return VSConstants.E_FAIL;
 		}
-		var iworkspaceparser = EditorSource.CompletionHost;
-		if (iworkspaceparser != null && iworkspaceparser.Language.ShouldCancelParse(ParseReasonWrapper.QuickInfo))
+		var completionHost = EditorSource.CompletionHost;
+		if (completionHost != null && completionHost.Language.ShouldCancelParse(ParseReasonWrapper.QuickInfo))
 		{
 			text = null;
 			return VSConstants.E_ABORT;
@@ -192,10 +192,10 @@ internal class SnippetViewFilter : ViewFilter
 		{
 			if (guidCmdGroup == VSConstants.VSStd2K && nCmdId == (uint)VSConstants.VSStd2KCmdID.TYPECHAR)
 			{
-				char charRes = Convert.ToChar(Marshal.GetObjectForNativeVariant(pvaIn));
-				languageservice?.OnTypeChar(GetViewEditor(), charRes, ref noDefaultAction);
+				char typedChar = Convert.ToChar(Marshal.GetObjectForNativeVariant(pvaIn));
+				languageservice?.OnTypeChar(GetViewEditor(), typedChar, ref noDefaultAction);
 
-				if (wrapSelectionWithBraces && WrapSelection(charRes))
+				if (wrapSelectionWithBraces && WrapSelection(typedChar))
 					return true;
 			}
 			else if (guidCmdGroup == VSConstants.VSStd2K && nCmdId == (uint)VSConstants.VSStd2KCmdID.COMPLETEWORD && EditorSource.i)
@@ -328,10 +328,10 @@ internal class SnippetViewFilter : ViewFilter
 			{
 				if (languageservice != null)
 				{
-					var glist = EditorSource.CompletionHost.e;
-					if (glist != null)
+					var expansionContext = EditorSource.CompletionHost.e;
+					if (expansionContext != null)
 					{
-						languageservice.Execute(CommandKind.FuncFinder, GetViewEditor(), glist);
+						languageservice.Execute(CommandKind.FuncFinder, GetViewEditor(), expansionContext);
 						return VSConstants.S_OK;
 					}
 				}
@@ -435,9 +435,9 @@ internal class SnippetViewFilter : ViewFilter
 		// Interlocked.Exchange means each request fires only once.
 		if (EditorSource.PendingAction?.Timing == ExpansionTiming.PostExec)
 		{
-			ExpansionAction requestCopy = Interlocked.Exchange(ref EditorSource.PendingAction, null);
-			if (requestCopy != null)
-				requestCopy.Activate(this);
+			ExpansionAction pendingAction = Interlocked.Exchange(ref EditorSource.PendingAction, null);
+			if (pendingAction != null)
+				pendingAction.Activate(this);
 		}
 	}
 
@@ -451,11 +451,11 @@ internal class SnippetViewFilter : ViewFilter
 
 			if (languageservice != null)
 			{
-				var src = new SourceCoordinates(line, index);
-				SourceRange res = languageservice.GetExtentAt(GetViewEditor(), src);
-				if (res.IsValid && res.Contains(src))
+				var position = new SourceCoordinates(line, index);
+				SourceRange extent = languageservice.GetExtentAt(GetViewEditor(), position);
+				if (extent.IsValid && extent.Contains(position))
 				{
-					span[0] = SpanConverter.ToTextSpan(res);
+					span[0] = SpanConverter.ToTextSpan(extent);
 					return VSConstants.S_OK;
 				}
 			}
@@ -473,8 +473,8 @@ internal class SnippetViewFilter : ViewFilter
 
 	private HierarchyCommandTarget GetHierarchyTarget()
 	{
-		if (Microsoft.VisualStudio.Shell.VsShellUtilities.IsDocumentOpen(EditorSource.CompletionHost.Site, EditorSource.GetFilePath(), VSConstants.LOGVIEWID_Code, out IVsUIHierarchy hierarchy, out uint pitemid, out IVsWindowFrame window))
-			return new HierarchyCommandTarget { Hierarchy = hierarchy, ItemId = pitemid };
+		if (Microsoft.VisualStudio.Shell.VsShellUtilities.IsDocumentOpen(EditorSource.CompletionHost.Site, EditorSource.GetFilePath(), VSConstants.LOGVIEWID_Code, out IVsUIHierarchy hierarchy, out uint itemId, out IVsWindowFrame window))
+			return new HierarchyCommandTarget { Hierarchy = hierarchy, ItemId = itemId };
 		return new HierarchyCommandTarget();
 	}
 
@@ -578,36 +578,36 @@ internal class SnippetViewFilter : ViewFilter
 
 	bool WrapSelection(char typedChar)
 	{
-		char first = '\0';
-		char last = '\0';
-		bool right;
+		char opening = '\0';
+		char closing = '\0';
+		bool wrap;
 		switch (typedChar)
 		{
 		case '{':
-			first = '{'; last = '}'; right = true;
+			opening = '{'; closing = '}'; wrap = true;
 			break;
 		case '}':
-			first = '{'; last = '}'; right = false;
+			opening = '{'; closing = '}'; wrap = false;
 			break;
 		case '(':
-			first = '('; last = ')'; right = true;
+			opening = '('; closing = ')'; wrap = true;
 			break;
 		case ')':
-			first = '('; last = ')'; right = false;
+			opening = '('; closing = ')'; wrap = false;
 			break;
 		default:
 			return false;
 		}
 
-		ErrorHandler.ThrowOnFailure(TextView.GetSelection(out int line1, out int pos1, out int line2, out int pos2));
+		ErrorHandler.ThrowOnFailure(TextView.GetSelection(out int startLine, out int startColumn, out int endLine, out int endColumn));
 		// An empty selection, where caret and anchor coincide, is never wrapped; the character is
 		// typed normally.
-		if (line1 == line2 && pos1 == pos2)
+		if (startLine == endLine && startColumn == endColumn)
 			return false;
 		var text = "";
 		// A multi-line selection that holds only line breaks is not wrapped, so the typed brace
 		// replaces it as usual.
-		if (line1 != line2 && ErrorHandler.Succeeded(TextView.GetSelectedText(out text)))
+		if (startLine != endLine && ErrorHandler.Succeeded(TextView.GetSelectedText(out text)))
 		{
 			var trimmed = text?.Trim('\r', '\n');
 			if (trimmed == "")
@@ -617,19 +617,19 @@ internal class SnippetViewFilter : ViewFilter
 		// document order so ReplaceLines gets a forward range, and the original direction is
 		// restored afterwards.
 		bool reverse = false;
-		if (line1 > line2 || (line1 == line2 && pos1 > pos2))
+		if (startLine > endLine || (startLine == endLine && startColumn > endColumn))
 		{
-			Swap(ref line1, ref line2);
-			Swap(ref pos1, ref pos2);
+			Swap(ref startLine, ref endLine);
+			Swap(ref startColumn, ref endColumn);
 			reverse = true;
 		}
 		ErrorHandler.ThrowOnFailure(TextView.GetSelectedText(out text));
 		// An opening character wraps the text. A closing character strips one outer pair, but only
 		// when the text both starts and ends with that pair; "(ab)" becomes "ab", while "ab)" is
 		// left alone and the keystroke goes through normally.
-		if (right)
-			text = first.ToString() + text + last.ToString();
-		else if (text.Length >= 2 && text[0] == first && text[text.Length - 1] == last)
+		if (wrap)
+			text = opening.ToString() + text + closing.ToString();
+		else if (text.Length >= 2 && text[0] == opening && text[text.Length - 1] == closing)
 			text = text.Substring(1, text.Length - 2);
 		else
 			return false;
@@ -638,7 +638,7 @@ internal class SnippetViewFilter : ViewFilter
 		IntPtr newBStr = Marshal.StringToBSTR(text);
 		try
 		{
-			ErrorHandler.ThrowOnFailure(buffer.ReplaceLines(line1, pos1, line2, pos2, newBStr, text.Length, replaced));
+			ErrorHandler.ThrowOnFailure(buffer.ReplaceLines(startLine, startColumn, endLine, endColumn, newBStr, text.Length, replaced));
 		}
 		finally
 		{
@@ -649,17 +649,17 @@ internal class SnippetViewFilter : ViewFilter
 		// it moves by 2. Across lines only the closing character shares the end line, so it moves
 		// by 1. Example: selecting "ab" at columns 4 to 6 and typing '(' gives "(ab)", and the new
 		// selection is columns 4 to 8.
-		if (right)
-			pos2 += (line1 == line2) ? 2 : 1;
+		if (wrap)
+			endColumn += (startLine == endLine) ? 2 : 1;
 		else
-			pos2 -= (line1 == line2) ? 2 : 1;
+			endColumn -= (startLine == endLine) ? 2 : 1;
 
 		if (reverse)
 		{
-			Swap(ref line1, ref line2);
-			Swap(ref pos1, ref pos2);
+			Swap(ref startLine, ref endLine);
+			Swap(ref startColumn, ref endColumn);
 		}
-		ErrorHandler.ThrowOnFailure(TextView.SetSelection(line1, pos1, line2, pos2));
+		ErrorHandler.ThrowOnFailure(TextView.SetSelection(startLine, startColumn, endLine, endColumn));
 		return true;
 	}
 
@@ -680,14 +680,14 @@ internal class SnippetViewFilter : ViewFilter
 		/// <summary>
 		/// Without a hierarchy, status is 0 (unsupported) and Execute returns E_FAIL.
 		/// </summary>
-		public int QueryStatus(ref Guid group, uint C)
+		public int QueryStatus(ref Guid group, uint commandId)
 		{
 			if (Hierarchy == null)
 				return 0;
 
 			var commands = new OLECMD[]
 			{
-				new OLECMD { cmdID = (uint)C }
+				new OLECMD { cmdID = commandId }
 			};
 			if (ErrorHandler.Succeeded(Hierarchy.QueryStatusCommand(ItemId, ref group, 1, commands, IntPtr.Zero)))
 			{
@@ -696,11 +696,11 @@ internal class SnippetViewFilter : ViewFilter
 			}
 			return 0;
 		}
-		public int Execute(ref Guid group, uint C)
+		public int Execute(ref Guid group, uint commandId)
 		{
 			if (Hierarchy == null)
 				return VSConstants.E_FAIL;
-			return Hierarchy.ExecCommand(ItemId, ref group, C, 0, IntPtr.Zero, IntPtr.Zero);
+			return Hierarchy.ExecCommand(ItemId, ref group, commandId, 0, IntPtr.Zero, IntPtr.Zero);
 		}
 	}
 
@@ -744,10 +744,10 @@ internal class SnippetViewFilter : ViewFilter
 
 		public int FormatSpan(IVsTextLines buffer, TextSpan[] spans)
 		{
-			var ls = source.File.Extension;
-			if (ls != null)
+			var languageservice = source.File.Extension;
+			if (languageservice != null)
 			{
-				var markers = ls.Format(source.File.Editors.EditorFor(view), SpanConverter.ToSourceRange(spans[0]), FormatMode.FormatTightly, out SourceRange? pivot);
+				var markers = languageservice.Format(source.File.Editors.EditorFor(view), SpanConverter.ToSourceRange(spans[0]), FormatMode.FormatTightly, out SourceRange? pivot);
 				if (markers != null)
 				{
 					var editor = source.File.Editors.EditorFor(view);
@@ -807,7 +807,7 @@ internal class SnippetViewFilter : ViewFilter
 
 		private void PrepareSelection()
 		{
-			prepareinsertion(true);
+			EndCurrentSession(true);
 			// Any running session is ended before the surround text is read, so that text comes
 			// from the buffer as it stands now.
 			if (surroundWith)
@@ -887,7 +887,7 @@ internal class SnippetViewFilter : ViewFilter
 		public void Dispose()
 		{
 			if (session != null)
-				prepareinsertion(true);
+				EndCurrentSession(true);
 		}
 		public bool NavigateField(bool previous)
 		{
@@ -903,14 +903,14 @@ internal class SnippetViewFilter : ViewFilter
 		{
 			if (session == null)
 				return false;
-			prepareinsertion(false);
+			EndCurrentSession(false);
 			return true;
 		}
 		/// <summary>
 		/// Ends the current session, either leaving the caret where it is or not, and clears the
 		/// session state. It does nothing when no session is active.
 		/// </summary>
-		private void prepareinsertion(bool leaveCaret)
+		private void EndCurrentSession(bool leaveCaret)
 		{
 			if (session == null)
 				return;
