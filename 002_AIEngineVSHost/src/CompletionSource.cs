@@ -44,10 +44,10 @@ class CompletionSource : IAsyncCompletionSource, IAsyncCompletionItemManager, IA
 		_Owner = owner;
 		_ViewAdapter = viewAdapter;
 
-		var owner0 = _Owner.CompletionHost ?? throw new Exception("Failed to locate the language service object");
-		_ImageManager = owner0.ImageManager as ImageCache;
+		var completionHost = _Owner.CompletionHost ?? throw new Exception("Failed to locate the language service object");
+		_ImageManager = completionHost.ImageManager as ImageCache;
 		if(_ImageManager == null)
-			owner0.ImageManager = _ImageManager = new ImageCache(owner0.LanguageServiceImageList);
+			completionHost.ImageManager = _ImageManager = new ImageCache(completionHost.LanguageServiceImageList);
 		_Manager = _Owner.CompletionHost.Language.DebugLogger;
 	}
 
@@ -103,18 +103,18 @@ class CompletionSource : IAsyncCompletionSource, IAsyncCompletionItemManager, IA
 
 		try
 		{
-			var hints0 = result.a;
-			if(hints0.f())
+			var replacement = result.a;
+			if(replacement.f())
 			{
-				int delta = hints0.d.Length - hints0.a.Length;
+				int delta = replacement.d.Length - replacement.a.Length;
 				// The replaced text is taken as ending at the token start, e.g. StartPosition 20
 				// with oldText "->" gives Span(18, 2).
-				var old = new Span(margins.StartPosition - hints0.a.Length, hints0.a.Length);
+				var old = new Span(margins.StartPosition - replacement.a.Length, replacement.a.Length);
 				// The buffer is rewritten only if the text there still matches oldText, because
 				// the user may have kept typing while the parser ran.
-				if(session.TextView.TextBuffer.CurrentSnapshot.GetText(old) == hints0.a)
+				if(session.TextView.TextBuffer.CurrentSnapshot.GetText(old) == replacement.a)
 				{
-					session.TextView.TextBuffer.Replace(old, hints0.d);
+					session.TextView.TextBuffer.Replace(old, replacement.d);
 					// The token margins move by the length change so later search text is measured
 					// from the right place. For example, replacing "." with "->" gives delta 1.
 					margins.StartPosition += delta;
@@ -122,7 +122,7 @@ class CompletionSource : IAsyncCompletionSource, IAsyncCompletionItemManager, IA
 					// Replace creates a new snapshot, so the line is fetched again by number; the
 					// old ITextSnapshotLine would still point into the previous snapshot.
 					margins.Line = session.TextView.TextSnapshot.GetLineFromLineNumber(margins.Line.LineNumber);
-					hints0.g(ref range);
+					replacement.g(ref range);
 				}
 			}
 		}
@@ -130,20 +130,20 @@ class CompletionSource : IAsyncCompletionSource, IAsyncCompletionItemManager, IA
 		{
 		}
 
-		var guiNew = new CompletionSessionData(new CompletionResultSet(result));
-		(_Owner.CompletionHost.Language as IPresenterHost)?.BindSessionParametersToPersistentSettings(guiNew);
+		var sessionData = new CompletionSessionData(new CompletionResultSet(result));
+		(_Owner.CompletionHost.Language as IPresenterHost)?.BindSessionParametersToPersistentSettings(sessionData);
 
 		_Manager?.LogMessage("GetCompletionContextAsync() before switch to GUI thread");
 
 		_Manager?.LogMessage("GetCompletionContextAsync() switched to GUI thread");
 		// Attach stores the extension in session.Properties; every other callback finds it through
 		// GetSession and returns early or cancels when it is missing.
-		new CompletionSession(session, guiNew, margins, _Owner, _Owner.CompletionHost, document, result.d, range).Attach();
+		new CompletionSession(session, sessionData, margins, _Owner, _Owner.CompletionHost, document, result.d, range).Attach();
 
 		// The items carry only an index ("#0", "#1", ...) into the typed hints;
 		// UpdateCompletionListAsync rebuilds the visible items from the session extension, so the
 		// order here must match GetSymbols().
-		var results = new CompletionItem[guiNew.Suggestions.j().Length];
+		var results = new CompletionItem[sessionData.Suggestions.j().Length];
 		for(int i = 0; i < results.Length; i++)
 			results[i] = new CompletionItem("#" + i, this);
 
@@ -219,7 +219,7 @@ class CompletionSource : IAsyncCompletionSource, IAsyncCompletionItemManager, IA
 		return new CompletionStartData();
 	}
 
-	public async Task<FilteredCompletionModel> UpdateCompletionListAsync(IAsyncCompletionSession session, AsyncCompletionSessionDataSnapshot d, CancellationToken token)
+	public async Task<FilteredCompletionModel> UpdateCompletionListAsync(IAsyncCompletionSession session, AsyncCompletionSessionDataSnapshot data, CancellationToken token)
 	{
 		_Manager?.LogMessage("UpdateCompletionListAsync() - background thread");
 
@@ -233,7 +233,7 @@ class CompletionSource : IAsyncCompletionSource, IAsyncCompletionItemManager, IA
 		var filter = extension.GetSearchText().TrimStart(Array.Empty<char>());
 		// Category toggles made in the editor's filter bar are copied back to the toolbar buttons
 		// before the list is filtered again.
-		foreach (var f in d.SelectedFilters.EnsureNotNull())
+		foreach (var f in data.SelectedFilters.EnsureNotNull())
 			extension.SetFilterChecked(f.Filter.DisplayText, f.IsSelected);
 
 		_Manager?.LogMessage($"UpdateCompletionListAsync() UpdateList starting");
@@ -272,7 +272,7 @@ class CompletionSource : IAsyncCompletionSource, IAsyncCompletionItemManager, IA
 
 		var model = new FilteredCompletionModel(ImmutableArray.Create(newItems),
 			selected,
-			extension.filterButtons.Where(r => r.IsVisible).Select(Cat2Completion).ToImmutableArray(),
+			extension.filterButtons.Where(r => r.IsVisible).Select(ToCompletionFilter).ToImmutableArray(),
 			selection.inferSelectionFromText
 			? UpdateSelectionHint.Selected : UpdateSelectionHint.SoftSelected,
 			false,
@@ -297,7 +297,7 @@ class CompletionSource : IAsyncCompletionSource, IAsyncCompletionItemManager, IA
 		return false;
 	}
 
-	CompletionFilterWithState Cat2Completion(ICategoryFilterButton button)
+	CompletionFilterWithState ToCompletionFilter(ICategoryFilterButton button)
 	{
 		// The filter object is cached in button.Tag so the same CompletionFilter instance is
 		// reused across updates, and only its selected state is refreshed.
@@ -491,8 +491,8 @@ class CompletionSource : IAsyncCompletionSource, IAsyncCompletionItemManager, IA
 		public ImageCache(ILanguageServiceImageList imageList)
 		{
 			_Cache = new Dictionary<ImageKey, IImageHandle>();
-			_Owner = imageList;
-			_Manager = ImageLibrary.Default;
+			_ImageList = imageList;
+			_Library = ImageLibrary.Default;
 		}
 
 		public ImageElement CreateImageElement(ImageKey id)
@@ -507,9 +507,9 @@ class CompletionSource : IAsyncCompletionSource, IAsyncCompletionItemManager, IA
 				// converted is not looked up again.
 				if (!_Cache.TryGetValue(id, out handle))
 				{
-					System.Drawing.Image source = _Owner?.ToWinformsBitmap(id);
+					System.Drawing.Image source = _ImageList?.ToWinformsBitmap(id);
 					if (source != null)
-						handle = _Manager.AddCustomImage(WPFTools.ToWPFImage(source), false);
+						handle = _Library.AddCustomImage(WPFTools.ToWPFImage(source), false);
 					_Cache[id] = handle;
 				}
 			}
@@ -520,8 +520,8 @@ class CompletionSource : IAsyncCompletionSource, IAsyncCompletionItemManager, IA
 			return new ImageElement(Microsoft.VisualStudio.Core.Imaging.ImageIdExtensions.ToImageId(handle.Moniker), $"VisualGDB.CodeCompletion.Icon.{id}");
 		}
 
-		readonly ILanguageServiceImageList _Owner;
-		readonly ImageLibrary _Manager;
+		readonly ILanguageServiceImageList _ImageList;
+		readonly ImageLibrary _Library;
 		Dictionary<ImageKey, IImageHandle> _Cache;
 	}
 
@@ -564,14 +564,14 @@ class CompletionSource : IAsyncCompletionSource, IAsyncCompletionItemManager, IA
 		{
 			get
 			{
-				var sp = _View.Caret.Position.BufferPosition;
-				var line = sp.GetContainingLine();
-				return new SourceCoordinates(line.LineNumber, sp.Position - line.Start.Position);
+				var position = _View.Caret.Position.BufferPosition;
+				var line = position.GetContainingLine();
+				return new SourceCoordinates(line.LineNumber, position.Position - line.Start.Position);
 			}
 			set
 			{
-				var sp = _View.TextSnapshot.GetLineFromLineNumber(value.Line).Start.Add(value.CharOffset);
-				_View.Caret.MoveTo(sp);
+				var position = _View.TextSnapshot.GetLineFromLineNumber(value.Line).Start.Add(value.CharOffset);
+				_View.Caret.MoveTo(position);
 			}
 		}
 
@@ -625,8 +625,8 @@ class CompletionSource : IAsyncCompletionSource, IAsyncCompletionItemManager, IA
 			// an empty token.
 			if (pos.CharOffset < 0)
 				return new TokenSpan(_Owner.GetLineState(pos.Line), 0, 0);
-			var inf = _Owner.GetTokenInfo(pos.Line, pos.CharOffset);
-			return new TokenSpan(inf.Token, inf.StartIndex, inf.EndIndex);
+			var tokenInfo = _Owner.GetTokenInfo(pos.Line, pos.CharOffset);
+			return new TokenSpan(tokenInfo.Token, tokenInfo.StartIndex, tokenInfo.EndIndex);
 		}
 
 		public int GetCharIndex(SourceCoordinates coords)
@@ -661,7 +661,7 @@ class CompletionSource : IAsyncCompletionSource, IAsyncCompletionItemManager, IA
 		} = true;
 		public int selectedIndex = -1;
 
-		public CompletionSession(IAsyncCompletionSession session, CompletionSessionData result, SourceLineSpan span, CodeWindowSource vg, CompletionHost host, TextViewAdapter textView, SuggestionFilterState filterState, SourceCoordinates triggerCoordinates)
+		public CompletionSession(IAsyncCompletionSession session, CompletionSessionData result, SourceLineSpan span, CodeWindowSource owner, CompletionHost host, TextViewAdapter textView, SuggestionFilterState filterState, SourceCoordinates triggerCoordinates)
 		{
 			this.session = session;
 			this.result = result;
@@ -673,8 +673,8 @@ class CompletionSource : IAsyncCompletionSource, IAsyncCompletionItemManager, IA
 			this.span = span;
 			session.Dismissed += OnSessionDismissed;
 			session.ItemCommitted += OnItemCommitted;
-			_Owner = vg;
-			vg.SessionInfo = this;
+			_Owner = owner;
+			owner.SessionInfo = this;
 			_SelectionLock = host?.Language?.SuppressTopLevelBarChanges();
 		}
 
@@ -705,13 +705,13 @@ class CompletionSource : IAsyncCompletionSource, IAsyncCompletionItemManager, IA
 
 		public string GetSearchText()
 		{
-			var pt = session.TextView.Selection.Start.Position;
+			var caret = session.TextView.Selection.Start.Position;
 			// If the caret moved left of the token start, the search text is empty.
-			if (pt.Position < span.StartPosition)
+			if (caret.Position < span.StartPosition)
 				return "";
 			// Leading ':' characters are dropped so that text after a "::" scope operator is used
 			// as the filter.
-			return pt.Snapshot.GetText(span.StartPosition, pt.Position - span.StartPosition)?.TrimStart(':');
+			return caret.Snapshot.GetText(span.StartPosition, caret.Position - span.StartPosition)?.TrimStart(':');
 		}
 
 		public void Attach()
