@@ -68,25 +68,25 @@ class SuggestionCompletionSet : CompletionSet
 		CommitHandler commitHandler = new CommitHandler();
 		commitHandler.owner = this;
 		suggestionDeclarations = declarations as SuggestionDeclarations;
-		CompletionResultSet intelliSenseSession = suggestionDeclarations.BuildSuggestions(view);
+		CompletionResultSet suggestions = suggestionDeclarations.BuildSuggestions(view);
 		this.view = view;
 		// A non-null result selects word-extent mode, which also rules out the custom presenter
 		// below.
 		useWordExtent = codeWindowSource.CompletionHost.u(view) != null;
 
-		var doc = codeWindowSource.CompletionHost.Language as IPresenterHost;
+		var presenterHost = codeWindowSource.CompletionHost.Language as IPresenterHost;
 
-		CustomPresenterFactory ptr = doc?.CustomSuggestionPresenterFactory;
+		CustomPresenterFactory customPresenterFactory = presenterHost?.CustomSuggestionPresenterFactory;
 
 		Declarations = suggestionDeclarations;
 		// The custom popup is used only outside word-extent mode and when the host's factory
 		// reports itself enabled.
-		useCustomPresenter = !useWordExtent && ptr?.IsEnabled == true;
+		useCustomPresenter = !useWordExtent && customPresenterFactory?.IsEnabled == true;
 		if (useCustomPresenter)
 		{
-			commitHandler.session = new TypingSession(view, this, suggestionDeclarations?.Coordinates ?? default, intelliSenseSession.i);
-			SuggestionSession completionSession = new SuggestionSession(intelliSenseSession, commitHandler.session);
-			doc?.BindSessionParametersToPersistentSettings(completionSession);
+			commitHandler.session = new TypingSession(view, this, suggestionDeclarations?.Coordinates ?? default, suggestions.i);
+			SuggestionSession completionSession = new SuggestionSession(suggestions, commitHandler.session);
+			presenterHost?.BindSessionParametersToPersistentSettings(completionSession);
 			// If the session commits right away, such as a single unambiguous match, no popup is
 			// shown and the session is disposed here.
 			if (completionSession.a(commitHandler.session.textSource, commitHandler.session.StartCoordinates, completeWord, commitHandler.TryCommit))
@@ -98,7 +98,7 @@ class SuggestionCompletionSet : CompletionSet
 
 			// The base Init is given this wrapper, so its UpdateCompletionStatus call opens the
 			// custom popup instead of the standard list.
-			this.view = new CustomCompletionView(view, this, completionSession, ptr);
+			this.view = new CustomCompletionView(view, this, completionSession, customPresenterFactory);
 		}
 
 		try
@@ -110,7 +110,7 @@ class SuggestionCompletionSet : CompletionSet
 		}
 		catch (Exception ex)
 		{
-			intelliSenseSession?.i?.b_2(ex, "while trying to initialize completion set");
+			suggestions?.i?.b_2(ex, "while trying to initialize completion set");
 		}
 		finally
 		{
@@ -149,11 +149,11 @@ class SuggestionCompletionSet : CompletionSet
 					Interlocked.Increment(ref commitDepth);
 					try
 					{
-						CompletionResultSet m = suggestionDeclarations?.Suggestions ?? throw new Exception("Missing suggestion collection");
-						var v = new TextInputHandler(codeWindowSource, Unwrap(view), m, new TextViewEditor(view), suggestionDeclarations?.Coordinates ?? default, textSoFar, index, selected != 0, (char)commitChar);
-						if (handler.a_4_2_2_2_2_2(v))
+						CompletionResultSet suggestions = suggestionDeclarations?.Suggestions ?? throw new Exception("Missing suggestion collection");
+						var input = new TextInputHandler(codeWindowSource, Unwrap(view), suggestions, new TextViewEditor(view), suggestionDeclarations?.Coordinates ?? default, textSoFar, index, selected != 0, (char)commitChar);
+						if (handler.a_4_2_2_2_2_2(input))
 						{
-							completeWord = v.Text;
+							completeWord = input.Text;
 							SuggestionCommitted = true;
 							// The custom presenter inserts the text itself, so the base class gets
 							// no word to insert a second time.
@@ -187,7 +187,7 @@ class SuggestionCompletionSet : CompletionSet
 		{
 			ErrorHandler.ThrowOnFailure(view.GetCaretPos(out line, out int column));
 			TextSpan[] spans = new TextSpan[1];
-			int hr = view.GetWordExtent(line, column, 1u, spans);
+			int hr = view.GetWordExtent(line, column, (uint)WORDEXTFLAGS.WORDEXT_PREVIOUS, spans);
 			// S_FALSE means no word at the caret, so the extent is the empty span at the caret
 			// column.
 			if (hr == S_FALSE)
@@ -246,16 +246,16 @@ class SuggestionCompletionSet : CompletionSet
 		readonly SuggestionCompletionSet owner;
 		readonly SourceCoordinates startCoordinates;
 		public SourceCoordinates StartCoordinates => startCoordinates;
-		public readonly ExtentProvider extentProvider;
+		public readonly ExtentProvider logger;
 		public readonly ISourceEditor textSource;
 
 		int disposed = 0;
 
-		public TypingSession(IVsTextView view, SuggestionCompletionSet set, SourceCoordinates position, ExtentProvider init)
+		public TypingSession(IVsTextView view, SuggestionCompletionSet set, SourceCoordinates position, ExtentProvider log)
 		{
 			owner = set;
 			this.view = view;
-			extentProvider = init;
+			logger = log;
 			startCoordinates = position;
 			view.AddCommandFilter(this, out nextTarget);
 			textSource = new TextViewEditor(view);
@@ -293,28 +293,28 @@ class SuggestionCompletionSet : CompletionSet
 
 		public CommandResult HandleTypedChar(string text, char typedChar, int index, bool nothingSelected, out bool committed)
 		{
-			var m = default(CommandResult);
+			var result = default(CommandResult);
 			// Character 8 is backspace, which never commits and only edits the typed text.
 			if (typedChar != 8)
 			{
 				// A nothingSelected flag or an index of -1 is passed as "no selection", which
 				// commits only if the character forces it.
-				var p = owner.OnCommit(text, index, index == -1 || nothingSelected ? 0 : 1, typedChar, out string completion);
-				var g = CommandResult.c(typedChar);
+				var commitResult = owner.OnCommit(text, index, index == -1 || nothingSelected ? 0 : 1, typedChar, out string completion);
+				var endsSession = CommandResult.c(typedChar);
 				// A zero result is S_OK from OnCommit; the second test lets some characters end
 				// the session even when OnCommit did not accept them.
-				if (p == 0 || g)
+				if (commitResult == S_OK || endsSession)
 				{
 					this.commitDone = true;
 					owner.Dismiss();
 					if (!string.IsNullOrEmpty(completion))
 						SuggestionText.e(this.textSource, completion, false);
-					m = CommandResult.b(typedChar, !nothingSelected);
+					result = CommandResult.b(typedChar, !nothingSelected);
 				}
 			}
 
 			committed = this.commitDone;
-			return m;
+			return result;
 		}
 
 		private bool commitDone = false;
@@ -322,16 +322,16 @@ class SuggestionCompletionSet : CompletionSet
 		public CapturedText GetCurrentText()
 		{
 			SourceRange range = default;
-			bool flag = default;
-			var text = SuggestionText.b(textSource, this.StartCoordinates, ref range, ref flag, extentProvider);
-			bool z = true;
+			bool changed = default;
+			var text = SuggestionText.b(textSource, this.StartCoordinates, ref range, ref changed, logger);
+			bool isIdentifier = true;
 			// The flag stays true only if every captured character passes CharUtil.b; an empty
 			// capture gives true.
 			foreach (var ch in text)
 				if (!CharUtil.b(ch))
-					z = false;
+					isIdentifier = false;
 
-			return new CapturedText(text, range, z);
+			return new CapturedText(text, range, isIdentifier);
 		}
 	}
 
@@ -346,12 +346,12 @@ class SuggestionCompletionSet : CompletionSet
 		readonly SuggestionCompletionSet owner;
 		readonly SuggestionSession session;
 		readonly CustomPresenterFactory customPresenterFactory;
-		public CustomCompletionView(IVsTextView view, SuggestionCompletionSet set, SuggestionSession session, CustomPresenterFactory pt)
+		public CustomCompletionView(IVsTextView view, SuggestionCompletionSet set, SuggestionSession session, CustomPresenterFactory presenterFactory)
 		{
 			owner = set;
 			innerView = view;
 			this.session = session;
-			customPresenterFactory = pt;
+			customPresenterFactory = presenterFactory;
 		}
 
 		public int AddCommandFilter(IOleCommandTarget pNewCmdTarg, out IOleCommandTarget ppNextCmdTarg)
@@ -538,14 +538,14 @@ class SuggestionCompletionSet : CompletionSet
 		public int UpdateCompletionStatus(IVsCompletionSet completionSetParam, uint dwCompleteWordFlags)
 		{
 			session.z().c_2("Showing custom completion form", 0);
-			owner.GetInitialExtent(out int iLine, out int iIndex, out var n);
+			owner.GetInitialExtent(out int iLine, out int iIndex, out var endIndex);
 			// The results are discarded; these calls only throw if the view cannot place the caret
 			// line, before the popup is shown.
 			ErrorHandler.ThrowOnFailure(innerView.GetPointOfLineColumn(iLine, iIndex, new POINT[1]));
 			ErrorHandler.ThrowOnFailure(innerView.GetLineHeight(out int iLineHeight));
 
-			var m = owner.presenterFactory?.GetTokenAt(innerView, new SourceCoordinates(iLine, iIndex));
-			customPresenterFactory.ShowCompletionPopupForSession(session, m);
+			var request = owner.presenterFactory?.GetTokenAt(innerView, new SourceCoordinates(iLine, iIndex));
+			customPresenterFactory.ShowCompletionPopupForSession(session, request);
 			popupShown = true;
 			// The popup now owns the session, and ActiveSession clears itself when the session is
 			// disposed.
@@ -578,16 +578,16 @@ class SuggestionCompletionSet : CompletionSet
 			return SpanConverter.GetRangeContents(buffer, range, produceUserReadableVersion);
 		}
 
-		public void ReplaceRange(SourceRange o, string e)
+		public void ReplaceRange(SourceRange range, string text)
 		{
 			// A single-line range uses ReplaceTextOnLine with a length, e.g. offsets 4 to 9
 			// replace 5 characters; multi-line ranges go through the buffer.
-			if (o.InclusiveStart.Line == o.ExclusiveEnd.Line)
+			if (range.InclusiveStart.Line == range.ExclusiveEnd.Line)
 			{
-				ErrorHandler.ThrowOnFailure(view.ReplaceTextOnLine(o.InclusiveStart.Line, o.InclusiveStart.CharOffset, o.ExclusiveEnd.CharOffset - o.InclusiveStart.CharOffset, e ?? "", e?.Length ?? 0));
+				ErrorHandler.ThrowOnFailure(view.ReplaceTextOnLine(range.InclusiveStart.Line, range.InclusiveStart.CharOffset, range.ExclusiveEnd.CharOffset - range.InclusiveStart.CharOffset, text ?? "", text?.Length ?? 0));
 			}
 			else
-				SpanConverter.ReplaceRange(this.buffer, o.InclusiveStart, o.ExclusiveEnd, e);
+				SpanConverter.ReplaceRange(this.buffer, range.InclusiveStart, range.ExclusiveEnd, text);
 		}
 
 		public int LineCount { get { ErrorHandler.ThrowOnFailure(buffer.GetLineCount(out int count)); return count; } }
