@@ -15,10 +15,10 @@ class CommandFilter : IVsTextViewFilter, IOleCommandTarget, IDisposable
 	readonly IVsTextView view;
 	readonly CompletionHost host;
 	CommandContext context;
-	public CommandFilter(CompletionHost ext, IVsTextView view)
+	public CommandFilter(CompletionHost host, IVsTextView view)
 	{
 		this.view = view;
-		host = ext;
+		this.host = host;
 		ErrorHandler.ThrowOnFailure(view.AddCommandFilter(this, out nextTarget));
 	}
 
@@ -29,9 +29,9 @@ class CommandFilter : IVsTextViewFilter, IOleCommandTarget, IDisposable
 		if (nextTarget == null)
 			return VSConstants.E_FAIL;
 
-		var handler = this.context;
+		var context = this.context;
 
-		if (handler != null && handler.Handler != null)
+		if (context != null && context.Handler != null)
 		{
 			// These commands are handled here and not passed on, so the next filter in the chain
 			// never sees them.
@@ -39,12 +39,12 @@ class CommandFilter : IVsTextViewFilter, IOleCommandTarget, IDisposable
 				switch ((VSConstants.VSStd2KCmdID)nCmdID)
 				{
 					case VSConstants.VSStd2KCmdID.PARAMINFO:
-						handler.Handler.ShowCompletionOrTip(handler, CommandAction.ShowParameterInfo);
+						context.Handler.ShowCompletionOrTip(context, CommandAction.ShowParameterInfo);
 						return VSConstants.S_OK;
 
 					case VSConstants.VSStd2KCmdID.COMPLETEWORD:
 					case VSConstants.VSStd2KCmdID.SHOWMEMBERLIST:
-						handler.Handler.ShowCompletionOrTip(handler, CommandAction.ShowCompletion);
+						context.Handler.ShowCompletionOrTip(context, CommandAction.ShowCompletion);
 						return VSConstants.S_OK;
 				}
 		}
@@ -52,8 +52,8 @@ class CommandFilter : IVsTextViewFilter, IOleCommandTarget, IDisposable
 		// TYPECHAR runs first so the character is already in the buffer when completion or the tip
 		// is updated.
 		int hr = nextTarget.Exec(ref pguidCmdGroup, nCmdID, nCmdexecopt, pvaIn, pvaOut);
-		if (handler != null && handler.Handler != null && pguidCmdGroup == VsMenus.guidStandardCommandSet2K && nCmdID == (int)VSConstants.VSStd2KCmdID.TYPECHAR)
-			handler.Handler.ShowCompletionOrTip(handler, CommandAction.TypeChar);
+		if (context != null && context.Handler != null && pguidCmdGroup == VsMenus.guidStandardCommandSet2K && nCmdID == (int)VSConstants.VSStd2KCmdID.TYPECHAR)
+			context.Handler.ShowCompletionOrTip(context, CommandAction.TypeChar);
 
 		return hr;
 	}
