@@ -25,10 +25,10 @@ internal class TokenLineScanner : IScanner, IDisposable
 
 	private LineTextSource textSource;
 
-	public TokenLineScanner(IVsTextLines textLines, Tokenizer lexer, SourceFile instance, CompletionHost factory)
+	public TokenLineScanner(IVsTextLines textLines, Tokenizer lexer, SourceFile sourceFile, CompletionHost host)
 	{
-		sourceFile = instance;
-		textSource = new LineTextSource(factory, textLines);
+		this.sourceFile = sourceFile;
+		textSource = new LineTextSource(host, textLines);
 		this.textLines = textLines;
 		scanner = lexer;
 	}
