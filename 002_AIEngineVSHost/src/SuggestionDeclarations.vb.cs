@@ -126,8 +126,8 @@ class SuggestionDeclarations : Declarations
 				if (ErrorHandler.Failed(view.GetCaretPos(out line, out column)) || column < 1)
 					return false;
 
-				if (ErrorHandler.Failed(view.GetTextStream(line, (column - 1), line, column, out string strText))
-					|| strText != autoComplete.a)
+				if (ErrorHandler.Failed(view.GetTextStream(line, (column - 1), line, column, out string textBeforeCaret))
+					|| textBeforeCaret != autoComplete.a)
 					return false;
 
 				// The one character before the caret is replaced by the replacement text, given a
