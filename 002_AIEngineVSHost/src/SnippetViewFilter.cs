@@ -691,8 +691,7 @@ internal class SnippetViewFilter : ViewFilter
 			};
 			if (ErrorHandler.Succeeded(Hierarchy.QueryStatusCommand(ItemId, ref group, 1, commands, IntPtr.Zero)))
 			{
-				var flags = (OLECMDF)commands[0].cmdf;
-				return (int)flags;
+				return (int)commands[0].cmdf;
 			}
 			return 0;
 		}
