@@ -29,7 +29,7 @@ class CompletionSource : IAsyncCompletionSource, IAsyncCompletionItemManager, IA
 {
 	readonly CodeWindowSource _Owner;
 	readonly IVsEditorAdaptersFactoryService _ViewAdapter;
-	private readonly ExtentProvider _Manager;
+	private readonly ExtentProvider _Logger;
 	readonly ImageCache _ImageManager;
 	readonly object _HintProperty = new object();
 	/// <summary>
@@ -48,7 +48,7 @@ class CompletionSource : IAsyncCompletionSource, IAsyncCompletionItemManager, IA
 		_ImageManager = completionHost.ImageManager as ImageCache;
 		if(_ImageManager == null)
 			completionHost.ImageManager = _ImageManager = new ImageCache(completionHost.LanguageServiceImageList);
-		_Manager = _Owner.CompletionHost.Language.DebugLogger;
+		_Logger = _Owner.CompletionHost.Language.DebugLogger;
 	}
 
 	//This is the span of the identifier that the caret is currently in. If the caret is right after the identifier with a space in between, it will return a non-null span at that position
@@ -73,7 +73,7 @@ class CompletionSource : IAsyncCompletionSource, IAsyncCompletionItemManager, IA
 
 	public async Task<CompletionContext> GetCompletionContextAsync(IAsyncCompletionSession session, CompletionTrigger triggerValue, SnapshotPoint triggerLocation, SnapshotSpan applicableToSpan, CancellationToken cancellationToken)
 	{
-		_Manager?.LogMessage("GetCompletionContextAsync() - starting");
+		_Logger?.LogMessage("GetCompletionContextAsync() - starting");
 		var margins = GetTokenMargins(triggerLocation);
 		var parser = (IParser)_Owner.CompletionHost.Language.Parser;
 		// Backspace-triggered requests pass false here, and every other trigger passes true, to
@@ -95,7 +95,7 @@ class CompletionSource : IAsyncCompletionSource, IAsyncCompletionItemManager, IA
 		// null and default(CompletionQueryResult) was used.
 		if(result.f == null)
 		{
-			_Manager?.LogMessage($"GetCompletionContextAsync({margins}) -> empty");
+			_Logger?.LogMessage($"GetCompletionContextAsync({margins}) -> empty");
 			return CompletionContext.Empty; //Returning non-null CompletionContext will interrupt the completion session even when we do not have any results
 		}
 
@@ -133,9 +133,9 @@ class CompletionSource : IAsyncCompletionSource, IAsyncCompletionItemManager, IA
 		var sessionData = new CompletionSessionData(new CompletionResultSet(result));
 		(_Owner.CompletionHost.Language as IPresenterHost)?.BindSessionParametersToPersistentSettings(sessionData);
 
-		_Manager?.LogMessage("GetCompletionContextAsync() before switch to GUI thread");
+		_Logger?.LogMessage("GetCompletionContextAsync() before switch to GUI thread");
 
-		_Manager?.LogMessage("GetCompletionContextAsync() switched to GUI thread");
+		_Logger?.LogMessage("GetCompletionContextAsync() switched to GUI thread");
 		// Attach stores the extension in session.Properties; every other callback finds it through
 		// GetSession and returns early or cancels when it is missing.
 		new CompletionSession(session, sessionData, margins, _Owner, _Owner.CompletionHost, document, result.d, range).Attach();
@@ -147,7 +147,7 @@ class CompletionSource : IAsyncCompletionSource, IAsyncCompletionItemManager, IA
 		for(int i = 0; i < results.Length; i++)
 			results[i] = new CompletionItem("#" + i, this);
 
-		_Manager?.LogMessage($"GetCompletionContextAsync({margins}) -> {results.Length} results");
+		_Logger?.LogMessage($"GetCompletionContextAsync({margins}) -> {results.Length} results");
 		return new CompletionContext(ImmutableArray.Create(results));
 	}
 
@@ -171,7 +171,7 @@ class CompletionSource : IAsyncCompletionSource, IAsyncCompletionItemManager, IA
 	
 	public CompletionStartData InitializeCompletion(CompletionTrigger trigger, SnapshotPoint triggerLocation, CancellationToken token)
 	{
-		_Manager?.LogMessage("InitializeCompletion()");
+		_Logger?.LogMessage("InitializeCompletion()");
 		try
 		{
 			if (!_Owner.SuggestMembers)
@@ -204,7 +204,7 @@ class CompletionSource : IAsyncCompletionSource, IAsyncCompletionItemManager, IA
 
 			try
 			{
-				_Manager?.LogMessage($"InitializeCompletion({margins.LineNumber}, {margins.StartColumn}):  \"{margins}\"");
+				_Logger?.LogMessage($"InitializeCompletion({margins.LineNumber}, {margins.StartColumn}):  \"{margins}\"");
 			}
 			catch
 			{
@@ -221,13 +221,13 @@ class CompletionSource : IAsyncCompletionSource, IAsyncCompletionItemManager, IA
 
 	public async Task<FilteredCompletionModel> UpdateCompletionListAsync(IAsyncCompletionSession session, AsyncCompletionSessionDataSnapshot data, CancellationToken token)
 	{
-		_Manager?.LogMessage("UpdateCompletionListAsync() - background thread");
+		_Logger?.LogMessage("UpdateCompletionListAsync() - background thread");
 
 		var extension = CompletionSession.GetSession(session);
 		if (extension == null)
 			return null;
 
-		_Manager?.LogMessage("UpdateCompletionListAsync() - GUI thread");
+		_Logger?.LogMessage("UpdateCompletionListAsync() - GUI thread");
 
 		// TrimStart with an empty array removes leading whitespace.
 		var filter = extension.GetSearchText().TrimStart(Array.Empty<char>());
@@ -236,21 +236,21 @@ class CompletionSource : IAsyncCompletionSource, IAsyncCompletionItemManager, IA
 		foreach (var f in data.SelectedFilters.EnsureNotNull())
 			extension.SetFilterChecked(f.Filter.DisplayText, f.IsSelected);
 
-		_Manager?.LogMessage($"UpdateCompletionListAsync() UpdateList starting");
+		_Logger?.LogMessage($"UpdateCompletionListAsync() UpdateList starting");
 		var updated = extension.result.UpdateList(filter);
-		_Manager?.LogMessage($"UpdateCompletionListAsync() UpdateList done");
+		_Logger?.LogMessage($"UpdateCompletionListAsync() UpdateList done");
 
 		var newItems = updated.filteredItems.Entries.EnsureNotNull()
 			.Select(entry => VisibleHintToCompletionItem(extension.result.Suggestions.j().TryGet(entry.Index), entry.Index))
 			.ToArray();
-		_Manager?.LogMessage($"UpdateCompletionListAsync() created items");
+		_Logger?.LogMessage($"UpdateCompletionListAsync() created items");
 
 		var selection = updated.GetSelection();
 		// selection.index may be -1 when nothing is selected. The model gets 0 so the value is a
 		// valid index, while selectedIndex keeps -1 so that TryCommit cancels.
 		int selected = Math.Max(0, selection.index);
 		extension.selectedIndex = selection.index;
-		_Manager?.LogMessage($"UpdateCompletionListAsync(\"{filter}\") -> {newItems.Length} results");
+		_Logger?.LogMessage($"UpdateCompletionListAsync(\"{filter}\") -> {newItems.Length} results");
 
 		// If nothing matches, the session is dismissed when the user typed real characters.
 		// Otherwise a single placeholder item holding the filter text keeps the session open.
@@ -278,7 +278,7 @@ class CompletionSource : IAsyncCompletionSource, IAsyncCompletionItemManager, IA
 			false,
 			null);
 
-		_Manager?.LogMessage($"UpdateCompletionListAsync() returning");
+		_Logger?.LogMessage($"UpdateCompletionListAsync() returning");
 
 		return model;
 	}
@@ -338,12 +338,12 @@ class CompletionSource : IAsyncCompletionSource, IAsyncCompletionItemManager, IA
 			string searchText = extension.GetSearchText();
 			// Without a filter state, a character commits only when it fails IsBlankOrNonSpace.
 			bool result = extension.filterState?.d_2(searchText, extension.selectedIndex, typedChar) ?? !CppTextEngine.IsIdentifierChar(typedChar);
-			_Manager?.LogMessage($"ShouldCommitCompletion('{typedChar}', {token.IsCancellationRequested}) -> {result}");
+			_Logger?.LogMessage($"ShouldCommitCompletion('{typedChar}', {token.IsCancellationRequested}) -> {result}");
 			return result;
 		}
 		catch (Exception ex)
 		{
-			_Manager?.LogMessage($"ShouldCommitCompletion('{typedChar}') -> {ex.Message}");
+			_Logger?.LogMessage($"ShouldCommitCompletion('{typedChar}') -> {ex.Message}");
 			return false;
 		}
 	}
@@ -357,7 +357,7 @@ class CompletionSource : IAsyncCompletionSource, IAsyncCompletionItemManager, IA
 			return new CommitResult(true, CommitBehavior.CancelCommit);
 
 		var viewAdapter = _ViewAdapter.GetViewAdapter(session.TextView);
-		_Manager?.LogMessage($"TryCommit({extension.selectedIndex})");
+		_Logger?.LogMessage($"TryCommit({extension.selectedIndex})");
 		if (extension.selectedIndex < 0)
 			return new CommitResult(true, CommitBehavior.CancelCommit);
 
@@ -376,7 +376,7 @@ class CompletionSource : IAsyncCompletionSource, IAsyncCompletionItemManager, IA
 			// instead. An empty text leaves the buffer unchanged.
 			if (!handler.a_4_2_2_2_2_2(request))
 			{
-				_Manager?.LogMessage("TryCommit(): fallback commit of '" + request.Text + "'");
+				_Logger?.LogMessage("TryCommit(): fallback commit of '" + request.Text + "'");
 				if (!request.Text.IsNullOrEmpty())
 					buffer.Replace(session.ApplicableToSpan.GetSpan(buffer.CurrentSnapshot).Span, request.Text);
 			}
