@@ -59,7 +59,7 @@ class CompletionSource : IAsyncCompletionSource, IAsyncCompletionItemManager, IA
 		int len = pos - containingLine.Start.Position;
 		string text = caret.Snapshot.GetText(containingLine.Start.Position, len);
 		int validStart = pos, validEnd = validStart;
-		// Walks left from the caret over characters for which IsBlankOrNonSpace is true. The span
+		// Walks left from the caret over characters for which IsIdentifierChar is true. The span
 		// ends at the caret and is empty when the preceding character fails that test.
 		for (int i = text.Length - 1; i >= 0 && CppTextEngine.IsIdentifierChar(text[i]); i--)
 			validStart--;
@@ -284,7 +284,7 @@ class CompletionSource : IAsyncCompletionSource, IAsyncCompletionItemManager, IA
 	}
 
 	/// <summary>
-	/// Returns true when at least one character fails IsBlankOrNonSpace. Null, empty and all-such
+	/// Returns true when at least one character fails IsIdentifierChar. Null, empty and all-such
 	/// strings return false.
 	/// </summary>
 	static bool IsUserTypedText(string text)
@@ -336,7 +336,7 @@ class CompletionSource : IAsyncCompletionSource, IAsyncCompletionItemManager, IA
 				return false;
 
 			string searchText = extension.GetSearchText();
-			// Without a filter state, a character commits only when it fails IsBlankOrNonSpace.
+			// Without a filter state, a character commits only when it fails IsIdentifierChar.
 			bool result = extension.filterState?.d_2(searchText, extension.selectedIndex, typedChar) ?? !CppTextEngine.IsIdentifierChar(typedChar);
 			_Logger?.LogMessage($"ShouldCommitCompletion('{typedChar}', {token.IsCancellationRequested}) -> {result}");
 			return result;
