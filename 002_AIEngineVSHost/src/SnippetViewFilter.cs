@@ -96,18 +96,18 @@ internal class SnippetViewFilter : ViewFilter
 	{
 		// During debugging, when an expression extent is found, this returns 0x00045001 with empty
 		// text rather than a tooltip.
-		if (EditorSource.CompletionHost.IsDebugging && span != null && span.Length >= 1 && ErrorHandler.Succeeded(GetWordExtent(span[0].iStartLine, span[0].iStartIndex, 8, span)))
+		if (EditorSource.CompletionHost.IsDebugging && span != null && span.Length >= 1 && ErrorHandler.Succeeded(GetWordExtent(span[0].iStartLine, span[0].iStartIndex, (uint)WORDEXTFLAGS.WORDEXT_FINDEXPRESSION, span)))
 		{
 			text = "";
-			return 0x00045001;
+			return (int)TipSuccesses2.TIP_S_NODEFAULTTIP;
 		}
 		if (EditorSource.m)
 		{
 			text = "";
 			return VSConstants.E_FAIL;
 		}
-		var iworkspaceparser = EditorSource.CompletionHost;
-		if (iworkspaceparser != null && iworkspaceparser.Language.ShouldCancelParse(ParseReasonWrapper.QuickInfo))
+		var completionHost = EditorSource.CompletionHost;
+		if (completionHost != null && completionHost.Language.ShouldCancelParse(ParseReasonWrapper.QuickInfo))
 		{
 			text = null;
 			return VSConstants.E_ABORT;
@@ -165,7 +165,7 @@ internal class SnippetViewFilter : ViewFilter
 		else if (guidCmdGroup == typeof(VSConstants.VSStd97CmdID).GUID || guidCmdGroup == PopupCommandSet)
 		{
 			bool isStd97 = guidCmdGroup == typeof(VSConstants.VSStd97CmdID).GUID;
-			if (isStd97 ? nCmdId == 655 : nCmdId == 1)
+			if (isStd97 ? nCmdId == (uint)VSConstants.VSStd97CmdID.PasteNextTBXCBItem : nCmdId == 1)
 			{
 				if (languageservice != null)
 				{
@@ -177,7 +177,7 @@ internal class SnippetViewFilter : ViewFilter
 							return true;
 				}
 			}
-			else if (isStd97 && nCmdId == 377)
+			else if (isStd97 && nCmdId == (uint)VSConstants.VSStd97CmdID.F1Help)
 			{
 				var args = new CommandEventArgs();
 				PreCommand?.Invoke(this, args);
@@ -192,10 +192,10 @@ internal class SnippetViewFilter : ViewFilter
 		{
 			if (guidCmdGroup == VSConstants.VSStd2K && nCmdId == (uint)VSConstants.VSStd2KCmdID.TYPECHAR)
 			{
-				char charRes = Convert.ToChar(Marshal.GetObjectForNativeVariant(pvaIn));
-				languageservice?.OnTypeChar(GetViewEditor(), charRes, ref noDefaultAction);
+				char typedChar = Convert.ToChar(Marshal.GetObjectForNativeVariant(pvaIn));
+				languageservice?.OnTypeChar(GetViewEditor(), typedChar, ref noDefaultAction);
 
-				if (wrapSelectionWithBraces && WrapSelection(charRes))
+				if (wrapSelectionWithBraces && WrapSelection(typedChar))
 					return true;
 			}
 			else if (guidCmdGroup == VSConstants.VSStd2K && nCmdId == (uint)VSConstants.VSStd2KCmdID.COMPLETEWORD && EditorSource.i)
@@ -273,22 +273,22 @@ internal class SnippetViewFilter : ViewFilter
 				languageservice.Execute(CommandKind.MetadataGoto, GetViewEditor(), null);
 				return VSConstants.S_OK;
 			}
-			if (guidCmdGroup == VSConstants.VSStd2K && nCmdId == 138 && languageservice != null)
+			if (guidCmdGroup == VSConstants.VSStd2K && nCmdId == (uint)VSConstants.VSStd2KCmdID.OPENFILE && languageservice != null)
 			{
 				languageservice.Execute(CommandKind.ContextAction, GetViewEditor(), null);
 				return VSConstants.S_OK;
 			}
-			if (guidCmdGroup == VSConstants.VSStd2K && nCmdId == 133 && languageservice != null)
+			if (guidCmdGroup == VSConstants.VSStd2K && nCmdId == (uint)VSConstants.VSStd2KCmdID.OUTLN_COLLAPSE_TO_DEF && languageservice != null)
 			{
 				EditorSource.f();
 				return VSConstants.S_OK;
 			}
-			if (guidCmdGroup == VSConstants.VSStd2K && nCmdId == 1550 && languageservice != null)
+			if (guidCmdGroup == VSConstants.VSStd2K && nCmdId == (uint)VSConstants.VSStd2KCmdID.RENAME && languageservice != null)
 			{
 				languageservice.Execute(CommandKind.Rename, GetViewEditor(), null);
 				return VSConstants.S_OK;
 			}
-			if (guidCmdGroup == VSConstants.VSStd2K && nCmdId == 350)
+			if (guidCmdGroup == VSConstants.VSStd2K && nCmdId == (uint)VSConstants.VSStd2KCmdID.COMPILE)
 			{
 				var path = EditorSource.GetFilePath();
 				if (EditorSource.CompletionHost.j_2(path) is SingleFileProject project)
@@ -298,7 +298,7 @@ internal class SnippetViewFilter : ViewFilter
 				}
 				return GetHierarchyTarget().Execute(ref guidCmdGroup, nCmdId);
 			}
-			if (guidCmdGroup == VSConstants.VSStd2K && (nCmdId == 323 || nCmdId == 1561))
+			if (guidCmdGroup == VSConstants.VSStd2K && (nCmdId == (uint)VSConstants.VSStd2KCmdID.INSERTSNIPPET || nCmdId == (uint)VSConstants.VSStd2KCmdID.SURROUNDWITH))
 			{
 				if (languageservice != null)
 				{
@@ -315,7 +315,7 @@ internal class SnippetViewFilter : ViewFilter
 								activeSession.Dispose();
 							// Command 1561 opens the Surround With picker; 323 opens Insert
 							// Snippet.
-							bool surroundWith = nCmdId == 1561;
+							bool surroundWith = nCmdId == (uint)VSConstants.VSStd2KCmdID.SURROUNDWITH;
 							activeSession = new ExpansionSession(EditorSource, TextView, expansion, languageGuid, selection[0], surroundWith);
 							ExpansionManager.InvokeInsertionUI(TextView, activeSession, languageGuid, null, 0, 0, null, 0, 0, surroundWith ? "Surround With" : "Insert Snippet", null);
 						}
@@ -328,10 +328,10 @@ internal class SnippetViewFilter : ViewFilter
 			{
 				if (languageservice != null)
 				{
-					var glist = EditorSource.CompletionHost.e;
-					if (glist != null)
+					var expansionContext = EditorSource.CompletionHost.e;
+					if (expansionContext != null)
 					{
-						languageservice.Execute(CommandKind.FuncFinder, GetViewEditor(), glist);
+						languageservice.Execute(CommandKind.FuncFinder, GetViewEditor(), expansionContext);
 						return VSConstants.S_OK;
 					}
 				}
@@ -350,7 +350,7 @@ internal class SnippetViewFilter : ViewFilter
 					if (languageservice != null)
 						return languageservice.ExecuteCommand(GetViewEditor(), viewCommand, nCmdexecopt, pvaIn, pvaOut);
 				}
-				else if (guidCmdGroup == typeof(VSConstants.VSStd97CmdID).GUID && nCmdId == 1915)
+				else if (guidCmdGroup == typeof(VSConstants.VSStd97CmdID).GUID && nCmdId == (uint)VSConstants.VSStd97CmdID.FindReferences)
 				{
 					HandleGoto((VSConstants.VSStd97CmdID)nCmdId);
 				}
@@ -435,9 +435,9 @@ internal class SnippetViewFilter : ViewFilter
 		// Interlocked.Exchange means each request fires only once.
 		if (EditorSource.PendingAction?.Timing == ExpansionTiming.PostExec)
 		{
-			ExpansionAction requestCopy = Interlocked.Exchange(ref EditorSource.PendingAction, null);
-			if (requestCopy != null)
-				requestCopy.Activate(this);
+			ExpansionAction pendingAction = Interlocked.Exchange(ref EditorSource.PendingAction, null);
+			if (pendingAction != null)
+				pendingAction.Activate(this);
 		}
 	}
 
@@ -445,17 +445,17 @@ internal class SnippetViewFilter : ViewFilter
 	{
 		// Flag 8 marks a debugger expression request. The language service's range is used only if
 		// it is valid and contains the queried point; otherwise the default word extent applies.
-		if ((flags & 8) != 0)
+		if ((flags & (uint)WORDEXTFLAGS.WORDEXT_FINDEXPRESSION) != 0)
 		{
 			var languageservice = EditorSource.File.Extension;
 
 			if (languageservice != null)
 			{
-				var src = new SourceCoordinates(line, index);
-				SourceRange res = languageservice.GetExtentAt(GetViewEditor(), src);
-				if (res.IsValid && res.Contains(src))
+				var position = new SourceCoordinates(line, index);
+				SourceRange extent = languageservice.GetExtentAt(GetViewEditor(), position);
+				if (extent.IsValid && extent.Contains(position))
 				{
-					span[0] = SpanConverter.ToTextSpan(res);
+					span[0] = SpanConverter.ToTextSpan(extent);
 					return VSConstants.S_OK;
 				}
 			}
@@ -473,8 +473,8 @@ internal class SnippetViewFilter : ViewFilter
 
 	private HierarchyCommandTarget GetHierarchyTarget()
 	{
-		if (Microsoft.VisualStudio.Shell.VsShellUtilities.IsDocumentOpen(EditorSource.CompletionHost.Site, EditorSource.GetFilePath(), VSConstants.LOGVIEWID_Code, out IVsUIHierarchy hierarchy, out uint pitemid, out IVsWindowFrame window))
-			return new HierarchyCommandTarget { Hierarchy = hierarchy, ItemId = pitemid };
+		if (Microsoft.VisualStudio.Shell.VsShellUtilities.IsDocumentOpen(EditorSource.CompletionHost.Site, EditorSource.GetFilePath(), VSConstants.LOGVIEWID_Code, out IVsUIHierarchy hierarchy, out uint itemId, out IVsWindowFrame window))
+			return new HierarchyCommandTarget { Hierarchy = hierarchy, ItemId = itemId };
 		return new HierarchyCommandTarget();
 	}
 
@@ -504,22 +504,22 @@ internal class SnippetViewFilter : ViewFilter
 
 		if (guidCmdGroup == VSConstants.VSStd2K)
 		{
-			if (nCmdId == 138)
+			if (nCmdId == (uint)VSConstants.VSStd2KCmdID.OPENFILE)
 				if (languageservice != null && languageservice.CanExecute(CommandKind.ContextAction, GetViewEditor()))
 					return (int)OLECMDF.OLECMDF_ENABLED | (int)OLECMDF.OLECMDF_SUPPORTED;
-			if (nCmdId == 150)
+			if (nCmdId == (uint)VSConstants.VSStd2KCmdID.ECMD_LEFTCLICK)
 				return (int)OLECMDF.OLECMDF_ENABLED | (int)OLECMDF.OLECMDF_SUPPORTED;
-			if (nCmdId == 323 || nCmdId == 1561)
+			if (nCmdId == (uint)VSConstants.VSStd2KCmdID.INSERTSNIPPET || nCmdId == (uint)VSConstants.VSStd2KCmdID.SURROUNDWITH)
 			{
 				if (languageservice != null)
 					if (languageservice.ExtensionId != Guid.Empty)
 						return (int)OLECMDF.OLECMDF_ENABLED | (int)OLECMDF.OLECMDF_SUPPORTED;
 			}
-			if (nCmdId == 1550 && languageservice != null && languageservice.CanExecute(CommandKind.Rename, GetViewEditor()))
+			if (nCmdId == (uint)VSConstants.VSStd2KCmdID.RENAME && languageservice != null && languageservice.CanExecute(CommandKind.Rename, GetViewEditor()))
 				return (int)OLECMDF.OLECMDF_ENABLED | (int)OLECMDF.OLECMDF_SUPPORTED;
-			if (nCmdId == 133)
+			if (nCmdId == (uint)VSConstants.VSStd2KCmdID.OUTLN_COLLAPSE_TO_DEF)
 				return (int)OLECMDF.OLECMDF_ENABLED | (int)OLECMDF.OLECMDF_SUPPORTED;
-			if (nCmdId == 350)
+			if (nCmdId == (uint)VSConstants.VSStd2KCmdID.COMPILE)
 			{
 				var path = EditorSource.GetFilePath();
 				if (EditorSource.CompletionHost.j_2(path) is SingleFileProject project)
@@ -565,49 +565,49 @@ internal class SnippetViewFilter : ViewFilter
 		}
 		else if (guidCmdGroup == typeof(VSConstants.VSStd97CmdID).GUID)
 		{
-			if (nCmdId == 1915)
+			if (nCmdId == (uint)VSConstants.VSStd97CmdID.FindReferences)
 				return (int)OLECMDF.OLECMDF_ENABLED | (int)OLECMDF.OLECMDF_SUPPORTED;
 			// Command 1107 reports E_FAIL rather than a status value.
-			if (nCmdId == 1107)
+			if (nCmdId == (uint)VSConstants.VSStd97CmdID.GotoRef)
 				return VSConstants.E_FAIL;
 		}
-		if (guidCmdGroup == typeof(VSConstants.VSStd97CmdID).GUID && nCmdId == 655 && languageservice != null)
+		if (guidCmdGroup == typeof(VSConstants.VSStd97CmdID).GUID && nCmdId == (uint)VSConstants.VSStd97CmdID.PasteNextTBXCBItem && languageservice != null)
 			return (int)OLECMDF.OLECMDF_ENABLED | (int)OLECMDF.OLECMDF_SUPPORTED;
 		return base.QueryCommandStatus(ref guidCmdGroup, nCmdId);
 	}
 
 	bool WrapSelection(char typedChar)
 	{
-		char first = '\0';
-		char last = '\0';
-		bool right;
+		char opening = '\0';
+		char closing = '\0';
+		bool wrap;
 		switch (typedChar)
 		{
 		case '{':
-			first = '{'; last = '}'; right = true;
+			opening = '{'; closing = '}'; wrap = true;
 			break;
 		case '}':
-			first = '{'; last = '}'; right = false;
+			opening = '{'; closing = '}'; wrap = false;
 			break;
 		case '(':
-			first = '('; last = ')'; right = true;
+			opening = '('; closing = ')'; wrap = true;
 			break;
 		case ')':
-			first = '('; last = ')'; right = false;
+			opening = '('; closing = ')'; wrap = false;
 			break;
 		default:
 			return false;
 		}
 
-		ErrorHandler.ThrowOnFailure(TextView.GetSelection(out int line1, out int pos1, out int line2, out int pos2));
+		ErrorHandler.ThrowOnFailure(TextView.GetSelection(out int startLine, out int startColumn, out int endLine, out int endColumn));
 		// An empty selection, where caret and anchor coincide, is never wrapped; the character is
 		// typed normally.
-		if (line1 == line2 && pos1 == pos2)
+		if (startLine == endLine && startColumn == endColumn)
 			return false;
 		var text = "";
 		// A multi-line selection that holds only line breaks is not wrapped, so the typed brace
 		// replaces it as usual.
-		if (line1 != line2 && ErrorHandler.Succeeded(TextView.GetSelectedText(out text)))
+		if (startLine != endLine && ErrorHandler.Succeeded(TextView.GetSelectedText(out text)))
 		{
 			var trimmed = text?.Trim('\r', '\n');
 			if (trimmed == "")
@@ -617,19 +617,19 @@ internal class SnippetViewFilter : ViewFilter
 		// document order so ReplaceLines gets a forward range, and the original direction is
 		// restored afterwards.
 		bool reverse = false;
-		if (line1 > line2 || (line1 == line2 && pos1 > pos2))
+		if (startLine > endLine || (startLine == endLine && startColumn > endColumn))
 		{
-			Swap(ref line1, ref line2);
-			Swap(ref pos1, ref pos2);
+			Swap(ref startLine, ref endLine);
+			Swap(ref startColumn, ref endColumn);
 			reverse = true;
 		}
 		ErrorHandler.ThrowOnFailure(TextView.GetSelectedText(out text));
 		// An opening character wraps the text. A closing character strips one outer pair, but only
 		// when the text both starts and ends with that pair; "(ab)" becomes "ab", while "ab)" is
 		// left alone and the keystroke goes through normally.
-		if (right)
-			text = first.ToString() + text + last.ToString();
-		else if (text.Length >= 2 && text[0] == first && text[text.Length - 1] == last)
+		if (wrap)
+			text = opening.ToString() + text + closing.ToString();
+		else if (text.Length >= 2 && text[0] == opening && text[text.Length - 1] == closing)
 			text = text.Substring(1, text.Length - 2);
 		else
 			return false;
@@ -638,7 +638,7 @@ internal class SnippetViewFilter : ViewFilter
 		IntPtr newBStr = Marshal.StringToBSTR(text);
 		try
 		{
-			ErrorHandler.ThrowOnFailure(buffer.ReplaceLines(line1, pos1, line2, pos2, newBStr, text.Length, replaced));
+			ErrorHandler.ThrowOnFailure(buffer.ReplaceLines(startLine, startColumn, endLine, endColumn, newBStr, text.Length, replaced));
 		}
 		finally
 		{
@@ -649,17 +649,17 @@ internal class SnippetViewFilter : ViewFilter
 		// it moves by 2. Across lines only the closing character shares the end line, so it moves
 		// by 1. Example: selecting "ab" at columns 4 to 6 and typing '(' gives "(ab)", and the new
 		// selection is columns 4 to 8.
-		if (right)
-			pos2 += (line1 == line2) ? 2 : 1;
+		if (wrap)
+			endColumn += (startLine == endLine) ? 2 : 1;
 		else
-			pos2 -= (line1 == line2) ? 2 : 1;
+			endColumn -= (startLine == endLine) ? 2 : 1;
 
 		if (reverse)
 		{
-			Swap(ref line1, ref line2);
-			Swap(ref pos1, ref pos2);
+			Swap(ref startLine, ref endLine);
+			Swap(ref startColumn, ref endColumn);
 		}
-		ErrorHandler.ThrowOnFailure(TextView.SetSelection(line1, pos1, line2, pos2));
+		ErrorHandler.ThrowOnFailure(TextView.SetSelection(startLine, startColumn, endLine, endColumn));
 		return true;
 	}
 
@@ -680,27 +680,26 @@ internal class SnippetViewFilter : ViewFilter
 		/// <summary>
 		/// Without a hierarchy, status is 0 (unsupported) and Execute returns E_FAIL.
 		/// </summary>
-		public int QueryStatus(ref Guid group, uint C)
+		public int QueryStatus(ref Guid group, uint commandId)
 		{
 			if (Hierarchy == null)
 				return 0;
 
 			var commands = new OLECMD[]
 			{
-				new OLECMD { cmdID = (uint)C }
+				new OLECMD { cmdID = commandId }
 			};
 			if (ErrorHandler.Succeeded(Hierarchy.QueryStatusCommand(ItemId, ref group, 1, commands, IntPtr.Zero)))
 			{
-				var flags = (OLECMDF)commands[0].cmdf;
-				return (int)flags;
+				return (int)commands[0].cmdf;
 			}
 			return 0;
 		}
-		public int Execute(ref Guid group, uint C)
+		public int Execute(ref Guid group, uint commandId)
 		{
 			if (Hierarchy == null)
 				return VSConstants.E_FAIL;
-			return Hierarchy.ExecCommand(ItemId, ref group, C, 0, IntPtr.Zero, IntPtr.Zero);
+			return Hierarchy.ExecCommand(ItemId, ref group, commandId, 0, IntPtr.Zero, IntPtr.Zero);
 		}
 	}
 
@@ -744,10 +743,10 @@ internal class SnippetViewFilter : ViewFilter
 
 		public int FormatSpan(IVsTextLines buffer, TextSpan[] spans)
 		{
-			var ls = source.File.Extension;
-			if (ls != null)
+			var languageservice = source.File.Extension;
+			if (languageservice != null)
 			{
-				var markers = ls.Format(source.File.Editors.EditorFor(view), SpanConverter.ToSourceRange(spans[0]), FormatMode.FormatTightly, out SourceRange? pivot);
+				var markers = languageservice.Format(source.File.Editors.EditorFor(view), SpanConverter.ToSourceRange(spans[0]), FormatMode.FormatTightly, out SourceRange? pivot);
 				if (markers != null)
 				{
 					var editor = source.File.Editors.EditorFor(view);
@@ -807,7 +806,7 @@ internal class SnippetViewFilter : ViewFilter
 
 		private void PrepareSelection()
 		{
-			prepareinsertion(true);
+			EndCurrentSession(true);
 			// Any running session is ended before the surround text is read, so that text comes
 			// from the buffer as it stands now.
 			if (surroundWith)
@@ -887,7 +886,7 @@ internal class SnippetViewFilter : ViewFilter
 		public void Dispose()
 		{
 			if (session != null)
-				prepareinsertion(true);
+				EndCurrentSession(true);
 		}
 		public bool NavigateField(bool previous)
 		{
@@ -903,14 +902,14 @@ internal class SnippetViewFilter : ViewFilter
 		{
 			if (session == null)
 				return false;
-			prepareinsertion(false);
+			EndCurrentSession(false);
 			return true;
 		}
 		/// <summary>
 		/// Ends the current session, either leaving the caret where it is or not, and clears the
 		/// session state. It does nothing when no session is active.
 		/// </summary>
-		private void prepareinsertion(bool leaveCaret)
+		private void EndCurrentSession(bool leaveCaret)
 		{
 			if (session == null)
 				return;
