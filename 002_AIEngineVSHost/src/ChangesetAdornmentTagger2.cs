@@ -573,7 +573,7 @@ internal class ChangesetAdornmentTagger2 : ITagger<InterLineAdornmentTag>, ITagg
 		{
 			var renderingElement = new System.Windows.Shapes.Rectangle
 			{
-				Fill = _owner._mgr.ChangesetStore.c(kind),
+				Fill = _owner._mgr.ChangesetStore.GetBrush(kind),
 				Width = width,
 				Height = height
 			};
@@ -1705,7 +1705,7 @@ internal class ChangesetAdornmentTagger2 : ITagger<InterLineAdornmentTag>, ITagg
 			{
 				Width = view.ViewportWidth,
 				Height = _singleLineHeightInPixels * _lines.Length,
-				Background = _owner._mgr.ChangesetStore.c(AdornmentKind.RemovedText),
+				Background = _owner._mgr.ChangesetStore.GetBrush(AdornmentKind.RemovedText),
 				TextDecorations = System.Windows.TextDecorations.Strikethrough,
 				Foreground = GUITools.ToBrush(_owner.FontAndColors.u.b, 128),
 				Text = string.Join("\n", _lines),
@@ -1737,7 +1737,7 @@ internal class ChangesetAdornmentTagger2 : ITagger<InterLineAdornmentTag>, ITagg
 
 			var renderingElement = new System.Windows.Controls.TextBlock
 			{
-				Background = _owner._mgr.ChangesetStore.c(AdornmentKind.RemovedText),
+				Background = _owner._mgr.ChangesetStore.GetBrush(AdornmentKind.RemovedText),
 				TextDecorations = System.Windows.TextDecorations.Strikethrough,
 				Foreground = GUITools.ToBrush(_owner.FontAndColors.u.b, 128),
 				Text = content,

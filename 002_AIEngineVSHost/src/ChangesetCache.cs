@@ -17,7 +17,7 @@ internal class ChangesetCache
 {
 	readonly Dictionary<AdornmentKind, Brush> _brushes = new Dictionary<AdornmentKind, Brush>();
 
-	public Brush c(AdornmentKind kind)
+	public Brush GetBrush(AdornmentKind kind)
 	{
 		if (!_brushes.TryGetValue(kind, out var brush))
 		{

@@ -114,37 +114,37 @@ partial class CodeWindowSource : Source
 	public readonly CommandDispatch Commands = new CommandDispatch();
 
 	/// <summary>True when data tips are off for this buffer.</summary>
-	public bool m;
+	public bool DataTipsDisabled;
 
 	/// <summary>The last go-to command of a view.</summary>
-	public VSConstants.VSStd97CmdID u;
+	public VSConstants.VSStd97CmdID LastGotoCommand;
 
 	/// <summary>True when complete-word bypasses the framework's handler.</summary>
-	public bool i;
+	public bool BypassCompleteWord;
 
 	/// <summary>The go-to-definition and find-references handler, when the code engine gives one.</summary>
-	public GotoHandler g2;
+	public GotoHandler Goto;
 
 	/// <summary>The line changes of the last edit of the buffer.</summary>
-	public TextLineChange[] z1;
+	public TextLineChange[] LastLineChanges;
 
 	public override void OnChangeLineText(TextLineChange[] lineChange, int last)
 	{
-		z1 = lineChange;
+		LastLineChanges = lineChange;
 		base.OnChangeLineText(lineChange, last);
 	}
 
 	/// <summary>Smart indentation of the caret line; false leaves it to the editor.</summary>
-	public bool w(IVsTextView view) => false;
+	public bool IndentCaretLine(IVsTextView view) => false;
 
 	/// <summary>Collapses the buffer to its definitions; plain buffers have no outline to collapse.</summary>
-	public void f()
+	public void CollapseToDefinitions()
 	{
 	}
 
 	public class GotoHandler
 	{
-		public virtual void n(bool findAllReferences)
+		public virtual void Execute(bool findAllReferences)
 		{
 		}
 	}

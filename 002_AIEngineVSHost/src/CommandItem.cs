@@ -5,15 +5,15 @@ using VisualGDB.VSPackage;
 
 /// <summary>
 /// A package command: invoking it runs Execute, and it is shown and enabled while both its
-/// project-specific flag (d) and its UI context (IsEnabled) allow it. A command without a UI
-/// context (l is empty) follows d alone.
+/// project-specific flag (VisibleForProject) and its UI context (IsEnabled) allow it. A command without a UI
+/// context (UiContext is empty) follows VisibleForProject alone.
 /// </summary>
 internal abstract class CommandItem : MenuCommand, UIContextListener
 {
     protected readonly VisualGDBPackageCommon Package;
 
     /// <summary>The UI context that shows the command, or Guid.Empty.</summary>
-    public readonly Guid l;
+    public readonly Guid UiContext;
 
     private bool visibleForProject = true;
 
@@ -23,10 +23,10 @@ internal abstract class CommandItem : MenuCommand, UIContextListener
         : base((sender, e) => ((CommandItem)sender).Run(), id)
     {
         Package = package;
-        l = uiContext == null ? Guid.Empty : new Guid(uiContext);
+        UiContext = uiContext == null ? Guid.Empty : new Guid(uiContext);
     }
 
-    public bool d
+    public bool VisibleForProject
     {
         get { return visibleForProject; }
         set { visibleForProject = value; UpdateState(); }
@@ -59,7 +59,7 @@ internal abstract class CommandItem : MenuCommand, UIContextListener
 }
 
 /// <summary>
-/// A command of the project node's context menu, shown by the UI context f.
+/// A command of the project node's context menu, shown by its UI context.
 /// </summary>
 internal abstract class ProjectNodeCommand : CommandItem
 {
@@ -67,8 +67,6 @@ internal abstract class ProjectNodeCommand : CommandItem
         : base(package, id, uiContext)
     {
     }
-
-    public Guid f => l;
 }
 
 /// <summary>

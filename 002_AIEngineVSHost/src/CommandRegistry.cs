@@ -35,7 +35,7 @@ internal abstract class ProjectSpecificCommand : CommandItem
     }
 
     protected ProjectSpecificCommand(IdePackageHost package, VisibilityMode visibilityMode, bool isPreview, CommandSetKind command, string uiContext)
-    : this(package, visibilityMode, isPreview, new CommandID(CommandSetGuids.a, (int)command), uiContext)
+    : this(package, visibilityMode, isPreview, new CommandID(CommandSetGuids.ProjectCommands, (int)command), uiContext)
     {
     }
 
@@ -59,22 +59,22 @@ internal abstract class ProjectSpecificCommand : CommandItem
         {
             case ProjectSpecificCommand.VisibilityMode.Enabled:
                 // True for every state except Unknown and NOT_GDB.
-                d = (kind != SettingsState.Unknown && kind != SettingsState.NOT_GDB);
+                VisibleForProject = (kind != SettingsState.Unknown && kind != SettingsState.NOT_GDB);
                 break;
             case ProjectSpecificCommand.VisibilityMode.Active:
-                d = (kind == SettingsState.XC_BSP_OTHER || kind == SettingsState.NOT_GDB || kind == SettingsState.OTHER);
+                VisibleForProject = (kind == SettingsState.XC_BSP_OTHER || kind == SettingsState.NOT_GDB || kind == SettingsState.OTHER);
                 break;
             case ProjectSpecificCommand.VisibilityMode.Supported:
-                d = (kind == SettingsState.BUILD_MYSELF && ProjectConfigHelper.d(projectSettings));
+                VisibleForProject = (kind == SettingsState.BUILD_MYSELF && ProjectConfigHelper.d(projectSettings));
                 break;
             case ProjectSpecificCommand.VisibilityMode.Unsupported:
-                d = (kind == SettingsState.BUILD_MYSELF && ProjectConfigHelper.f(projectSettings));
+                VisibleForProject = (kind == SettingsState.BUILD_MYSELF && ProjectConfigHelper.f(projectSettings));
                 break;
             case ProjectSpecificCommand.VisibilityMode.Linux:
-                d = (kind == SettingsState.BUILD_MYSELF && ProjectConfigHelper.a(projectSettings));
+                VisibleForProject = (kind == SettingsState.BUILD_MYSELF && ProjectConfigHelper.a(projectSettings));
                 break;
             case ProjectSpecificCommand.VisibilityMode.Custom:
-                d = androidEnabled;
+                VisibleForProject = androidEnabled;
                 break;
             case ProjectSpecificCommand.VisibilityMode.Hidden:
             case ProjectSpecificCommand.VisibilityMode.Always:
@@ -325,18 +325,18 @@ class ProjectCommandRouter : IVsSelectionEvents, IDisposable
             // permanently hidden (d = false) and never joins projectCommands, so later
             // startup-project changes cannot make it visible again.
             if (projectCommand.IsPreview && !androidEnabled)
-                projectCommand.d = false;
+                projectCommand.VisibleForProject = false;
             else if (projectCommand.Visibility == ProjectSpecificCommand.VisibilityMode.Hidden && !registerExpertMenus)
-                projectCommand.d = false;
+                projectCommand.VisibleForProject = false;
             else if (projectCommand.Visibility == ProjectSpecificCommand.VisibilityMode.Always && !registerAndroidMenus)
-                projectCommand.d = false;
+                projectCommand.VisibleForProject = false;
             else
                 projectCommands.Add(projectCommand);
         }
         // Replacement and UI-context binding happen for every command, filtered or not. Only the
         // project-type visibility updates are withheld.
         ReplaceCommand(cmd);
-        SetCommandVisibilityForUiCookie(cmd.l, cmd);
+        SetCommandVisibilityForUiCookie(cmd.UiContext, cmd);
     }
 
     public void RegisterProjectCommand(IdePackageHost host, PackageCommandSet id, Action<IdePackageHost> action)
@@ -347,7 +347,7 @@ class ProjectCommandRouter : IVsSelectionEvents, IDisposable
     public void RegisterNodeCommand(ProjectNodeCommand command)
     {
         ReplaceCommand(command);
-        SetCommandVisibilityForUiCookie(command.f, command);
+        SetCommandVisibilityForUiCookie(command.UiContext, command);
     }
 
     public void RegisterSimpleCommand(SimpleCommand cmd)

@@ -56,5 +56,5 @@ public enum ToolCommandSet
 /// </summary>
 internal static class CommandSetGuids
 {
-    public static readonly Guid a = new Guid("d36b0f96-21e1-49f0-b6d6-b943ca5417dd");
+    public static readonly Guid ProjectCommands = new Guid("d36b0f96-21e1-49f0-b6d6-b943ca5417dd");
 }

@@ -63,7 +63,7 @@ public partial class CompletionHost
 	/// A view gained or lost the focus, or closed: the focused view's buffer becomes the active document, and its source
 	/// file runs the parse it deferred while inactive.
 	/// </summary>
-	internal void f1(SnippetViewFilter filter, DravidorDevTools.Editor.Coordinates.ViewEventKind kind)
+	internal void OnViewEvent(SnippetViewFilter filter, DravidorDevTools.Editor.Coordinates.ViewEventKind kind)
 	{
 		bool focused = kind == DravidorDevTools.Editor.Coordinates.ViewEventKind.FocusGained;
 		if (focused)
@@ -72,20 +72,20 @@ public partial class CompletionHost
 	}
 
 	/// <summary>Whether Escape is taken by the language service's own popups; it shows none beside the framework's.</summary>
-	internal bool g1(CodeWindowSource source) => false;
+	internal bool HandlesEscape(CodeWindowSource source) => false;
 
 	/// <summary>The single-file project that builds the file, if one does.</summary>
-	internal object j_2(string path) => null;
+	internal object FindSingleFileProject(string path) => null;
 
 	/// <summary>The command id bound to the function list by the options; 0 when none.</summary>
-	internal int x;
+	internal int FunctionListCommandId;
 
 	/// <summary>The snippet expansions the language extension may use.</summary>
-	internal Dravidor.LanguageServices.Interfaces.ExpansionContext e;
+	internal Dravidor.LanguageServices.Interfaces.ExpansionContext Expansions;
 
 	/// <summary>The word-extent provider of the view, when the editor replaces the framework's completion; null keeps the framework's list.</summary>
-	internal object u(IVsTextView view) => null;
+	internal object GetWordExtentProvider(IVsTextView view) => null;
 
 	/// <summary>Whether the function list was opened by its own command.</summary>
-	internal bool u1;
+	internal bool FunctionListOpenedByCommand;
 }

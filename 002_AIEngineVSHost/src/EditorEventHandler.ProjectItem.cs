@@ -160,7 +160,7 @@ internal partial class EditorEventHandler
 				// Falls back to the DTE project when the load event yields no project model.
 				if (projectInfo == null && Microsoft.VisualStudio.ErrorHandler.Succeeded(this.hierarchy.GetProperty(VSConstants.VSITEMID_ROOT, (int)__VSHPROPID.VSHPROPID_ExtObject, out var pvar)) && pvar is Project project)
 				{
-					projectInfo = this.owner.packageHost.e2(project, true);
+					projectInfo = this.owner.packageHost.GetProjectInfo(project, true);
 				}
 				this.aliasesTimestamp = PopupServices.p2.c_2().n.m();
 				this.buildContext = new global::ProjectContext(projectSettings, null, iDELevelProjectInfoForPropertyEditing ?? BuildInfoFactory.b(projectInfo, true), true, null, default(BuildFlags), null);

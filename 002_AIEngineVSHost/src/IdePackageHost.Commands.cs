@@ -12,7 +12,7 @@ internal partial class IdePackageHost
     /// The IDE-level description of a project that the back end has no model of: the DTE project
     /// itself.
     /// </summary>
-    internal IdeProjectInfo e2(Project project, bool forBuilding) => new DteProjectInfo(project);
+    internal IdeProjectInfo GetProjectInfo(Project project, bool forBuilding) => new DteProjectInfo(project);
 
     private class DteProjectInfo : IdeProjectInfo
     {

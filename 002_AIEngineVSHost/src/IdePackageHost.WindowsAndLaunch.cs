@@ -268,7 +268,7 @@ internal partial class IdePackageHost : PackageBase, System.IDisposable {
                 return false;
             }
             string fileName = PopupServices.GetTempFileName();
-            BSPEngine.XmlTools.SaveObject(LaunchInfoBuilder.Create(this.e2(project, true), VisualGDB.Backend.Subsystems.ProjectSettingsLoader.e(new VisualGDB.Backend.Subsystems.ProjectSettingsFileInfo { SettingsFile = settingsFile })), fileName, System.Array.Empty<System.Type>());
+            BSPEngine.XmlTools.SaveObject(LaunchInfoBuilder.Create(this.GetProjectInfo(project, true), VisualGDB.Backend.Subsystems.ProjectSettingsLoader.e(new VisualGDB.Backend.Subsystems.ProjectSettingsFileInfo { SettingsFile = settingsFile })), fileName, System.Array.Empty<System.Type>());
             infoFile = fileName;
             return true;
         } catch (System.Exception ex) {

@@ -87,7 +87,7 @@ internal class SnippetViewFilter : ViewFilter
 	{
 		viewState.OnAccessChanged(ViewEventKind.FileClosed);
 		EditorSource.File.Editors.Unregister(this);
-		EditorSource.CompletionHost?.f1(this, ViewEventKind.FileClosed);
+		EditorSource.CompletionHost?.OnViewEvent(this, ViewEventKind.FileClosed);
 		base.Close();
 		DravidorDevTools.Documents.DisposeUtils.Release(ref activeSession);
 	}
@@ -101,7 +101,7 @@ internal class SnippetViewFilter : ViewFilter
 			text = "";
 			return (int)TipSuccesses2.TIP_S_NODEFAULTTIP;
 		}
-		if (EditorSource.m)
+		if (EditorSource.DataTipsDisabled)
 		{
 			text = "";
 			return VSConstants.E_FAIL;
@@ -117,7 +117,7 @@ internal class SnippetViewFilter : ViewFilter
 
 	public override void HandleGoto(VSConstants.VSStd97CmdID command)
 	{
-		EditorSource.u = command;
+		EditorSource.LastGotoCommand = command;
 		if (EditorSource.CompletionHost != null)
 			EditorSource.CompletionHost.Language.DebugLogger.LogMessage("GoTo request: " + command.ToString(), LogLevel.Trace);
 		base.HandleGoto(command);
@@ -198,7 +198,7 @@ internal class SnippetViewFilter : ViewFilter
 				if (wrapSelectionWithBraces && WrapSelection(typedChar))
 					return true;
 			}
-			else if (guidCmdGroup == VSConstants.VSStd2K && nCmdId == (uint)VSConstants.VSStd2KCmdID.COMPLETEWORD && EditorSource.i)
+			else if (guidCmdGroup == VSConstants.VSStd2K && nCmdId == (uint)VSConstants.VSStd2KCmdID.COMPLETEWORD && EditorSource.BypassCompleteWord)
 			{
 				return false;
 			}
@@ -217,7 +217,7 @@ internal class SnippetViewFilter : ViewFilter
 	{
 		if (EditorSource.File.Extension == null)
 			return base.HandleSmartIndent();
-		return EditorSource.w(TextView);
+		return EditorSource.IndentCaretLine(TextView);
 	}
 
 	public override void OnChangeCaretLine(IVsTextView view, int line, int column)
@@ -229,14 +229,14 @@ internal class SnippetViewFilter : ViewFilter
 
 	public override void OnKillFocus(IVsTextView view)
 	{
-		EditorSource.CompletionHost.f1(this, ViewEventKind.FocusLost);
+		EditorSource.CompletionHost.OnViewEvent(this, ViewEventKind.FocusLost);
 		base.OnKillFocus(view);
 		viewState.OnAccessChanged(ViewEventKind.FocusLost);
 	}
 
 	public override void OnSetFocus(IVsTextView view)
 	{
-		EditorSource.CompletionHost.f1(this, ViewEventKind.FocusGained);
+		EditorSource.CompletionHost.OnViewEvent(this, ViewEventKind.FocusGained);
 		base.OnSetFocus(view);
 		viewState.OnAccessChanged(ViewEventKind.FocusGained);
 	}
@@ -247,7 +247,7 @@ internal class SnippetViewFilter : ViewFilter
 	{
 		// Escape is consumed only when the first check is false and the parser object accepts the
 		// cancel; otherwise it goes on to normal dispatch.
-		if (guidCmdGroup == VSConstants.VSStd2K && nCmdId == (uint)VSConstants.VSStd2KCmdID.CANCEL && !EditorSource.IsCompletorActive && EditorSource.CompletionHost.g1(EditorSource))
+		if (guidCmdGroup == VSConstants.VSStd2K && nCmdId == (uint)VSConstants.VSStd2KCmdID.CANCEL && !EditorSource.IsCompletorActive && EditorSource.CompletionHost.HandlesEscape(EditorSource))
 			return VSConstants.S_OK;
 
 		using (var call = EditorSource.Commands.Begin(guidCmdGroup, nCmdId, nCmdexecopt, pvaIn, pvaOut, this))
@@ -280,7 +280,7 @@ internal class SnippetViewFilter : ViewFilter
 			}
 			if (guidCmdGroup == VSConstants.VSStd2K && nCmdId == (uint)VSConstants.VSStd2KCmdID.OUTLN_COLLAPSE_TO_DEF && languageservice != null)
 			{
-				EditorSource.f();
+				EditorSource.CollapseToDefinitions();
 				return VSConstants.S_OK;
 			}
 			if (guidCmdGroup == VSConstants.VSStd2K && nCmdId == (uint)VSConstants.VSStd2KCmdID.RENAME && languageservice != null)
@@ -291,7 +291,7 @@ internal class SnippetViewFilter : ViewFilter
 			if (guidCmdGroup == VSConstants.VSStd2K && nCmdId == (uint)VSConstants.VSStd2KCmdID.COMPILE)
 			{
 				var path = EditorSource.GetFilePath();
-				if (EditorSource.CompletionHost.j_2(path) is SingleFileProject project)
+				if (EditorSource.CompletionHost.FindSingleFileProject(path) is SingleFileProject project)
 				{
 					project.b_4_2(path, SingleFileBuildMode.Autodetect);
 					return VSConstants.S_OK;
@@ -322,13 +322,13 @@ internal class SnippetViewFilter : ViewFilter
 					}
 				}
 			}
-			var optionID = (uint)EditorSource.CompletionHost.x;
+			var optionID = (uint)EditorSource.CompletionHost.FunctionListCommandId;
 			if ((guidCmdGroup == FunctionListCommandSet && nCmdId == FunctionListCommandId)
 				|| (guidCmdGroup == typeof(ViewCommandId).GUID && optionID != 0 && nCmdId == optionID))
 			{
 				if (languageservice != null)
 				{
-					var expansionContext = EditorSource.CompletionHost.e;
+					var expansionContext = EditorSource.CompletionHost.Expansions;
 					if (expansionContext != null)
 					{
 						languageservice.Execute(CommandKind.FuncFinder, GetViewEditor(), expansionContext);
@@ -344,7 +344,7 @@ internal class SnippetViewFilter : ViewFilter
 					var viewCommand = (ViewCommandId)nCmdId;
 					if (viewCommand == ViewCommandId.GoToDefinition || viewCommand == ViewCommandId.FindAllReferences)
 					{
-						EditorSource.g2?.n(viewCommand == ViewCommandId.FindAllReferences);
+						EditorSource.Goto?.Execute(viewCommand == ViewCommandId.FindAllReferences);
 						return VSConstants.S_OK;
 					}
 					if (languageservice != null)
@@ -411,7 +411,7 @@ internal class SnippetViewFilter : ViewFilter
 		{
 			// After a paste, only the first change record is reformatted. The span uses the new
 			// end position and is widened to whole lines at both ends.
-			var changes = EditorSource.z1;
+			var changes = EditorSource.LastLineChanges;
 			if (changes != null && changes.Length > 0)
 			{
 				var languageservice = EditorSource.File.Extension;
@@ -522,7 +522,7 @@ internal class SnippetViewFilter : ViewFilter
 			if (nCmdId == (uint)VSConstants.VSStd2KCmdID.COMPILE)
 			{
 				var path = EditorSource.GetFilePath();
-				if (EditorSource.CompletionHost.j_2(path) is SingleFileProject project)
+				if (EditorSource.CompletionHost.FindSingleFileProject(path) is SingleFileProject project)
 				{
 					if (project.a_6_2(path, SingleFileBuildMode.Autodetect))
 						return (int)OLECMDF.OLECMDF_ENABLED | (int)OLECMDF.OLECMDF_SUPPORTED;
@@ -533,12 +533,12 @@ internal class SnippetViewFilter : ViewFilter
 		}
 		else if (guidCmdGroup == typeof(ViewCommandId).GUID)
 		{
-			var optionID = EditorSource.CompletionHost.x;
+			var optionID = EditorSource.CompletionHost.FunctionListCommandId;
 			if (optionID != 0 && (int)nCmdId == optionID)
 			{
 				// Once the function-list command set has been queried, this option-bound duplicate
 				// is disabled unless u1 holds, so it is not offered twice.
-				if (functionListQueried && !EditorSource.CompletionHost.u1)
+				if (functionListQueried && !EditorSource.CompletionHost.FunctionListOpenedByCommand)
 					return 0;
 				if (languageservice != null && languageservice.CanExecute(CommandKind.FuncFinder, GetViewEditor()))
 					return (int)OLECMDF.OLECMDF_ENABLED | (int)OLECMDF.OLECMDF_SUPPORTED;
@@ -547,7 +547,7 @@ internal class SnippetViewFilter : ViewFilter
 			var viewCommand = (ViewCommandId)nCmdId;
 			if (viewCommand == ViewCommandId.GoToDefinition || viewCommand == ViewCommandId.FindAllReferences)
 			{
-				if (EditorSource.g2 == null)
+				if (EditorSource.Goto == null)
 					return 0;
 				else
 					return (int)OLECMDF.OLECMDF_ENABLED | (int)OLECMDF.OLECMDF_SUPPORTED;
@@ -879,7 +879,7 @@ internal class SnippetViewFilter : ViewFilter
 				if (ch != ' ' && ch != '\t')
 					return VSConstants.S_OK;
 			view.SetCaretPos(line, 0);
-			source.w(view);
+			source.IndentCaretLine(view);
 			return VSConstants.S_OK;
 		}
 

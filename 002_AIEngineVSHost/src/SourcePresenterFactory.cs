@@ -6,9 +6,9 @@ using Microsoft.VisualStudio.TextManager.Interop;
 /// Makes the presenter factory of a source: it tells the custom completion popup which view and position the
 /// popup belongs to.
 /// </summary>
-internal static class @if
+internal static class PresenterFactories
 {
-	public static PresenterFactory e(CodeWindowSource source) => new SourcePresenterFactory();
+	public static PresenterFactory ForSource(CodeWindowSource source) => new SourcePresenterFactory();
 
 	private class SourcePresenterFactory : PresenterFactory
 	{

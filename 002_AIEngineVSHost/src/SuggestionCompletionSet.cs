@@ -60,7 +60,7 @@ class SuggestionCompletionSet : CompletionSet
 	public SuggestionCompletionSet(ImageList imgList, CodeWindowSource source) : base(imgList, source)
 	{
 		codeWindowSource = source;
-		presenterFactory = @if.e(source);
+		presenterFactory = PresenterFactories.ForSource(source);
 	}
 
 	public override void Init(IVsTextView view, Declarations declarations, bool completeWord)
@@ -72,7 +72,7 @@ class SuggestionCompletionSet : CompletionSet
 		this.view = view;
 		// A non-null result selects word-extent mode, which also rules out the custom presenter
 		// below.
-		useWordExtent = codeWindowSource.CompletionHost.u(view) != null;
+		useWordExtent = codeWindowSource.CompletionHost.GetWordExtentProvider(view) != null;
 
 		var presenterHost = codeWindowSource.CompletionHost.Language as IPresenterHost;
 
