@@ -148,7 +148,7 @@ internal class DebuggerIntegration : PackageServiceBase, IDisposable
 		m_FlushTimer.Tick += FlushOutputPanes;
 		m_FlushTimer.Start();
 
-		m_SolutionHost = new SolutionHost2(this);
+		m_SolutionHost = new DteSolutionHost(this);
 		new ModelessModeController(this);
 
 		// Without the DebuggerEvents object the integration cannot track break or run mode, so
@@ -167,43 +167,43 @@ internal class DebuggerIntegration : PackageServiceBase, IDisposable
 
 		var vgpSettings = services.GetSettings();
 
-		IVsOutputWindow w = package.VSOutputWindow ?? throw new Exception("Failed to connect to the Output window");
+		IVsOutputWindow outputWindow = package.VSOutputWindow ?? throw new Exception("Failed to connect to the Output window");
 
 		Guid guid;
 		if (vgpSettings.Common.Output.EnableLauncherOutputPane)
 		{
 			guid = new Guid(m_LauncherPaneGuid);
-			w.CreatePane(ref guid, "VisualGDB Launcher Output", 0, 1);
-			launcherOutputPane = GetOutputPaneWrapper(w, guid, false);
+			outputWindow.CreatePane(ref guid, "VisualGDB Launcher Output", 0, 1);
+			launcherOutputPane = GetOutputPaneWrapper(outputWindow, guid, false);
 		}
 
 		if (vgpSettings.Common.Output.EnableProgramOutputPane)
 		{
 			guid = new Guid(m_ProgramOutputPaneGuid);
-			w.CreatePane(ref guid, "VisualGDB Program Output", 0, 1);
-			programOutputPane = GetOutputPaneWrapper(w, guid, false);
+			outputWindow.CreatePane(ref guid, "VisualGDB Program Output", 0, 1);
+			programOutputPane = GetOutputPaneWrapper(outputWindow, guid, false);
 		}
 
 		if (vgpSettings.Common.Output.EnableCustomActionsOutputPane)
 		{
 			guid = new Guid(m_CustomActionOutputPaneGuid);
-			w.CreatePane(ref guid, "VisualGDB Custom Shortcuts Output", 0, 1);
-			customActionOutputPane = GetOutputPaneWrapper(w, guid, false);
+			outputWindow.CreatePane(ref guid, "VisualGDB Custom Shortcuts Output", 0, 1);
+			customActionOutputPane = GetOutputPaneWrapper(outputWindow, guid, false);
 		}
 
 		// This pane is always created. It is hidden by default and is shown only while an
 		// OutputPaneScope holds it open.
 		guid = new Guid(m_AdvancedProjectOutputPaneID);
-		w.CreatePane(ref guid, "Advanced VisualGDB Project Output", 0, 0);
-		advancedProjectOutputPane = GetOutputPaneWrapper(w, guid, true);
+		outputWindow.CreatePane(ref guid, "Advanced VisualGDB Project Output", 0, 0);
+		advancedProjectOutputPane = GetOutputPaneWrapper(outputWindow, guid, true);
 
 		if (services.IsAutomatedTestMode())
 		{
 			Guid packageGuid = new Guid("F1C25864-3097-11D2-A5C5-00C04F7968B4");
 
-			IVsPackage p;
+			IVsPackage loadedPackage;
 
-			package.GetService<SVsShell, IVsShell>().LoadPackage(ref packageGuid, out p);
+			package.GetService<SVsShell, IVsShell>().LoadPackage(ref packageGuid, out loadedPackage);
 
 			// The Test Explorer command is issued only when the host reports major version 11.
 			if (PopupServices.HostInfo.GetMajorVersion() == 11)
@@ -453,7 +453,7 @@ internal class DebuggerIntegration : PackageServiceBase, IDisposable
 			textView.EnsureSpanVisible(new TextSpan() { iStartLine = iLine, iEndLine = iLine, iEndIndex = iColumn, iStartIndex = iColumn });
 			textView.SetSelection(iLine, iColumn, iLine, iColumn);
 		}
-		return new AutoTestHost(textView);
+		return new OpenedTextViewDocument(textView);
 	}
 
 	public void PresentSymbolResults(SymbolNavigationRequest symbolNavigationTask)
@@ -578,11 +578,11 @@ internal class DebuggerIntegration : PackageServiceBase, IDisposable
 			// block restores the suspension afterwards.
 			if (m_Core.Dte.Debugger.CurrentMode == dbgDebugMode.dbgRunMode)
 			{
-				var ctx = sessionManager.ActiveSession?.Controller;
-				if (ctx == null)
+				var controller = sessionManager.ActiveSession?.Controller;
+				if (controller == null)
 					throw new Exception("No GDB session is active");
 
-				using (((GdbBackend)ctx.GetBackend()).SuspendTarget())
+				using (((GdbBackend)controller.GetBackend()).SuspendTarget())
 				{
 					m_Core.Dte.Debugger.Break(true);
 					// The address is formatted as at least 8 hex digits. For example, 0x1234
@@ -648,16 +648,16 @@ internal class DebuggerIntegration : PackageServiceBase, IDisposable
 	{
 		m_Core.smartTerminalWindow.Invoke((ToolWindowHost<SmartTerminalModel> model) =>
 		{
-			var tm = model.InnerControl;
-			if (tm == null)
+			var terminal = model.InnerControl;
+			if (terminal == null)
 				return;
 
 			if (command is TerminalCommand.ChangeDirectory cd)
-				tm.CurrentDirectory = RemotePathHelper.Translate(remoteHost, cd.Path);
+				terminal.CurrentDirectory = RemotePathHelper.Translate(remoteHost, cd.Path);
 			else if (command is TerminalCommand.StartProcess start)
-				tm.StartCommand(new ExecutableEntry(start.GetCommandLine(), RemotePathHelper.Translate(remoteHost, start.ExecutablePath), (ModifiedEnvirionment)null));
+				terminal.StartCommand(new ExecutableEntry(start.GetCommandLine(), RemotePathHelper.Translate(remoteHost, start.ExecutablePath), (ModifiedEnvirionment)null));
 			else
-				tm.CurrentDirectory = RemotePathHelper.Translate(remoteHost, "/");
+				terminal.CurrentDirectory = RemotePathHelper.Translate(remoteHost, "/");
 		}, ToolWindowActivationMode.Activate);
 	}
 
@@ -1299,14 +1299,14 @@ internal class DebuggerIntegration : PackageServiceBase, IDisposable
 		private class SourceBarRegistration : IDisposable
 		{
 			private SourceBarManager m_Owner;
-			public readonly ISourceBarProvider target;
+			public readonly ISourceBarProvider provider;
 			public Dictionary<IVsWindowFrame, FrameBinding> frameBindings = new Dictionary<IVsWindowFrame, FrameBinding>();
 			public Dictionary<TrackedDocument, List<FrameBinding>> documentBindings = new Dictionary<TrackedDocument, List<FrameBinding>>();
 
 			public SourceBarRegistration(SourceBarManager owner, ISourceBarProvider provider)
 			{
 				m_Owner = owner;
-				target = provider;
+				this.provider = provider;
 			}
 
 			public void Dispose()
@@ -1340,7 +1340,7 @@ internal class DebuggerIntegration : PackageServiceBase, IDisposable
 					m_Registration = registration;
 					m_Frame = frame;
 					m_Manager = manager;
-					if (registration.target is ISourceBarProviderWithNotifications notifying)
+					if (registration.provider is ISourceBarProviderWithNotifications notifying)
 						notifying.AddChangeHandler(OnContentChanged);
 
 					Refresh();
@@ -1350,7 +1350,7 @@ internal class DebuggerIntegration : PackageServiceBase, IDisposable
 				{
 					try
 					{
-						var content = m_Registration.target.CreateContent(m_Path);
+						var content = m_Registration.provider.CreateContent(m_Path);
 						// When the provider returns the same content instance, the existing
 						// attachment is kept and nothing is recreated.
 						if (content == m_Content)
@@ -1390,7 +1390,7 @@ internal class DebuggerIntegration : PackageServiceBase, IDisposable
 
 				public void Dispose()
 				{
-					if (m_Registration.target is ISourceBarProviderWithNotifications notifying)
+					if (m_Registration.provider is ISourceBarProviderWithNotifications notifying)
 						notifying.RemoveChangeHandler(OnContentChanged);
 					Release();
 				}
@@ -1489,12 +1489,12 @@ internal class DebuggerIntegration : PackageServiceBase, IDisposable
 		}
 	}
 
-	private class AutoTestHost : IEditableDocument
+	private class OpenedTextViewDocument : IEditableDocument
 	{
 		IVsTextView m_Wrapped;
 		readonly IVsTextLines m_Buffer;
 
-		public AutoTestHost(IVsTextView wrapped)
+		public OpenedTextViewDocument(IVsTextView wrapped)
 		{
 			m_Wrapped = wrapped;
 			m_Wrapped.GetBuffer(out m_Buffer);
@@ -1843,13 +1843,13 @@ internal class DebuggerIntegration : PackageServiceBase, IDisposable
 		}
 	}
 
-	private class SolutionHost2 : ISolutionHost
+	private class DteSolutionHost : ISolutionHost
 	{
 		private DebuggerIntegration m_Backend;
 
 		private IdePackageHost m_Core => m_Backend.m_Core;
 
-		public SolutionHost2(DebuggerIntegration backend)
+		public DteSolutionHost(DebuggerIntegration backend)
 		{
 			m_Backend = backend;
 		}
