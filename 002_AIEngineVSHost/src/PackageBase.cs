@@ -115,29 +115,29 @@ class PackageBase
 	/// </summary>
 	public class UiContextFlag
 	{
-		readonly IVsMonitorSelection m_MS;
+		readonly IVsMonitorSelection m_MonitorSelection;
 		uint m_Cookie;
-		public UiContextFlag(IVsMonitorSelection ms, Guid target)
+		public UiContextFlag(IVsMonitorSelection monitorSelection, Guid target)
 		{
-			m_MS = ms;
-			if (ms != null)
-				ms.GetCmdUIContextCookie(ref target, out m_Cookie);
+			m_MonitorSelection = monitorSelection;
+			if (monitorSelection != null)
+				monitorSelection.GetCmdUIContextCookie(ref target, out m_Cookie);
 		}
 
 		public bool IsActive
 		{
 			get
 			{
-				if (m_MS == null)
+				if (m_MonitorSelection == null)
 					return false;
-				m_MS.IsCmdUIContextActive(m_Cookie, out int value);
+				m_MonitorSelection.IsCmdUIContextActive(m_Cookie, out int value);
 				return value != 0;
 			}
 			set
 			{
-				if (m_MS == null)
+				if (m_MonitorSelection == null)
 					return;
-				m_MS.SetCmdUIContext(m_Cookie, value ? 1 : 0);
+				m_MonitorSelection.SetCmdUIContext(m_Cookie, value ? 1 : 0);
 			}
 		}
 	}
