@@ -52,26 +52,26 @@ public class ServiceRegistry
     /// </summary>
     public static ServiceRegistry FromTextLines(IVsTextLines lines)
     {
-        IVsUserData ui = lines as IVsUserData;
-        ServiceRegistry tp = null; ;
-        if (ui != null)
+        IVsUserData userData = lines as IVsUserData;
+        ServiceRegistry registry = null;
+        if (userData != null)
         {
          
             Guid guid = new Guid("be120c41-d969-42a4-a4dd-912665a5bf13");
-            object ptr;
+            object editorBuffer;
 
-            ui.GetData(ref guid, out ptr);
+            userData.GetData(ref guid, out editorBuffer);
 
-            if (ptr != null)
+            if (editorBuffer != null)
             {
                 try
                 {
-                    object p = ptr.GetType().GetProperty("Properties").GetValue(ptr, new object[0]);
-                    foreach (var m in p.GetType().GetMethods())
+                    object properties = editorBuffer.GetType().GetProperty("Properties").GetValue(editorBuffer, new object[0]);
+                    foreach (var m in properties.GetType().GetMethods())
                         if (!m.IsGenericMethod && m.Name == "GetProperty")
                             try
                             {
-                                tp = m.Invoke(p, new object[] { typeof(ServiceRegistry) }) as ServiceRegistry;
+                                registry = m.Invoke(properties, new object[] { typeof(ServiceRegistry) }) as ServiceRegistry;
                                 break;
                             }
                             catch
@@ -79,13 +79,13 @@ public class ServiceRegistry
                                 break;
                             }
 
-                    foreach (var m in p.GetType().GetMethods())
+                    foreach (var m in properties.GetType().GetMethods())
                         if (!m.IsGenericMethod && m.Name == "AddProperty")
                         {
                             // Adds a new registry only when the lookup found none or threw, so an
                             // existing one is never replaced.
-                            if (tp == null)
-                                m.Invoke(p, new object[] { typeof(ServiceRegistry), tp = new ServiceRegistry() });
+                            if (registry == null)
+                                m.Invoke(properties, new object[] { typeof(ServiceRegistry), registry = new ServiceRegistry() });
                             break;
                         }
                 }
@@ -95,7 +95,7 @@ public class ServiceRegistry
             }
         }
 
-        return tp;
+        return registry;
     }
 
     private readonly Dictionary<Type, List<Delegate>> _subscribers = new Dictionary<Type, List<Delegate>>();
@@ -105,19 +105,19 @@ public class ServiceRegistry
     /// Returns the registry stored on the buffer; a non-registry value under the same key is
     /// removed and replaced.
     /// </summary>
-    public static ServiceRegistry GetOrCreate(ITextView tv, ITextBuffer tb)
+    public static ServiceRegistry GetOrCreate(ITextView view, ITextBuffer buffer)
     {
-        if (tb.Properties.ContainsProperty(typeof(ServiceRegistry)))
+        if (buffer.Properties.ContainsProperty(typeof(ServiceRegistry)))
         {
-            var existing = tb.Properties.GetProperty(typeof(ServiceRegistry)) as ServiceRegistry;
+            var existing = buffer.Properties.GetProperty(typeof(ServiceRegistry)) as ServiceRegistry;
             if (existing != null)
                 return existing;
 
-            tb.Properties.RemoveProperty(typeof(ServiceRegistry));
+            buffer.Properties.RemoveProperty(typeof(ServiceRegistry));
         }
 
         var registry = new ServiceRegistry();
-        tb.Properties.AddProperty(typeof(ServiceRegistry), registry);
+        buffer.Properties.AddProperty(typeof(ServiceRegistry), registry);
         return registry;
     }
 
