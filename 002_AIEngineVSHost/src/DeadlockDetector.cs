@@ -36,23 +36,23 @@ class DeadlockDetector : IDisposable, IDeadlockInfoProvider
 
 	static System.Diagnostics.StackTrace TryGetStackTrace(Thread thread)
 	{
-		System.Diagnostics.StackTrace st = null;
+		System.Diagnostics.StackTrace stackTrace = null;
 		try
 		{
 			// Thread.Suspend is required to capture another thread's stack; if resume fails the
 			// trace is discarded.
 			thread.Suspend();
-			try { st = new StackTrace(thread, false); }
+			try { stackTrace = new StackTrace(thread, false); }
 			catch { }
 			finally
 			{
 				try { thread.Resume(); }
-				catch { st = null; }
+				catch { stackTrace = null; }
 			}
 		}
 		catch { }
 
-		return st;
+		return stackTrace;
 	}
 
 	static int GetCheckInterval()
@@ -80,26 +80,26 @@ class DeadlockDetector : IDisposable, IDeadlockInfoProvider
 			// report.
 			if (overdueChecks < 2)
 				continue;
-			var st = GetUpdatedStackTrace();
-			if (st == null)
+			var stackTrace = GetUpdatedStackTrace();
+			if (stackTrace == null)
 				continue;
-			if (PopupServices.Preferences.Get().Common.Other.IgnoreDeadlocksWithNoDravidorFrames && !IsInDravidorCode(st))
+			if (PopupServices.Preferences.Get().Common.Other.IgnoreDeadlocksWithNoDravidorFrames && !IsInDravidorCode(stackTrace))
 				continue;
-			using (var controller = new DeadlockReportWindow.Controller(st, this))
+			using (var controller = new DeadlockReportWindow.Controller(stackTrace, this))
 			{
 				PopupServices.ShowDialog(new DeadlockReportWindow() { DataContext = controller });
 			}
 		}
 	}
 
-	bool IsInDravidorCode(StackTrace st)
+	bool IsInDravidorCode(StackTrace stackTrace)
 	{
 		try
 		{
 			string dravidorRoot = Path.GetDirectoryName(typeof(DeadlockDetector).Assembly.Location);
-			for (int i = 0; i < st.FrameCount; i++)
+			for (int i = 0; i < stackTrace.FrameCount; i++)
 			{
-				var m = st.GetFrame(i).GetMethod();
+				var m = stackTrace.GetFrame(i).GetMethod();
 				if (m != null && m.DeclaringType.Assembly.Location.StartsWith(dravidorRoot, StringComparison.OrdinalIgnoreCase))
 					return true;
 			}
