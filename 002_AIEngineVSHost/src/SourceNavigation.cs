@@ -45,16 +45,16 @@ public class FileSymbolIndex
 					}
 
 
-					var ret = new List<SearchResult.SymbolMatch>();
+					var symbols = new List<SearchResult.SymbolMatch>();
 					for (int i = 0; i < symbolCount; i++)
 					{
 						int flags = reader.ReadInt();
-						SourceSymbolTypes k = (SourceSymbolTypes)reader.ReadObject();
+						SourceSymbolTypes kind = (SourceSymbolTypes)reader.ReadObject();
 						// TryGet is used so that a file index outside the table does not throw.
-						string fns = files.TryGet(reader.ReadInt());
+						string fileName = files.TryGet(reader.ReadInt());
 						string path = reader.ReadString();
 
-						string qn = null, ns = null;
+						string displayName = null, parent = null;
 						bool isBest = false;
 						DriverSpecificSymbolID resolvedId;
 						// Both of the two top bits set marks a name that is already a symbol ID,
@@ -63,30 +63,30 @@ public class FileSymbolIndex
 						if ((flags & -1073741824) == -1073741824)
 						{
 							resolvedId = QualifiedSymbolName.ParseSymbolID(path);
-							qn = path;
+							displayName = path;
 						}
 						else
 						{
 							var names = QualifiedSymbolName.Parse(path);
 							resolvedId = QualifiedSymbolName.MakeDriverSpecificID(path);
-							qn = names.GetShortName(SymbolNameParts.LocalShortName);
+							displayName = names.GetShortName(SymbolNameParts.LocalShortName);
 							if (names.Namespaces?.Length > 1)
-								ns = $"in {names.GetParentName().GetShortName(SymbolNameParts.ParentShortName)}";
+								parent = $"in {names.GetParentName().GetShortName(SymbolNameParts.ParentShortName)}";
 						}
 						// Names starting with '<' are skipped and never appear in search results.
-						if (qn.StartsWith("<"))
+						if (displayName.StartsWith("<"))
 							continue;
 						// A symbol with no parent namespace text is flagged as a best match.
-						isBest = ns == null;
-						ret.Add(new SearchResult.SymbolMatch(new DocumentPath(fns), resolvedId, SymbolKindConverter.Convert(k), "cpp", qn, ns, isBest));
+						isBest = parent == null;
+						symbols.Add(new SearchResult.SymbolMatch(new DocumentPath(fileName), resolvedId, SymbolKindConverter.Convert(kind), "cpp", displayName, parent, isBest));
 
 
 					}
 
 					// Sorting by primary name keeps the symbol order stable across rebuilds of the
 					// index.
-					ret.Sort((a, b) => a.SymbolID.PrimaryName.CompareTo(b.SymbolID.PrimaryName));
-					Symbols = ret.ToArray();
+					symbols.Sort((a, b) => a.SymbolID.PrimaryName.CompareTo(b.SymbolID.PrimaryName));
+					Symbols = symbols.ToArray();
 				}
 			}
 		}
@@ -143,17 +143,17 @@ public class SymbolSearchProvider : IChangesetSource, IDisposable
 
 		foreach (var doc in m_KnownFiles)
 		{
-			var res = CompletionResultSet.Match(doc.FileName, token, firstChar).GetValueOrDefault(CompletionResultSet.MatchType.NoMatch);
-			if (res != CompletionResultSet.MatchType.NoMatch)
+			var matchType = CompletionResultSet.Match(doc.FileName, token, firstChar).GetValueOrDefault(CompletionResultSet.MatchType.NoMatch);
+			if (matchType != CompletionResultSet.MatchType.NoMatch)
 			{
-				var rc = new SearchResult.FileMatch(doc, m_OpenDocuments.Contains(doc));
-				ResultFound?.Invoke(rc);
+				var fileMatch = new SearchResult.FileMatch(doc, m_OpenDocuments.Contains(doc));
+				ResultFound?.Invoke(fileMatch);
 				// Lower MatchType values rank better, so a smaller result replaces the current
 				// best.
-				if (res < bestMatchType)
+				if (matchType < bestMatchType)
 				{
-					bestMatchType = res;
-					bestMatch = rc;
+					bestMatchType = matchType;
+					bestMatch = fileMatch;
 				}
 			}
 		}
@@ -170,13 +170,13 @@ public class SymbolSearchProvider : IChangesetSource, IDisposable
 			int i = 0;
 			foreach (var m in sourceInfo.Symbols)
 			{
-				var res = CompletionResultSet.Match(m.DisplayName, token, firstChar).GetValueOrDefault(CompletionResultSet.MatchType.NoMatch);
-				if (res == CompletionResultSet.MatchType.NoMatch)
+				var matchType = CompletionResultSet.Match(m.DisplayName, token, firstChar).GetValueOrDefault(CompletionResultSet.MatchType.NoMatch);
+				if (matchType == CompletionResultSet.MatchType.NoMatch)
 					continue;
 				ResultFound?.Invoke(m);
-				if (res < bestMatchType)
+				if (matchType < bestMatchType)
 				{
-					bestMatchType = res;
+					bestMatchType = matchType;
 					bestMatch = m;
 				}
 				// The hit cap applies only to an empty token, where every symbol matches; the
