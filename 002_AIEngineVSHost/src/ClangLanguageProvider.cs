@@ -269,13 +269,13 @@ public class ClangLanguageProvider : LanguageProviderBase
 
 	public ActionableItem[] GetActionableItems(ActionRequest aRequest, DocumentPath aSourcePath)
 	{
-		List<ActionableItem> rt = new List<ActionableItem>();
+		List<ActionableItem> items = new List<ActionableItem>();
 		// Historical requests skip the last-build item, since it shows the current build log.
 		if (!aRequest.IsHistorical)
 		{
 			var buildErrors = GetBuildErrorsItem();
 			if (buildErrors != null)
-				rt.Add(buildErrors);
+				items.Add(buildErrors);
 		}
 		try
 		{
@@ -287,7 +287,7 @@ public class ClangLanguageProvider : LanguageProviderBase
 					// the search stops at the first matching file either way.
 					if (BackgroundScanItem.GetActionableReferences(file).Length == 0)
 						break;
-					rt.Add(_BackgroundScanIssues);
+					items.Add(_BackgroundScanIssues);
 					break;
 				}
 			}
@@ -296,17 +296,17 @@ public class ClangLanguageProvider : LanguageProviderBase
 		{
 			CppService.InnerService.LogInternalException(ex, "failed to compute actionable errors");
 		}
-		return rt.ToArray();
+		return items.ToArray();
 	}
 
 	public ActionableItem GetBuildErrorsItem()
 	{
-		var wns = ((BuildOutput)_LastBuild)?.AllMessages;
+		var messages = ((BuildOutput)_LastBuild)?.AllMessages;
 		// Only errors and warnings are kept; other message types are left out. With no build seen
 		// yet the result is null.
-		var hw = wns?.ArrayWhere(w => w.Record.Type == ParsedBuildMessageType.Error || w.Record.Type == ParsedBuildMessageType.Warning);
-		if (hw?.Length > 0)
-			return new ErrorActionItem(LastBuildLabel, hw.ArraySelect(m => m.Record.GetActionableReference()));
+		var errorsAndWarnings = messages?.ArrayWhere(w => w.Record.Type == ParsedBuildMessageType.Error || w.Record.Type == ParsedBuildMessageType.Warning);
+		if (errorsAndWarnings?.Length > 0)
+			return new ErrorActionItem(LastBuildLabel, errorsAndWarnings.ArraySelect(m => m.Record.GetActionableReference()));
 		return null;
 	}
 
@@ -365,16 +365,16 @@ public class ClangLanguageProvider : LanguageProviderBase
 		{
 			get
 			{
-				List<ActionableReference> rt = new List<ActionableReference>();
+				List<ActionableReference> references = new List<ActionableReference>();
 				foreach (var file in _Provider.CppService.InnerService.GetProjectSnapshots().SelectMany(p => p.GetFiles()))
 				{
 					try
 					{
-						rt.AddRange(GetActionableReferences(file));
+						references.AddRange(GetActionableReferences(file));
 					}
 					catch { }
 				}
-				return rt.ToArray();
+				return references.ToArray();
 			}
 		}
 
