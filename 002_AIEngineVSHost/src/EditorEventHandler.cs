@@ -221,7 +221,7 @@ internal partial class EditorEventHandler : IDisposable
 		this.InvalidateProjectList();
 	}
 
-	private void OnHierarchyAdded(IVsHierarchy hierarchy, bool b)
+	private void OnHierarchyAdded(IVsHierarchy hierarchy, bool addedToOpenSolution)
 	{
 		this.InvalidateProjectList();
 	}
@@ -229,7 +229,7 @@ internal partial class EditorEventHandler : IDisposable
 	/// <summary>
 	/// Cached terminal state is saved before the entry is dropped on the next rescan.
 	/// </summary>
-	private void OnHierarchyRemoved(IVsHierarchy hierarchy, bool b)
+	private void OnHierarchyRemoved(IVsHierarchy hierarchy, bool removedFromOpenSolution)
 	{
 		if (hierarchy != null)
 		{
