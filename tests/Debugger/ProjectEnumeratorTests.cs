@@ -22,7 +22,7 @@ namespace Tests.Debugger
             return (Project)new IdeObject(log, name).Answer("get_Kind", a => kind).Answer("get_ProjectItems", a => items).Object;
         }
 
-        // The solution's projects as the debug back end sees them (SolutionHost2.EnumerateProjects walks them).
+        // The solution's projects as the debug back end sees them (DteSolutionHost.EnumerateProjects walks them).
         [Fact]
         public void ProjectsInSolutionFoldersAreListedWhileMiscellaneousFilesAndBrokenEntriesAreSkipped()
         {
