@@ -18,8 +18,6 @@ using Microsoft.VisualStudio.Text.Editor;
 using Microsoft.VisualStudio.Text.Formatting;
 using Microsoft.VisualStudio.Text.Outlining;
 using Microsoft.VisualStudio.Text.Tagging;
-using GS = System.Windows.GridLength;
-using GT = System.Windows.GridUnitType;
 
 /// <summary>
 /// Tags removed and added text for the current changeset session and draws the matching adornments.
@@ -29,7 +27,7 @@ using GT = System.Windows.GridUnitType;
 internal class ChangesetAdornmentTagger2 : ITagger<InterLineAdornmentTag>, ITagger<IntraTextAdornmentTag>, IDisposable
 {
 	private IWpfTextView _view;
-	private ITextBuffer _buff;
+	private ITextBuffer _buffer;
 	private readonly ChangesetAdornmentTagger _mgr;
 	private ISpaceReservationManager _spaceManager;
 	private IAdornmentLayer _adornmentLayer;
@@ -57,14 +55,14 @@ internal class ChangesetAdornmentTagger2 : ITagger<InterLineAdornmentTag>, ITagg
 	public ChangesetAdornmentTagger2(IWpfTextView view, ITextBuffer buff, ChangesetAdornmentTagger mgr)
 	{
 		this._view = view;
-		this._buff = buff;
+		this._buffer = buff;
 		this._mgr = mgr;
 		_spaceManager = view.GetSpaceReservationManager("VisualGDBChangeset Presenter");
 		_adornmentLayer = view.GetAdornmentLayer("VisualGDBChangeset Presenter");
 		IsEventHandlerInstalled = true;
 	}
 
-	private void _buff_Changed(object sender, TextContentChangedEventArgs e)
+	private void _buffer_Changed(object sender, TextContentChangedEventArgs e)
 	{
 		// Buffer edits are ignored until Rebuild has built the edit list, since there are no line
 		// states to shift before then.
@@ -116,12 +114,12 @@ internal class ChangesetAdornmentTagger2 : ITagger<InterLineAdornmentTag>, ITagg
 			if (value)
 			{
 				_view.LayoutChanged += OnLayoutChanged;
-				_buff.Changed += _buff_Changed;
+				_buffer.Changed += _buffer_Changed;
 			}
 			else
 			{
 				_view.LayoutChanged -= OnLayoutChanged;
-				_buff.Changed -= _buff_Changed;
+				_buffer.Changed -= _buffer_Changed;
 			}
 		}
 	}
@@ -227,7 +225,7 @@ internal class ChangesetAdornmentTagger2 : ITagger<InterLineAdornmentTag>, ITagg
 		private readonly int _tabSize;
 		private NavigationBarModel _changesetRelay;
 		private ChangesetMargin _statusBarPane;
-		private ChangesetMargin _statusBarPane2;
+		private ChangesetMargin _lineStatusMargin;
 		private ScrollBarOverlayElement _scrollBarOverlay;
 		private System.Windows.Controls.Grid _statusBar;
 		private UIElement _statusBarTitlePart;
@@ -278,10 +276,10 @@ internal class ChangesetAdornmentTagger2 : ITagger<InterLineAdornmentTag>, ITagg
 			if (owner._view.Properties.TryGetProperty(typeof(ChangesetBarMarginProvider), out _statusBarPane))
 			{
 				var statusBar = new System.Windows.Controls.Grid();
-				statusBar.ColumnDefinitions.Add(new System.Windows.Controls.ColumnDefinition() { Width = GS.Auto });
-				statusBar.ColumnDefinitions.Add(new System.Windows.Controls.ColumnDefinition() { Width = new GS(1, GT.Star) });
-				statusBar.ColumnDefinitions.Add(new System.Windows.Controls.ColumnDefinition() { Width = GS.Auto });
-				statusBar.ColumnDefinitions.Add(new System.Windows.Controls.ColumnDefinition() { Width = GS.Auto });
+				statusBar.ColumnDefinitions.Add(new System.Windows.Controls.ColumnDefinition() { Width = GridLength.Auto });
+				statusBar.ColumnDefinitions.Add(new System.Windows.Controls.ColumnDefinition() { Width = new GridLength(1, GridUnitType.Star) });
+				statusBar.ColumnDefinitions.Add(new System.Windows.Controls.ColumnDefinition() { Width = GridLength.Auto });
+				statusBar.ColumnDefinitions.Add(new System.Windows.Controls.ColumnDefinition() { Width = GridLength.Auto });
 				_statusBar = statusBar;
 				RebuildStatusBar(_reviewContext.e_2());
 				var navBar = new ChangesetNavigationBar(_changesetRelay, true);
@@ -298,14 +296,14 @@ internal class ChangesetAdornmentTagger2 : ITagger<InterLineAdornmentTag>, ITagg
 
 			// The scroll-bar overlay needs the outlining manager, because collapsed regions change
 			// how many rows the overlay shows.
-			if ((_outliningManager != null) && owner._view.Properties.TryGetProperty(typeof(ChangesetLineStatusMarginProvider), out _statusBarPane2))
+			if ((_outliningManager != null) && owner._view.Properties.TryGetProperty(typeof(ChangesetLineStatusMarginProvider), out _lineStatusMargin))
 			{
 				_outliningManager.RegionsChanged += _outliningManager_RegionsChanged;
 				_outliningManager.RegionsCollapsed += _outliningManager_RegionsCollapsed;
 				_outliningManager.RegionsExpanded += _outliningManager_RegionsExpanded;
 				IVisualScrollBarOverlayModel provider = ScrollBarOverlayAdapter.Wrap<OverlayBlockType>(new ChangesetHighlighter(this), new AdvancedScrollBar.DiffOverlayAttributeManager(PopupServices.b4().ThemingEngine.CommonColors));
-				_statusBarPane2.ApplyTheme();
-				_statusBarPane2.Content = _scrollBarOverlay = new ScrollBarOverlayElement(provider, CalculateLineCountWithDifferences);
+				_lineStatusMargin.ApplyTheme();
+				_lineStatusMargin.Content = _scrollBarOverlay = new ScrollBarOverlayElement(provider, CalculateLineCountWithDifferences);
 			}
 		}
 
@@ -465,8 +463,8 @@ internal class ChangesetAdornmentTagger2 : ITagger<InterLineAdornmentTag>, ITagg
 				_outliningManager.RegionsExpanded -= _outliningManager_RegionsExpanded;
 			}
 
-			if (_statusBarPane2 != null)
-				_statusBarPane2.Content = null;
+			if (_lineStatusMargin != null)
+				_lineStatusMargin.Content = null;
 
 			if (_reviewContext != null)
 				_reviewContext.h_2(DisplaySettings_SettingChanged);
