@@ -174,7 +174,7 @@ public class ClangLanguageProvider : LanguageProviderBase
 				textView.GetBuffer(out lines);
 			// When a buffer is open, its text is used in preference to the file on disk, so edits
 			// not yet saved are outlined.
-			var source = new PropertyStore(lines).GetValue2(typeof(CodeWindowSource)) as CodeWindowSource;
+			var source = new PropertyStore(lines).GetValue(typeof(CodeWindowSource)) as CodeWindowSource;
 			if (source != null)
 				file = source.Presenter?.Model?.SemanticObject as ProjectFile;
 			string content = lines != null ? SpanConverter.GetRangeContents(lines, SourceRange.EntireDocument, false) : null;

@@ -272,7 +272,7 @@ class PropertyStore
 		}
 	}
 
-	public object GetValue2(object key)
+	public object GetValue(object key)
 	{
 		if (m_userData == null)
 			return null;

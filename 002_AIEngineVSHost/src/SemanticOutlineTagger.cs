@@ -69,7 +69,7 @@ internal class SemanticOutlineTagger : IOutlinePresenter, SourceFragmentsDiffGen
             if (view != null)
                 view.GetBuffer(out lines);
 
-            var source = new PropertyStore(lines).GetValue2(typeof(CodeWindowSource)) as CodeWindowSource;
+            var source = new PropertyStore(lines).GetValue(typeof(CodeWindowSource)) as CodeWindowSource;
             if (source != null)
             {
                 var project = source.Session?.Project?.File as ProjectFile;
